@@ -1,0 +1,12 @@
+/*
+ * The kind of business the installation is set up for.
+ */
+namespace Zalvolin.Infrastructure;
+
+public enum PerfilNegocio
+{
+    Generico,
+    Academia,
+    Gimnasio,
+    Peluqueria
+}

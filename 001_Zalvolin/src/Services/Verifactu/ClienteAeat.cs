@@ -1,0 +1,177 @@
+/*
+ * Sends SOAP requests to the tax office with a client certificate on TLS. The constructor loads
+ * and checks that certificate through CargarCertificado and attaches it to the handler of a single
+ * HttpClient. LlamarAsync refuses any URL outside the active environment, wraps the body in the
+ * envelope from SoapAeat.Sobre, posts it and returns status and body. Network failures come back
+ * as RespuestaHttpAeat.Red values rather than exceptions. The instance owns both client and
+ * certificate and releases them in Dispose.
+ */
+using System;
+using System.Net.Http;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Zalvolin.Infrastructure;
+using Zalvolin.Services.Verifactu;
+
+namespace Zalvolin.Services.Verifactu
+{
+    /// <summary>
+    /// Transporte del servicio SOAP de la AEAT para el registro de facturación.
+    /// El remitente se identifica con el certificado cliente en el TLS (1.2 o 1.3).
+    /// </summary>
+    public sealed class ClienteAeat : IClienteAeat, IDisposable
+    {
+        /// <summary>
+        /// Used as the HttpClient timeout; when it runs out the request ends in a
+        /// TaskCanceledException, reported with this number of seconds.
+        /// </summary>
+        public static readonly TimeSpan TiempoEspera = TimeSpan.FromSeconds(90);
+
+        /// <summary>
+        /// Fixed at construction; LlamarAsync uses it to accept only the two service URLs of this
+        /// environment.
+        /// </summary>
+        private readonly bool _pruebas;
+        private readonly X509Certificate2 _certificado;
+        private readonly HttpClient _http;
+
+        public ClienteAeat(string rutaPfx, string password, bool pruebas)
+        {
+            _pruebas = pruebas;
+            _certificado = CargarCertificado(rutaPfx, password);
+
+            // Manual makes the handler offer only the certificates in ClientCertificates, here the
+            // one loaded above.
+            var handler = new HttpClientHandler
+            {
+                ClientCertificateOptions = ClientCertificateOption.Manual,
+                SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
+            };
+            handler.ClientCertificates.Add(_certificado);
+
+            _http = new HttpClient(handler, disposeHandler: true) { Timeout = TiempoEspera };
+        }
+
+        /// <summary>
+        /// Carga el .pfx/.p12 comprobando que tiene clave privada (sin ella no
+        /// puede autenticarse en el TLS) y que no ha caducado.
+        /// </summary>
+        public static X509Certificate2 CargarCertificado(string ruta, string password)
+        {
+            if (string.IsNullOrWhiteSpace(ruta))
+                throw new ReglaNegocioException("No hay certificado configurado (Opciones › VERI*FACTU).");
+            if (!System.IO.File.Exists(ruta))
+                throw new ReglaNegocioException("No existe el archivo del certificado: " + ruta);
+
+            X509Certificate2 cert;
+            try
+            {
+                // UserKeySet imports the private key under the current user's profile rather than
+                // the machine's.
+                cert = X509CertificateLoader.LoadPkcs12FromFile(ruta, password ?? "",
+                    X509KeyStorageFlags.UserKeySet);
+            }
+            catch (System.Security.Cryptography.CryptographicException ex)
+            {
+                throw new ReglaNegocioException("No se ha podido abrir el certificado (¿contraseña?): " + ex.Message);
+            }
+            if (!cert.HasPrivateKey)
+            {
+                // The rejected certificate is disposed before throwing, so the caller owns a
+                // certificate only when one is returned.
+                cert.Dispose();
+                throw new ReglaNegocioException("El certificado no tiene clave privada: no sirve para enviar.");
+            }
+            if (DateTime.Now > cert.NotAfter)
+            {
+                cert.Dispose();
+                throw new ReglaNegocioException($"El certificado caducó el {cert.NotAfter:d}.");
+            }
+            return cert;
+        }
+
+        // -----------------------------------------------------------------
+        // Transporte
+        // -----------------------------------------------------------------
+
+        public async Task<RespuestaHttpAeat> LlamarAsync(string url, XElement cuerpo,
+            CancellationToken ct = default)
+        {
+            // Defensa en profundidad: el cliente no envía nunca un sobre a una
+            // dirección que no sea la del entorno activo (ni a ninguna otra).
+            if (!VerifactuOpciones.EsUrlDelEntorno(url, _pruebas))
+                return RespuestaHttpAeat.Red("Dirección no permitida para el entorno "
+                    + (_pruebas ? "de pruebas" : "de producción") + ": " + url);
+
+            try
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Post, url);
+                // UTF8Encoding(false) writes no byte-order mark, matching the charset declared in
+                // the header.
+                var contenido = new ByteArrayContent(new UTF8Encoding(false).GetBytes(SoapAeat.Sobre(cuerpo)));
+                contenido.Headers.TryAddWithoutValidation("Content-Type", "text/xml; charset=utf-8");
+                req.Content = contenido;
+                // The SOAPAction header goes out as an empty quoted string.
+                req.Headers.TryAddWithoutValidation("SOAPAction", "\"\"");
+                // SendAsync does not throw on error status codes, so a SOAP fault with status 500
+                // still comes back with its body for the caller to read.
+                using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
+                string texto = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                return new RespuestaHttpAeat
+                {
+                    CodigoHttp = (int)resp.StatusCode,
+                    Cuerpo = texto
+                };
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw; // cancelación del llamador: no es un fallo de red
+            }
+            catch (TaskCanceledException)
+            {
+                // Reached only when the caller did not cancel, which leaves the timeout as the
+                // cause.
+                return RespuestaHttpAeat.Red(
+                    $"La AEAT no respondió en {TiempoEspera.TotalSeconds:0} s.");
+            }
+            catch (HttpRequestException ex)
+            {
+                return RespuestaHttpAeat.Red(Describir(ex));
+            }
+            catch (Exception ex) when (ex is System.IO.IOException
+                                    || ex is AuthenticationException
+                                    || ex is System.Security.Cryptography.CryptographicException)
+            {
+                return RespuestaHttpAeat.Red(Describir(ex));
+            }
+        }
+
+        /// <summary>
+        /// Mensaje completo de una excepción de red, con su cadena de causas, para
+        /// que el operador vea el motivo real y no solo el mensaje genérico.
+        /// </summary>
+        private static string Describir(Exception ex)
+        {
+            // Example: an outer «An error occurred while sending the request.» with an inner «The
+            // remote certificate is invalid» gives both joined by «→»; an inner message already
+            // present in the text is skipped.
+            var sb = new StringBuilder(ex.Message);
+            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
+                if (!string.IsNullOrWhiteSpace(inner.Message) && !sb.ToString().Contains(inner.Message))
+                    sb.Append(" → ").Append(inner.Message);
+            return sb.ToString();
+        }
+
+        public void Dispose()
+        {
+            // Both the HttpClient, which disposes its handler, and the certificate belong to this
+            // instance.
+            _http.Dispose();
+            _certificado.Dispose();
+        }
+    }
+}
