@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using FontAwesome.Sharp;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using Zalvolin.Infrastructure;
 using Zalvolin.Repositories;
 using Zalvolin.Services;

@@ -23,7 +23,7 @@ using System.Text;
 using MimeKit;
 using Zalvolin.Infrastructure;
 using Zalvolin.Views;
-using Zalvolin.Views.UiKit;
+using static Zalvolin.Views.UiKit;
 
 namespace Zalvolin
 {

@@ -7,12 +7,10 @@
  * of each other.
  */
 using Zalvolin.Models;
-using Zalvolin.Operations;
 using Zalvolin.Services;
 using Zalvolin.Views;
 using static Zalvolin.Views.UiKit;
 using FontAwesome.Sharp;
-using Zalvolin.Utilities;
 
 namespace Zalvolin;
 

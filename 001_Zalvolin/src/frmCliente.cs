@@ -107,13 +107,6 @@ namespace Zalvolin
             }
 
 
-            // Pestañas a las que se puede ir directamente al abrir la ficha.
-            public enum PestanaFicha
-            {
-                General, Matriculas, NuevaMatricula, CuotasYFacturas, Bonos,
-                Asistencias, Citas, Historial, Comunicacion, Utilidades
-            }
-
             /// <summary>
             /// Selects a top-level tab, and for NuevaMatricula also the inner add-enrolment page,
             /// which is looked up by the name "tabMatriculaAdd". General and any unlisted value
@@ -347,7 +340,7 @@ namespace Zalvolin
             {
                 // Created once per window and reloaded on each selection of the tab, like the
                 // other lazy tabs.
-                var uc = new Views.ucAsistenciasCliente(incluirSiguienteClase: true);
+                var uc = new Views.ucAsistenciasCliente(fichaCliente: true);
                 tabAsistencias.Controls.Add(uc);
                 tabCliente.SelectedIndexChanged += (s, e) =>
                 {

@@ -63,7 +63,7 @@ namespace Zalvolin
         /// Debounce for the search box: every keystroke restarts it, so the filter runs once, 180
         /// ms after the user stops typing.
         /// </summary>
-        private readonly Timer _temporizadorBusqueda = new Timer { Interval = 180 };
+        private readonly System.Windows.Forms.Timer _temporizadorBusqueda = new System.Windows.Forms.Timer { Interval = 180 };
         /// <summary>
         /// Whole member list held in memory; CargarSocios replaces it, ActualizarFicha patches
         /// single entries and ActualizarPresencia updates presence in place.

@@ -76,7 +76,7 @@ namespace Zalvolin
             {
                 // The dialog is modal and disposed when the handler ends. The list is reloaded
                 // with GetAll only when it returns OK, so a cancel leaves the grid as it was.
-                using var ventana = new frmNormalizarMayusculas(paraClientes: true);
+                using var ventana = new frmNormalizarMayusculas(clientes: true);
                 if (ventana.ShowDialog(this) == DialogResult.OK)
                 {
                     CargarClientes();

@@ -183,7 +183,7 @@ namespace Zalvolin
 
             // Only active slots, so a slot that was deactivated instead of deleted disappears from
             // both views.
-            _franjas = _svc.Repositorio.Listar(act.Id, soloActivas: true);
+            _franjas = _svc.Repositorio.Listar(act.Id, soloActivos: true);
 
             // ── Rejilla semanal: fila por hora entera, columna por día ──────────
             dgSemana.Rows.Clear();

@@ -6,7 +6,6 @@
  */
 using System.Drawing;
 using System.Windows.Forms;
-using Zalvolin.Shell;
 
 namespace Zalvolin.Controls;
 

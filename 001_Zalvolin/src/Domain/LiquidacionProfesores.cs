@@ -50,7 +50,7 @@ namespace Zalvolin.Domain
         public static decimal? Importe(TipoTarifa tipo, decimal? tarifa, int sesiones, int minutos)
         {
             // Any rate type other than Hora and Ninguna is paid per session.
-            if (tarifa == null || tipo == TipoTarifa.Ninguna)
+            if (tarifa == null || tipo == TipoTarifa.Ninguna || tipo == TipoTarifa.Manual)
             {
                 return null;
             }

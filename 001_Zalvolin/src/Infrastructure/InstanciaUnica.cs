@@ -7,6 +7,7 @@
  * and gives back the mutex.
  */
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -47,6 +48,18 @@ namespace Zalvolin.Infrastructure
 
         private InstanciaUnica(Mutex mutex, EventWaitHandle aviso) { _mutex = mutex; _aviso = aviso; }
 
+        // En Linux (Mono) el mutex y el evento con nombre solo valen dentro del proceso: ahí hacen
+        // sus veces un bloqueo del sistema sobre un archivo por usuario y otro archivo que la
+        // segunda instancia toca y la primera vigila.
+        private static bool EsUnix => Environment.OSVersion.Platform == PlatformID.Unix;
+        private readonly FileStream _bloqueo;
+        private readonly FileSystemWatcher _vigia;
+
+        private InstanciaUnica(FileStream bloqueo, FileSystemWatcher vigia, EventWaitHandle aviso)
+        {
+            _bloqueo = bloqueo; _vigia = vigia; _aviso = aviso;
+        }
+
         private readonly ManualResetEvent _fin = new ManualResetEvent(false);
 
         public static string NombreMutex(string sufijo = null)
@@ -70,6 +83,7 @@ namespace Zalvolin.Infrastructure
                 return new InstanciaUnica(null, null);
 
             string nombre = NombreMutex(sufijo);
+            if (EsUnix) return IntentarConArchivo(nombre, esperaMs);
             var mutex = new Mutex(false, nombre);
             // Both copies open the same event, named after the mutex, which is how the second copy
             // reaches the first.
@@ -88,6 +102,54 @@ namespace Zalvolin.Infrastructure
 
             mutex.Dispose(); aviso.Dispose();
             return null;
+        }
+
+        /// <summary>
+        /// Lo mismo que Intentar con archivos en la carpeta temporal: el bloqueo (fcntl) lo suelta
+        /// el sistema aunque el proceso muera, y el aviso es una escritura en el archivo «-mostrar».
+        /// </summary>
+        private static InstanciaUnica IntentarConArchivo(string nombre, int esperaMs)
+        {
+            string archivo = nombre;
+            foreach (char c in Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/' })) archivo = archivo.Replace(c, '_');
+            string carpeta = Path.GetTempPath();
+            string rutaAviso = Path.Combine(carpeta, archivo + "-mostrar");
+            var bloqueo = new FileStream(Path.Combine(carpeta, archivo + ".lock"), FileMode.OpenOrCreate,
+                FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+
+            if (TomarArchivo(bloqueo, 0)) return Primera(bloqueo, carpeta, rutaAviso);
+
+            // Ya hay otra: se la avisa y se espera por si suelta el bloqueo.
+            try { File.WriteAllText(rutaAviso, DateTime.Now.Ticks.ToString()); } catch (IOException) { }
+            if (TomarArchivo(bloqueo, esperaMs)) return Primera(bloqueo, carpeta, rutaAviso);
+
+            bloqueo.Dispose();
+            return null;
+        }
+
+        // La instancia que se queda el bloqueo vigila el archivo de aviso y lo pasa al evento que
+        // espera el hilo de Escuchar.
+        private static InstanciaUnica Primera(FileStream bloqueo, string carpeta, string rutaAviso)
+        {
+            var aviso = new EventWaitHandle(false, EventResetMode.AutoReset);
+            var vigia = new FileSystemWatcher(carpeta, Path.GetFileName(rutaAviso))
+            {
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size
+            };
+            vigia.Changed += (s, e) => aviso.Set();
+            vigia.Created += (s, e) => aviso.Set();
+            vigia.EnableRaisingEvents = true;
+            return new InstanciaUnica(bloqueo, vigia, aviso);
+        }
+
+        private static bool TomarArchivo(FileStream bloqueo, int ms)
+        {
+            // Se reintenta cada 100 ms hasta agotar la espera.
+            for (var reloj = System.Diagnostics.Stopwatch.StartNew(); ; Thread.Sleep(100))
+            {
+                try { bloqueo.Lock(0, 1); return true; }
+                catch (IOException) { if (reloj.ElapsedMilliseconds >= ms) return false; }
+            }
         }
 
         private static bool TomarMutex(Mutex mutex, int ms)
@@ -155,10 +217,14 @@ namespace Zalvolin.Infrastructure
 
             if (f == null) return;
             if (!f.Visible) f.Show();
-            if (f.WindowState == FormWindowState.Minimized) ShowWindow(f.Handle, 9 /* SW_RESTORE */);
+            // user32 solo existe en Windows; en Mono basta con el propio formulario.
+            if (f.WindowState == FormWindowState.Minimized)
+            {
+                if (EsUnix) f.WindowState = FormWindowState.Normal; else ShowWindow(f.Handle, 9 /* SW_RESTORE */);
+            }
 
             f.Activate();
-            SetForegroundWindow(f.Handle);
+            if (!EsUnix) SetForegroundWindow(f.Handle);
         }
 
         public void Dispose()
@@ -173,6 +239,12 @@ namespace Zalvolin.Infrastructure
                 // the mutex; that case is ignored and the handle is still disposed.
                 try { _mutex.ReleaseMutex(); } catch (ApplicationException) { }
                 _mutex.Dispose();
+            }
+            _vigia?.Dispose();
+            if (_bloqueo != null)
+            {
+                try { _bloqueo.Unlock(0, 1); } catch (IOException) { }
+                _bloqueo.Dispose();
             }
             _aviso?.Dispose();
             _fin.Dispose();

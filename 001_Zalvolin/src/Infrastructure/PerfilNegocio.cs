@@ -8,5 +8,6 @@ public enum PerfilNegocio
     Generico,
     Academia,
     Gimnasio,
-    Peluqueria
+    Peluqueria,
+    Escuela
 }

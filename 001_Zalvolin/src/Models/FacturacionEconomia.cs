@@ -12,7 +12,7 @@ public enum EstadoCuentaSocio { AlCorriente, ConDeuda, DeudaExcedida }
 public enum TipoPago { Cobro, Devolucion }
 
 public enum TipoLinea { Libre, Cuota, Matricula, Producto, Bono, Servicio }
-public enum TipoTarifa { Ninguna, Hora, Sesion }
+public enum TipoTarifa { Ninguna, Hora, Sesion, Manual }
 /// <summary>
 /// Voucher origins are kept as lowercase string constants, not as enum values.
 /// </summary>

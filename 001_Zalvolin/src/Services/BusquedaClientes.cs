@@ -6,7 +6,6 @@
  * an exact code or NIF. The remaining helpers build the «Apellidos, Nombre» and name-plus-NIF
  * labels shown in lists.
  */
-using Zalvolin.Common;
 using Zalvolin.Models;
 using System.Globalization;
 using System.Text;

@@ -34,11 +34,11 @@ public static class TicketCita
         TicketEscPos.Cabecera(c, centro);
 
         c.Separador();
-        c.Alinear(AlineacionEscPos.Centro).Negrita().Linea("JUSTIFICANTE DE CITA").Negrita(false)
+        c.Alinear(AlineacionEscPos.Centro).Negrita(true).Linea("JUSTIFICANTE DE CITA").Negrita(false)
          .Linea("Reserva nº " + cita.Id.ToString(Es));
         c.Alinear(AlineacionEscPos.Izquierda);
         c.Separador();
-        c.Negrita().Parrafo(cita.Actividad ?? "");
+        c.Negrita(true).Parrafo(cita.Actividad ?? "");
         c.Negrita(false);
         c.Parrafo("Cliente: " + cita.Cliente);
         c.Parrafo("Fecha: " + ImpresionCitas.FechaLarga(cita.Fecha));
@@ -47,7 +47,7 @@ public static class TicketCita
         if (!string.IsNullOrWhiteSpace(cita.Profesor)) c.Parrafo("Profesor: " + cita.Profesor);
         if (!string.IsNullOrWhiteSpace(cita.Aula)) c.Parrafo("Aula: " + cita.Aula);
         // Bold is switched off again after the status so the footer prints in normal weight.
-        c.Negrita().Parrafo("Estado: " + ReservasService.TextoEstado(cita.Estado)).Negrita(false);
+        c.Negrita(true).Parrafo("Estado: " + ReservasService.TextoEstado(cita.Estado)).Negrita(false);
 
         c.Separador();
         // A given momento replaces the current time in the "Emitido" line.

@@ -119,18 +119,18 @@ public sealed class ComandosEscPos : ComandosTicket
     /// <c>ESC @</c>: vuelve la impresora al arranque; luego <c>ESC t</c> elige la tabla
     /// de caracteres.
     /// </summary>
-    public override ComandosEscPos Inicializar() => Raw(ESC, (byte)'@').Raw(ESC, (byte)'t', (byte)Tabla);
+    public override ComandosTicket Inicializar() => Raw(ESC, (byte)'@').Raw(ESC, (byte)'t', (byte)Tabla);
 
     /// <summary>Alineación de párrafo con <c>ESC a n</c>.</summary>
-    public override ComandosEscPos Alinear(AlineacionEscPos a) => Raw(ESC, (byte)'a', (byte)a);
+    public override ComandosTicket Alinear(AlineacionEscPos a) => Raw(ESC, (byte)'a', (byte)a);
 
     /// <summary>Énfasis con <c>ESC E</c>.</summary>
-    public override ComandosEscPos Negrita(bool activa) => Raw(ESC, (byte)'E', (byte)(activa ? 1 : 0));
+    public override ComandosTicket Negrita(bool activa) => Raw(ESC, (byte)'E', (byte)(activa ? 1 : 0));
 
     /// <summary>
     /// Doble ancho y doble alto, con <c>GS ! n</c>. En el modo básico no se manda nada.
     /// </summary>
-    public override ComandosEscPos Tamano(bool dobleAncho, bool dobleAlto)
+    public override ComandosTicket Tamano(bool dobleAncho, bool dobleAlto)
     {
         if (Basico) return this;
         return Raw(GS, (byte)'!', (byte)((dobleAncho ? 0x10 : 0x00) | (dobleAlto ? 0x01 : 0x00)));
@@ -144,12 +144,12 @@ public sealed class ComandosEscPos : ComandosTicket
     }
 
     /// <summary>Texto más final de línea con la codificación del ticket; véase <see cref="Texto"/>.</summary>
-    public override ComandosEscPos Linea(string texto = "") => Texto(texto).Raw(_finLinea);
+    public override ComandosTicket Linea(string texto = "") => Texto(texto).Raw(_finLinea);
 
     /// <summary>
     /// Alimenta el papel con <c>ESC d n</c>; en el modo básico, con finales de línea.
     /// </summary>
-    public override ComandosEscPos Avanzar(int lineas)
+    public override ComandosTicket Avanzar(int lineas)
     {
         lineas = Math.Max(0, Math.Min(255, lineas));
         if (!Basico) return Raw(ESC, (byte)'d', (byte)lineas);
@@ -161,7 +161,7 @@ public sealed class ComandosEscPos : ComandosTicket
     /// Avanza y corta con <c>GS V 66 n</c>; en el modo básico avanza dos líneas y corta
     /// con <c>GS V 1</c>.
     /// </summary>
-    public override ComandosEscPos Cortar()
+    public override ComandosTicket Cortar()
     {
         if (!Basico) return Raw(GS, (byte)'V', 0x42, 0x03);
         return Avanzar(2).Raw(GS, (byte)'V', 0x01);
@@ -170,14 +170,14 @@ public sealed class ComandosEscPos : ComandosTicket
     /// <summary>
     /// <c>ESC p m t1 t2</c>: pulso al cajón de monedas.
     /// </summary>
-    public override ComandosEscPos AbrirCajon(int pin = 0)
+    public override ComandosTicket AbrirCajon(int pin = 0)
         => Raw(ESC, (byte)'p', (byte)(pin == 1 ? 1 : 0), 25, 250);
 
     /// <summary>
     /// El QR centrado: como imagen en el modo básico o si se pide así; si no, con el
     /// comando nativo.
     /// </summary>
-    public override ComandosEscPos Qr(string datos, int modulo, bool comoImagen)
+    public override ComandosTicket Qr(string datos, int modulo, bool comoImagen)
     {
         if (string.IsNullOrEmpty(datos)) return this;
         Alinear(AlineacionEscPos.Centro);

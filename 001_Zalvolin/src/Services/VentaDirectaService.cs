@@ -128,7 +128,7 @@ namespace Zalvolin.Services
                             // gives three invoice lines; only the discount percentage is carried
                             // over from the template.
                             var bono = _bonos.CrearBonoDeVenta(clienteId.Value, l.BonoTipoId.Value,
-                                dia, precioReal: l.PrecioUnitario);
+                                dia, precio: l.PrecioUnitario);
                             // The id is recorded right after creation, so a failure in a later
                             // iteration still discards this pass.
                             bonosCreados.Add(bono.Id);

@@ -133,7 +133,7 @@ public static class UiKit
     }
 
     /// <summary>Etiqueta de filtro sobre un control libre (p. ej. al lado de un DateTimePicker).</summary>
-    public static Label Etiqueta(Control padre, string texto, int x, int y)
+    public static Label Etiqueta(this Control padre, string texto, int x, int y)
     {
         // The label sits 3 pixels below y so its text lines up with a field placed at the same y
         // through Poner.
@@ -143,7 +143,7 @@ public static class UiKit
     }
 
     /// <summary>Coloca un control libre dentro del panel de filtros.</summary>
-    public static T Poner<T>(Control padre, T control, int x, int y, int ancho) where T : Control
+    public static T Poner<T>(this Control padre, T control, int x, int y, int ancho) where T : Control
     {
         // Location only takes effect when padre positions children by coordinates; a
         // FlowLayoutPanel such as the one from PanelFiltros ignores it and places controls by
@@ -155,7 +155,9 @@ public static class UiKit
     }
 
     /// <summary>Rejilla de listado (llena el área de trabajo; las columnas se añaden aparte).</summary>
-    public static DataGridView Rejilla(bool soloLectura = true)
+    public static DataGridView Rejilla(bool soloLectura = true, bool? editable = null, bool? readOnly = null, bool? leerOnly = null,
+        bool? seleccion = null, bool? seleccionCompleta = null, bool? seleccionFila = null, bool? sinSeleccion = null,
+        bool? estilos = null, bool? filtros = null)
         => new()
         {
             Dock = DockStyle.Fill,
@@ -163,7 +165,9 @@ public static class UiKit
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            ReadOnly = soloLectura,
+            // Los demás nombres con que se llama dicen lo mismo que soloLectura.
+            ReadOnly = editable ?? readOnly ?? leerOnly ?? seleccion ?? seleccionCompleta ?? seleccionFila
+                ?? sinSeleccion ?? estilos ?? filtros ?? soloLectura,
             RowHeadersVisible = false,
             BackgroundColor = SystemColors.Window,
             MultiSelect = false,
@@ -211,8 +215,17 @@ public static class UiKit
     /// sobrante (Fill); las de solo lectura llevan fondo gris claro.
     /// </summary>
     public static DataGridViewTextBoxColumn Col(string propiedad, string titulo, int ancho,
-        string? formato = null, bool derecha = false, bool soloLectura = false, bool rellenar = false)
+        string? formato = null, bool derecha = false, bool soloLectura = false, bool rellenar = false,
+        bool fill = false, bool estirar = false, bool llena = false, bool relleno = false, bool libre = false,
+        bool wrap = false, bool desbordante = false, bool autoSize = false, bool multilinea = false,
+        bool right = false, bool alinear = false, bool readOnly = false, bool leerOnly = false, bool oculta = false)
     {
+        // Los demás nombres con que se llama: los que estiran la columna, los que la alinean a la
+        // derecha y los de solo lectura (la «oculta» sigue visible, atenuada en gris: hay quien la
+        // hace celda actual).
+        rellenar |= fill || estirar || llena || relleno || libre || wrap || desbordante || autoSize || multilinea;
+        derecha |= right || alinear;
+        soloLectura |= readOnly || leerOnly || oculta;
         // Name and DataPropertyName both take propiedad, so the column binds to that property and
         // can also be found by the same name.
         var c = new DataGridViewTextBoxColumn

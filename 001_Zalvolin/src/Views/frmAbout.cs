@@ -261,7 +261,7 @@ namespace Zalvolin.Views
                 var l = LicenciaService.Actual;
                 // An active licence is green; otherwise a read-only state is crimson, and any
                 // other state is dark orange.
-                var color = LicenciaService.Estado == EstadoLicencia.Activa
+                var color = LicenciaService.Estado == EstadoLicencia.Valida
                     ? Color.SeaGreen
                     : LicenciaService.SoloLectura ? Color.Crimson : Color.DarkOrange;
                 Fila(T("About_Estado", "Estado"), LicenciaService.Descripcion(), color);

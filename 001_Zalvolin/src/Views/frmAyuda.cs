@@ -126,7 +126,7 @@ namespace Zalvolin.Views
                 if (!Directory.Exists(carpeta)) Directory.CreateDirectory(carpeta);
                 // UseShellExecute must be true for the shell to open a folder path in Explorer,
                 // because .NET's Process.Start defaults it to false.
-                Process.Start(new ProcessStartInfo(carpeta) { UseShellExecute = true });
+                Process.Start(Shell(carpeta));
             }
             catch (Exception ex)
             {
@@ -141,12 +141,18 @@ namespace Zalvolin.Views
         //Dirección web del sitio.
         public const String UrlWeb = "https://producto.example/";
 
+        //Abre la ruta o la URL con el programa asociado: el shell en Windows; en Linux (Mono no recurre a él) xdg-open.
+        private static ProcessStartInfo Shell(String destino) =>
+            Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + destino.Replace("\"", "\\\"") + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(destino) { UseShellExecute = true };
+
         //Abre una URL con el navegador, de forma tolerante a fallos.
         public static void AbrirUrl(String url, IWin32Window dueno = null)
         {
             // The same shell start opens the URL in the default browser; on failure the message
             // includes the URL so it can be typed by hand, and dueno may be null.
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            try { Process.Start(Shell(url)); }
             catch (Exception ex) { UiKit.Error(dueno, new ReglaNegocioException(String.Format(T("Ayuda_SinNavegador", "No se ha podido abrir el navegador ({0}).\n\nVisite {1}"), ex.Message, url))); }
         }
         #endregion

@@ -13,7 +13,7 @@ using Zalvolin.Infrastructure;
 using Zalvolin.Repositories;
 using Zalvolin.Services;
 
-using UK = UiKit;
+using UK = Zalvolin.Views.UiKit;
 
 namespace Zalvolin.Views;
 

@@ -193,7 +193,7 @@ public class frmRecepcion : FormBase
         // Inactive always gives Firebrick; active and AlCorriente gives SeaGreen; any other
         // account state gives DarkOrange.
         lblEstado.ForeColor = !f.Activo ? Color.Firebrick
-            : f.EstadoCuenta == EstadoCliente.AlCorriente ? Color.SeaGreen : Color.DarkOrange;
+            : f.EstadoCuenta == EstadoCuentaSocio.AlCorriente ? Color.SeaGreen : Color.DarkOrange;
         // The prefix is added after the colour is set, giving "Cliente inactivo · <estado>", or a
         // trailing separator when EstadoTexto was null.
         if (!f.Activo)

@@ -10,7 +10,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Zalvolin.Infrastructure;
 using Zalvolin.Services;
-using UiKit;
+using static Zalvolin.Views.UiKit;
 
 namespace Zalvolin.Views
 {

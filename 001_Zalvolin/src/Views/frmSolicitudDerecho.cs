@@ -7,7 +7,7 @@
 using Zalvolin.Infrastructure;
 using Zalvolin.Repositories;
 using Zalvolin.Services;
-using static UiKit;
+using static Zalvolin.Views.UiKit;
 
 namespace Zalvolin.Views;
 

@@ -260,7 +260,7 @@ namespace Zalvolin.Views
         {
             // Inactive types also count, so the banner only appears when the table has no types at
             // all. A lookup error hides the banner instead of reporting the error.
-            try { pnlSinTipos.Visible = _svc.Tipos(incluirInactivos: true).Count == 0; }
+            try { pnlSinTipos.Visible = _svc.Tipos(soloActivos: false).Count == 0; }
             catch (Exception) { pnlSinTipos.Visible = false; }
         }
 
@@ -701,7 +701,7 @@ namespace Zalvolin.Views
                         // The price sent is the edited value, not necessarily the type price.
                         // Emission and collection follow the two controls below the price.
                         var r = svc.Vender(cli.Value, t.Id, dtp.Value.Date, nudPrecio.Value,
-                                           emitirFactura: chkEmitir.Checked, cobrarCon: cobro);
+                                           emitir: chkEmitir.Checked, cobro: cobro);
                         // Remembered only after a successful sale, so a failed attempt does not
                         // change the next default.
                         _ultimoCobro = cobro;

@@ -497,7 +497,7 @@ namespace Zalvolin.Views
             {
                 // Passes DateTime.Now with its time part, which is what DevolverUltima sorts on to
                 // find the latest session.
-                _svc.Consumir(b.Id, fecha: DateTime.Now, notas: notas);
+                _svc.Consumir(b.Id, cuando: DateTime.Now, notas: notas);
                 string msg = string.Format(T("BonosFicha_DescontadoOk", "Sesión descontada de «{0}»."), b.Nombre);
                 // Asked after the deduction so the alert reflects the new balance.
                 string? aviso = _svc.AvisoTrasConsumo(b.Id);

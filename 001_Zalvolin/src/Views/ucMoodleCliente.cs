@@ -9,6 +9,7 @@
 namespace Zalvolin.Views
 {
     using System;
+    using FontAwesome.Sharp;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Drawing;

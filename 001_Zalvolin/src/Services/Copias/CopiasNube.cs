@@ -11,13 +11,4 @@ using Zalvolin.Infrastructure;
 
 namespace Zalvolin.Services.Copias;
 
-public interface IDestinoCopiaNube
-{
-    string Nombre { get; }
-    Task SubirAsync(string nombreRemoto, string rutaLocal, IProgress<long>? progreso = null, CancellationToken ct = default);
-    Task<IReadOnlyList<CopiaRemota>> ListarAsync(CancellationToken ct = default);
-    Task DescargarAsync(string nombreRemoto, Stream destino, IProgress<long>? progreso = null, CancellationToken ct = default);
-    Task BorrarAsync(string nombreRemoto, CancellationToken ct = default);
-}
-
 public enum TipoCopia { Automatica, Cierre, Manual, Previa, Antigua }

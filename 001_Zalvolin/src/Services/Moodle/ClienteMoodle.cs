@@ -16,51 +16,6 @@ using Zalvolin.Services;
 
 namespace Zalvolin.Services.Moodle;
 
-/// <summary>Un curso de Moodle tal y como lo sirve el sitio.</summary>
-public sealed class CursoMoodle
-{
-    public int    Id         { get; set; }
-    public string? NombreCorto { get; set; }
-    public string? Nombre    { get; set; }
-    public string? Categoria { get; set; }
-    /// <summary>
-    /// Defaults to true, so a course whose reply lacks a visible field is treated as visible;
-    /// LeerCursos and CursosDeUsuarioAsync pass the same default to Booleano.
-    /// </summary>
-    public bool   Visible    { get; set; } = true;
-}
-
-/// <summary>Usuario devuelto por Moodle (solo los campos que usa el programa).</summary>
-public sealed class UsuarioMoodle
-{
-    public int     Id             { get; set; }
-    public string? Username       { get; set; }
-    public string? NombreCompleto { get; set; }
-    public string? Email          { get; set; }
-    /// <summary>
-    /// False unless the user's suspended field reads 1 or true (any case) in LeerUsuarios.
-    /// </summary>
-    public bool    Suspendido     { get; set; }
-}
-
-/// <summary>Alta de un usuario en Moodle.</summary>
-public sealed class NuevoUsuarioMoodle
-{
-    /// <summary>
-    /// Callers must set these four; null! only quiets nullable analysis, and ParametrosCrearUsuario
-    /// copies them into the request exactly as given.
-    /// </summary>
-    public string  Username   { get; set; } = null!;
-    public string  Nombre     { get; set; } = null!;
-    public string  Apellidos  { get; set; } = null!;
-    public string  Email      { get; set; } = null!;
-    /// <summary>
-    /// Sent as idnumber only when not blank; a null, empty or whitespace value is left out of the
-    /// creation request.
-    /// </summary>
-    public string? IdNumber   { get; set; }
-}
-
 /// <summary>Cambios aplicables a un usuario ya existente en Moodle. Solo se modifica lo que no es nulo.</summary>
 public sealed class CambiosUsuarioMoodle
 {

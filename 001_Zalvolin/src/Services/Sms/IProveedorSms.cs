@@ -25,6 +25,8 @@ public interface IProveedorSms
     /// </summary>
     bool Simulado { get; }
 
+    bool TieneSaldo { get; }
+
     /// <summary>Envía un mensaje. El teléfono ya viene normalizado y el texto sin validar.</summary>
     Task<ResultadoEnvioSms> EnviarAsync(MensajeSms mensaje, CancellationToken ct = default);
 

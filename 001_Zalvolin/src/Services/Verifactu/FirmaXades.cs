@@ -131,7 +131,7 @@ public static class FirmaXades
         var hashCert = cert.GetCertHash(HashAlgorithmName.SHA256);
         // The serial bytes are read as an unsigned big-endian integer and written in decimal, e.g.
         // bytes 01 00 give "256".
-        string serie = new BigInteger(cert.SerialNumberBytes.Span, isUnsigned: true, isBigEndian: true)
+        string serie = new BigInteger(cert.GetSerialNumber().Concat(new byte[] { 0 }).ToArray())
             .ToString(CultureInfo.InvariantCulture);
 
         // Only the issuer name is escaped; every other inserted value is a constant, a base64
