@@ -56,7 +56,7 @@ CREATE TABLE Clientes (
     memo                        TEXT,
     foto                        BLOB,
     moodle_user_id              INTEGER NOT NULL DEFAULT 0,
-    moodle_username             TEXT    NOT NULL DEFAULT '',
+    moodle_username             TEXT    DEFAULT '',
     moodle_sync                 INTEGER NOT NULL DEFAULT 0,
     acepta_comunicaciones       INTEGER,          -- NULL = no consta
     acepta_comunicaciones_fecha TEXT,
@@ -303,7 +303,7 @@ CREATE TABLE Bonos (
     tipo_iva         REAL    NOT NULL DEFAULT 21,
     fecha_compra     TEXT    NOT NULL,
     fecha_caducidad  TEXT,
-    origen           TEXT    NOT NULL DEFAULT 'venta', -- venta | cortesia | importacion
+    origen           TEXT    DEFAULT 'venta',   -- venta | cortesia | importacion
     notas            TEXT,
     creado_por       INTEGER,
     anulado          INTEGER NOT NULL DEFAULT 0,

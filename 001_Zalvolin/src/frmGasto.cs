@@ -277,9 +277,9 @@ public class frmGasto : Form
             // Normalizes first, so validation and warnings see the final values.
             GastosService.Normalizar(gasto);
             // Exceptions from here down are shown by the catch, and the dialog stays open.
-            GastosService.Validar(gasto, soloFecha: null);
+            GastosService.Validar(gasto, hoy: null);
 
-            var avisos = GastosService.Advertencias(gasto, soloFecha: null);
+            var avisos = GastosService.Advertencias(gasto, hoy: null);
             // Warnings are joined into a bullet list; if the user declines, nothing is saved and
             // the dialog stays open.
             if (avisos.Count > 0 &&

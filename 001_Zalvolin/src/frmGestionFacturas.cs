@@ -61,7 +61,7 @@ namespace Zalvolin
             PermisosUi.Aplicar(BotonBarra(barra, FontAwesome.Sharp.IconChar.Plus, "Nueva", (s, e) => Abrir(null), 95), "facturas.emitir");
             // Opens the editor on a new draft from the service with series "FS", not on the blank
             // form that Nueva opens.
-            PermisosUi.Aplicar(BotonBarra(barra, FontAwesome.Sharp.IconChar.Receipt, "Simplificada", (s, e) => Abrir(_svc.NuevoBorrador(serieCodigo: "FS")), 125), "facturas.emitir");
+            PermisosUi.Aplicar(BotonBarra(barra, FontAwesome.Sharp.IconChar.Receipt, "Simplificada", (s, e) => Abrir(_svc.NuevoBorrador(serie: "FS")), 125), "facturas.emitir");
             BotonBarra(barra, FontAwesome.Sharp.IconChar.PenToSquare, "Abrir", (s, e) => _acciones.Abrir(), 90);
             PermisosUi.Aplicar(BotonBarra(barra, FontAwesome.Sharp.IconChar.IdCard, Infrastructure.IdiomaManager.GetTexto("Facturas_FichaCliente", "Ficha cliente"), (s, e) => _acciones.AbrirFichaCliente(), 130), "clientes.ver");
             BotonBarra(barra, FontAwesome.Sharp.IconChar.CalendarCheck, "Cuotas", (s, e) => AbrirCuotas(), 100);
@@ -233,7 +233,7 @@ namespace Zalvolin
             // A right click selects the row under the pointer, so the menu acts on the row that
             // was clicked.
             SeleccionarConBotonDerecho(dg);
-            dg.ContextMenuStrip = _acciones.Crear(conEditar: true);
+            dg.ContextMenuStrip = _acciones.Crear();
         }
 
         /// <summary>Sin argumento abre una nueva; con uno, ese documento para editar.</summary>

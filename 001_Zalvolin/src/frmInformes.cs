@@ -415,9 +415,9 @@ public class frmInformes : FormBase
                 // with "Clientes activos" and no client chosen.
                 _carnes = InformesService.DatosCarnes(
                     ActividadElegida, soloActivos: estado == 0 && clienteUnico is null,
-                    clientesConcretos: clienteUnico is null ? null : [clienteUnico.Value]);
+                    clienteIds: clienteUnico is null ? null : [clienteUnico.Value]);
                 var c = new Informe { Titulo = t == Tipo.Carnes ? "Carnés" : "Etiquetas", Filtros = $"{_carnes.Count} cliente(s)" };
-                c.Columnas.AddRange([new("Código"), new("Cliente", Peso: 3), new("Actividades", Peso: 2), new("Alta")]);
+                c.Columnas.AddRange([new("Código"), new("Cliente", peso: 3), new("Actividades", peso: 2), new("Alta")]);
                 // Rows are added in _carnes order, so grid row i is card i; ExportarPdf depends on
                 // that when printing only selected rows.
                 foreach (var _carn in _carnes) c.Filas.Add([_carn.Codigo, _carn.Nombre, _carn.Actividades, _carn.FechaAlta]);
@@ -477,7 +477,7 @@ public class frmInformes : FormBase
         {
             // Rows.Add returns the new row index; because rows are added in order, it matches i,
             // which is what FilasDestacadas refers to.
-            var fila = dg.Rows.Add(inf.Filas[i].Select(v => (object?)Informe.Texto(v, coma: false)).ToArray());
+            var fila = dg.Rows.Add(inf.Filas[i].Select(v => (object?)Informe.Texto(v, csv: false)).ToArray());
             if (inf.FilasDestacadas.Contains(i))
             {
                 dg.Rows[fila].DefaultCellStyle.Font = new Font(dg.Font, FontStyle.Bold);
@@ -488,7 +488,7 @@ public class frmInformes : FormBase
         // highlighted rows.
         if (inf.Totales is not null)
         {
-            var fila = dg.Rows.Add(inf.Totales.Select(v => (object?)Informe.Texto(v, coma: false)).ToArray());
+            var fila = dg.Rows.Add(inf.Totales.Select(v => (object?)Informe.Texto(v, csv: false)).ToArray());
             dg.Rows[fila].DefaultCellStyle.Font = new Font(dg.Font, FontStyle.Bold);
             dg.Rows[fila].DefaultCellStyle.BackColor = Color.FromArgb(240, 240, 240);
         }

@@ -107,21 +107,36 @@ namespace QuestPDF.Maquetacion
         }
     }
 
-    /// <summary>Width/Height (mínimo y máximo iguales), MaxWidth y MaxHeight.</summary>
+    /// <summary>
+    /// Width/Height (mínimo y máximo iguales), MaxWidth y MaxHeight. Una caja de alto acotado se dibuja
+    /// entera en una página con su alto: lo que no quepa dentro se queda fuera (carnés, etiquetas).
+    /// </summary>
     internal sealed class Restriccion : Contenedor
     {
         public float MinAncho, MaxAncho = float.PositiveInfinity, MinAlto, MaxAlto = float.PositiveInfinity;
+        bool hecho;
+
+        bool AltoAcotado => !float.IsPositiveInfinity(MaxAlto);
+
+        public override bool Terminado => AltoAcotado ? hecho : Hijo.Terminado;
+        public override void Reiniciar() { hecho = false; Hijo.Reiniciar(); }
 
         public override Plan Medir(Contexto c, float ancho, float alto)
         {
             if (MinAncho > ancho + Eps || MinAlto > alto + Eps) return Plan.NoCabe;
             var p = Hijo.Medir(c, Math.Min(ancho, MaxAncho), Math.Min(alto, MaxAlto));
-            if (p.Estado == Estado.NoCabe) return p;
-            return new Plan(Math.Min(Math.Max(p.Ancho, MinAncho), MaxAncho), Math.Min(Math.Max(p.Alto, MinAlto), MaxAlto), p.Estado);
+            float w = Math.Min(Math.Min(Math.Max(p.Ancho, MinAncho), MaxAncho), ancho);
+            if (p.Estado == Estado.Completo || !AltoAcotado)
+                return p.Estado == Estado.NoCabe ? p : new Plan(w, Math.Min(Math.Max(p.Alto, MinAlto), MaxAlto), p.Estado);
+            // Contenido más alto que la caja: si la caja cabe, ocupa su alto máximo; si no, pasa entera a otra página.
+            return MaxAlto <= alto + Eps ? new Plan(w, MaxAlto, Estado.Completo) : Plan.NoCabe;
         }
 
         public override void Dibujar(Contexto c, float x, float y, float ancho, float alto)
-            => Hijo.Dibujar(c, x, y, Math.Min(ancho, MaxAncho), Math.Min(alto, MaxAlto));
+        {
+            Hijo.Dibujar(c, x, y, Math.Min(ancho, MaxAncho), Math.Min(alto, MaxAlto));
+            hecho = true;
+        }
     }
 
     /// <summary>Alineación en un eje (0 inicio, 0,5 centro, 1 final); el otro eje conserva todo el espacio.</summary>
@@ -185,24 +200,28 @@ namespace QuestPDF.Maquetacion
 
     internal sealed class Imagen : Atomico
     {
-        public readonly byte[] Datos;
+        readonly byte[] original;
         /// <summary>FitArea encaja en ancho y alto; FitWidth (por defecto) ocupa todo el ancho.</summary>
         public bool Area;
-        int pixAncho, pixAlto;
+        byte[] datos;
+        float proporcion;
 
-        public Imagen(byte[] datos) => Datos = datos ?? Array.Empty<byte>();
-
-        float Proporcion()
-        {
-            if (pixAncho == 0) (pixAncho, pixAlto) = Fuentes.TamanoImagen(Datos);
-            return pixAlto == 0 ? 1 : pixAncho / (float)pixAlto;
-        }
+        public Imagen(byte[] datos) => original = datos ?? Array.Empty<byte>();
 
         (float, float) Encajar(float ancho, float alto)
         {
-            float r = Proporcion();
-            if (Area && alto < ancho / r) return (alto * r, alto);
-            return (ancho, ancho / r);
+            if (datos == null)
+            {
+                if (original.Length == 0) { datos = original; proporcion = 1; }
+                else
+                {
+                    var (d, w, h) = Imagenes.Preparar(original);
+                    datos = d;
+                    proporcion = h == 0 ? 1 : w / (float)h;
+                }
+            }
+            if (Area && alto < ancho / proporcion) return (alto * proporcion, alto);
+            return (ancho, ancho / proporcion);
         }
 
         public override Plan Medir(Contexto c, float ancho, float alto)
@@ -214,7 +233,7 @@ namespace QuestPDF.Maquetacion
         public override void Dibujar(Contexto c, float x, float y, float ancho, float alto)
         {
             var (w, h) = Encajar(ancho, alto);
-            if (w > 0 && h > 0) c.Lienzo.Imagen(Datos, x, y, w, h);
+            if (w > 0 && h > 0 && datos.Length > 0) c.Lienzo.Imagen(datos, x, y, w, h);
             hecho = true;
         }
     }

@@ -212,7 +212,8 @@ namespace QuestPDF.Maquetacion
             bmp.SetResolution(dpi, dpi);
             g = System.Drawing.Graphics.FromImage(bmp);
             g.Clear(System.Drawing.Color.White);
-            g.PageUnit = System.Drawing.GraphicsUnit.Point;
+            // Coordenadas en puntos por una transformación (libgdiplus no sitúa bien el texto con PageUnit = Point).
+            g.ScaleTransform(dpi / 72f, dpi / 72f);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
@@ -237,7 +238,7 @@ namespace QuestPDF.Maquetacion
             if (!fuentes.TryGetValue(fuente, out var f))
             {
                 var estilo = (fuente.Negrita ? System.Drawing.FontStyle.Bold : 0) | (fuente.Cursiva ? System.Drawing.FontStyle.Italic : 0);
-                fuentes[fuente] = f = new System.Drawing.Font(Fuentes.Familia, fuente.Tamano, estilo, System.Drawing.GraphicsUnit.Point);
+                fuentes[fuente] = f = new System.Drawing.Font(Fuentes.Familia, fuente.Tamano, estilo, System.Drawing.GraphicsUnit.World);
             }
             // DrawString coloca la parte alta de la celda: se sube el ascenso para dejar la base en y.
             float ascenso = f.Size * f.FontFamily.GetCellAscent(f.Style) / f.FontFamily.GetEmHeight(f.Style);
@@ -375,12 +376,38 @@ namespace QuestPDF.Maquetacion
         /// <summary>Alto natural de línea de la fuente.</summary>
         public static float Interlinea(Fuente f) => (float)X(f).GetHeight();
 
-        /// <summary>Ancho y alto en píxeles de una imagen PNG o JPEG.</summary>
-        public static (int, int) TamanoImagen(byte[] datos)
+    }
+
+    /// <summary>Imágenes listas para PDFsharp, con su tamaño en píxeles.</summary>
+    internal static class Imagenes
+    {
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<byte[], Tuple<byte[], int, int>> preparadas = new();
+
+        /// <summary>
+        /// PDFsharp no importa todos los PNG (los de paleta de QRCoder, por ejemplo): esos se recodifican
+        /// como PNG de 32 bits con System.Drawing. Se guarda por array, así el mismo logotipo se prepara
+        /// (y se incrusta) una sola vez.
+        /// </summary>
+        public static (byte[] Datos, int Ancho, int Alto) Preparar(byte[] datos)
         {
-            if (datos.Length == 0) return (1, 1);
-            using var img = XImage.FromStream(new MemoryStream(datos));
-            return (img.PixelWidth, img.PixelHeight);
+            var r = preparadas.GetValue(datos, d =>
+            {
+                try
+                {
+                    using var x = XImage.FromStream(new MemoryStream(d));
+                    return Tuple.Create(d, x.PixelWidth, x.PixelHeight);
+                }
+                catch (Exception)
+                {
+                    using var img = System.Drawing.Image.FromStream(new MemoryStream(d));
+                    using var bmp = new System.Drawing.Bitmap(img.Width, img.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) g.DrawImage(img, 0, 0, img.Width, img.Height);
+                    using var ms = new MemoryStream();
+                    bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    return Tuple.Create(ms.ToArray(), img.Width, img.Height);
+                }
+            });
+            return (r.Item1, r.Item2, r.Item3);
         }
     }
 

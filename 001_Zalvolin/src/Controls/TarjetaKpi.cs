@@ -40,7 +40,7 @@ public class TarjetaKpi : Control
     public string Detalle => _detalle;
 
     public void Establecer(string titulo, string valor, string detalle, Color acento,
-                           Color? colorValor = null, Color? colorDetalle = null)
+                           Color? color = null, Color? colorVariacion = null)
     {
         _titulo = titulo;
         _valor = valor;
@@ -48,8 +48,8 @@ public class TarjetaKpi : Control
         _acento = acento;
         // Leaving out the optional colours resets them to the palette defaults; the previous
         // colours are not kept.
-        _colorValor = colorValor ?? PaletaGraficas.Texto;
-        _colorDetalle = colorDetalle ?? PaletaGraficas.TextoSuave;
+        _colorValor = color ?? PaletaGraficas.Texto;
+        _colorDetalle = colorVariacion ?? PaletaGraficas.TextoSuave;
         Invalidate();
     }
 

@@ -28,6 +28,26 @@ namespace Zalvolin.Infrastructure
             "yyyy-MM-ddTHH:mm:ss.FFFFFFFK"
         };
 
+        /// <summary>
+        /// Parámetros de una sentencia, pares (nombre, valor); un valor null se guarda como NULL.
+        /// Se pasan como <c>("@a", 1), ("@b", x)</c>, como un arreglo de pares ya hecho, o uno solo
+        /// como <c>new("@a", 1)</c> (para eso el constructor de un par: con un arreglo
+        /// <c>params</c> ese <c>new</c> apuntaría al arreglo y no compilaría).
+        /// </summary>
+        public sealed class Parametros : List<(string, object)>
+        {
+            public Parametros() { }
+
+            public Parametros(string nombre, object valor) => Add((nombre, valor));
+
+            public static implicit operator Parametros((string, object)[] pares)
+            {
+                var p = new Parametros();
+                if (pares != null) p.AddRange(pares);
+                return p;
+            }
+        }
+
         // ------------------------------------------------------------------ comandos
 
         /// <summary>Comando sobre la conexión (y la transacción, si se da).</summary>
@@ -40,7 +60,7 @@ namespace Zalvolin.Infrastructure
         }
 
         /// <summary>Ejecuta una sentencia con sus parámetros; devuelve las filas afectadas.</summary>
-        public static int Ejecutar(SQLiteConnection cn, SQLiteTransaction tx, string sql, params (string, object)[] parametros)
+        public static int Ejecutar(SQLiteConnection cn, SQLiteTransaction tx, string sql, params Parametros parametros)
         {
             using var cmd = Preparar(cn, tx, sql, parametros);
             return cmd.ExecuteNonQuery();
@@ -49,13 +69,13 @@ namespace Zalvolin.Infrastructure
         /// <summary>
         /// Primera columna de la primera fila: null si no hay filas y DBNull si el valor es NULL.
         /// </summary>
-        public static object Escalar(SQLiteConnection cn, SQLiteTransaction tx, string sql, params (string, object)[] parametros)
+        public static object Escalar(SQLiteConnection cn, SQLiteTransaction tx, string sql, params Parametros parametros)
         {
             using var cmd = Preparar(cn, tx, sql, parametros);
             return cmd.ExecuteScalar();
         }
 
-        private static SQLiteCommand Preparar(SQLiteConnection cn, SQLiteTransaction tx, string sql, (string, object)[] parametros)
+        private static SQLiteCommand Preparar(SQLiteConnection cn, SQLiteTransaction tx, string sql, Parametros parametros)
         {
             var cmd = Cmd(cn, sql, tx);
             if (parametros != null)

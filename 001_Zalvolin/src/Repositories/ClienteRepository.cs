@@ -231,7 +231,7 @@ public static class ClienteRepository
     /// stored as a yyyy-MM-dd string only when deactivating with a date. Reactivating, or
     /// deactivating without a date, sets fecha_baja to NULL.
     /// </summary>
-    public static bool CambiarEstado(int id, bool activo, DateTime? fechaBaja)
+    public static bool CambiarEstado(int id, bool activo, DateTime? fechaBaja = null)
     {
         using (SQLiteConnection conn = Db.Abrir())
         using (SQLiteCommand cmd = new SQLiteCommand(

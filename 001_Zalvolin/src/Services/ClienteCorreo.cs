@@ -40,11 +40,11 @@ public sealed class ConfigSmtp
     public static ConfigSmtp Desde(ConfiguracionApp? cfg)
     {
         Config c = cfg?.config ?? new Config();
-        // A stored number that is not a defined SmtpSeguridad value falls back to Ninguno instead
+        // A stored number that is not a defined SmtpSeguridad value falls back to Oportunista instead
         // of throwing.
         SmtpSeguridad seguridad = Enum.IsDefined(typeof(SmtpSeguridad), c.smtp_ssl)
             ? (SmtpSeguridad)c.smtp_ssl
-            : SmtpSeguridad.Ninguno;
+            : SmtpSeguridad.Oportunista;
 
         // A blank username becomes null, so an empty login is never taken as a sender address
         // below.

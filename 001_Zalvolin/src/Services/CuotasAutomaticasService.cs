@@ -75,7 +75,7 @@ public class CuotasAutomaticasService {
         // first day of the month two months back. The count becomes 0 when the licence forbids
         // sales.
         var res = new ResultadoGeneracion {
-            CuotasCreadas = GenerarSiPermitido(() => _svc.GenerarCuotas(hasta, desde: FechaMinima(hoy, opciones.MesesRetroactivos)))
+            CuotasCreadas = GenerarSiPermitido(() => _svc.GenerarCuotas(hasta, desdeMinimo: FechaMinima(hoy, opciones.MesesRetroactivos)))
         };
         // Grouping runs even when generation was skipped, so fees already pending up to the limit
         // still reach drafts. The null client filter asks Pendientes for all clients.

@@ -253,7 +253,7 @@ public class FacturaEmailService
         // Failures here are already in the history; the item only mirrors the record's result and
         // message.
         var registro = Intentar(f, dest, smtp, cfg);
-        item.Estado = registro.Correcto ? EstadoEnvioLote.Correcto : EstadoEnvioLote.Error;
+        item.Estado = registro.Correcto ? EstadoEnvioLote.Enviada : EstadoEnvioLote.Error;
         item.Detalle = registro.Correcto ? "Enviada." : registro.Error;
     }
 

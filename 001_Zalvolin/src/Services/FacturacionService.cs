@@ -477,7 +477,7 @@ private readonly FacturasRepository _facturas;
 
     /// <summary>Cuotas pendientes.</summary>
     public List<Cuota> CuotasPendientes(int? clienteId = null, DateTime? hasta = null)
-        => _cuotas.Pendientes(clienteId, hasta, incluirFacturadas: false);
+        => _cuotas.Pendientes(clienteId, hasta, incluirReservadas: false);
 
     // ------------------------------------------------------------------
     // Facturación masiva
@@ -510,7 +510,7 @@ private readonly FacturasRepository _facturas;
         var creadas = new List<int>();
         // Takes fees up to hasta that are not yet invoiced. Grouping gives one invoice per client
         // holding all of that client's fees; otherwise each fee gets its own invoice.
-        var pendientes = _cuotas.Pendientes(null, hasta.Date, incluirFacturadas: false);
+        var pendientes = _cuotas.Pendientes(null, hasta.Date, incluirReservadas: false);
         var grupos = agruparPorCliente
             ? pendientes.GroupBy(q => q.ClienteId).Select(g => g.ToList()).ToList()
             : pendientes.Select(q => new List<Cuota> { q }).ToList();

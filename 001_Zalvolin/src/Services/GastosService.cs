@@ -44,7 +44,7 @@ public static class GastosService
     /// <summary>
     /// Datos del último gasto del mismo proveedor, o <c>null</c> si no hay ninguno.
     /// </summary>
-    public static (string?, string?)? UltimoDeProveedor(string? proveedor)
+    public static (string? Nif, string? Categoria)? UltimoDeProveedor(string? proveedor)
         => Repo.UltimoDeProveedor(proveedor);
 
     /// <summary>Base que corresponde a un total con IVA, redondeada.</summary>

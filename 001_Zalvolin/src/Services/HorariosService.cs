@@ -71,7 +71,8 @@ public class HorariosService
         {
             // Same weekday, overlapping times (touching ends do not clash) and overlapping dates.
             if (f.Id == h.Id || f.DiaSemana != h.DiaSemana) continue;
-            if (string.CompareOrdinal(ini, f.HoraFin) >= 0 || string.CompareOrdinal(f.HoraInicio, fin) >= 0) continue;
+            string fIni = Semana.NormalizarHora(f.HoraInicio) ?? f.HoraInicio, fFin = Semana.NormalizarHora(f.HoraFin) ?? f.HoraFin;
+            if (string.CompareOrdinal(ini, fFin) >= 0 || string.CompareOrdinal(fIni, fin) >= 0) continue;
             if ((h.FechaFin != null && f.Desde != null && f.Desde > h.FechaFin) ||
                 (f.Hasta != null && h.FechaInicio != null && h.FechaInicio > f.Hasta)) continue;
             if (profesorId != null && f.ProfesorId == profesorId) choques.Add((TipoChoque.Profesor, f));

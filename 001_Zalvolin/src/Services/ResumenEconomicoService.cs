@@ -490,7 +490,7 @@ public static class ResumenEconomicoService
     /// <summary>
     /// One row of the VAT summary per month or quarter, or the final TOTAL row.
     /// </summary>
-    public sealed class Fila
+    public sealed class ResumenAnio
     {
         public string Periodo { get; set; }             // "2026-03" o "2026-T1"
         // Facturación (emitida)
@@ -511,17 +511,17 @@ public static class ResumenEconomicoService
         public decimal IvaAIngresar => IvaRepercutido - IvaSoportado;
     }
 
-    public static List<Fila> Calcular(int anio, bool trimestral)
+    public static List<ResumenAnio> Calcular(int anio, bool trimestral)
     {
         // Keyed by period text; both "yyyy-MM" and "year-Tn" sort in chronological order.
-        var filas = new SortedDictionary<string, Fila>();
+        var filas = new SortedDictionary<string, ResumenAnio>();
         string a = anio.ToString();
         // The quarter is (month - 1) / 3 + 1, so month 05 gives 4 / 3 + 1 = 2, that is T2. The
         // monthly key is the first seven characters.
         string Key(string fecha) => trimestral ? $"{anio}-T{(int.Parse(fecha.Substring(5, 2)) - 1) / 3 + 1}" : fecha.Substring(0, 7);
         // Creates a row the first time a period appears, so periods with no activity at all
         // produce no row.
-        Fila F(string p) { if (!filas.TryGetValue(p, out var f)) filas[p] = f = new Fila { Periodo = p }; return f; }
+        ResumenAnio F(string p) { if (!filas.TryGetValue(p, out var f)) filas[p] = f = new ResumenAnio { Periodo = p }; return f; }
 
         using var conn = Db.Abrir();
         // All three queries share the open connection and the year parameter.
@@ -544,7 +544,7 @@ public static class ResumenEconomicoService
         // TOTAL is appended after the sorted periods, so it is always the last row.
         var lista = filas.Values.ToList();
         // Total del año
-        lista.Add(new Fila { Periodo = "TOTAL", Facturado = lista.Sum(x => x.Facturado), BaseImponible = lista.Sum(x => x.BaseImponible),
+        lista.Add(new ResumenAnio { Periodo = "TOTAL", Facturado = lista.Sum(x => x.Facturado), BaseImponible = lista.Sum(x => x.BaseImponible),
             IvaRepercutido = lista.Sum(x => x.IvaRepercutido), Cobrado = lista.Sum(x => x.Cobrado), Gastos = lista.Sum(x => x.Gastos), IvaSoportado = lista.Sum(x => x.IvaSoportado) });
         return lista;
     }

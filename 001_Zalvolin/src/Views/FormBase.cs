@@ -66,6 +66,7 @@ public class FormBase : Form
         var abierta = Application.OpenForms.OfType<T>().FirstOrDefault(f => !f.IsDisposed);
         if (abierta != null)
         {
+            if (!abierta.Visible) abierta.Show();
             if (abierta.WindowState == FormWindowState.Minimized) abierta.WindowState = FormWindowState.Normal;
             abierta.BringToFront();
             abierta.Activate();

@@ -66,7 +66,8 @@ public sealed class MenuFacturas
     // ---- construccion -------------------------------------------------------------------
 
     public void Agregar(ContextMenuStrip menu, bool incluirAbrir = true, bool cancelarSinSeleccion = true,
-        bool incluirFicha = true, bool incluirBajaCliente = false)
+        bool incluirFicha = true, bool incluirBajaCliente = false,
+        bool incluirDuplicar = true, bool incluirRectificar = true, bool incluirAnular = true)
     {
         // Kept nullable and captured by the Opening handler, which skips optional items that were
         // never added.
@@ -91,10 +92,12 @@ public sealed class MenuFacturas
         var deshacer = menu.Items.Add(T("Menu_DeshacerCobro", "Deshacer cobro…"), null, (s, e) => DeshacerCobro());
 
         var duplicar = menu.Items.Add(T("Menu_Duplicar", "Duplicar como borrador"), null, (s, e) => Duplicar());
+        duplicar.Available = incluirDuplicar;
         menu.Items.Add(new ToolStripSeparator());
 
         var rectificar = menu.Items.Add(T("Menu_Rectificar", "Rectificar…"), null, (s, e) => Rectificar());
         var anular = menu.Items.Add(T("Menu_Anular", "Anular…"), null, (s, e) => Anular());
+        rectificar.Available = incluirRectificar; anular.Available = incluirAnular;
         var eliminar = menu.Items.Add(T("Menu_EliminarBorrador", "Eliminar borrador"), null, (s, e) => EliminarBorrador());
 
         // Al abrir el menú, los ítems se adaptan a la selección.

@@ -133,7 +133,7 @@ public static class UiKit
     }
 
     /// <summary>Etiqueta de filtro sobre un control libre (p. ej. al lado de un DateTimePicker).</summary>
-    public static Label Etiqueta(this Control padre, string texto, int x, int y)
+    public static Label Etiqueta(Control padre, string texto, int x, int y)
     {
         // The label sits 3 pixels below y so its text lines up with a field placed at the same y
         // through Poner.
@@ -143,7 +143,7 @@ public static class UiKit
     }
 
     /// <summary>Coloca un control libre dentro del panel de filtros.</summary>
-    public static T Poner<T>(this Control padre, T control, int x, int y, int ancho) where T : Control
+    public static T Poner<T>(Control padre, T control, int x, int y, int ancho) where T : Control
     {
         // Location only takes effect when padre positions children by coordinates; a
         // FlowLayoutPanel such as the one from PanelFiltros ignores it and places controls by
@@ -342,4 +342,16 @@ public static class UiKit
         /// </summary>
         public override string ToString() => Texto;
     }
+}
+
+/// <summary>
+/// Etiqueta y Poner también como métodos del contenedor (<c>grupo.Poner(...)</c>); en UiKit
+/// siguen siendo estáticos normales para quien los importa con <c>using static</c>.
+/// </summary>
+public static class UiKitExtensiones
+{
+    public static Label Etiqueta(this Control padre, string texto, int x, int y) => UiKit.Etiqueta(padre, texto, x, y);
+
+    public static T Poner<T>(this Control padre, T control, int x, int y, int ancho) where T : Control
+        => UiKit.Poner(padre, control, x, y, ancho);
 }

@@ -52,67 +52,67 @@ public class frmFichaProfesor : Form
         ClientSize = new Size(720, 470);
 
         // ---- Datos (columna izquierda)
-        Etiqueta(this, T("FichaProfesor_Nombre", "Nombre"), 12, 14);
-        txtNombre = Poner(this, new TextBox { Text = _p.Nombre ?? "", MaxLength = 60 }, 110, 14, 300);
-        Etiqueta(this, T("FichaProfesor_Apellidos", "Apellidos"), 12, 44);
-        txtApellidos = Poner(this, new TextBox { Text = _p.Apellidos ?? "", MaxLength = 80 }, 110, 44, 300);
-        Etiqueta(this, "NIF", 12, 74);
-        txtNif = Poner(this, new TextBox { Text = _p.Nif ?? "", MaxLength = 20 }, 110, 74, 120);
-        Etiqueta(this, T("FichaProfesor_Telefono", "Teléfono"), 240, 74);
-        txtTelefono = Poner(this, new TextBox { Text = _p.Telefono ?? "", MaxLength = 30 }, 305, 74, 105);
-        Etiqueta(this, "Email", 12, 104);
-        txtEmail = Poner(this, new TextBox { Text = _p.Email ?? "", MaxLength = 120 }, 110, 104, 300);
-        Etiqueta(this, T("FichaProfesor_Especialidad", "Especialidad"), 12, 134);
-        txtEspecialidad = Poner(this, new TextBox { Text = _p.Especialidad ?? "", MaxLength = 80 }, 110, 134, 300);
+        UiKit.Etiqueta(this, T("FichaProfesor_Nombre", "Nombre"), 12, 14);
+        txtNombre = UiKit.Poner(this, new TextBox { Text = _p.Nombre ?? "", MaxLength = 60 }, 110, 14, 300);
+        UiKit.Etiqueta(this, T("FichaProfesor_Apellidos", "Apellidos"), 12, 44);
+        txtApellidos = UiKit.Poner(this, new TextBox { Text = _p.Apellidos ?? "", MaxLength = 80 }, 110, 44, 300);
+        UiKit.Etiqueta(this, "NIF", 12, 74);
+        txtNif = UiKit.Poner(this, new TextBox { Text = _p.Nif ?? "", MaxLength = 20 }, 110, 74, 120);
+        UiKit.Etiqueta(this, T("FichaProfesor_Telefono", "Teléfono"), 240, 74);
+        txtTelefono = UiKit.Poner(this, new TextBox { Text = _p.Telefono ?? "", MaxLength = 30 }, 305, 74, 105);
+        UiKit.Etiqueta(this, "Email", 12, 104);
+        txtEmail = UiKit.Poner(this, new TextBox { Text = _p.Email ?? "", MaxLength = 120 }, 110, 104, 300);
+        UiKit.Etiqueta(this, T("FichaProfesor_Especialidad", "Especialidad"), 12, 134);
+        txtEspecialidad = UiKit.Poner(this, new TextBox { Text = _p.Especialidad ?? "", MaxLength = 80 }, 110, 134, 300);
 
         // The colour marks the teacher in the lists; the swatch shows it and the buttons set or clear it.
-        Etiqueta(this, T("FichaProfesor_Color", "Color"), 12, 164);
-        pnlColor = Poner(this, new Panel { Height = 23, BorderStyle = BorderStyle.FixedSingle }, 110, 164, 40);
-        var btnColor = Poner(this, new Button { Text = T("FichaProfesor_ElegirColor", "Elegir…") }, 158, 163, 80);
-        var btnSinColor = Poner(this, new Button { Text = T("FichaProfesor_SinColor", "Sin color") }, 244, 163, 80);
+        UiKit.Etiqueta(this, T("FichaProfesor_Color", "Color"), 12, 164);
+        pnlColor = UiKit.Poner(this, new Panel { Height = 23, BorderStyle = BorderStyle.FixedSingle }, 110, 164, 40);
+        var btnColor = UiKit.Poner(this, new Button { Text = T("FichaProfesor_ElegirColor", "Elegir…") }, 158, 163, 80);
+        var btnSinColor = UiKit.Poner(this, new Button { Text = T("FichaProfesor_SinColor", "Sin color") }, 244, 163, 80);
         btnColor.Click += (_, _) => ElegirColor();
         btnSinColor.Click += (_, _) => { _color = null; PintarColor(); };
         PintarColor();
 
-        Etiqueta(this, T("FichaProfesor_Alta", "Alta"), 12, 196);
-        dtpAlta = Poner(this, new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true,
+        UiKit.Etiqueta(this, T("FichaProfesor_Alta", "Alta"), 12, 196);
+        dtpAlta = UiKit.Poner(this, new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true,
             Value = _p.FechaAlta ?? DateTime.Today, Checked = _p.FechaAlta != null }, 110, 196, 130);
-        chkActivo = Poner(this, new CheckBox { Text = T("FichaProfesor_Activo", "Activo"), AutoSize = true, Checked = _p.Activo }, 260, 198, 100);
+        chkActivo = UiKit.Poner(this, new CheckBox { Text = T("FichaProfesor_Activo", "Activo"), AutoSize = true, Checked = _p.Activo }, 260, 198, 100);
 
         // Rate: "sin tarifa" disables the amount. Manual is listed only for a teacher who already has it.
-        Etiqueta(this, T("FichaProfesor_Tarifa", "Tarifa"), 12, 228);
-        cmbTarifa = Poner(this, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 110, 228, 150);
+        UiKit.Etiqueta(this, T("FichaProfesor_Tarifa", "Tarifa"), 12, 228);
+        cmbTarifa = UiKit.Poner(this, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 110, 228, 150);
         cmbTarifa.Items.Add(new Item<TipoTarifa>(T("FichaProfesor_SinTarifa", "Sin tarifa"), TipoTarifa.Ninguna));
         cmbTarifa.Items.Add(new Item<TipoTarifa>(T("FichaProfesor_PorHora", "Por hora"), TipoTarifa.Hora));
         cmbTarifa.Items.Add(new Item<TipoTarifa>(T("FichaProfesor_PorSesion", "Por sesión"), TipoTarifa.Sesion));
         if (_p.TipoTarifa == TipoTarifa.Manual)
             cmbTarifa.Items.Add(new Item<TipoTarifa>(T("FichaProfesor_Manual", "Manual"), TipoTarifa.Manual));
         cmbTarifa.SelectedItem = cmbTarifa.Items.OfType<Item<TipoTarifa>>().FirstOrDefault(i => i.Valor == _p.TipoTarifa) ?? cmbTarifa.Items[0];
-        nudTarifa = Poner(this, new NumericUpDown { DecimalPlaces = 2, Maximum = 100000, Increment = 0.5m,
+        nudTarifa = UiKit.Poner(this, new NumericUpDown { DecimalPlaces = 2, Maximum = 100000, Increment = 0.5m,
             Value = Math.Min(100000, Math.Max(0, _p.Tarifa ?? 0)), ThousandsSeparator = true }, 270, 228, 100);
         cmbTarifa.SelectedIndexChanged += (_, _) => nudTarifa.Enabled = TipoElegido != TipoTarifa.Ninguna;
         nudTarifa.Enabled = TipoElegido != TipoTarifa.Ninguna;
 
-        Etiqueta(this, T("FichaProfesor_Notas", "Notas"), 12, 260);
-        txtNotas = Poner(this, new TextBox { Text = _p.Notas ?? "", Multiline = true, Height = 140, ScrollBars = ScrollBars.Vertical }, 110, 260, 300);
+        UiKit.Etiqueta(this, T("FichaProfesor_Notas", "Notas"), 12, 260);
+        txtNotas = UiKit.Poner(this, new TextBox { Text = _p.Notas ?? "", Multiline = true, Height = 140, ScrollBars = ScrollBars.Vertical }, 110, 260, 300);
 
         // ---- Foto y actividades (columna derecha)
-        picFoto = Poner(this, new PictureBox { Height = 160, SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle }, 430, 14, 125);
-        var btnFoto = Poner(this, new Button { Text = T("FichaProfesor_CargarFoto", "Cargar foto…") }, 565, 14, 140);
-        var btnSinFoto = Poner(this, new Button { Text = T("FichaProfesor_QuitarFoto", "Quitar foto") }, 565, 44, 140);
+        picFoto = UiKit.Poner(this, new PictureBox { Height = 160, SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle }, 430, 14, 125);
+        var btnFoto = UiKit.Poner(this, new Button { Text = T("FichaProfesor_CargarFoto", "Cargar foto…") }, 565, 14, 140);
+        var btnSinFoto = UiKit.Poner(this, new Button { Text = T("FichaProfesor_QuitarFoto", "Quitar foto") }, 565, 44, 140);
         btnFoto.Click += (_, _) => CargarFoto();
         btnSinFoto.Click += (_, _) => { _foto = null; _fotoCambiada = true; MostrarFoto(); };
         MostrarFoto();
 
-        Etiqueta(this, T("FichaProfesor_Actividades", "Actividades que imparte"), 430, 184);
-        lstActividades = Poner(this, new CheckedListBox { CheckOnClick = true, Height = 216, IntegralHeight = false }, 430, 206, 275);
+        UiKit.Etiqueta(this, T("FichaProfesor_Actividades", "Actividades que imparte"), 430, 184);
+        lstActividades = UiKit.Poner(this, new CheckedListBox { CheckOnClick = true, Height = 216, IntegralHeight = false }, 430, 206, 275);
         // Active activities, plus any inactive one the teacher is already linked to so the link is kept.
         foreach (var a in ActividadesRepository.GetAll(soloActivas: false)
                      .Where(a => a.Activo || _p.ActividadIds.Contains(a.Id)).OrderBy(a => a.Nombre))
             lstActividades.Items.Add(new Item<int>(a.Nombre + (a.Activo ? "" : " (baja)"), a.Id), _p.ActividadIds.Contains(a.Id));
 
-        var btnGuardar = Poner(this, new Button { Text = T("Texto_Guardar", "Guardar") }, 530, 432, 85);
-        var btnCancelar = Poner(this, new Button { Text = T("Texto_Cancelar", "Cancelar"), DialogResult = DialogResult.Cancel }, 620, 432, 85);
+        var btnGuardar = UiKit.Poner(this, new Button { Text = T("Texto_Guardar", "Guardar") }, 530, 432, 85);
+        var btnCancelar = UiKit.Poner(this, new Button { Text = T("Texto_Cancelar", "Cancelar"), DialogResult = DialogResult.Cancel }, 620, 432, 85);
         btnGuardar.Click += (_, _) => Guardar();
         AcceptButton = btnGuardar;
         CancelButton = btnCancelar;
@@ -142,7 +142,7 @@ public class frmFichaProfesor : Form
             _svc.Guardar(_p, guardarFoto: _p.Id == 0 || _fotoCambiada);
             DialogResult = DialogResult.OK;
         }
-        catch (Exception ex) { Error(this, ex); }
+        catch (Exception ex) { UiKit.Error(this, ex); }
     }
 
     void ElegirColor()
@@ -175,7 +175,7 @@ public class frmFichaProfesor : Form
             _fotoCambiada = true;
             MostrarFoto();
         }
-        catch (Exception ex) { Error(this, ex); }
+        catch (Exception ex) { UiKit.Error(this, ex); }
     }
 
     void MostrarFoto()

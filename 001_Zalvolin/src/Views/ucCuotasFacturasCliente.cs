@@ -601,7 +601,7 @@ public class ucCuotasFacturasCliente : UserControl
             (_, _) => AbrirFacturaDeCuota());
         // The bold item marks the same action as a double click on a fee.
         abrir.Font = new Font(abrir.Font, FontStyle.Bold);
-        accionesCuota.Agregar(menu, rectificar: false, anular: false, duplicar: false, igualdad: false);
+        accionesCuota.Agregar(menu, incluirAbrir: false, incluirDuplicar: false, incluirRectificar: false, incluirAnular: false);
         menu.Items.Add(new ToolStripSeparator());
         ToolStripItem facturarCobrar = menu.Items.Add(
             T("Menu_FacturarCobrarCuotas", "Facturar y cobrar…"), null, (_, _) => FacturarYCobrar());
