@@ -367,8 +367,8 @@ public class MoodleRepository
 
     // --------------------------------------------------------------- registro
 
-    public void Registrar(DateTime ahora, string accion, int? clienteId, int? moodleUsuarioId, int? cursoId,
-        string detalle, string error, int? profesorId = null)
+    public void Registrar(DateTime ahora, string accion, int? clienteId = null, int? moodleUsuarioId = null, int? moodleCursoId = null,
+        string detalle = null, string error = null, int? profesorId = null)
     {
         using var conn = Db.Abrir();
         // Nullable ids and texts pass through Sql.Nulo. The resultado column depends on error
@@ -379,7 +379,7 @@ public class MoodleRepository
                       VALUES (@f, @a, @c, @p, @u, @k, @d, @r, @e, @us)",
             new("@f", Sql.FechaHora(ahora)), new("@a", accion), new("@c", Sql.Nulo((object)clienteId)),
             new("@p", Sql.Nulo((object)profesorId)),
-            new("@u", Sql.Nulo((object)moodleUsuarioId)), new("@k", Sql.Nulo((object)cursoId)), new("@d", Sql.Nulo(detalle)),
+            new("@u", Sql.Nulo((object)moodleUsuarioId)), new("@k", Sql.Nulo((object)moodleCursoId)), new("@d", Sql.Nulo(detalle)),
             new("@r", error == null ? "ok" : "error"), new("@e", Sql.Nulo(error)),
             new("@us", Usuario()));
     }

@@ -118,8 +118,8 @@ namespace Zalvolin.Repositories
         }
 
         /// <summary>Actualiza el estado de un registro con el resultado de un envío.</summary>
-        public void ActualizarRegistro(int id, string estado, string? respuesta, string? codigo, string? descripcion,
-            string? csv, DateTime fecha, string? entorno, int? envioId)
+        public void ActualizarRegistro(int id, string estadoRegistro, string? estadoEnAeat, string? codigoError, string? mensajeError,
+            string? csv, DateTime fechaEnvio, string? entorno, int? envioId)
         {
             // Each call adds one to intentos, whatever the result. COALESCE keeps the previously
             // stored csv when the new one is SQL NULL, so a failed retry does not erase a code
@@ -130,8 +130,8 @@ namespace Zalvolin.Repositories
                                               SET estado_envio = @e, respuesta = @r, codigo_error = @c, descripcion_error = @d,
                                                   csv = COALESCE(@csv, csv), fecha_envio = @f, entorno = @en, envio_id = @env, intentos = intentos + 1
                                             WHERE id = @id",
-                ("@e", estado), ("@r", Sql.Nulo(respuesta)), ("@c", Sql.Nulo(codigo)), ("@d", Sql.Nulo(Recortar(descripcion, 1500))),
-                ("@csv", Sql.Nulo(csv)), ("@f", FechaHora(fecha)), ("@en", entorno), ("@env", envioId.HasValue ? (object)envioId.Value : null),
+                ("@e", estadoRegistro), ("@r", Sql.Nulo(estadoEnAeat)), ("@c", Sql.Nulo(codigoError)), ("@d", Sql.Nulo(Recortar(mensajeError, 1500))),
+                ("@csv", Sql.Nulo(csv)), ("@f", FechaHora(fechaEnvio)), ("@en", entorno), ("@env", envioId.HasValue ? (object)envioId.Value : null),
                 ("@id", id));
         }
 

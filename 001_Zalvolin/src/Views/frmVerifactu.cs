@@ -784,7 +784,7 @@ namespace Zalvolin.Views
                 // The time-only advice is chosen when ClasificarError puts the code in the Hora
                 // class; any other code of an accepted-with-errors record gets the name-and-NIF
                 // advice.
-                return VerifactuSubsanacion.ClasificarError(f.Codigo) == VerifactuSubsanacion.TipoSubsanacion.Hora
+                return VerifactuSubsanacion.ClasificarError(f.Codigo) == VerifactuSubsanacion.CausaErrorAceptado.HoraRegistro
                     ? T("VerifactuEnvio_SubsanacionHora",
                         "La AEAT aceptó este registro con un error en su fecha y hora (la hora del equipo no coincidía " +
                         "con la de la AEAT). Pulse «Subsanar» para generar el mismo registro con la fecha y hora " +
@@ -833,7 +833,7 @@ namespace Zalvolin.Views
                 // Time-error altas only need confirming, because they are resent with the same
                 // data and the current date and time.
                 if (f.Tipo == "Alta" && f.Estado == "aceptado_errores"
-                                       && VerifactuSubsanacion.ClasificarError(f.Codigo) == VerifactuSubsanacion.TipoSubsanacion.Hora)
+                                       && VerifactuSubsanacion.ClasificarError(f.Codigo) == VerifactuSubsanacion.CausaErrorAceptado.HoraRegistro)
                 {
                     if (!UiKit.Confirmar(this, string.Format(T("VerifactuEnvio_ConfirmarSubsanarHora",
                                     "La AEAT aceptó el alta de {0} con un error en la fecha y hora del registro. Se " +

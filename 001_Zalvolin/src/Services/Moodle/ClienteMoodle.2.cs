@@ -17,7 +17,8 @@ public enum AccionMoodle
     CambiarRol,
     QuitarRol,
     Anotar,
-    Olvidar
+    Olvidar,
+    Ninguna
 }
 
 public interface IClienteMoodle

@@ -237,14 +237,14 @@ public static class SoapAeat
         if (fault != null) return Fault(fault, http.CodigoHttp);
 
         XElement? resp = doc?.Descendants().FirstOrDefault(e => e.Name.LocalName == "RespuestaRegFactuSistemaFacturacion");
-        // Example: 503 without a fault gives FalloServidor, 400 gives RechazoHttp; the
+        // Example: 503 without a fault gives FalloServidor, 400 gives ErrorHttp; the
         // acknowledgement found above is ignored for any status other than 200.
         if (http.CodigoHttp != 200)
         {
             // Sin fallo SOAP: el HTTP decide. 500+ es cosa del servidor, el resto es un rechazo.
             return new ResultadoLlamadaAeat
             {
-                Tipo = http.CodigoHttp >= 500 ? TipoResultadoAeat.FalloServidor : TipoResultadoAeat.RechazoHttp,
+                Tipo = http.CodigoHttp >= 500 ? TipoResultadoAeat.FalloServidor : TipoResultadoAeat.ErrorHttp,
                 CodigoHttp = http.CodigoHttp,
                 Mensaje = $"HTTP {http.CodigoHttp}" + (string.IsNullOrWhiteSpace(http.Cuerpo) ? "" : ": " + Resumir(TextoPlano(http.Cuerpo), 300)),
             };

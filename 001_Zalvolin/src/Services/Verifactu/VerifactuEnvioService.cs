@@ -461,7 +461,7 @@ namespace Zalvolin.Services.Verifactu
                 // when the answer arrived.
                 ahora = _ahora();
 
-                if (r.Tipo == TipoResultadoAeat.Envio)
+                if (r.Tipo == TipoResultadoAeat.Respuesta)
                 {
                     Aplicar(p, lote, r.Respuesta, ahora, res);
 
