@@ -1,5 +1,6 @@
 /*
- * Bank details of the centre; only the account holder is stored.
+ * Bank details of the centre: the account holder, and the account and creditor identifier that
+ * SepaService uses for direct-debit batches.
  */
 namespace Zalvolin.Infrastructure
 {
@@ -7,5 +8,12 @@ namespace Zalvolin.Infrastructure
     public class DatosBancarios
     {
         public string titular { get; set; }
+
+        public string iban { get; set; }
+
+        public string bic { get; set; }
+
+        /// <summary>Identificador de acreedor SEPA; null = se calcula del NIF del centro.</summary>
+        public string identificador_acreedor { get; set; }
     }
 }

@@ -32,7 +32,7 @@ namespace Zalvolin.Infrastructure
         /// <summary>
         /// Resuelve una ruta configurable: si es una carpeta, le añade el nombre de archivo.
         /// </summary>
-        public static string ResolverRuta(string rutaConfigurada)
+        public static string ResolverRuta(string rutaConfigurada = null)
         {
             // A blank or null setting gives zalvolin.db inside CarpetaPorDefecto.
             if (string.IsNullOrWhiteSpace(rutaConfigurada))

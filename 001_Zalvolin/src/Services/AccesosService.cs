@@ -646,7 +646,7 @@ namespace Zalvolin.Services
 
             if (bloqueo != null)
             {
-                entrada.Motivo = bloqueo;
+                entrada.Motivo = bloqueo.Value;
                 if (!forzar)
                 {
                     // Forcing is offered only for motives in Forzables and only to users with the

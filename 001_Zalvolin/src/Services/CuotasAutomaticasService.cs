@@ -677,7 +677,7 @@ public class CuotasAutomaticasService {
         // One generation call covers every new period, from the earliest start to the latest.
         if (nuevas.Count > 0)
             _svc.GenerarCuotas(nuevas.Max(x => x.PeriodoDesde), prev.ClienteId,
-                               desde: nuevas.Min(x => x.PeriodoDesde), matriculaId: prev.MatriculaId);
+                               desdeMinimo: nuevas.Min(x => x.PeriodoDesde), matriculaId: prev.MatriculaId);
 
         // Includes overdue and already stored periods, not just new ones, because all of them are
         // billed together.

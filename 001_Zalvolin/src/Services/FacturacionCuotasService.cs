@@ -639,7 +639,7 @@ namespace Zalvolin.Services
         public bool Activo { get; set; } = true;
 
         /// <summary>Las facturas pendientes: número, vencimiento e importe.</summary>
-        public List<(string, DateTime?, decimal)> Facturas { get; } = new List<(string, DateTime?, decimal)>();
+        public List<(string Numero, DateTime? Fecha, decimal Importe)> Facturas { get; } = new List<(string Numero, DateTime? Fecha, decimal Importe)>();
 
         /// <summary>
         /// This list feeds BonosMostrar. It is created here, so it is never null.

@@ -174,7 +174,7 @@ public static class GestorAcceso
                 // The reader signals correct or error depending on whether the card is registered,
                 // but the event is raised with the UID in both cases.
                 bool conocida = new TarjetasAccesoService(null, null).Buscar(uid) != null;
-                _lector?.Senalar(lector, conocida ? PcscLector.SenalLector.Correcta : PcscLector.SenalLector.Error);
+                _lector?.Senalar(lector, conocida ? PcscLector.SenalLector.Permitido : PcscLector.SenalLector.Denegado);
                 TarjetaRecepcion?.Invoke(uid);
                 return;
             }

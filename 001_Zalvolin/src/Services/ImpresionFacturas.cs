@@ -277,8 +277,11 @@ public static class ImpresionFacturas
     private static string Importe(decimal valor) => OpcionesService.Formatear(valor, OpcionesService.Moneda());
 
     /// <summary>Abre una ruta (fichero o carpeta) con la aplicación asociada del sistema.</summary>
+    /// <remarks>Bajo Mono en Linux el shell no abre documentos (intenta ejecutarlos): ahí, xdg-open.</remarks>
     public static void Abrir(string ruta) =>
-        Process.Start(new ProcessStartInfo(ruta) { UseShellExecute = true });
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + ruta.Replace("\"", "\\\"") + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(ruta) { UseShellExecute = true });
 
     /// <summary>
     /// Checks run in order of precedence: draft, then corrective, then simplified (F2), then

@@ -29,7 +29,7 @@ public sealed class PuntoAccesoDispositivo : IDispositivoAcceso
         Nombre = nombre;
         // Without a door controller a ControlPuerta built with null is used, so Notificar never
         // has to check for one.
-        _puerta = puerta ?? new ControlPuerta(null);
+        _puerta = puerta ?? new ControlPuerta((IApertura?)null);
     }
 
     /// <summary>Nombre del punto de acceso.</summary>

@@ -690,7 +690,7 @@ namespace Zalvolin.Services
                     VersionVigente = TextoVigente(TipoConsentimiento.ClaveTexto(tipo)).Version,
                     Estado = ult is null ? EstadoConsentimiento.NoConsta
                            : ult.Otorgado ? EstadoConsentimiento.Otorgado
-                                          : EstadoConsentimiento.Denegado,
+                                          : EstadoConsentimiento.Revocado,
                     Fecha = ult?.Fecha,
                     Version = ult?.Version,
                     Medio = ult?.Medio,

@@ -164,7 +164,7 @@ public sealed class ComandosEscPos : ComandosTicket
     public override ComandosTicket Cortar()
     {
         if (!Basico) return Raw(GS, (byte)'V', 0x42, 0x03);
-        return Avanzar(2).Raw(GS, (byte)'V', 0x01);
+        return ((ComandosEscPos)Avanzar(2)).Raw(GS, (byte)'V', 0x01);
     }
 
     /// <summary>

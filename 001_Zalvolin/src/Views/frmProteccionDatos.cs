@@ -170,7 +170,7 @@ namespace Zalvolin.Views
                 {
                     if (f.Plazo == PlazoSolicitud.Vencida) e.CellStyle.ForeColor = Color.Crimson;
                     else if (f.Plazo == PlazoSolicitud.PorVencer) e.CellStyle.ForeColor = Color.DarkOrange;
-                    else if (f.Plazo == PlazoSolicitud.Cerrada) e.CellStyle.ForeColor = Color.DimGray;
+                    else if (f.Plazo == PlazoSolicitud.Respondida) e.CellStyle.ForeColor = Color.DimGray;
                 }
             };
             dgSolicitudes.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Responder(); };
@@ -205,7 +205,7 @@ namespace Zalvolin.Views
                 // The pending count is asked for separately, without the checkbox filter. The
                 // summary therefore shows every pending request even when the grid shows all
                 // requests, or only pending ones.
-                var pendientes = _svc.Solicitudes(pendientes: true).Count;
+                var pendientes = _svc.Solicitudes(soloPendientes: true).Count;
                 lblSolicitudes.Text = string.Format(T("Rgpd_ResumenSolicitudes", "{0} pendiente(s)"), pendientes)
                     + (avisos.Hay ? " · " + avisos.Resumen : "")
                     + " · " + T("Rgpd_PlazoAyuda", "Plazo: un mes desde la recepción, ampliable dos meses más (art. 12.3 RGPD).");

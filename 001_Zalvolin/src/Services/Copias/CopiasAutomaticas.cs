@@ -153,7 +153,7 @@ public static class CopiasAutomaticas
         // Takes the first entry Listar returns that is correct and not a Previa copy, so which
         // copy it picks depends on the order Listar uses.
         var ultima = BackupService.Listar(BackupService.CarpetaDe(o))
-            .FirstOrDefault(c => c.Estado == EstadoCopia.Correcta && c.Tipo != TipoCopia.Previa);
+            .FirstOrDefault(c => c.Estado == EstadoCopia.Verificada && c.Tipo != TipoCopia.Previa);
         // No correct copy means nothing to upload. Otherwise the mark is compared with the copy's
         // time: a mark of 18:00 and a copy at 17:45 gives null, while a copy at 19:10, or a
         // missing or unreadable mark, gives the copy's path.
