@@ -207,9 +207,9 @@ public sealed class FuenteAccess : IDisposable
         // AS aliases and the table name itself are not source columns, so they are skipped. For
         // example, SELECT [Importe] AS [Total] FROM [Facturas] checks only Importe. Without a
         // bracketed FROM table, nothing is reported.
-        var @alias = Regex.Matches(sql, @"(?i)\bAS\s+\[([^\]]+)\]").Select(x => x.Groups[1].Value)
+        var @alias = Regex.Matches(sql, @"(?i)\bAS\s+\[([^\]]+)\]").Cast<Match>().Select(x => x.Groups[1].Value)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var c in Regex.Matches(sql, @"\[([^\]]+)\]").Select(x => x.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var c in Regex.Matches(sql, @"\[([^\]]+)\]").Cast<Match>().Select(x => x.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase))
             if (tabla != null && !string.Equals(c, tabla, StringComparison.OrdinalIgnoreCase)
                 && !@alias.Contains(c) && !Esquema.Tiene(tabla, c))
                 yield return "la columna " + c + " de " + tabla;

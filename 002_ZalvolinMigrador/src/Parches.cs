@@ -283,7 +283,7 @@ public static class Programa
             // Este ejecutable es de consola; al abrirlo con doble clic o acceso
             // directo aparece una ventana negra detrás. El asistente de escritorio
             // se queda con la suya y esa se cierra.
-            FreeConsole();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) FreeConsole();   // kernel32 solo existe en Windows
             ApplicationConfiguration.Initialize();
             Application.Run(new frmAsistente(r));
             return 0;
@@ -425,7 +425,7 @@ public static class Programa
                     case "--normalizar-poblaciones": o.NormalizarNombres = o.NormalizarPoblaciones = true; break;
                     case "--normalizar-direcciones": o.NormalizarNombres = o.NormalizarDirecciones = true; break;
                     case "--normalizar-datos": o.NormalizarNombres = o.NormalizarDatos = true; break;
-                    case "--siglas": o.Siglas = Sig(args, ref i).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(); break;
+                    case "--siglas": o.Siglas = Sig(args, ref i).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList(); break;
                     case "--analizar": analizar = true; break;
                     // The file is read at once, so a missing file stops the run here; a later
                     // --decisiones replaces the earlier one.

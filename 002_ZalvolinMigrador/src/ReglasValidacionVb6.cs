@@ -551,27 +551,27 @@ public static class ReglasValidacionVb6
         {
             foreach (var s in d.Clientes)
             {
-                Prop("Cliente", V.I(s, "id"), "nombre", V.S(s, "nombre"), TipoTextoNombre.NombrePropio);
-                Prop("Cliente", V.I(s, "id"), "apellidos", V.S(s, "apellidos"), TipoTextoNombre.NombrePropio);
+                Prop("Cliente", V.I(s, "id"), "nombre", V.S(s, "nombre"), TipoTextoNombre.Persona);
+                Prop("Cliente", V.I(s, "id"), "apellidos", V.S(s, "apellidos"), TipoTextoNombre.Persona);
                 // Las poblaciones solo se proponen si se piden: corregir el nombre
                 // no tiene por qué llevarse por delante una corrección que no se ha pedido.
                 if (poblaciones)
                 {
-                    Prop("Cliente", V.I(s, "id"), "poblacion", V.S(s, "poblacion"), TipoTextoNombre.NombrePropio);
-                    Prop("Cliente", V.I(s, "id"), "provincia", V.S(s, "provincia"), TipoTextoNombre.NombrePropio);
+                    Prop("Cliente", V.I(s, "id"), "poblacion", V.S(s, "poblacion"), TipoTextoNombre.Persona);
+                    Prop("Cliente", V.I(s, "id"), "provincia", V.S(s, "provincia"), TipoTextoNombre.Persona);
                 }
                 // Addresses and the four extra fields are proposed only when their flags are set.
                 if (direcciones) Prop("Cliente", V.I(s, "id"), "direccion", V.S(s, "direccion"), TipoTextoNombre.Direccion);
                 if (datosAdicionales)
                     foreach (var campo in new[] { "dato1", "dato2", "dato3", "dato4" })
-                        Prop("Cliente", V.I(s, "id"), campo, V.S(s, campo), TipoTextoNombre.CampoLibre);
+                        Prop("Cliente", V.I(s, "id"), campo, V.S(s, campo), TipoTextoNombre.Actividad);
             }
         }
         // Activity names are checked only when the activities block is selected.
         if (bloques.HasFlag(BloquesVb6.Actividades))
         {
             foreach (var a in d.Actividades)
-                Prop("Actividad", V.I(a, "id"), "nombre", V.S(a, "nombre"), TipoTextoNombre.CampoLibre);
+                Prop("Actividad", V.I(a, "id"), "nombre", V.S(a, "nombre"), TipoTextoNombre.Actividad);
         }
         return r;
     }

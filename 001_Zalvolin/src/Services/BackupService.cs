@@ -173,7 +173,7 @@ public static class BackupService
             }
 
             if (NombreCopia.EntraEnRetencion(tipo))
-                AplicarRetencion(carpeta, opciones, avisos);
+                AplicarRetencion(carpeta, ruta, opciones, avisos);
 
             return new ResultadoCopia
             {
@@ -281,12 +281,16 @@ public static class BackupService
         return lista.OrderByDescending(c => c.Fecha).ToList();
     }
 
-    /// <summary>Aplica la retención de las opciones a las copias verificadas de los tipos que entran en ella.</summary>
-    private static void AplicarRetencion(string carpeta, OpcionesCopias o, List<string> avisos)
+    /// <summary>
+    /// Aplica la retención de las opciones a las copias verificadas de los tipos que entran en ella.
+    /// La recién hecha va delante: a igual fecha (mismo segundo) es la que se conserva, y nunca se borra.
+    /// </summary>
+    private static void AplicarRetencion(string carpeta, string nueva, OpcionesCopias o, List<string> avisos)
     {
         var politica = new PoliticaRetencion(o.conservar_diarias, o.conservar_semanales, o.conservar_mensuales);
-        var candidatas = Listar(carpeta).Where(c => NombreCopia.EntraEnRetencion(c.Tipo) && c.Estado == EstadoCopia.Verificada);
-        foreach (var c in RetencionCopias.ABorrar(candidatas, c => c.Fecha, politica))
+        var candidatas = Listar(carpeta).Where(c => NombreCopia.EntraEnRetencion(c.Tipo) && c.Estado == EstadoCopia.Verificada)
+            .OrderBy(c => MismaRuta(c.Ruta, nueva) ? 0 : 1);
+        foreach (var c in RetencionCopias.ABorrar(candidatas, c => c.Fecha, politica).Where(c => !MismaRuta(c.Ruta, nueva)))
         {
             try { File.Delete(c.Ruta); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

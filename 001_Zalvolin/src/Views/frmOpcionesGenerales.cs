@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -99,9 +98,10 @@ namespace Zalvolin.Views
 
             public Label Nota(string texto, Color? color = null)
             {
-                var l = Panel.Poner(new Label { Text = texto, AutoSize = true, MaximumSize = new Size(Ancho, 0),
-                                                ForeColor = color ?? Color.DimGray }, X, Y, Ancho);
-                Y += l.GetPreferredSize(new Size(Ancho, 0)).Height + 10;
+                // Alto fijo al del texto envuelto en el ancho de la página.
+                var l = Panel.Poner(new Label { Text = texto, AutoSize = false, ForeColor = color ?? Color.DimGray }, X, Y, Ancho);
+                l.Height = l.GetPreferredSize(new Size(Ancho, 0)).Height;
+                Y += l.Height + 10;
                 return l;
             }
 
@@ -193,10 +193,11 @@ namespace Zalvolin.Views
             lstSecciones.SelectedIndexChanged += (s, e) => Mostrar(lstSecciones.SelectedItem as Seccion);
 
             pnlPaginas = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8, 0, 0, 0) };
-            var pie = new Panel { Dock = DockStyle.Bottom, Height = 48 };
-            var btnGuardar = pie.Poner(new Button { Text = T("Texto_Guardar", "Guardar"), Anchor = AnchorStyles.Top | AnchorStyles.Right }, ClientSize.Width - 190, 10, 85);
-            var btnCancelar = pie.Poner(new Button { Text = T("Texto_Cancelar", "Cancelar"), DialogResult = DialogResult.Cancel,
-                                                     Anchor = AnchorStyles.Top | AnchorStyles.Right }, ClientSize.Width - 97, 10, 85);
+            // De derecha a izquierda: Cancelar queda en la esquina y Guardar a su izquierda.
+            var pie = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft,
+                                            Padding = new Padding(0, 10, 8, 0) };
+            var btnCancelar = pie.Poner(new Button { Text = T("Texto_Cancelar", "Cancelar"), DialogResult = DialogResult.Cancel }, 0, 0, 85);
+            var btnGuardar = pie.Poner(new Button { Text = T("Texto_Guardar", "Guardar") }, 0, 0, 85);
             btnGuardar.Click += (s, e) => Guardar();
             // Sin AcceptButton: Intro salta de línea en los textos largos.
             CancelButton = btnCancelar;

@@ -268,6 +268,46 @@ public sealed partial class ZalvolinCloudDestino : IDestinoCopiaNube, IDisposabl
         }
     }
 
+    /// <summary>
+    /// Envía la petición que construye <paramref name="crear"/> (una nueva en cada intento) y devuelve
+    /// la respuesta correcta, que dispone quien llama. Los fallos de red, los tiempos agotados y los
+    /// errores pasajeros del servidor (408, 429, 5xx) se reintentan hasta <see cref="Reintentos"/>
+    /// veces con la espera de <c>_espera</c>; el resto de errores se devuelven en seguida como
+    /// <see cref="ReglaNegocioException"/> con el mensaje de <see cref="MensajeError"/>.
+    /// </summary>
+    private async Task<HttpResponseMessage> Enviar(Func<HttpRequestMessage> crear, CancellationToken ct,
+        HttpCompletionOption completar = HttpCompletionOption.ResponseContentRead)
+    {
+        for (var intento = 0; ; intento++)
+        {
+            ct.ThrowIfCancellationRequested();
+            string fallo;
+            HttpResponseMessage? resp = null;
+            try
+            {
+                resp = await _http.SendAsync(crear(), completar, ct).ConfigureAwait(false);
+                if (resp.IsSuccessStatusCode) return resp;
+
+                var estado = (int)resp.StatusCode;
+                fallo = await LeerError(resp, ct).ConfigureAwait(false) ?? MensajeError(estado, null, null);
+                resp.Dispose();
+                // Token, contrato, cuota, nombre…: repetir la petición no lo arregla.
+                if (estado != 408 && estado != 429 && estado < 500) throw new ReglaNegocioException(fallo);
+            }
+            // A timeout of the HttpClient arrives as TaskCanceledException without the caller's
+            // token being cancelled; a real cancellation propagates unchanged.
+            catch (Exception ex) when (ex is HttpRequestException or IOException
+                                       || (ex is TaskCanceledException && !ct.IsCancellationRequested))
+            {
+                resp?.Dispose();
+                fallo = "No se ha podido conectar con el servicio de copias en la nube: " + ex.GetBaseException().Message;
+            }
+
+            if (intento >= Reintentos) throw new ReglaNegocioException(fallo);
+            await Task.Delay(_espera(intento), ct).ConfigureAwait(false);
+        }
+    }
+
     /// <summary>Lee el código y el mensaje de error que devuelve el servidor.</summary>
     private static async Task<string?> LeerError(HttpResponseMessage resp, CancellationToken ct)
     {
