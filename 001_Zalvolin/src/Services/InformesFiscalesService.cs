@@ -464,14 +464,20 @@ public static class InformesFiscalesService
         });
 
         var clientes = new Dictionary<string, (string Nombre, int Facturas, decimal[] Tramos)>();
-        Leer(@"SELECT * FROM (
-                   SELECT f.cliente_id, f.cliente_nombre, c.apellidos, c.nombre,
-                          COALESCE(f.fecha_vencimiento, f.fecha_expedicion) AS vence,
-                          f.total_cent - COALESCE((SELECT SUM(CASE p.tipo WHEN 'cobro' THEN p.importe_cent ELSE -p.importe_cent END)
-                                                   FROM Pagos p WHERE p.factura_id = f.id AND substr(p.fecha,1,10) <= @ref), 0) AS pendiente
-                   FROM Facturas f LEFT JOIN Clientes c ON c.id = f.cliente_id
-                   WHERE f.estado = 'emitida' AND substr(f.fecha_expedicion,1,10) <= @ref AND (@s IS NULL OR f.serie_id = @s))
-               WHERE pendiente > 0",
+        // Lo pendiente de una rectificativa (un abono sin devolver) se descuenta de la factura que
+        // rectifica, que es la que da el cliente, la serie y el vencimiento.
+        Leer(@"SELECT o.cliente_id, o.cliente_nombre, c.apellidos, c.nombre,
+                      COALESCE(o.fecha_vencimiento, o.fecha_expedicion) AS vence, SUM(x.pendiente) AS pendiente
+               FROM (SELECT COALESCE(f.factura_rectificada_id, f.id) AS grupo,
+                            f.total_cent - COALESCE((SELECT SUM(CASE p.tipo WHEN 'cobro' THEN p.importe_cent ELSE -p.importe_cent END)
+                                                     FROM Pagos p WHERE p.factura_id = f.id AND substr(p.fecha,1,10) <= @ref), 0) AS pendiente
+                     FROM Facturas f
+                     WHERE f.estado = 'emitida' AND substr(f.fecha_expedicion,1,10) <= @ref) x
+               JOIN Facturas o ON o.id = x.grupo
+               LEFT JOIN Clientes c ON c.id = o.cliente_id
+               WHERE (@s IS NULL OR o.serie_id = @s)
+               GROUP BY x.grupo
+               HAVING SUM(x.pendiente) > 0",
             cmd => { cmd.Parameters.AddWithValue("@ref", F(hoy)); cmd.Parameters.AddWithValue("@s", Serie(serieId)); },
             r =>
             {

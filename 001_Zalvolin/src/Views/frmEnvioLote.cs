@@ -44,7 +44,8 @@ public class frmEnvioLote : FormBase
     private readonly ComboBox cmbPlantilla, cmbMarcador;
     private readonly CheckBox chkComercial, chkGsm7;
     private readonly NumericUpDown numRitmo;
-    private readonly Label lblAsunto, lblContador;
+    private readonly Label lblContador;
+    private readonly Panel pnlAsunto;
     private readonly TextBox txtAsunto, txtTexto, txtMensaje;
 
     // --- resultado ---
@@ -147,8 +148,8 @@ public class frmEnvioLote : FormBase
 
         // ------------------------------------------------------------ editor del mensaje
         var editor = new Panel { Dock = DockStyle.Fill, Padding = new Padding(6) };
-        var pnlAsunto = new Panel { Dock = DockStyle.Top, Height = 30 };
-        lblAsunto = UiKit.Etiqueta(pnlAsunto, T("EnvioLote_Asunto", "Asunto"), 0, 2);
+        pnlAsunto = new Panel { Dock = DockStyle.Top, Height = 30 };
+        UiKit.Etiqueta(pnlAsunto, T("EnvioLote_Asunto", "Asunto"), 0, 2);
         txtAsunto = UiKit.Poner(pnlAsunto, new TextBox { Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right }, 60, 2, 300);
         pnlAsunto.Resize += (s, e) => txtAsunto.Width = Math.Max(100, pnlAsunto.ClientSize.Width - 62);
         txtTexto = new TextBox { Dock = DockStyle.Fill, Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
@@ -172,12 +173,13 @@ public class frmEnvioLote : FormBase
         // ------------------------------------------------------------ destinatarios
         dg = UiKit.Rejilla(true);
         dg.Columns.AddRange(
-            UiKit.Col(nameof(ElementoLote.Cliente), T("EnvioLote_ColCliente", "Cliente"), 200),
-            UiKit.Col(nameof(ElementoLote.Destino), T("EnvioLote_ColDestino", "Destino"), 170),
-            UiKit.Col(nameof(ElementoLote.EstadoMostrar), T("EnvioLote_ColEstado", "Estado"), 110),
+            UiKit.Col(nameof(ElementoLote.Cliente), T("EnvioLote_ColCliente", "Cliente"), 160),
+            UiKit.Col(nameof(ElementoLote.Destino), T("EnvioLote_ColDestino", "Destino"), 140),
+            UiKit.Col(nameof(ElementoLote.EstadoMostrar), T("EnvioLote_ColEstado", "Estado"), 90),
             UiKit.Col(nameof(ElementoLote.Motivo), T("EnvioLote_ColMotivo", "Motivo"), 220, rellenar: true),
             UiKit.Col(nameof(ElementoLote.Segmentos), "SMS", 45, derecha: true),
-            UiKit.Col(nameof(ElementoLote.Referencia), T("EnvioLote_ColReferencia", "Referencia"), 100));
+            UiKit.Col(nameof(ElementoLote.Referencia), T("EnvioLote_ColReferencia", "Referencia"), 90));
+        dg.Columns[nameof(ElementoLote.Motivo)].MinimumWidth = 160;
         dg.CellFormatting += (s, e) =>
         {
             if (e.RowIndex >= 0 && dg.Rows[e.RowIndex].DataBoundItem is ElementoLote el)
@@ -345,7 +347,7 @@ public class frmEnvioLote : FormBase
     private void MostrarCanal()
     {
         bool sms = Canal == CanalLote.Sms;
-        lblAsunto.Visible = txtAsunto.Visible = !sms;
+        pnlAsunto.Visible = !sms;
         chkGsm7.Visible = sms;
         if (sms && _campoMarcador == txtAsunto) _campoMarcador = txtTexto;
         Contar();
