@@ -63,6 +63,8 @@ namespace Zalvolin
         private ToolTip _tips;
         /// <summary>Títulos de sección, que AplicarEstilosDisposicion pone en negrita.</summary>
         private readonly List<Label> _titulos = new List<Label>();
+        /// <summary>Ancho de los selectores de fecha de la ficha.</summary>
+        private const int AnchoFecha = 150;
         /// <summary>Siguiente TabIndex que reparte <see cref="Orden"/>.</summary>
         private int _orden;
         private MatriculasRepository _matriculasRepository;
@@ -93,6 +95,11 @@ namespace Zalvolin
             ConstruirOtrosDatos();
             InicializarDateTimePickers();
             ConstruirNuevaMatricula();
+            // Mono encoge los selectores de fecha que van solos en una celda mientras su tabla aún no
+            // está en la pestaña (y mide lo que mide por defecto); ya colocada, se les devuelve el
+            // ancho con el que se crean todos los de la ficha.
+            foreach (var fecha in new[] { dtpAlta, dtpBaja, dtpMatriculaDesde, dtpMatriculaHasta })
+                fecha.Width = AnchoFecha;
             AplicarEstilosDisposicion();
         }
 
@@ -194,7 +201,7 @@ namespace Zalvolin
             lblApellidos = Etiqueta(); txtApellidos = CuadroTexto();
             lblFechaNacimiento = Etiqueta();
             // Sin marcar = sin fecha de nacimiento (el mapeo guarda null).
-            dtpNacimiento = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = 150, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
+            dtpNacimiento = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = AnchoFecha, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             lblEdad = Sufijo("");
             dtpNacimiento.ValueChanged += (s, e) => MostrarEdad();
             lblSexo = Etiqueta();
@@ -240,10 +247,10 @@ namespace Zalvolin
         private void ConstruirOtrosDatos()
         {
             lblAlta = Etiqueta();
-            dtpAlta = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = 150, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
+            dtpAlta = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = AnchoFecha, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             lblBaja = Etiqueta();
             // Sin marcar = sin fecha de baja; InicializarDateTimePickers lo deja en blanco.
-            dtpBaja = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = 150, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
+            dtpBaja = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = AnchoFecha, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             dtpBaja.ValueChanged += dtpBaja_ValueChanged;
             lblFormaPago = Etiqueta();
             cmbFormaPago = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200, Margin = new Padding(3, 4, 3, 4), DisplayMember = nameof(OpcionFormaPago.Texto), TabIndex = Orden() };

@@ -133,7 +133,6 @@ namespace Zalvolin
             flpFiltros.Controls.Add(rbClientesActivos);
             flpFiltros.Controls.Add(rbClientesInactivos);
             flpFiltros.Controls.Add(rbClientesTodos);
-            flpFiltros.Dock = System.Windows.Forms.DockStyle.Fill;
             flpFiltros.Location = new System.Drawing.Point(5, 18);
             flpFiltros.Margin = new System.Windows.Forms.Padding(0);
             flpFiltros.Name = "flpFiltros";

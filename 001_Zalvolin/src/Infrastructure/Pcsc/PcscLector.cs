@@ -122,7 +122,9 @@ public sealed class PcscLector : IDisposable
         // earlier Detener; otherwise the new thread would leave Bucle at once.
         if (_hilo != null) return;
         _fin.Reset();
-        _hilo = new Thread(Bucle) { IsBackground = true, Name = "PcscLector" };
+        // Without winscard the first call in Bucle throws; that ends the thread, not the program.
+        _hilo = new Thread(() => { try { Bucle(); } catch (DllNotFoundException) { Poner("Servicio de tarjetas no disponible"); } })
+            { IsBackground = true, Name = "PcscLector" };
         _hilo.Start();
     }
 

@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using System.Linq;
+using Zalvolin.Domain;
+using Zalvolin.Infrastructure;
+using Zalvolin.Models;
+using Zalvolin.Repositories;
+using Zalvolin.Services;
+using Zalvolin.Views;
+using Seccion = Zalvolin.Views.frmOpcionesGenerales.SeccionOpciones;
+
+namespace Zalvolin.Tests;
+
+/// <summary>Opciones generales (guardar y releer lo guardado) y usuarios con sus permisos y su contraseña.</summary>
+public class AjustesTests
+{
+    /// <summary>
+    /// Cierra los MessageBox que abra la ventana (bajo Mono son formularios) y los apunta, para
+    /// que un error no deje la prueba colgada en un diálogo modal.
+    /// </summary>
+    sealed class SinMensajes : IDisposable
+    {
+        readonly System.Windows.Forms.Timer _t = new() { Interval = 100 };
+        public List<string> Vistos { get; } = new();
+        public SinMensajes()
+        {
+            _t.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    Vistos.Add(f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) as string ?? f.Text);
+                    f.Close();
+                }
+            };
+            _t.Start();
+        }
+        public void Dispose() => _t.Dispose();
+    }
+
+    static object? Campo(object o, string nombre) => o.GetType().GetField(nombre)!.GetValue(o);
+
+    /// <summary>Elige la sección en la lista de la ventana (así se construye su página) y devuelve la página.</summary>
+    static Control Pagina(frmOpcionesGenerales f, Seccion id)
+    {
+        var lst = f.Controls.OfType<ListBox>().Single();
+        var s = lst.Items.Cast<object>().Single(o => Equals(Campo(o, "Id"), id));
+        lst.SelectedItem = s;
+        return (Control)Campo(Campo(s, "Hoja")!, "Panel")!;
+    }
+
+    static void Guardar(frmOpcionesGenerales f)
+        => f.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.None).PerformClick();
+
+    [Fact]
+    public void Opciones_generales_guardan_cada_seccion_y_el_programa_lee_lo_guardado()
+    {
+        Entorno.Nuevo();
+        using var avisos = new SinMensajes();
+        using (var f = new frmOpcionesGenerales(Seccion.Recordatorios))
+        {
+            f.Show();
+            var rec = Pagina(f, Seccion.Recordatorios).Controls.OfType<TextBox>().ToList();
+            rec[0].Text = "Cita de {actividad} a las {hora}";
+            rec[2].Text = RecordatorioCitasService.TextoSmsPorDefecto;   // el de fábrica se guarda vacío
+
+            var hor = Pagina(f, Seccion.Horario);
+            hor.Controls.OfType<CheckBox>().First().Checked = true;       // aplicar el horario del centro
+            var horas = hor.Controls.OfType<TextBox>().ToList();           // por día: apertura, cierre, tarde
+            horas[0].Text = "08:00"; horas[1].Text = "14:00";              // lunes
+            var festivos = hor.Controls.OfType<DataGridView>().Single();
+            ((System.ComponentModel.BindingList<FestivoCentro>)festivos.DataSource).Add(new FestivoCentro { Fecha = "25/12/2030", Motivo = "Navidad" });
+
+            var gen = Pagina(f, Seccion.General);
+            gen.Controls.OfType<TextBox>().First().Text = "USD";
+            var nums = gen.Controls.OfType<NumericUpDown>().ToList();      // IVA, antelación, meses, días y usos de bonos
+            nums[0].Value = 10m;
+            nums[3].Value = 15; nums[4].Value = 3;
+
+            Guardar(f);
+            Assert.Empty(avisos.Vistos);
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+
+        var cfg = ConfigManager.Cargar();
+        Assert.Null(cfg.citas.texto_sms);
+        var cita = new ReservaDetalle { Cliente = "Marta", Actividad = "Yoga", Fecha = new DateTime(2030, 3, 4), HoraInicio = "18:00", HoraFin = "19:00" };
+        var recordatorios = new RecordatorioCitasService();
+        Assert.Equal("Cita de Yoga a las 18:00", recordatorios.Componer(cita, CanalLote.Email).Asunto);
+        Assert.Contains("le recordamos su cita de Yoga", recordatorios.Componer(cita, CanalLote.Sms).Texto);
+
+        var horario = HorarioCentroService.Cargar();
+        Assert.True(horario.Activo);
+        Assert.NotNull(horario.MotivoFueraDeHorario(new DateTime(2030, 3, 4), "15:00", "16:00"));   // lunes por la tarde
+        Assert.Null(horario.MotivoFueraDeHorario(new DateTime(2030, 3, 5), "15:00", "16:00"));      // martes, de fábrica
+        Assert.Equal("Navidad", horario.Festivo(new DateTime(2030, 12, 25))?.Motivo);
+
+        Assert.Equal("USD", OpcionesService.Moneda());
+        Assert.Equal(10m, OpcionesService.IvaPorDefecto());
+        Assert.Equal((15, 3), BonosService.UmbralesAviso());
+    }
+
+    [Fact]
+    public void Opciones_con_un_dato_no_valido_no_guardan_nada()
+    {
+        Entorno.Nuevo();
+        using var avisos = new SinMensajes();
+        using var f = new frmOpcionesGenerales(Seccion.Sms);
+        f.Show();
+        var rec = Pagina(f, Seccion.Recordatorios).Controls.OfType<TextBox>().ToList();
+        rec[0].Text = "Otro asunto";
+        var sms = Pagina(f, Seccion.Sms);
+        sms.Controls.OfType<TextBox>().ToList()[2].Text = "Remitente demasiado largo";
+
+        Guardar(f);
+        Assert.NotEqual(DialogResult.OK, f.DialogResult);
+        Assert.Contains(avisos.Vistos, m => m.Contains("remitente"));
+        Assert.Null(ConfigManager.Cargar().citas?.asunto_email);   // ni la sección que sí valía
+    }
+
+    [Fact]
+    public void Usuario_nuevo_con_rol_limitado_por_sus_permisos_y_cambio_de_contrasena()
+    {
+        Entorno.Nuevo();
+        var usuarios = new UsuariosService();
+        var u = usuarios.Crear("recepcion", "Mostrador.2024", "Usuario");
+        Assert.True(u.DebeCambiarPassword);
+        Assert.Throws<ReglaNegocioException>(() => usuarios.Crear("RECEPCION", "Mostrador.2024", "Usuario"));
+        Assert.Throws<ReglaNegocioException>(() => usuarios.Crear("otro", "corta", "Usuario"));
+        Assert.Throws<ReglaNegocioException>(() => usuarios.Crear("otro", "Clave.Larga1", "Jefe"));
+
+        // El administrador le quita la caja y el cobro de facturas al rol Usuario.
+        var concedidos = PermisosService.Concedidos("Usuario");
+        Assert.Contains("caja.usar", concedidos);
+        concedidos.Remove("caja.usar");
+        concedidos.Remove("facturas.cobrar");
+        PermisosService.Guardar("Usuario", concedidos);
+        Assert.Throws<ReglaNegocioException>(() => PermisosService.Guardar("Admin", concedidos));
+
+        var sesion = UsuariosRepository.Autenticar("recepcion", "Mostrador.2024")!;
+        Assert.True(sesion.DebeCambiarPassword);
+        Session.UserId = sesion.Id; Session.Username = sesion.Username; Session.Rol = sesion.Rol;
+        Assert.False(PermisosService.Puede("caja.usar"));
+        Assert.True(PermisosService.Puede("clientes.ver"));
+        var ex = Assert.Throws<ReglaNegocioException>(() => new FacturacionService().RegistrarCobro(1, 10m, FormaPago.Efectivo));
+        Assert.Contains("No tiene permiso", ex.Message);
+        Assert.Throws<ReglaNegocioException>(() => usuarios.Listar());                  // no gestiona usuarios
+        Assert.Throws<ReglaNegocioException>(() => PermisosService.Guardar("Usuario", concedidos));
+
+        // Cambio de contraseña obligado, con la ventana del programa.
+        using (var f = new frmCambiarPassword(sesion.Id, sesion.Username))
+        {
+            f.Show();
+            var cajas = f.Controls.OfType<TextBox>().ToList();
+            var ok = f.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.None);
+            cajas[0].Text = "Recepcion"; cajas[1].Text = "Recepcion";
+            ok.PerformClick();
+            Assert.NotEqual(DialogResult.OK, f.DialogResult);                             // igual que el usuario
+            cajas[0].Text = "Nueva.Clave9"; cajas[1].Text = "Nueva.Clave8";
+            ok.PerformClick();
+            Assert.NotEqual(DialogResult.OK, f.DialogResult);                             // no coinciden
+            cajas[1].Text = "Nueva.Clave9";
+            ok.PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+        Assert.Null(UsuariosRepository.Autenticar("recepcion", "Mostrador.2024"));
+        var otra = UsuariosRepository.Autenticar("recepcion", "Nueva.Clave9")!;
+        Assert.False(otra.DebeCambiarPassword);
+
+        // Restablecer los permisos devuelve la caja al rol.
+        Session.UserId = 1; Session.Username = "admin"; Session.Rol = "Admin";
+        PermisosService.Restablecer("Usuario");
+        Assert.True(PermisosService.Puede("Usuario", "caja.usar"));
+    }
+}
