@@ -54,6 +54,11 @@ public class AjustesTests
     public void Opciones_generales_guardan_cada_seccion_y_el_programa_lee_lo_guardado()
     {
         Entorno.Nuevo();
+        var antes = ConfigManager.Cargar();
+        var fabrica = HorarioCentroService.De(antes);
+        fabrica.Festivos.Add(new FestivoCentro { Fecha = "2030-12-25", Motivo = "Navidad" });
+        HorarioCentroService.Aplicar(antes, fabrica);
+        ConfigManager.Guardar(antes);
         using var avisos = new SinMensajes();
         using (var f = new frmOpcionesGenerales(Seccion.Recordatorios))
         {
@@ -66,8 +71,9 @@ public class AjustesTests
             hor.Controls.OfType<CheckBox>().First().Checked = true;       // aplicar el horario del centro
             var horas = hor.Controls.OfType<TextBox>().ToList();           // por día: apertura, cierre, tarde
             horas[0].Text = "08:00"; horas[1].Text = "14:00";              // lunes
-            var festivos = hor.Controls.OfType<DataGridView>().Single();
-            ((System.ComponentModel.BindingList<FestivoCentro>)festivos.DataSource).Add(new FestivoCentro { Fecha = "25/12/2030", Motivo = "Navidad" });
+            // Los días cerrados se ven como dd/mm/aaaa y se guardan de nuevo como fecha.
+            var festivos = (IEnumerable<FestivoCentro>)hor.Controls.OfType<DataGridView>().Single().DataSource;
+            Assert.Equal("25/12/2030", festivos.Single().Fecha);
 
             var gen = Pagina(f, Seccion.General);
             gen.Controls.OfType<TextBox>().First().Text = "USD";

@@ -153,7 +153,7 @@ private readonly FacturasRepository _facturas;
 
         // Only non-F2 types need an existing client with a NIF, so a simplified invoice may have
         // no client.
-        if (f.Tipo != "F2")
+        if (f.Tipo != "F2" && f.Tipo != "R5")
         {
             if (f.ClienteId == null) errores.Add("Una factura completa necesita un cliente.");
             else

@@ -172,8 +172,7 @@ namespace Zalvolin.Services
                 // EphemeralKeySet keeps the private key in memory only, so checking a certificate
                 // leaves nothing in the user's key store; the using disposes it once its data has
                 // been copied into plain values.
-                using var cert = System.Security.Cryptography.X509Certificates.X509CertificateLoader
-                    .LoadPkcs12FromFile(ruta, password ?? "",
+                using var cert = new X509Certificate2(System.IO.File.ReadAllBytes(ruta), password ?? "",
                         System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.EphemeralKeySet);
                 return new InfoCertificado
                 {

@@ -72,7 +72,7 @@ namespace Zalvolin.Services.Verifactu
             {
                 // UserKeySet imports the private key under the current user's profile rather than
                 // the machine's.
-                cert = X509CertificateLoader.LoadPkcs12FromFile(ruta, password ?? "",
+                cert = new X509Certificate2(System.IO.File.ReadAllBytes(ruta), password ?? "",
                     X509KeyStorageFlags.UserKeySet);
             }
             catch (System.Security.Cryptography.CryptographicException ex)

@@ -66,7 +66,7 @@ public static class FirmaRegistrosService
             var vf = VerifactuOpciones.De(ConfigManager.Cargar());
             if (string.IsNullOrWhiteSpace(vf.certificado_ruta) || !File.Exists(vf.certificado_ruta))
                 return null;
-            return X509CertificateLoader.LoadPkcs12FromFile(vf.certificado_ruta,
+            return new X509Certificate2(File.ReadAllBytes(vf.certificado_ruta),
                 VerifactuOpciones.PasswordCertificado(vf), X509KeyStorageFlags.EphemeralKeySet);
         }
         catch (System.Security.Cryptography.CryptographicException ex)
