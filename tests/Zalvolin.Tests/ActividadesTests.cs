@@ -189,6 +189,10 @@ public class ActividadesTests
         bonos.EmitirFacturaDeBono(borrador.Bono.Id);
         Assert.True(bonos.Consumir(borrador.Bono.Id) > 0);
         Assert.Equal(4, bonos.Obtener(borrador.Bono.Id)!.Saldo);
+        var caduca = borrador.Bono.FechaCaducidad!.Value;
+        Assert.True(bonos.Consumir(borrador.Bono.Id, caduca.AddHours(20)) > 0);                        // el último día vale
+        Assert.Throws<ReglaNegocioException>(() => bonos.Consumir(borrador.Bono.Id, caduca.AddDays(1)));  // al día siguiente, caducado
+        Assert.Throws<ReglaNegocioException>(() => bonos.Consumir(borrador.Bono.Id, DateTime.Today.AddDays(-1)));   // antes de comprarlo
 
         // Rechazos: precio cero y tipo desactivado, sin dejar bonos huérfanos.
         Assert.Throws<ReglaNegocioException>(() => bonos.Vender(cli, tipo, precio: 0m));

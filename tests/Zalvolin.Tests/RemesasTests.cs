@@ -83,7 +83,13 @@ public class RemesasTests
         Assert.Equal("ES77000B85626240", grp.Descendants(Ns + "Othr").Single().Element(Ns + "Id")!.Value);
         Assert.Equal("Academia Nandu, S.L.", (string?)grp.Element(Ns + "InitgPty")!.Element(Ns + "Nm"));
 
+        // Los elementos en el orden del esquema pain.008.001.02.
+        string[] Hijos(XElement e) => e.Elements().Select(x => x.Name.LocalName).ToArray();
+        Assert.Equal(new[] { "MsgId", "CreDtTm", "NbOfTxs", "CtrlSum", "InitgPty" }, Hijos(grp));
         var pago = doc.Descendants(Ns + "PmtInf").Single();
+        Assert.Equal(new[] { "PmtInfId", "PmtMtd", "BtchBookg", "NbOfTxs", "CtrlSum", "PmtTpInf", "ReqdColltnDt", "Cdtr", "CdtrAcct",
+                             "CdtrAgt", "ChrgBr", "CdtrSchmeId", "DrctDbtTxInf", "DrctDbtTxInf" }, Hijos(pago));
+        Assert.Equal(new[] { "SvcLvl", "LclInstrm", "SeqTp" }, Hijos(pago.Element(Ns + "PmtTpInf")!));
         Assert.Equal("FRST", pago.Descendants(Ns + "SeqTp").Single().Value);
         Assert.Equal(cargo.ToString("yyyy-MM-dd"), (string?)pago.Element(Ns + "ReqdColltnDt"));
         Assert.Equal("75.50", (string?)pago.Element(Ns + "CtrlSum"));
@@ -93,6 +99,7 @@ public class RemesasTests
         var tx = pago.Elements(Ns + "DrctDbtTxInf").ToList();
         Assert.Equal(2, tx.Count);
         var txAna = tx.Single(t => t.Descendants(Ns + "IBAN").Single().Value == "ES6000491500051234567892");
+        Assert.Equal(new[] { "PmtId", "InstdAmt", "DrctDbtTx", "DbtrAgt", "Dbtr", "DbtrAcct", "RmtInf" }, Hijos(txAna));
         Assert.Equal("45.50", txAna.Element(Ns + "InstdAmt")!.Value);
         Assert.Equal("EUR", (string?)txAna.Element(Ns + "InstdAmt")!.Attribute("Ccy"));
         Assert.Equal(deAna.MandatoReferencia, txAna.Descendants(Ns + "MndtId").Single().Value);

@@ -267,11 +267,18 @@ namespace Zalvolin.Services
                 if (!cadena.Contains("&Huella=" + huellaAnt + "&")) return (false, n, $"Registro {Sql.Int(r, "id")}: la cadena no incluye la huella anterior.");
                 // Recomputing the hash from the stored string catches edits to either the string
                 // or the hash column.
-                if (Sha256Hex(cadena) != Sql.Str(r, "huella")) return (false, n, $"Registro {Sql.Int(r, "id")}: la huella no corresponde a su contenido.");
+                if (Sha256Hex(cadena) != Sql.Str(r, "huella") || cadena != CadenaDeFila(r)) return (false, n, $"Registro {Sql.Int(r, "id")}: la huella no corresponde a su contenido.");
                 huellaAnt = Sql.Str(r, "huella");
             }
             return (true, n, null);
         }
+
+        /// <summary>Cadena rehecha con los campos guardados de una fila de Registros_Facturacion.</summary>
+        internal static string CadenaDeFila(System.Data.IDataRecord r) => Sql.Str(r, "tipo") == "alta"
+            ? CadenaAlta(Sql.Str(r, "nif_emisor"), Sql.Str(r, "num_serie"), Sql.Str(r, "fecha_expedicion"), Sql.Str(r, "tipo_factura"),
+                Sql.Str(r, "cuota_total"), Sql.Str(r, "importe_total"), Sql.Str(r, "huella_anterior"), Sql.Str(r, "fecha_hora_huso"))
+            : CadenaAnulacion(Sql.Str(r, "nif_emisor"), Sql.Str(r, "num_serie"), Sql.Str(r, "fecha_expedicion"),
+                Sql.Str(r, "huella_anterior"), Sql.Str(r, "fecha_hora_huso"));
 
         // =================================================================
         // QR de la factura

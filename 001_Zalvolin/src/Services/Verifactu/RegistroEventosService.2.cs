@@ -356,7 +356,7 @@ public static class RegistroEventosService
                 string? cadena = Sql.Str(r, "cadena"), huella = Sql.Str(r, "huella");
                 // SHA-256 is computed again over the stored string, and a null string is hashed as
                 // the empty text. Editing the hash or the string without the other shows up here.
-                if (VerifactuService.Sha256Hex(cadena ?? "") != huella)
+                if (VerifactuService.Sha256Hex(cadena ?? "") != huella || cadena != VerifactuService.CadenaDeFila(r))
                     AnomaliaRegistro(InicioNoVerifactu, $"Registro {id}: la huella no corresponde a su contenido");
                 // Null and empty previous hashes count as equal. The stored string is searched for
                 // "&Huella=<previous>&" only when the link column matches, so one broken link

@@ -1,0 +1,310 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Xml.Linq;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Zalvolin.Infrastructure;
+using Zalvolin.Models;
+using Zalvolin.Repositories;
+using Zalvolin.Services;
+using Zalvolin.Services.Verifactu;
+
+namespace Zalvolin.Tests;
+
+/// <summary>
+/// VERI*FACTU: registros encadenados al emitir y anular (por ServiciosApp.Facturacion, como las
+/// pantallas), comprobación de la cadena, exportación y firma No VERI*FACTU, registro de eventos y
+/// envío a la AEAT contra el sustituto local stubs/AeatVerifactu/servidor_aeat.py.
+/// </summary>
+public class VerifactuTests
+{
+    const string Nif = "B12345674";
+    const string Clave = "clave-pfx";
+    static FacturacionService Svc => ServiciosApp.Facturacion;
+
+    /// <summary>Datos del centro y ajustes VERI*FACTU guardados y aplicados, como al guardar «Opciones».</summary>
+    static void Centro(string modo, string? pfx = null)
+    {
+        var cfg = ConfigManager.Cargar();
+        cfg.datosCentro = new DatosCentro { nif = Nif, nombre_fiscal = "Academia Prueba SL" };
+        var v = VerifactuOpciones.De(cfg);
+        v.modo = modo;
+        v.entorno = ConfigVerifactu.EntornoPruebas;
+        v.certificado_ruta = pfx;
+        VerifactuOpciones.PonerPasswordCertificado(v, pfx == null ? null : Clave);
+        ConfigManager.Guardar(cfg);
+        VerifactuOpciones.Aplicar(cfg);
+    }
+
+    static int NuevoCliente(string nif = "12345678Z") => new ClientesService().Crear(new Cliente
+    {
+        Nombre = "Ana", Apellidos = "López", Nif = nif, Direccion = "C/ Mayor 1", Cp = "29001",
+        Poblacion = "Málaga", Provincia = "Málaga", Pais = "España", FechaAlta = DateTime.Today,
+    });
+
+    static Factura Emitir(int cliente, decimal precio = 100m)
+    {
+        var f = Svc.NuevoBorrador(cliente);
+        f.Lineas.Add(new FacturaLinea { Concepto = "Clase particular", Cantidad = 1, PrecioUnitario = precio, TipoIva = 21m });
+        return Svc.Emitir(f);
+    }
+
+    sealed record Fila(int Id, string Tipo, int FacturaId, string? HuellaAnterior, string Huella, string Cadena,
+        string? FirmaEstado, string Estado, string? Csv, string? Codigo, string? Error);
+
+    static List<Fila> Registros()
+    {
+        var l = new List<Fila>();
+        using var cn = Db.Abrir();
+        using var cmd = Sql.Cmd(cn, "SELECT * FROM Registros_Facturacion ORDER BY id", null);
+        using var r = cmd.ExecuteReader();
+        while (r.Read())
+            l.Add(new Fila(Sql.Int(r, "id"), Sql.Str(r, "tipo"), Sql.Int(r, "factura_id"), Sql.Str(r, "huella_anterior"),
+                Sql.Str(r, "huella"), Sql.Str(r, "cadena"), Sql.Str(r, "firma_estado"), Sql.Str(r, "estado_envio"),
+                Sql.Str(r, "csv"), Sql.Str(r, "codigo_error"), Sql.Str(r, "descripcion_error")));
+        return l;
+    }
+
+    static void Ejecutar(string sql)
+    {
+        using var cn = Db.Abrir();
+        Sql.Ejecutar(cn, null, sql);
+    }
+
+    // ------------------------------------------------------------------ trabajos
+
+    [Fact]
+    public void Emitir_y_anular_anaden_registros_encadenados_con_huella_y_qr()
+    {
+        Entorno.Nuevo();
+        Centro(ConfigVerifactu.ModoVerifactu);
+        int cli = NuevoCliente();
+
+        var a = Emitir(cli);
+        var b = Emitir(cli, 50m);
+        Svc.Anular(a.Id, "Importe equivocado");
+
+        var regs = Registros();
+        Assert.Equal(new[] { "alta", "alta", "anulacion" }, regs.Select(r => r.Tipo));
+        Assert.Equal(new[] { a.Id, b.Id, a.Id }, regs.Select(r => r.FacturaId));
+        Assert.Null(regs[0].HuellaAnterior);
+        Assert.Equal(regs[0].Huella, regs[1].HuellaAnterior);
+        Assert.Equal(regs[1].Huella, regs[2].HuellaAnterior);
+        Assert.Equal(VerifactuService.Sha256Hex(regs[1].Cadena), regs[1].Huella);
+        Assert.Contains($"&NumSerieFactura={b.NumeroCompleto}&", regs[1].Cadena);
+        Assert.Contains("&TipoFactura=F1&CuotaTotal=10.50&ImporteTotal=60.50&Huella=" + regs[0].Huella + "&", regs[1].Cadena);
+        Assert.All(regs, r => Assert.Equal("pendiente", r.Estado));
+        Assert.Equal((true, 3, (string?)null), VerifactuService.VerificarCadena());
+
+        // La factura emitida guarda la huella de su alta y lleva el QR de cotejo; la anulada, no.
+        var fb = Svc.Repositorio.Obtener(b.Id)!;
+        Assert.Equal(regs[1].Huella, fb.Huella);
+        Assert.Equal($"{VerifactuService.UrlCotejoPruebas}?nif={Nif}&numserie={Uri.EscapeDataString(b.NumeroCompleto)}" +
+                     $"&fecha={DateTime.Today:dd-MM-yyyy}&importe=60.50", ServiciosApp.UrlQrVerifactu(fb));
+        Assert.Null(ServiciosApp.UrlQrVerifactu(Svc.Repositorio.Obtener(a.Id)!));
+    }
+
+    [Fact]
+    public void VerificarCadena_detecta_un_registro_cambiado_o_borrado()
+    {
+        Entorno.Nuevo();
+        Centro(ConfigVerifactu.ModoVerifactu);
+        int cli = NuevoCliente();
+        Emitir(cli); Emitir(cli, 50m); Emitir(cli, 20m);
+
+        // Un importe cambiado en la tabla ya no corresponde a la cadena con que se calculó la huella.
+        Ejecutar("UPDATE Registros_Facturacion SET importe_total='6.05' WHERE id=2");
+        var (integra, _, error) = VerifactuService.VerificarCadena();
+        Assert.False(integra);
+        Assert.StartsWith("Registro 2:", error);
+        Assert.Contains(RegistroEventosService.ComprobarIntegridad(Nif).AnomaliasRegistros, x => x.RegistroId == 2);
+
+        Ejecutar("UPDATE Registros_Facturacion SET importe_total='60.50' WHERE id=2");
+        Assert.True(VerifactuService.VerificarCadena().integra);
+
+        // Sin el registro intermedio, el siguiente no enlaza con el anterior.
+        Ejecutar("DELETE FROM Registros_Facturacion WHERE id=2");
+        (integra, _, error) = VerifactuService.VerificarCadena();
+        Assert.False(integra);
+        Assert.Equal("Registro 3: la huella anterior no coincide (cadena rota).", error);
+    }
+
+    [Fact]
+    public void NoVerifactu_firma_los_registros_y_la_exportacion_da_xml_firmado_que_verifica()
+    {
+        string carpeta = Entorno.Nuevo();
+        var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        Centro(ConfigVerifactu.ModoNoVerifactu, cert.Pfx);
+        int cli = NuevoCliente();
+
+        var a = Emitir(cli);
+        Emitir(cli, 50m);
+        Svc.Anular(a.Id, "Duplicada");
+
+        // Cada registro se firma al generarse, con el certificado de «Opciones».
+        Assert.All(Registros(), r => Assert.Equal("firmado", r.FirmaEstado));
+        Assert.Equal(0, FirmaRegistrosService.ContarPendientes());
+
+        var cfg = ConfigManager.Cargar();
+        var filtro = new FiltroExportacionVerifactu { NifEmisor = Nif, Desde = DateTime.Today.AddDays(-1), Hasta = DateTime.Today.AddDays(1) };
+        var res = VerifactuExportacion.Exportar(filtro, Path.Combine(carpeta, "exportacion"), cfg.datosCentro.nombre_fiscal,
+            VerifactuOpciones.Sistema(cfg), unArchivoPorRegistro: true);
+
+        Assert.True(res.CadenaCorrecta, res.ErrorCadena);
+        Assert.Equal((3, 2, 1), (res.Registros, res.Altas, res.Anulaciones));
+        Assert.True(File.Exists(res.ArchivoCsv));
+        Assert.Equal(4, File.ReadAllLines(res.ArchivoCsv).Length);
+        var bloque = XDocument.Load(Path.Combine(carpeta, "exportacion", Assert.Single(res.ArchivosXml)), LoadOptions.PreserveWhitespace);
+        var enBloque = bloque.Descendants().Where(e => e.Name.LocalName is "RegistroAlta" or "RegistroAnulacion").ToList();
+        Assert.Equal(3, enBloque.Count);
+        foreach (var reg in enBloque)
+        {
+            var v = FirmaXades.Verificar(FirmaXades.ExtraerRegistro(reg));
+            Assert.True(v.Valida, v.Motivo);
+            Assert.Equal("CENTRO PRUEBAS", v.Firmante);
+        }
+        Assert.Equal(3, res.ArchivosFirmados.Count);
+        Assert.All(res.ArchivosFirmados, f => Assert.True(FirmaXades.Verificar(File.ReadAllText(f)).Valida));
+
+        // Un registro firmado que se toca después ya no verifica.
+        string alta = File.ReadAllText(res.ArchivosFirmados.First(f => Path.GetFileName(f).StartsWith("alta_")));
+        Assert.Contains(">121.00<", alta);
+        Assert.False(FirmaXades.Verificar(alta.Replace(">121.00<", ">12.10<")).Valida);
+    }
+
+    [Fact]
+    public void Eventos_de_inicio_y_cierre_se_encadenan_firmados_y_su_comprobacion_detecta_cambios()
+    {
+        string carpeta = Entorno.Nuevo();
+        var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        Centro(ConfigVerifactu.ModoNoVerifactu, cert.Pfx);
+
+        // Arranque: inicio y, en segundo plano, la comprobación de las dos cadenas (03 y 05).
+        VerifactuUiArranque.Iniciar();
+        for (int i = 0; i < 300 && !RegistroEventosService.Listar(Nif).Any(e => e.Tipo == "05" && e.FirmaEstado == "firmado"); i++)
+            Thread.Sleep(100);
+        VerifactuUiArranque.Cerrar();
+        RegistroEventosService.AlArrancar();
+        RegistroEventosService.AlArrancar();     // el cierre anterior no quedó registrado
+
+        var ev = RegistroEventosService.Listar(Nif);
+        Assert.Equal(new[] { "01", "03", "05", "02", "01", "90", "01" }, ev.Select(e => e.Tipo));
+        Assert.Null(ev[0].HuellaAnterior);
+        for (int i = 1; i < ev.Count; i++) Assert.Equal(ev[i - 1].Huella, ev[i].HuellaAnterior);
+        Assert.All(ev, e => Assert.Equal("firmado", e.FirmaEstado));
+
+        var ok = RegistroEventosService.ComprobarIntegridad(Nif);
+        Assert.True(ok.Correcta);
+        Assert.Equal((7, 7), (ok.RegistrosEvento, ok.EventosFirmados));
+
+        // Exportación: los eventos firmados del periodo, que verifican, más el resumen (10).
+        var ctx = ContextoSistema.Actual();
+        var exp = RegistroEventosService.ExportarEventos(ctx, DateTime.Today, DateTime.Today, Path.Combine(carpeta, "eventos"));
+        var exportados = XDocument.Load(exp.Archivo, LoadOptions.PreserveWhitespace).Root!.Elements().ToList();
+        Assert.Equal((8, 0, 8), (exp.Eventos, exp.SinFirmar, exportados.Count));
+        Assert.All(exportados, e => Assert.True(FirmaXades.Verificar(FirmaXades.ExtraerRegistro(e)).Valida));
+
+        // Un evento cambiado en la tabla se detecta y la comprobación lo anota como anomalía (06).
+        Ejecutar("UPDATE Eventos_Sistema SET tipo_evento='01' WHERE id=4");
+        var mal = RegistroEventosService.ComprobarYRegistrar(ctx);
+        Assert.False(mal.Correcta);
+        Assert.Equal(4, Assert.Single(mal.AnomaliasEventos).EventoId);
+        Assert.Equal("06", RegistroEventosService.Listar(Nif)[^1].Tipo);
+    }
+}
+
+/// <summary>
+/// Certificados de prueba hechos al vuelo con BouncyCastle (Mono no trae CertificateRequest): una AC,
+/// el certificado del centro en .pfx (cifrado 3DES/RC2, el que lee Mono) y el del servidor
+/// sustituto de la AEAT para los dos hosts de pruebas, en PEM.
+/// </summary>
+sealed class CertificadosPrueba
+{
+    public string Pfx { get; private set; } = "";
+    public string Ac { get; private set; } = "";
+    public string Servidor { get; private set; } = "";
+    public string ClaveServidor { get; private set; } = "";
+
+    static readonly SecureRandom Azar = new();
+
+    public static CertificadosPrueba Crear(string carpeta)
+    {
+        Directory.CreateDirectory(carpeta);
+        var c = new CertificadosPrueba
+        {
+            Pfx = Path.Combine(carpeta, "centro.pfx"), Ac = Path.Combine(carpeta, "ac.pem"),
+            Servidor = Path.Combine(carpeta, "servidor.pem"), ClaveServidor = Path.Combine(carpeta, "servidor.key"),
+        };
+        var kAc = Claves();
+        var dnAc = new X509Name("CN=AC Pruebas Zalvolin");
+        var ac = Emitir(dnAc, kAc.Public, dnAc, kAc.Private, g =>
+        {
+            g.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
+            g.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign));
+        });
+        var kCentro = Claves();
+        var centro = Emitir(new X509Name("CN=CENTRO PRUEBAS, SERIALNUMBER=B12345674"), kCentro.Public, dnAc, kAc.Private, g =>
+        {
+            g.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.KeyEncipherment));
+            g.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.id_kp_clientAuth));
+        });
+        var kServidor = Claves();
+        var servidor = Emitir(new X509Name("CN=" + VerifactuOpciones.HostPruebasPersona), kServidor.Public, dnAc, kAc.Private, g =>
+        {
+            g.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new[]
+            {
+                new GeneralName(GeneralName.DnsName, VerifactuOpciones.HostPruebasPersona),
+                new GeneralName(GeneralName.DnsName, VerifactuOpciones.HostPruebasSello),
+            }));
+            g.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.id_kp_serverAuth));
+        });
+
+        var almacen = new Pkcs12StoreBuilder().SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
+            .SetCertAlgorithm(PkcsObjectIdentifiers.PbewithShaAnd40BitRC2Cbc).SetUseDerEncoding(true).Build();
+        almacen.SetKeyEntry("centro", new AsymmetricKeyEntry(kCentro.Private),
+            new[] { new X509CertificateEntry(centro), new X509CertificateEntry(ac) });
+        using (var fs = File.Create(c.Pfx)) almacen.Save(fs, "clave-pfx".ToCharArray(), Azar);
+        Pem(c.Ac, ac);
+        Pem(c.Servidor, servidor);
+        Pem(c.ClaveServidor, kServidor.Private);
+        return c;
+    }
+
+    static AsymmetricCipherKeyPair Claves()
+    {
+        var g = new RsaKeyPairGenerator();
+        g.Init(new KeyGenerationParameters(Azar, 2048));
+        return g.GenerateKeyPair();
+    }
+
+    static Org.BouncyCastle.X509.X509Certificate Emitir(X509Name sujeto, AsymmetricKeyParameter publica, X509Name emisor,
+        AsymmetricKeyParameter firma, Action<X509V3CertificateGenerator> extensiones)
+    {
+        var g = new X509V3CertificateGenerator();
+        g.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ProbablePrime(64, Azar));
+        g.SetIssuerDN(emisor);
+        g.SetSubjectDN(sujeto);
+        g.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+        g.SetNotAfter(DateTime.UtcNow.AddYears(1));
+        g.SetPublicKey(publica);
+        extensiones(g);
+        return g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", firma, Azar));
+    }
+
+    static void Pem(string ruta, object objeto)
+    {
+        using var w = new StreamWriter(ruta);
+        new PemWriter(w).WriteObject(objeto);
+    }
+}
