@@ -152,6 +152,7 @@ public class VerifactuTests
         Emitir(cli, 50m);
         Svc.Anular(a.Id, "Duplicada");
 
+        var rf = FirmaRegistrosService.FirmarPendientesConfigurado(); Assert.True(rf.Pendientes == 0, rf.Motivo + " | " + string.Join(" | ", rf.Errores));
         // Cada registro se firma al generarse, con el certificado de «Opciones».
         Assert.All(Registros(), r => Assert.Equal("firmado", r.FirmaEstado));
         Assert.Equal(0, FirmaRegistrosService.ContarPendientes());

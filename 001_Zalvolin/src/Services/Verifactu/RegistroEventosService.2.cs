@@ -122,8 +122,8 @@ public static class RegistroEventosService
         // 120 characters and the system name to 30, the same limits ConstruirXml applies.
         Sql.Ejecutar(cn, t, @"INSERT INTO Eventos_Sistema (nif_emisor, nombre_emisor, tipo_evento, fecha_hora_huso, datos_propios, otros_datos,
                         sistema_nif, sistema_nombre_razon, sistema_nombre, sistema_id, sistema_version, numero_instalacion,
-                        huella_anterior, tipo_evento_anterior, fecha_hora_anterior, huella, cadena)
-                    VALUES (@n, @nn, @t, @fh, @dp, @o, @sn, @snr, @snom, @si, @sv, @ni, @ha, @ta, @fa, @h, @c)",
+                        huella_anterior, tipo_evento_anterior, fecha_hora_anterior, huella, cadena, firma_estado)
+                    VALUES (@n, @nn, @t, @fh, @dp, @o, @sn, @snr, @snom, @si, @sv, @ni, @ha, @ta, @fa, @h, @c, 'pendiente')",
             ("@n", ctx.NifEmisor), ("@nn", Sql.Nulo(Recortar(ctx.NombreEmisor, 120))), ("@t", tipo), ("@fh", fechaHora),
             ("@dp", datosPropios == null ? DBNull.Value : datosPropios.ToString(SaveOptions.DisableFormatting)),
             ("@o", Sql.Nulo(otrosDatos)),
