@@ -74,7 +74,7 @@ public class frmDatosCentro : Form
         btnQuitarLogo = gbLogo.Poner(new Button { Text = T("Centro_LogoQuitar", "Quitar") }, 340, 24, 90);
         lblLogoEstado = new Label { AutoSize = true, Location = new Point(440, 29), ForeColor = Color.DimGray };
         gbLogo.Controls.Add(lblLogoEstado);
-        gbLogo.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(390, 0), ForeColor = Color.DimGray,
+        gbLogo.Controls.Add(new Label { AutoSize = false, Size = new Size(390, 48), ForeColor = Color.DimGray,   // Mono no envuelve con MaximumSize
                                         Location = new Point(194, 58),
                                         Text = T("Centro_LogoInfo", "Sale en las facturas A4, los tickets y los informes. Se guarda en la base de datos, así que lo usan todos los equipos. PNG, JPG o BMP.") });
         btnCargarLogo.Click += (s, e) => CargarLogo();

@@ -72,8 +72,8 @@ public class AjustesTests
             var horas = hor.Controls.OfType<TextBox>().ToList();           // por día: apertura, cierre, tarde
             horas[0].Text = "08:00"; horas[1].Text = "14:00";              // lunes
             // Los días cerrados se ven como dd/mm/aaaa y se guardan de nuevo como fecha.
-            var festivos = (IEnumerable<FestivoCentro>)hor.Controls.OfType<DataGridView>().Single().DataSource;
-            Assert.Equal("25/12/2030", festivos.Single().Fecha);
+            var festivos = hor.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>();
+            Assert.Equal("25/12/2030", festivos.Single().Cells[0].Value);
 
             var gen = Pagina(f, Seccion.General);
             gen.Controls.OfType<TextBox>().First().Text = "USD";
@@ -175,5 +175,125 @@ public class AjustesTests
         Session.UserId = 1; Session.Username = "admin"; Session.Rol = "Admin";
         PermisosService.Restablecer("Usuario");
         Assert.True(PermisosService.Puede("Usuario", "caja.usar"));
+    }
+
+    [Fact]
+    public void Dias_cerrados_se_anaden_editan_y_quitan_con_los_controles_de_la_ventana()
+    {
+        Entorno.Nuevo();
+        using var avisos = new SinMensajes();
+        using (var f = new frmOpcionesGenerales(Seccion.Horario))
+        {
+            f.Show();
+            var hor = Pagina(f, Seccion.Horario);
+            hor.Controls.OfType<CheckBox>().First().Checked = true;
+            var fecha = hor.Controls.OfType<DateTimePicker>().Single();
+            var motivo = hor.Controls.OfType<TextBox>().Last();
+            var anadir = hor.Controls.OfType<Button>().Single(b => b.Text == "Añadir");
+            var dg = hor.Controls.OfType<DataGridView>().Single();
+            fecha.Value = new DateTime(2030, 8, 15); motivo.Text = "Asunción"; anadir.PerformClick();
+            fecha.Value = new DateTime(2030, 1, 6); motivo.Text = "Reyes"; anadir.PerformClick();
+            fecha.Value = new DateTime(2030, 3, 19); motivo.Text = "San José"; anadir.PerformClick();
+            Assert.Equal(new object[] { "06/01/2030", "Reyes" }, new[] { dg.Rows[1].Cells[0].Value, dg.Rows[1].Cells[1].Value });
+            dg.Rows[1].Cells[1].Value = "Reyes Magos";
+            dg.CurrentCell = dg.Rows[2].Cells[0];
+            hor.Controls.OfType<Button>().Single(b => b.Text == "Quitar").PerformClick();
+
+            dg.Rows[0].Cells[0].Value = "31/02/2030";                         // fecha imposible: no se guarda
+            Guardar(f);
+            Assert.Contains(avisos.Vistos, m => m.Contains("fecha no válida"));
+            Assert.Empty(HorarioCentroService.Cargar().Festivos);
+            dg.Rows[0].Cells[0].Value = "15/08/2030";
+            Guardar(f);
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+        var horario = HorarioCentroService.Cargar();
+        Assert.Equal(new[] { "2030-01-06", "2030-08-15" }, horario.Festivos.Select(x => x.Fecha));
+        Assert.Equal("Reyes Magos", horario.Festivo(new DateTime(2030, 1, 6))?.Motivo);
+        Assert.Null(horario.Festivo(new DateTime(2030, 3, 19)));
+        Assert.NotNull(horario.MotivoFueraDeHorario(new DateTime(2030, 8, 15), "10:00", "11:00"));
+    }
+
+    [Fact]
+    public void Datos_del_centro_con_su_logotipo_se_guardan_y_se_releen()
+    {
+        Entorno.Nuevo();
+        byte[] png;
+        using (var bmp = new Bitmap(1200, 300))
+        using (var ms = new System.IO.MemoryStream())
+        {
+            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.SteelBlue);
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            png = ms.ToArray();
+        }
+        LogotipoCentroService.Guardar(png);                                 // lo que guarda «Cargar logotipo…»
+        using var avisos = new SinMensajes();
+        using (var f = new frmDatosCentro())
+        {
+            f.Show();
+            var logo = f.Controls.OfType<GroupBox>().ElementAt(1);
+            Assert.Equal(new Size(600, 150), logo.Controls.OfType<PictureBox>().Single().Image.Size);   // reducido al ancho máximo
+            var fiscales = f.Controls.OfType<GroupBox>().First().Controls.OfType<TextBox>().ToList();
+            var guardar = f.Controls.OfType<Button>().Single(b => b.Text == "Guardar");
+            fiscales[0].Text = "Academia Sol S.L.";
+            guardar.PerformClick();
+            Assert.NotEqual(DialogResult.OK, f.DialogResult);                 // falta el NIF
+            Assert.Contains(avisos.Vistos, m => m.Contains("NIF"));
+            fiscales[2].Text = "b-12.345.678";
+            guardar.PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+        var centro = ConfigManager.Cargar().datosCentro;
+        Assert.Equal(("Academia Sol S.L.", "B12345678"), (centro.nombre_fiscal, centro.nif));
+        Assert.Equal(new Size(600, 150), LogotipoCentroService.Dimensiones(LogotipoCentroService.ParaTicket(new OpcionesTicket())!));
+
+        using (var f = new frmDatosCentro())
+        {
+            f.Show();
+            Assert.Equal("Academia Sol S.L.", f.Controls.OfType<GroupBox>().First().Controls.OfType<TextBox>().First().Text);
+            f.Controls.OfType<GroupBox>().ElementAt(1).Controls.OfType<Button>().Single(b => b.Text == "Quitar").PerformClick();
+            f.Controls.OfType<Button>().Single(b => b.Text == "Guardar").PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+        Assert.Null(LogotipoCentroService.ObtenerOpcional());
+    }
+
+    [Fact]
+    public void Serie_nueva_numera_las_facturas_con_el_formato_guardado_en_su_ventana()
+    {
+        Entorno.Nuevo();
+        var series = new SeriesService();
+        var ta = series.Crear("ta", "Talleres", "ordinaria", "");              // lo que hace «Nueva serie…»
+        Assert.Equal(("TA", SeriesService.FormatoPorDefecto), (ta.Codigo, ta.Formato));
+        Assert.Throws<ReglaNegocioException>(() => series.Crear("TA", "Otra", "ordinaria", ""));
+        Assert.Throws<ReglaNegocioException>(() => series.Crear("TB", "Otra", "ordinaria", "{serie}-{numero}"));
+
+        using var avisos = new SinMensajes();
+        using (var f = new frmSeries())
+        {
+            f.Show();
+            var dg = f.Controls.OfType<DataGridView>().Single();
+            dg.CurrentCell = dg.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "TA").Cells[0];
+            var formato = f.Controls.OfType<GroupBox>().Single().Controls.OfType<TextBox>().ElementAt(1);
+            var guardar = f.Controls.OfType<Button>().Single(b => b.Text == "Guardar cambios");
+            formato.Text = "{serie}-{numero:000}";
+            guardar.PerformClick();
+            Assert.Contains(avisos.Vistos, m => m.Contains("{ejercicio}"));
+            formato.Text = "{serie}-{ejercicio}/{numero:000}";
+            guardar.PerformClick();
+        }
+
+        int anio = DateTime.Today.Year;
+        var cli = new ClientesService().Crear(new Cliente { Nombre = "Ana", Apellidos = "López", Nif = "12345678Z", FechaAlta = DateTime.Today });
+        var fact = ServiciosApp.Facturacion;
+        string Emitir(string serie)
+        {
+            var b = fact.NuevoBorrador(cli, serie);
+            b.Lineas.Add(new FacturaLinea { Concepto = "Taller", Cantidad = 1, PrecioUnitario = 30m, TipoIva = 21m });
+            return fact.Emitir(b).NumeroCompleto!;
+        }
+        Assert.Equal($"TA-{anio}/001", Emitir("TA"));
+        Assert.Equal($"TA-{anio}/002", Emitir("TA"));
+        Assert.Equal($"FA{anio}-00001", Emitir("FA"));                        // las demás series siguen a su aire
     }
 }

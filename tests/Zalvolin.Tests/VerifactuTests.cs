@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
@@ -152,7 +153,6 @@ public class VerifactuTests
         Emitir(cli, 50m);
         Svc.Anular(a.Id, "Duplicada");
 
-        var rf = FirmaRegistrosService.FirmarPendientesConfigurado(); Assert.True(rf.Pendientes == 0, rf.Motivo + " | " + string.Join(" | ", rf.Errores));
         // Cada registro se firma al generarse, con el certificado de «Opciones».
         Assert.All(Registros(), r => Assert.Equal("firmado", r.FirmaEstado));
         Assert.Equal(0, FirmaRegistrosService.ContarPendientes());
@@ -223,6 +223,138 @@ public class VerifactuTests
         Assert.Equal(4, Assert.Single(mal.AnomaliasEventos).EventoId);
         Assert.Equal("06", RegistroEventosService.Listar(Nif)[^1].Tipo);
     }
+
+    [Fact]
+    public async Task Envio_a_la_AEAT_deja_aceptados_con_csv_las_altas_y_la_anulacion()
+    {
+        string carpeta = Entorno.Nuevo();
+        var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        Centro(ConfigVerifactu.ModoVerifactu, cert.Pfx);
+        using var aeat = SustitutoAeat.Arrancar(cert);
+        int cli = NuevoCliente();
+        var a = Emitir(cli);
+        var b = Emitir(cli, 50m);
+        Svc.Anular(a.Id, "Importe equivocado");
+
+        var r = await new VerifactuEnvioService().EnviarPendientesAsync();
+
+        Assert.True(r.Correctos == 3, r.Error + r.MotivoOmitido + aeat.Salida);
+        Assert.Equal((1, 0, 0), (r.Llamadas, r.Rechazados, r.Pendientes));
+        var regs = Registros();
+        Assert.All(regs, x => Assert.Equal("correcto", x.Estado));
+        Assert.StartsWith("A-", regs[0].Csv);
+        Assert.All(regs, x => Assert.Equal(regs[0].Csv, x.Csv));
+        Assert.Equal("correcto", Svc.Repositorio.Obtener(b.Id)!.EstadoAeat);
+        var envio = Assert.Single(new RegistrosVerifactuRepository().UltimosEnvios());
+        Assert.Equal(("Correcto", regs[0].Csv, 60), (envio.Resultado, envio.Csv, envio.TiempoEspera));
+
+        // La consulta del mes devuelve lo que consta en la AEAT: la anulada y la vigente.
+        var consta = await new VerifactuEnvioService().ConsultarAsync(DateTime.Today.Year, DateTime.Today.Month);
+        Assert.Equal(new[] { (a.NumeroCompleto, "Anulada"), (b.NumeroCompleto, "Correcta") },
+            consta.Select(x => (x.NumSerie, x.Estado)).OrderBy(x => x.NumSerie));
+    }
+
+    [Fact]
+    public async Task Un_registro_rechazado_muestra_su_error_y_se_subsana()
+    {
+        string carpeta = Entorno.Nuevo();
+        var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        Centro(ConfigVerifactu.ModoVerifactu, cert.Pfx);
+        using var aeat = SustitutoAeat.Arrancar(cert);
+        var reloj = DateTime.Now;
+        var servicio = new VerifactuEnvioService(ahora: () => reloj);
+        Emitir(NuevoCliente());
+        var c = Emitir(NuevoCliente("12345678A"));          // letra del NIF equivocada
+
+        var r = await servicio.EnviarPendientesAsync();
+
+        Assert.True((r.Correctos, r.Rechazados) == (1, 1), r.Error + r.MotivoOmitido + aeat.Salida);
+        Assert.Contains("[1116]", Assert.Single(r.MensajesRechazo));
+        var rechazado = new RegistrosVerifactuRepository().Listar(new[] { "rechazado" }).Single();
+        Assert.Equal((c.NumeroCompleto, "1116"), (rechazado.Factura, rechazado.Codigo));
+        Assert.Contains("12345678A", rechazado.Error);
+        Assert.Equal(1, new RegistrosVerifactuRepository().Contar(Nif).Rechazados);
+
+        // Subsanación con el NIF bien escrito: alta nueva que sustituye a la rechazada.
+        int nuevo = VerifactuSubsanacion.Subsanar(rechazado.Id, "Ana López", "12345678Z");
+        Assert.Contains("Subsanacion=S", new RegistrosVerifactuRepository().Listar().Single(x => x.Id == nuevo).Marcas);
+        // Antes de que pase la espera que pidió la AEAT no se envía; después, sí.
+        Assert.Equal(0, (await servicio.EnviarPendientesAsync()).Llamadas);
+        reloj = reloj.AddSeconds(61);
+        r = await servicio.EnviarPendientesAsync();
+
+        Assert.True(r.Correctos == 1, r.Error + r.MotivoOmitido + aeat.Salida);
+        var regs = Registros();
+        Assert.Equal(("correcto", "12345678Z"), (regs.Single(x => x.Id == nuevo).Estado, VerifactuSubsanacion.DestinatarioDe(nuevo).Nif));
+        Assert.NotNull(regs.Single(x => x.Id == nuevo).Csv);
+        Assert.Equal(nuevo, new RegistrosVerifactuRepository().Listar().Single(x => x.Id == rechazado.Id).SustituidoPor);
+        Assert.Equal(0, new RegistrosVerifactuRepository().Contar(Nif).Rechazados);
+        Assert.Equal("correcto", Svc.Repositorio.Obtener(c.Id)!.EstadoAeat);
+    }
+}
+
+/// <summary>
+/// Sustituto de la AEAT (stubs/AeatVerifactu/servidor_aeat.py) en 127.0.0.1:443 para esta prueba: el
+/// host de pruebas se apunta a 127.0.0.1 en /etc/hosts y la AC de la prueba se hace de confianza para
+/// Mono con cert-sync; al acabar se para el servidor y se quita la AC.
+/// </summary>
+sealed class SustitutoAeat : IDisposable
+{
+    readonly Process _proceso;
+    readonly CertificadosPrueba _cert;
+    readonly System.Text.StringBuilder _salida = new();
+    public string Salida { get { lock (_salida) return " | sustituto AEAT: " + _salida; } }
+
+    SustitutoAeat(Process proceso, CertificadosPrueba cert) { _proceso = proceso; _cert = cert; }
+
+    public static SustitutoAeat Arrancar(CertificadosPrueba cert)
+    {
+        const string hosts = "/etc/hosts";
+        if (!File.ReadAllText(hosts).Contains(" " + VerifactuOpciones.HostPruebasPersona))
+            File.AppendAllText(hosts, $"127.0.0.1 {VerifactuOpciones.HostPruebasPersona} {VerifactuOpciones.HostPruebasSello}\n");
+        Ejecutar("cert-sync", $"--quiet --user \"{cert.Ac}\"");
+
+        string guion = AppDomain.CurrentDomain.BaseDirectory;
+        while (guion != null && !File.Exists(Path.Combine(guion, "stubs", "AeatVerifactu", "servidor_aeat.py")))
+            guion = Path.GetDirectoryName(guion.TrimEnd('/'));
+        Assert.NotNull(guion);
+        var p = Process.Start(new ProcessStartInfo("python3",
+            $"\"{Path.Combine(guion, "stubs", "AeatVerifactu", "servidor_aeat.py")}\" --cert \"{cert.Servidor}\" --key \"{cert.ClaveServidor}\" --ca \"{cert.Ac}\"")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var s = new SustitutoAeat(p, cert);
+        p.ErrorDataReceived += (_, e) => { lock (s._salida) s._salida.AppendLine(e.Data); };
+        p.BeginErrorReadLine();
+        var listo = p.StandardOutput.ReadLineAsync();
+        if (!listo.Wait(TimeSpan.FromSeconds(20)) || listo.Result?.StartsWith("LISTO") != true)
+        {
+            s.Dispose();
+            Assert.Fail("El sustituto de la AEAT no arranca" + s.Salida);
+        }
+        return s;
+    }
+
+    static void Ejecutar(string programa, string argumentos)
+    {
+        using var p = Process.Start(new ProcessStartInfo(programa, argumentos) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, programa + " " + argumentos + " ha fallado");
+    }
+
+    public void Dispose()
+    {
+        if (!_proceso.HasExited) _proceso.Kill();
+        _proceso.WaitForExit();
+        _proceso.Dispose();
+        // La AC de la prueba sale de los dos almacenes de confianza del usuario de Mono.
+        string pem = File.ReadAllLines(_cert.Ac)[1];
+        string btls = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+        if (Directory.Exists(btls))
+            foreach (var f in Directory.GetFiles(btls).Where(f => File.ReadAllText(f).Contains(pem))) File.Delete(f);
+        using var almacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        almacen.Open(OpenFlags.ReadWrite);
+        foreach (var c in almacen.Certificates.Find(X509FindType.FindBySubjectName, "AC Pruebas Zalvolin", false)) almacen.Remove(c);
+    }
 }
 
 /// <summary>
@@ -248,7 +380,8 @@ sealed class CertificadosPrueba
             Servidor = Path.Combine(carpeta, "servidor.pem"), ClaveServidor = Path.Combine(carpeta, "servidor.key"),
         };
         var kAc = Claves();
-        var dnAc = new X509Name("CN=AC Pruebas Zalvolin");
+        // Un nombre distinto en cada prueba: Mono guarda en memoria las AC de confianza por nombre.
+        var dnAc = new X509Name("CN=AC Pruebas Zalvolin " + Guid.NewGuid().ToString("N"));
         var ac = Emitir(dnAc, kAc.Public, dnAc, kAc.Private, g =>
         {
             g.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));

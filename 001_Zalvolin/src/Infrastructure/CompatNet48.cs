@@ -145,6 +145,73 @@ namespace System.Security.Cryptography
     {
         public AuthenticationTagMismatchException(string message) : base(message) { }
     }
+
+    /// <summary>
+    /// ECDSA sobre BouncyCastle (curvas con nombre: P-256, P-384, P-521), para donde ECDsa.Create()
+    /// no está implementado (Mono). Firmas en formato IEEE P1363 (r‖s de tamaño fijo), como .NET.
+    /// </summary>
+    public sealed class EcdsaBouncyCastle : ECDsa
+    {
+        private ECPublicKeyParameters? _publica;
+        private ECPrivateKeyParameters? _privada;
+        private string? _oid;
+
+        public EcdsaBouncyCastle() => LegalKeySizesValue = new[] { new KeySizes(256, 384, 128), new KeySizes(521, 521, 0) };
+
+        private int Bytes => (KeySizeValue + 7) / 8;
+
+        public override void ImportParameters(ECParameters parameters)
+        {
+            parameters.Validate();
+            string oid = parameters.Curve.Oid?.Value ?? throw new CryptographicException("Solo se admiten curvas con nombre (OID).");
+            var x9 = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(oid))
+                     ?? throw new CryptographicException("Curva no admitida: " + oid);
+            var dominio = new ECDomainParameters(x9);
+            var q = x9.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, parameters.Q.X), new Org.BouncyCastle.Math.BigInteger(1, parameters.Q.Y));
+            _publica = new ECPublicKeyParameters(q, dominio);
+            _privada = parameters.D == null ? null : new ECPrivateKeyParameters(new Org.BouncyCastle.Math.BigInteger(1, parameters.D), dominio);
+            _oid = oid;
+            KeySizeValue = x9.Curve.FieldSize;
+        }
+
+        public override ECParameters ExportParameters(bool includePrivateParameters)
+        {
+            var publica = _publica ?? throw new CryptographicException("No hay ninguna clave cargada.");
+            if (includePrivateParameters && _privada == null) throw new CryptographicException("La clave no tiene parte privada.");
+            var q = publica.Q.Normalize();
+            return new ECParameters
+            {
+                Curve = ECCurve.CreateFromValue(_oid),
+                Q = new ECPoint { X = q.AffineXCoord.GetEncoded(), Y = q.AffineYCoord.GetEncoded() },
+                D = includePrivateParameters ? Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(Bytes, _privada!.D) : null
+            };
+        }
+
+        public override byte[] SignHash(byte[] hash)
+        {
+            var firmante = new Org.BouncyCastle.Crypto.Signers.ECDsaSigner();
+            firmante.Init(true, _privada ?? throw new CryptographicException("La clave no tiene parte privada."));
+            var rs = firmante.GenerateSignature(hash);
+            return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(Bytes, rs[0])
+                .Concat(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(Bytes, rs[1])).ToArray();
+        }
+
+        public override bool VerifyHash(byte[] hash, byte[] signature)
+        {
+            var publica = _publica ?? throw new CryptographicException("No hay ninguna clave cargada.");
+            if (signature == null || signature.Length != 2 * Bytes) return false;
+            var verificador = new Org.BouncyCastle.Crypto.Signers.ECDsaSigner();
+            verificador.Init(false, publica);
+            return verificador.VerifySignature(hash, new Org.BouncyCastle.Math.BigInteger(1, signature, 0, Bytes),
+                new Org.BouncyCastle.Math.BigInteger(1, signature, Bytes, Bytes));
+        }
+
+        protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
+        {
+            using var h = HashAlgorithm.Create(hashAlgorithm.Name) ?? throw new CryptographicException("Resumen no admitido: " + hashAlgorithm.Name);
+            return h.ComputeHash(data, offset, count);
+        }
+    }
 }
 
 // Sin espacio de nombres: las extensiones se ven desde todos los archivos.
@@ -152,6 +219,13 @@ public static class CompatNet48
 {
     private static readonly ConditionalWeakTable<TextBox, Label> Marcadores = new();
     private static readonly ConditionalWeakTable<FolderBrowserDialog, object> TituloDescripcion = new();
+
+    /// <summary>ECDsa.Create() de la plataforma o, donde no está implementado (Mono), el de BouncyCastle.</summary>
+    public static ECDsa NuevoEcdsa()
+    {
+        try { return ECDsa.Create() ?? new EcdsaBouncyCastle(); }
+        catch (NotImplementedException) { return new EcdsaBouncyCastle(); }
+    }
 
     extension(IntPtr)
     {

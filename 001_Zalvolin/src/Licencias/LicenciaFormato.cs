@@ -165,7 +165,7 @@ namespace Zalvolin.Licencias
         /// <summary>Clave pública lista para verificar la firma de una licencia.</summary>
         public static ECDsa CargarClavePublica(string pem)
         {
-            ECDsa clave = ECDsa.Create();
+            ECDsa clave = CompatNet48.NuevoEcdsa();
             // ImportFromPem throws if the text holds no usable PEM key. The caller owns the
             // returned key and must dispose it, as Leer does with its using block.
             clave.ImportFromPem(pem);

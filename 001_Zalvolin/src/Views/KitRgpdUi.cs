@@ -58,6 +58,9 @@ public static class KitRgpdUi
             // Each control is placed from the one above it, so these lines must keep this order; a
             // longer text or a bigger font pushes the button and the notice further down.
             titulo.Location = new Point(icono.Right + 16, icono.Top + 4);
+            // Mono no hace crecer en alto una etiqueta con MaximumSize: alto del texto envuelto al ancho del panel.
+            int ancho = Math.Max(200, Math.Min(720, p.ClientSize.Width - titulo.Left - 24));
+            foreach (var l in new[] { texto, aviso }) { l.AutoSize = false; l.Size = new Size(ancho, l.GetPreferredSize(new Size(ancho, 0)).Height); }
             texto.Location = new Point(titulo.Left, titulo.Bottom + 14);
             contratar.Location = new Point(titulo.Left, texto.Bottom + 18);
             aviso.Location = new Point(titulo.Left, contratar.Bottom + 18);

@@ -420,20 +420,30 @@ namespace Zalvolin.Views
             }
 
             h.Apartado(T("Horario_Festivos", "Días cerrados (festivos, vacaciones)"));
+            // Rejilla sin enlazar y con botones: la de Mono falla al añadir filas a una lista enlazada.
             // Las fechas se ven como se escriben (dd/mm/aaaa); al guardar quedan en aaaa-mm-dd.
-            var festivos = new BindingList<FestivoCentro>(horario.Festivos.Select(f => new FestivoCentro
-            {
-                Fecha = f.Dia?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) ?? f.Fecha, Motivo = f.Motivo
-            }).ToList());
+            var dtpFestivo = h.Panel.Poner(new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "dd/MM/yyyy" }, Hoja.X, h.Y, 110);
+            var txtMotivo = h.Panel.Poner(new TextBox(), Hoja.X + 116, h.Y, 230);
+            var btnAnadir = h.Panel.Poner(new Button { Text = T("Horario_Anadir", "Añadir") }, Hoja.X + 352, h.Y - 1, 80);
+            var btnQuitar = h.Panel.Poner(new Button { Text = T("Horario_Quitar", "Quitar") }, Hoja.X + 438, h.Y - 1, 80);
+            h.Y += 32;
             var dg = UiKit.Rejilla(soloLectura: false);
             dg.Dock = DockStyle.None;
-            dg.AllowUserToAddRows = dg.AllowUserToDeleteRows = true;
             dg.Columns.Add(UiKit.Col(nameof(FestivoCentro.Fecha), T("Horario_Fecha", "Fecha (dd/mm/aaaa)"), 140));
             dg.Columns.Add(UiKit.Col(nameof(FestivoCentro.Motivo), T("Horario_Motivo", "Motivo"), 300, rellenar: true));
-            dg.DataSource = festivos;
-            h.Panel.Poner(dg, Hoja.X, h.Y, 520).Height = 170;
-            h.Y += 178;
-            h.Nota(T("Horario_FestivosInfo", "Para quitar un día, selecciónelo y pulse Supr."));
+            foreach (var f in horario.Festivos)
+                dg.Rows.Add(f.Dia?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) ?? f.Fecha, f.Motivo);
+            h.Panel.Poner(dg, Hoja.X, h.Y, 520).Height = 150;
+            h.Y += 158;
+            btnAnadir.Click += (s, e) =>
+            {
+                dg.Rows.Add(dtpFestivo.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), txtMotivo.Text.Trim());
+                txtMotivo.Clear();
+            };
+            btnQuitar.Click += (s, e) =>
+            {
+                foreach (var r in dg.SelectedRows.Cast<DataGridViewRow>().ToList()) dg.Rows.Remove(r);
+            };
 
             _actual.Volcar = cfg =>
             {
@@ -445,8 +455,9 @@ namespace Zalvolin.Views
                         Abierto = f.Abre.Checked, Apertura = f.Ap.Text.Trim(), Cierre = f.Ci.Text.Trim(),
                         Partido = f.Partido.Checked, AperturaTarde = f.ApT.Text.Trim(), CierreTarde = f.CiT.Text.Trim(),
                     });
-                nuevo.Festivos = festivos.Where(f => !string.IsNullOrWhiteSpace(f.Fecha) || !string.IsNullOrWhiteSpace(f.Motivo))
-                                         .Select(f => new FestivoCentro { Fecha = f.Fecha?.Trim(), Motivo = f.Motivo?.Trim() }).ToList();
+                nuevo.Festivos = dg.Rows.Cast<DataGridViewRow>()
+                                   .Select(r => new FestivoCentro { Fecha = (r.Cells[0].Value as string)?.Trim(), Motivo = (r.Cells[1].Value as string)?.Trim() })
+                                   .Where(f => !string.IsNullOrWhiteSpace(f.Fecha) || !string.IsNullOrWhiteSpace(f.Motivo)).ToList();
                 HorarioCentroService.Aplicar(cfg, nuevo);
             };
         }
@@ -871,7 +882,7 @@ namespace Zalvolin.Views
             }
             var chkDiaria = h.Casilla(T("Copias_Diaria", "Copia automática una vez al día"), o.automatica_diaria);
             var chkCierre = h.Casilla(T("Copias_AlCerrar", "Copia al cerrar el programa"), o.al_cerrar);
-            var numAviso = h.Campo(T("Copias_Aviso", "Avisar si la última copia tiene más de (días, 0 = nunca)"), Num(0, 365, o.aviso_dias), 70);
+            var numAviso = h.Campo(T("Copias_Aviso", "Avisar tras días sin copia (0 = nunca)"), Num(0, 365, o.aviso_dias), 70);
             h.Apartado(T("Copias_Conservar", "Copias que se conservan"));
             var numDiarias = h.Campo(T("Copias_Diarias", "Diarias"), Num(0, 365, o.conservar_diarias), 70);
             var numSemanales = h.Campo(T("Copias_Semanales", "Semanales"), Num(0, 104, o.conservar_semanales), 70);

@@ -135,7 +135,7 @@ public static class MarcaLlavero
     public static ECDsa? ClavePublica()
     {
         if (string.IsNullOrWhiteSpace(ClavePublicaBase64)) return null;
-        var ecdsa = ECDsa.Create();
+        var ecdsa = CompatNet48.NuevoEcdsa();
         ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(ClavePublicaBase64), out _);
         return ecdsa;
     }

@@ -44,16 +44,9 @@ namespace Zalvolin.Services.Verifactu
             _pruebas = pruebas;
             _certificado = CargarCertificado(rutaPfx, password);
 
-            // Manual makes the handler offer only the certificates in ClientCertificates, here the
-            // one loaded above.
-            var handler = new HttpClientHandler
-            {
-                ClientCertificateOptions = ClientCertificateOption.Manual,
-                SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
-            };
-            handler.ClientCertificates.Add(_certificado);
-
-            _http = new HttpClient(handler, disposeHandler: true) { Timeout = TiempoEspera };
+            // El transporte ofrece solo el certificado cargado arriba; el protocolo (TLS 1.2 o 1.3)
+            // lo elige el sistema.
+            _http = new HttpClient(new TransporteConCertificado(_certificado), disposeHandler: true) { Timeout = TiempoEspera };
         }
 
         /// <summary>
@@ -172,6 +165,52 @@ namespace Zalvolin.Services.Verifactu
             // instance.
             _http.Dispose();
             _certificado.Dispose();
+        }
+
+        /// <summary>
+        /// Lleva la petición por HttpWebRequest con el certificado cliente, como HttpClientHandler en
+        /// .NET Framework. En Mono, HttpClientHandler no presenta el certificado cliente en el TLS
+        /// y HttpWebRequest sí.
+        /// </summary>
+        private sealed class TransporteConCertificado(X509Certificate2 certificado) : HttpMessageHandler
+        {
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage peticion, CancellationToken ct)
+            {
+                var wr = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(peticion.RequestUri);
+                wr.Method = peticion.Method.Method;
+                wr.ClientCertificates.Add(certificado);
+                foreach (var h in peticion.Headers) wr.Headers.Add(h.Key, string.Join(",", h.Value));
+                using var cancelar = ct.Register(wr.Abort);
+                try
+                {
+                    if (peticion.Content != null)
+                    {
+                        byte[] cuerpo = await peticion.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                        wr.ContentType = peticion.Content.Headers.ContentType?.ToString();
+                        wr.ContentLength = cuerpo.Length;
+                        using var salida = await wr.GetRequestStreamAsync().ConfigureAwait(false);
+                        await salida.WriteAsync(cuerpo, 0, cuerpo.Length, ct).ConfigureAwait(false);
+                    }
+                    System.Net.HttpWebResponse resp;
+                    // Un 4xx o 5xx llega como WebException con la respuesta: se devuelve con su cuerpo.
+                    try { resp = (System.Net.HttpWebResponse)await wr.GetResponseAsync().ConfigureAwait(false); }
+                    catch (System.Net.WebException ex) when (ex.Response is System.Net.HttpWebResponse r) { resp = r; }
+                    using (resp)
+                    using (var datos = new System.IO.MemoryStream())
+                    {
+                        using (var entrada = resp.GetResponseStream()) await entrada.CopyToAsync(datos).ConfigureAwait(false);
+                        var respuesta = new HttpResponseMessage(resp.StatusCode) { RequestMessage = peticion, Content = new ByteArrayContent(datos.ToArray()) };
+                        if (!string.IsNullOrEmpty(resp.ContentType)) respuesta.Content.Headers.TryAddWithoutValidation("Content-Type", resp.ContentType);
+                        return respuesta;
+                    }
+                }
+                catch (System.Net.WebException ex)
+                {
+                    // Abortada por cancelación o por el tiempo de espera del HttpClient.
+                    if (ct.IsCancellationRequested) throw new TaskCanceledException(ex.Message, ex);
+                    throw new HttpRequestException(ex.Message, ex);
+                }
+            }
         }
     }
 }

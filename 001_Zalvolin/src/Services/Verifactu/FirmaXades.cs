@@ -89,7 +89,7 @@ public static class FirmaXades
     /// <summary>Identificación del certificado para guardar junto a la firma (sin la clave privada).</summary>
     public static string DescribirCertificado(X509Certificate2 cert) =>
         $"{cert.GetNameInfo(X509NameType.SimpleName, false)} · serie {cert.SerialNumber} " +
-        $"· SHA-256 {Convert.ToHexString(cert.GetCertHash(HashAlgorithmName.SHA256))}";
+        $"· SHA-256 {Convert.ToHexString(SHA256.HashData(cert.RawData))}";
 
     /// <summary>
     /// Firma el XML de un registro y devuelve el documento con la firma incorporada.
@@ -128,7 +128,7 @@ public static class FirmaXades
         string nsDef = string.IsNullOrEmpty(raiz.Prefix) ? ""
             : $" xmlns:{raiz.Prefix}=\"{System.Security.SecurityElement.Escape(raiz.NamespaceURI)}\"";
 
-        var hashCert = cert.GetCertHash(HashAlgorithmName.SHA256);
+        var hashCert = SHA256.HashData(cert.RawData);
         // The serial bytes are read as an unsigned big-endian integer and written in decimal, e.g.
         // bytes 01 00 give "256".
         string serie = new BigInteger(cert.GetSerialNumber().Concat(new byte[] { 0 }).ToArray())
