@@ -48,6 +48,9 @@ LETRAS_DNI = "TRWAGMYFPDXBNJZSQVHLCKE"
 TIPOS_FACTURA = {"F1", "F2", "F3", "R1", "R2", "R3", "R4", "R5"}
 SIN_DESTINATARIO = {"F2", "R5"}
 
+for _prefijo, _ns in (("env", NS_SOAP), ("sf", NS_SF), ("tikR", NS_R), ("tikLRRC", NS_RC)):
+    ET.register_namespace(_prefijo, _ns)
+
 # Estado guardado: registros por (nif, numserie, fecha) y la última huella recibida de cada emisor.
 registros = {}
 ultima_huella = {}

@@ -242,7 +242,7 @@ public class AccesosTests
             GestorAcceso.Iniciar();
             Simuladores.Acercar("04A1B2C3");
             Assert.True(resultados.TryTake(out var r, 10000), "No llegó el resultado de la tarjeta.");
-            Assert.True(r.Permitido);
+            Assert.True(r.Permitido, r.Mensaje);
             Assert.Equal(("entrada", "Torno", (int?)ana), (r.Tipo, r.Dispositivo, r.ClienteId));
             var pulso = Simuladores.Lineas(rele, 1).Single().Split(' ');
             Assert.Equal(("ZLV01", "1"), (pulso[0], pulso[1]));

@@ -42,16 +42,17 @@ namespace Zalvolin.Infrastructure
 
         private static TemaVisual TemaDe(PerfilNegocio perfil) => perfil switch
         {
-            PerfilNegocio.Academia => Colores(Color.FromArgb(222, 235, 247), Color.FromArgb(41, 98, 160), Color.FromArgb(25, 64, 110),
+            PerfilNegocio.Academia => Colores(Color.FromArgb(25, 64, 110), Color.FromArgb(41, 98, 160), Color.FromArgb(25, 64, 110),
                                           Color.FromArgb(236, 243, 250), Color.FromArgb(176, 196, 222)),
-            PerfilNegocio.Gimnasio => Colores(Color.FromArgb(253, 229, 214), Color.FromArgb(217, 95, 14), Color.FromArgb(150, 60, 5),
+            PerfilNegocio.Gimnasio => Colores(Color.FromArgb(150, 60, 5), Color.FromArgb(217, 95, 14), Color.FromArgb(150, 60, 5),
                                           Color.FromArgb(254, 242, 234), Color.FromArgb(96, 96, 104)),
-            PerfilNegocio.Peluqueria => Colores(Color.FromArgb(244, 224, 236), Color.FromArgb(173, 56, 125), Color.FromArgb(120, 34, 85),
+            PerfilNegocio.Peluqueria => Colores(Color.FromArgb(120, 34, 85), Color.FromArgb(173, 56, 125), Color.FromArgb(120, 34, 85),
                                             Color.FromArgb(250, 239, 246), Color.FromArgb(205, 180, 196)),
-            PerfilNegocio.Escuela => Colores(Color.FromArgb(222, 242, 226), Color.FromArgb(46, 139, 87), Color.FromArgb(28, 94, 57),
+            PerfilNegocio.Escuela => Colores(Color.FromArgb(28, 94, 57), Color.FromArgb(46, 139, 87), Color.FromArgb(28, 94, 57),
                                          Color.FromArgb(237, 248, 240), Color.FromArgb(170, 204, 180)),
             // Genérico: los colores del ZalvoLin original (controles del sistema y escritorio gris).
-            _ => Colores(SystemColors.Control, Color.FromArgb(0, 120, 215), Color.FromArgb(0, 84, 153),
+            // La barra de herramientas lleva texto blanco (UiKit.BotonBarra): siempre el tono oscuro.
+            _ => Colores(Color.FromArgb(0, 84, 153), Color.FromArgb(0, 120, 215), Color.FromArgb(0, 84, 153),
                       SystemColors.Control, SystemColors.ControlDark),
         };
 
