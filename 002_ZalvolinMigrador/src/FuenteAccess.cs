@@ -5,7 +5,8 @@
  * parsed for passwordBD constants. Each read returns every row as a case-insensitive name-to-value
  * dictionary, with database nulls turned into null. When a query fails, the error names the
  * missing table or columns by comparing the bracketed names in the SQL with the catalogue. The
- * instance owns its single open connection until Dispose.
+ * instance owns its single open connection until Dispose. Outside Windows there is no Jet provider:
+ * the file is read through mdbtools (LectorMdb), which opens it whatever its password.
  */
 using System.Collections;
 using System.Data;
@@ -20,7 +21,8 @@ namespace Zalvolin.Migrador;
 /// </summary>
 public sealed class FuenteAccess : IDisposable
 {
-    private readonly OleDbConnection _conn;
+    private readonly OleDbConnection? _conn;
+    private readonly LectorMdb? _mdb;
     public string Ruta { get; }
 
     /// <summary>Columnas y tablas existentes en la BD de origen (cada versión del VB6 trae las suyas).</summary>
@@ -35,10 +37,23 @@ public sealed class FuenteAccess : IDisposable
         Esquema = LeerEsquema(conn);
     }
 
+    private FuenteAccess(string ruta, LectorMdb mdb)
+    {
+        Ruta = ruta;
+        _mdb = mdb;
+        Esquema = mdb.Esquema;
+    }
+
     public static FuenteAccess Abrir(string ruta, IEnumerable<string> contrasenas)
     {
         if (!File.Exists(ruta))
             throw new FileNotFoundException("No existe la base de datos de origen.", ruta);
+        // Jet/OleDb solo existe en Windows; en otro sistema se lee con mdbtools.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        {
+            try { return new FuenteAccess(ruta, LectorMdb.Abrir(ruta)); }
+            catch (DataException e) { throw new InvalidOperationException("No se pudo abrir la base de datos de origen: " + e.Message, e); }
+        }
 
         // Null entries are dropped and the empty string is appended, so at least one attempt is
         // always made. Distinct keeps the first occurrence, so an empty string the caller supplied
@@ -168,6 +183,7 @@ public sealed class FuenteAccess : IDisposable
         var filas = new List<Dictionary<string, object?>>();
         try
         {
+            if (_mdb != null) return _mdb.Leer(sql);
             using var cmd = new OleDbCommand(sql, _conn);
             using var r = cmd.ExecuteReader();
             while (r.Read())
@@ -180,7 +196,7 @@ public sealed class FuenteAccess : IDisposable
                 filas.Add(fila);
             }
         }
-        catch (OleDbException e)
+        catch (Exception e) when (e is OleDbException or DataException)
         {
             // Consulted only after a provider error. If it finds no missing names, the message
             // shows the SQL instead.
@@ -221,5 +237,5 @@ public sealed class FuenteAccess : IDisposable
     public List<Dictionary<string, object?>> LeerTabla(string tabla)
         => ExisteTabla(tabla) ? Leer($"SELECT * FROM [{tabla}]") : new List<Dictionary<string, object?>>();
 
-    public void Dispose() => _conn.Dispose();
+    public void Dispose() => _conn?.Dispose();
 }

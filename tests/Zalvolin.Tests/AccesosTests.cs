@@ -404,6 +404,9 @@ public class AccesosTests
                 // El lector simulado toma como ya leído lo que hay en el archivo en su primera llamada.
                 Assert.Equal(new[] { Lector }, Infrastructure.Pcsc.PcscLector.ListarLectores());
             }
+            // La tarjeta de la prueba anterior se queda un segundo en el lector: se espera a que se retire.
+            var reloj = Stopwatch.StartNew();
+            while (Infrastructure.Pcsc.PcscLector.LeerUid(Lector) != null && reloj.ElapsedMilliseconds < 5000) Thread.Sleep(50);
             string id = Guid.NewGuid().ToString("N");
             string rele = Path.Combine(Path.GetDirectoryName(_toques)!, "rele-" + id), senales = Path.Combine(Path.GetDirectoryName(_toques)!, "senales-" + id);
             Environment.SetEnvironmentVariable("ZALVOLIN_RELE_REGISTRO", rele);

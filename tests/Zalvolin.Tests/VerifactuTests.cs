@@ -28,11 +28,14 @@ namespace Zalvolin.Tests;
 /// pantallas), comprobación de la cadena, exportación y firma No VERI*FACTU, registro de eventos y
 /// envío a la AEAT contra el sustituto local stubs/AeatVerifactu/servidor_aeat.py.
 /// </summary>
-public class VerifactuTests
+public class VerifactuTests : IDisposable
 {
     const string Nif = "B12345674";
     const string Clave = "clave-pfx";
     static FacturacionService Svc => ServiciosApp.Facturacion;
+
+    /// <summary>El modo y el entorno son estáticos: se dejan como en una instalación nueva.</summary>
+    public void Dispose() => VerifactuOpciones.Aplicar(new ConfiguracionApp());
 
     /// <summary>Datos del centro y ajustes VERI*FACTU guardados y aplicados, como al guardar «Opciones».</summary>
     static void Centro(string modo, string? pfx = null)

@@ -1,0 +1,54 @@
+using System.Linq;
+using Zalvolin.Infrastructure;
+using Zalvolin.Licencias;
+using Zalvolin.Repositories;
+using Zalvolin.Views;
+
+namespace Zalvolin.Tests;
+
+/// <summary>Arranque: entrar con el usuario inicial y ver la licencia de demostración.</summary>
+public class ArranqueTests
+{
+    [Fact]
+    public void Login_del_admin_inicial_deja_la_sesion_abierta_y_recuerda_el_usuario()
+    {
+        Entorno.Nuevo();
+        Session.UserId = 0; Session.Username = null; Session.Rol = null;
+        UsuariosRepository.HashearPasswordsEnClaro();              // lo hace Program al arrancar
+        var admin = UsuariosRepository.Autenticar("admin", "admin");
+        Assert.True(admin.DebeCambiarPassword);
+        UsuariosRepository.CambiarPassword(admin.Id, "Gimnasio-2026");   // lo que guarda frmCambiarPassword
+
+        using var login = new frmLogin();
+        Assert.True(login.IniciarSesion("admin", "Gimnasio-2026"));
+
+        Assert.Equal(admin.Id, Session.UserId);
+        Assert.Equal("admin", Session.Username);
+        Assert.True(Session.EsAdmin);
+        Assert.Equal("admin", ConfigManager.Cargar().config.ultimo_usuario);
+        Assert.False(UsuariosRepository.EsPrimerAcceso());
+
+        // La ventana principal abre con todo lo que su Load engancha.
+        using var principal = new frmPrincipal();
+        principal.Show();
+        Application.DoEvents();
+        Assert.True(principal.Visible);
+        principal.Close();
+    }
+
+    [Fact]
+    public void Ventana_de_licencia_muestra_la_demostracion_y_no_acepta_un_texto_cualquiera()
+    {
+        Entorno.Nuevo();
+        using var f = new frmLicencia();
+        var textos = Todos(f).OfType<Label>().Select(l => l.Text).ToList();
+        Assert.Contains(textos, t => t.Contains("demostración"));
+        Assert.Contains("0 de 10 permitidos", textos);
+
+        Assert.Equal(EstadoLicencia.Invalida, LicenciaService.Instalar("esto no es una licencia"));
+        Assert.Equal(EstadoLicencia.Demo, LicenciaService.Refrescar());
+        Assert.True(string.IsNullOrEmpty(ConfigManager.Cargar().config?.licencia));
+    }
+
+    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
+}
