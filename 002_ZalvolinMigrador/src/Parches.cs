@@ -308,6 +308,7 @@ public static class Programa
 
     static Analisis Analizar(FuenteAccess fuente, Opciones o)
     {
+        if (fuente.Esquema.ProblemaGestion() is { } problema) throw new InvalidOperationException(problema);
         var bloques = Bloques.ConDependencias(o.Bloques); // p. ej. facturación necesita clientes
         var datos = MigradorVb6.LeerDatos(fuente, bloques);
         // Today's date is the reference for date rules, so the same source can produce different
