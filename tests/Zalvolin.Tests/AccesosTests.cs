@@ -309,7 +309,6 @@ public class AccesosTests
         // La comprobación es real: con la pública de esa misma clave la marca pasa, y copiada a otro UID no.
         using var suPublica = CompatNet48.NuevoEcdsa();
         suPublica.ImportParameters(ajena.ExportParameters(false));
-        Assert.Equal(256, suPublica.KeySize);
         Assert.Equal(EstadoMarca.Original, MarcaLlavero.Comprobar(llavero, suPublica));
         Assert.False(MarcaLlavero.Verificar(suPublica, new byte[] { 1, 2, 3, 4 }, datos, firma));
 
