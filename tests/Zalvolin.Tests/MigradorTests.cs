@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Zalvolin.Infrastructure;
 using Zalvolin.Migrador;
+using Zalvolin.Services;
 
 namespace Zalvolin.Tests;
 
@@ -51,6 +52,30 @@ public class MigradorTests
     {
         using var c = Db.Abrir();
         return Convert.ToInt64(Sql.Escalar(c, null, sql));
+    }
+
+    [Fact]
+    public void El_programa_pasa_a_usar_la_bd_que_dejo_el_asistente_y_sin_instalar_no_busca_actualizaciones()
+    {
+        var carpeta = Entorno.Nuevo();
+        var destino = Path.Combine(carpeta, "migrada.db");
+        Assert.Equal(0, Migrador("--origen", BdVb6(carpeta, Linea(1, 1, new DateTime(2024, 1, 5), 30m, 0)), "--destino", destino, "--bloques", "todo").Codigo);
+
+        // Lo que hace frmImportarVb6 con el archivo de resultado que deja el asistente.
+        var archivo = ImportacionVb6Service.NuevoArchivoResultado();
+        ImportacionVb6Service.Escribir(archivo, new ResultadoMigracionVb6 { Destino = destino, TotalesCuadran = true });
+        var r = ImportacionVb6Service.LeerResultado(archivo);
+        Assert.True(r.TotalesCuadran);
+        ImportacionVb6Service.UsarBaseDatos(r.Destino);
+        Assert.Equal(Path.GetFullPath(destino), Db.ResolverRuta(ConfigManager.Cargar().config.rutaBD));
+        Assert.False(File.Exists(archivo));
+        Assert.Throws<ReglaNegocioException>(() => ImportacionVb6Service.UsarBaseDatos(Path.Combine(carpeta, "no-existe.db")));
+        Assert.Contains("--asistente --resultado", ImportacionVb6Service.Arranque("ZalvolinMigrador.exe", archivo).Arguments);
+
+        // Una copia sin instalar (como esta) dice que no lo está en lugar de fallar.
+        Assert.False(ActualizacionesService.EstaInstalada);
+        Assert.Null(ActualizacionesService.Pendiente());
+        Assert.Throws<ReglaNegocioException>(() => ActualizacionesService.ComprobarAsync().GetAwaiter().GetResult());
     }
 
     [Fact]
