@@ -175,6 +175,52 @@ public class CopiasRgpdTests
     }
 
     [Fact]
+    public async Task Copia_en_Zalvolin_Cloud_sube_por_trozos_al_sustituto_y_se_restaura_con_su_frase()
+    {
+        var dir = Entorno.Nuevo();
+        NuevoCliente("Ana");
+        var o = new OpcionesCopias { nube_activa = true };
+        CopiaNubeService.EstablecerFrase(o, Frase, 1000);
+        CopiaNubeService.EstablecerToken(o, "token-de-prueba");
+        // Sustituto de la nube (stubs/CopiaNube/servidor_nube.py) en el host de la dirección de
+        // ZalvolinCloudDestino. La demo no tiene el servicio (CrearDestino lo niega): el destino se
+        // da a mano, con un identificador de licencia de prueba y el token de las opciones.
+        var cert = CertificadosPrueba.Crear(Path.Combine(dir, "certs"), "zalvolin.example");
+        using var servidor = SustitutoTls.Arrancar(cert, "CopiaNube/servidor_nube.py",
+            $"--carpeta \"{Path.Combine(dir, "nube")}\" --token token-de-prueba --licencia lic-pruebas");
+        using var destino = new ZalvolinCloudDestino("lic-pruebas", SecretoProtegido.Desproteger(o.nube_token)!, tamanoTrozo: 8192);
+        var nube = new CopiaNubeService(destino);
+
+        var local = BackupService.Crear(TipoCopia.Manual).Ruta;
+        var nombre = await nube.SubirAsync(local, o);
+        var copia = Assert.Single(await nube.ListarAsync());
+        Assert.Equal(nombre, copia.Nombre);
+        Assert.True(copia.Tamano > 8192, "una copia de un solo trozo" + servidor.Salida);
+
+        // Una frase equivocada no descifra ni deja un .zip; con la buena se restaura.
+        var zip = Path.Combine(dir, "bajada.zip");
+        var mal = await Assert.ThrowsAsync<CifradoCopias.CopiaCifradaException>(() => nube.DescargarAsync(nombre, zip, CopiaNubeService.ProveedorClave(new OpcionesCopias(), "otra frase cualquiera")));
+        Assert.Contains("frase", mal.Message);
+        Assert.False(File.Exists(zip));
+        NuevoCliente("Bea");
+        await nube.DescargarAsync(nombre, zip, CopiaNubeService.ProveedorClave(new OpcionesCopias(), Frase));
+        BackupService.Restaurar(zip);
+        Assert.True(Existe("Ana"));
+        Assert.False(Existe("Bea"));
+
+        // Un token que el servicio no reconoce se rechaza con su mensaje; una copia borrada ya no está.
+        using (var otroToken = new ZalvolinCloudDestino("lic-pruebas", "token-caducado"))
+        {
+            var ex = await Assert.ThrowsAsync<ReglaNegocioException>(() => new CopiaNubeService(otroToken).ListarAsync());
+            Assert.StartsWith("El token del servicio de copia en la nube no es válido", ex.Message);
+        }
+        await nube.BorrarAsync(nombre);
+        Assert.Empty(await nube.ListarAsync());
+        var noEsta = await Assert.ThrowsAsync<ReglaNegocioException>(() => nube.DescargarAsync(nombre, zip + "2", CopiaNubeService.ProveedorClave(o)));
+        Assert.StartsWith(ZalvolinCloudDestino.MensajeError(404, "no_existe", null), noEsta.Message);
+    }
+
+    [Fact]
     public void Solicitud_de_derechos_se_registra_se_prorroga_y_se_responde()
     {
         Entorno.Nuevo();
