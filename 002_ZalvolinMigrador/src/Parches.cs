@@ -272,7 +272,8 @@ public static class Programa
     {
         // Lets code-page encodings that .NET does not build in be looked up later through
         // Encoding.GetEncoding.
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        // Mono ya trae esas páginas; registrado allí, Encoding.GetEncoding(0) pasa a llamar a kernel32 y falla.
+        if (Type.GetType("Mono.Runtime") == null) System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         if (args.Length == 0 || string.Equals(args[0], "--asistente", StringComparison.OrdinalIgnoreCase))
         {
             string r = null;

@@ -375,46 +375,54 @@ public class AccesosTests
 
     /// <summary>
     /// Los sustitutos en C del lector PC/SC (stubs/Pcsc) y del relé USB HID (stubs/ReleUsbHid), enlazados
-    /// en este proceso con el dllmap de Mono (como haría Zalvolin.exe.config). Se toman compilados de
-    /// $ZALVOLIN_SIMULADORES o se compilan aquí con gcc.
+    /// en este proceso con el dllmap de Mono (lo que haría un dllmap en Zalvolin.exe.config). Mono
+    /// resuelve cada DllImport una sola vez por proceso, también cuando falla, así que se enlazan al
+    /// cargar el ensamblado de pruebas, antes de que otra prueba (la ventana principal arranca el
+    /// lector) llame a winscard.dll. Se toman compilados de $ZALVOLIN_SIMULADORES o se compilan con gcc.
     /// </summary>
-    static class Simuladores
+    internal static class Simuladores
     {
         public const string Lector = "Lector simulado 00";
-        private static string? _toques;
+        private static readonly string Carpeta = Path.Combine(Path.GetTempPath(), "zalvolin-pruebas", "simuladores-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Toques = Path.Combine(Carpeta, "toques");
+        private static Exception? _fallo;
 
         [DllImport("__Internal")]
         private static extern void mono_dllmap_insert(IntPtr imagen, string dll, string? funcion, string destino, string? funcionDestino);
 
-        /// <summary>Enlaza los simuladores (una vez por proceso) y da registros nuevos del relé y de las señales del lector.</summary>
-        public static (string Rele, string Senales) Cargar()
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Enlazar()
         {
-            if (_toques == null)
+            try
             {
-                string carpeta = Path.Combine(Path.GetTempPath(), "zalvolin-pruebas", "simuladores-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(carpeta);
+                Directory.CreateDirectory(Carpeta);
                 string? hechos = Environment.GetEnvironmentVariable("ZALVOLIN_SIMULADORES");
-                string dir = string.IsNullOrEmpty(hechos) ? Compilar(carpeta) : hechos!;
-                _toques = Path.Combine(carpeta, "toques");
-                File.WriteAllText(_toques, "");
-                Environment.SetEnvironmentVariable("ZALVOLIN_PCSC_TARJETAS", _toques);
+                string dir = string.IsNullOrEmpty(hechos) ? Compilar() : hechos!;
+                File.WriteAllText(Toques, "");   // el lector simulado da por leído lo que ya hay al empezar
+                Environment.SetEnvironmentVariable("ZALVOLIN_PCSC_TARJETAS", Toques);
                 mono_dllmap_insert(IntPtr.Zero, "winscard.dll", null, Path.Combine(dir, "libwinscard.so"), null);
                 mono_dllmap_insert(IntPtr.Zero, "libc", null, Path.Combine(dir, "librele_usb_simulado.so"), null);
-                // El lector simulado toma como ya leído lo que hay en el archivo en su primera llamada.
-                Assert.Equal(new[] { Lector }, Infrastructure.Pcsc.PcscLector.ListarLectores());
             }
+            catch (Exception ex) { _fallo = ex; }
+        }
+
+        /// <summary>Comprueba que el lector simulado está y da registros nuevos del relé y de las señales del lector.</summary>
+        public static (string Rele, string Senales) Cargar()
+        {
+            if (_fallo != null) throw new InvalidOperationException("Sin los sustitutos en C: " + _fallo.Message, _fallo);
+            Assert.Contains(Lector, Infrastructure.Pcsc.PcscLector.ListarLectores());
             // La tarjeta de la prueba anterior se queda un segundo en el lector: se espera a que se retire.
             var reloj = Stopwatch.StartNew();
             while (Infrastructure.Pcsc.PcscLector.LeerUid(Lector) != null && reloj.ElapsedMilliseconds < 5000) Thread.Sleep(50);
             string id = Guid.NewGuid().ToString("N");
-            string rele = Path.Combine(Path.GetDirectoryName(_toques)!, "rele-" + id), senales = Path.Combine(Path.GetDirectoryName(_toques)!, "senales-" + id);
+            string rele = Path.Combine(Carpeta, "rele-" + id), senales = Path.Combine(Carpeta, "senales-" + id);
             Environment.SetEnvironmentVariable("ZALVOLIN_RELE_REGISTRO", rele);
             Environment.SetEnvironmentVariable("ZALVOLIN_PCSC_SENALES", senales);
             return (rele, senales);
         }
 
         /// <summary>Acerca una tarjeta al lector simulado.</summary>
-        public static void Acercar(string uid) => File.AppendAllText(_toques!, uid.Replace(":", "") + "\n");
+        public static void Acercar(string uid) => File.AppendAllText(Toques, uid.Replace(":", "") + "\n");
 
         /// <summary>Espera a que un registro tenga al menos <paramref name="n"/> líneas.</summary>
         public static string[] Lineas(string archivo, int n)
@@ -426,14 +434,14 @@ public class AccesosTests
             return l;
         }
 
-        private static string Compilar(string carpeta)
+        private static string Compilar()
         {
-            var raiz = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var raiz = new DirectoryInfo(Path.GetDirectoryName(typeof(Simuladores).Assembly.Location)!);
             while (raiz != null && !Directory.Exists(Path.Combine(raiz.FullName, "stubs", "Pcsc"))) raiz = raiz.Parent;
             string stubs = Path.Combine(raiz?.FullName ?? throw new InvalidOperationException("No se encuentra la carpeta stubs."), "stubs");
-            Gcc($"-shared -fPIC -O2 -Wl,-soname,libwinscard.so -o \"{carpeta}/libwinscard.so\" \"{stubs}/Pcsc/winscard_simulado.c\" -lpthread");
-            Gcc($"-shared -fPIC -O2 -o \"{carpeta}/librele_usb_simulado.so\" \"{stubs}/ReleUsbHid/rele_usb_simulado.c\" -ldl");
-            return carpeta;
+            Gcc($"-shared -fPIC -O2 -Wl,-soname,libwinscard.so -o \"{Carpeta}/libwinscard.so\" \"{stubs}/Pcsc/winscard_simulado.c\" -lpthread");
+            Gcc($"-shared -fPIC -O2 -o \"{Carpeta}/librele_usb_simulado.so\" \"{stubs}/ReleUsbHid/rele_usb_simulado.c\" -ldl");
+            return Carpeta;
         }
 
         private static void Gcc(string argumentos)

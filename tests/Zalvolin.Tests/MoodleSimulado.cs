@@ -47,7 +47,8 @@ public sealed class MoodleSimulado : IDisposable
         _http.Prefixes.Add(Url);
         _http.Start();
         Cursos[1] = new Curso { Id = 1, Corto = "aula", Nombre = "Aula virtual" };   // curso de portada
-        Task.Run(Atender);
+        // Hilo propio, sin el pool: otras pruebas del mismo proceso lo dejan ocupado y las peticiones se quedaban sin atender.
+        new Thread(Atender) { IsBackground = true, Name = "Moodle simulado" }.Start();
     }
 
     public int NuevoCurso(string nombre, string corto)
@@ -80,13 +81,13 @@ public sealed class MoodleSimulado : IDisposable
         lock (_cerrojo) return Usuarios.Values.FirstOrDefault(u => u.Email == email);
     }
 
-    private async Task Atender()
+    private void Atender()
     {
         while (_http.IsListening)
         {
             HttpListenerContext ctx;
-            try { ctx = await _http.GetContextAsync().ConfigureAwait(false); }
-            catch { return; }
+            try { ctx = _http.GetContext(); }
+            catch (Exception) { return; }
             string cuerpo, respuesta;
             int estado = 200;
             using (var lector = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))

@@ -20,16 +20,6 @@ public abstract class ComandosTicket
 {
     private readonly Encoding _codificacion;
 
-    /// <summary>
-    /// Runs once before the first instance is built, so GetEncoding in the constructor can find the
-    /// printers' code pages.
-    /// </summary>
-    static ComandosTicket()
-    {
-        // Las páginas de códigos de las impresoras no vienen registradas por defecto en .NET.
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    }
-
     protected ComandosTicket(int columnas, PaginaCodigosEscPos? pagina)
     {
         // Widths outside 16–80 are refused here, so separators and wrapping always work from a
@@ -40,7 +30,10 @@ public abstract class ComandosTicket
         Pagina = pagina ?? PaginaCodigosEscPos.Pc858;
         // ExceptionFallback makes GetBytes throw on a character the page lacks instead of
         // substituting silently. That throw is what lets Codificar try its own substitutes.
-        _codificacion = Encoding.GetEncoding(Pagina.CodePage, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback);
+        // Las páginas de las impresoras salen del proveedor sin registrarlo: registrado, en Mono
+        // Encoding.GetEncoding(0) pasa a llamar a kernel32 y falla (p. ej. en HttpListener).
+        _codificacion = CodePagesEncodingProvider.Instance.GetEncoding(Pagina.CodePage, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback)
+                        ?? Encoding.GetEncoding(Pagina.CodePage, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback);
     }
 
     /// <summary>La clave del perfil (<see cref="PerfilesImpresora"/>).</summary>
