@@ -42,5 +42,5 @@ FIN
 cupsd -f -c "$carpeta/cupsd.conf" -s "$carpeta/cups-files.conf" > "$carpeta/log/salida" 2>&1 &
 echo $! > "$carpeta/pid"
 export CUPS_SERVER="$carpeta/cups.sock"
-i=0; until lpstat -r >/dev/null 2>&1; do i=$((i+1)); [ $i -lt 50 ] || exit 1; sleep 0.1; done
+i=0; until lpstat -r 2>/dev/null | grep -q "is running"; do i=$((i+1)); [ $i -lt 50 ] || exit 1; sleep 0.1; done
 lpadmin -p TicketSimulada -E -v "archivo:$archivo" -m raw 2>/dev/null

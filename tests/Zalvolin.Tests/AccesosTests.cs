@@ -291,6 +291,36 @@ public class AccesosTests
     }
 
     [Fact]
+    public void Ticket_de_venta_llega_en_bruto_a_la_cola_de_impresion_que_lista_el_equipo()
+    {
+        Entorno.Nuevo();
+        var cfg = ConfigManager.Cargar();
+        cfg.ticket = new OpcionesTicket { impresora = "TicketSimulada" };
+        cfg.datosCentro = new DatosCentro { nombre_comercial = "Gimnasio Prueba", nif = "B12345678" };
+        ConfigManager.Guardar(cfg);
+        var venta = new VentaDirectaService().Cobrar(
+            new List<FacturaLinea> { new() { Concepto = "Agua", Cantidad = 2, PrecioUnitario = 1.50m, TipoIva = 21m } }, FormaPago.Efectivo);
+        string archivo = Path.Combine(Simuladores.Cups, "ticket.bin");
+        int cupsd = Simuladores.ArrancarCups(archivo);
+        try
+        {
+            Assert.Contains("TicketSimulada", ImpresoraTickets.Instaladas());
+            // Como la caja (ImpresionTicketUi con la impresora configurada), pero un fallo lanza en vez de abrir un diálogo.
+            var op = ImpresoraTickets.Opciones();
+            ImpresoraTickets.ImprimirTicket(venta, op, 5m, TicketEscPos.Configurada(op) && TicketEscPos.DebeAbrirCajon(op, FormaPago.Efectivo));
+            byte[] corte = { 0x1D, 0x56, 0x42, 3 }, b = Array.Empty<byte>();
+            for (var reloj = Stopwatch.StartNew(); !b.Skip(b.Length - 4).SequenceEqual(corte) && reloj.ElapsedMilliseconds < 10000; Thread.Sleep(50))
+                b = File.Exists(archivo) ? File.ReadAllBytes(archivo) : b;
+            Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 19, 0x1B, 0x70, 0, 25, 250 }, b.Take(10));   // inicio y cajón
+            Assert.Equal(corte, b.Skip(b.Length - 4));
+            Assert.True(Contiene(b, Encoding.ASCII.GetBytes("Gimnasio Prueba")) && Contiene(b, Encoding.ASCII.GetBytes("3,63")));
+            // Una cola que no existe: el error 1801 de la cola llega con su explicación.
+            Assert.Contains("No existe en este equipo", Assert.Throws<ReglaNegocioException>(() => ImpresoraTickets.EnviarRaw("NoExiste", b)).Message);
+        }
+        finally { Process.GetProcessById(cupsd).Kill(); }
+    }
+
+    [Fact]
     public void Firmas_ECDSA_se_comprueban_de_verdad_marca_y_licencia_de_otra_clave_no_valen()
     {
         Entorno.Nuevo();
@@ -374,7 +404,7 @@ public class AccesosTests
     }
 
     /// <summary>
-    /// Los sustitutos en C del lector PC/SC (stubs/Pcsc) y del relé USB HID (stubs/ReleUsbHid), enlazados
+    /// Los sustitutos en C del lector PC/SC (stubs/Pcsc), del relé USB HID (stubs/ReleUsbHid) y de winspool.drv (stubs/Winspool), enlazados
     /// en este proceso con el dllmap de Mono (lo que haría un dllmap en Zalvolin.exe.config). Mono
     /// resuelve cada DllImport una sola vez por proceso, también cuando falla, así que se enlazan al
     /// cargar el ensamblado de pruebas, antes de que otra prueba (la ventana principal arranca el
@@ -385,6 +415,8 @@ public class AccesosTests
         public const string Lector = "Lector simulado 00";
         private static readonly string Carpeta = Path.Combine(Path.GetTempPath(), "zalvolin-pruebas", "simuladores-" + Guid.NewGuid().ToString("N"));
         private static readonly string Toques = Path.Combine(Carpeta, "toques");
+        /// <summary>Carpeta del CUPS de pruebas; libcups toma CUPS_SERVER una vez por hilo, así que se fija al enlazar.</summary>
+        public static readonly string Cups = Path.Combine(Carpeta, "cups");
         private static Exception? _fallo;
 
         [DllImport("__Internal")]
@@ -402,6 +434,8 @@ public class AccesosTests
                 Environment.SetEnvironmentVariable("ZALVOLIN_PCSC_TARJETAS", Toques);
                 mono_dllmap_insert(IntPtr.Zero, "winscard.dll", null, Path.Combine(dir, "libwinscard.so"), null);
                 mono_dllmap_insert(IntPtr.Zero, "libc", null, Path.Combine(dir, "librele_usb_simulado.so"), null);
+                mono_dllmap_insert(IntPtr.Zero, "winspool.drv", null, Path.Combine(dir, "libwinspool.so"), null);
+                Environment.SetEnvironmentVariable("CUPS_SERVER", Path.Combine(Cups, "cups.sock"));
             }
             catch (Exception ex) { _fallo = ex; }
         }
@@ -409,7 +443,7 @@ public class AccesosTests
         /// <summary>Comprueba que el lector simulado está y da registros nuevos del relé y de las señales del lector.</summary>
         public static (string Rele, string Senales) Cargar()
         {
-            if (_fallo != null) throw new InvalidOperationException("Sin los sustitutos en C: " + _fallo.Message, _fallo);
+            Exigir();
             Assert.Contains(Lector, Infrastructure.Pcsc.PcscLector.ListarLectores());
             // La tarjeta de la prueba anterior se queda un segundo en el lector: se espera a que se retire.
             var reloj = Stopwatch.StartNew();
@@ -419,6 +453,25 @@ public class AccesosTests
             Environment.SetEnvironmentVariable("ZALVOLIN_RELE_REGISTRO", rele);
             Environment.SetEnvironmentVariable("ZALVOLIN_PCSC_SENALES", senales);
             return (rele, senales);
+        }
+
+        private static void Exigir()
+        {
+            if (_fallo != null) throw new InvalidOperationException("Sin los sustitutos en C: " + _fallo.Message, _fallo);
+        }
+
+        /// <summary>Arranca un CUPS propio con la cola en bruto «TicketSimulada», que deja cada trabajo en el archivo; da el pid de cupsd.</summary>
+        public static int ArrancarCups(string archivo)
+        {
+            Exigir();
+            try { Ejecutar("sh", $"\"{Stubs()}/Winspool/cups_prueba.sh\" \"{Cups}\" \"{archivo}\""); }
+            catch (Exception ex)
+            {
+                string salida = Path.Combine(Cups, "log", "salida");
+                throw new InvalidOperationException("No arranca el CUPS de pruebas (hacen falta cups-daemon y cups-client). "
+                    + ex.Message + (File.Exists(salida) ? File.ReadAllText(salida) : ""), ex);
+            }
+            return int.Parse(File.ReadAllText(Path.Combine(Cups, "pid")).Trim());
         }
 
         /// <summary>Acerca una tarjeta al lector simulado.</summary>
@@ -434,23 +487,29 @@ public class AccesosTests
             return l;
         }
 
-        private static string Compilar()
+        private static string Stubs()
         {
             var raiz = new DirectoryInfo(Path.GetDirectoryName(typeof(Simuladores).Assembly.Location)!);
             while (raiz != null && !Directory.Exists(Path.Combine(raiz.FullName, "stubs", "Pcsc"))) raiz = raiz.Parent;
-            string stubs = Path.Combine(raiz?.FullName ?? throw new InvalidOperationException("No se encuentra la carpeta stubs."), "stubs");
-            Gcc($"-shared -fPIC -O2 -Wl,-soname,libwinscard.so -o \"{Carpeta}/libwinscard.so\" \"{stubs}/Pcsc/winscard_simulado.c\" -lpthread");
-            Gcc($"-shared -fPIC -O2 -o \"{Carpeta}/librele_usb_simulado.so\" \"{stubs}/ReleUsbHid/rele_usb_simulado.c\" -ldl");
+            return Path.Combine(raiz?.FullName ?? throw new InvalidOperationException("No se encuentra la carpeta stubs."), "stubs");
+        }
+
+        private static string Compilar()
+        {
+            string stubs = Stubs();
+            Ejecutar("gcc", $"-shared -fPIC -O2 -Wl,-soname,libwinscard.so -o \"{Carpeta}/libwinscard.so\" \"{stubs}/Pcsc/winscard_simulado.c\" -lpthread");
+            Ejecutar("gcc", $"-shared -fPIC -O2 -o \"{Carpeta}/librele_usb_simulado.so\" \"{stubs}/ReleUsbHid/rele_usb_simulado.c\" -ldl");
+            Ejecutar("gcc", $"-shared -fPIC -O2 -o \"{Carpeta}/libwinspool.so\" \"{stubs}/Winspool/winspool_simulado.c\" -lcups");
             return Carpeta;
         }
 
-        private static void Gcc(string argumentos)
+        private static void Ejecutar(string programa, string argumentos)
         {
-            var psi = new ProcessStartInfo("gcc", argumentos) { UseShellExecute = false, RedirectStandardError = true };
+            var psi = new ProcessStartInfo(programa, argumentos) { UseShellExecute = false, RedirectStandardError = true };
             using var p = Process.Start(psi)!;
             string error = p.StandardError.ReadToEnd();
             p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException("gcc " + argumentos + ": " + error);
+            if (p.ExitCode != 0) throw new InvalidOperationException(programa + " " + argumentos + ": " + error);
         }
     }
 }
