@@ -8,8 +8,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MimeKit;
+using Zalvolin.Domain;
 using Zalvolin.Infrastructure;
 using Zalvolin.Models;
+using Zalvolin.Repositories;
 using Zalvolin.Services;
 using Zalvolin.Services.Sms;
 
@@ -224,5 +226,133 @@ public class ComunicacionesTests
         var (sinSaldo, error) = await svc.ConsultarSaldoAsync();   // el simulado no tiene saldo que consultar
         Assert.Null(sinSaldo);
         Assert.Null(error);
+    }
+
+    /// <summary>Factura emitida de 121,00 a un cliente con NIF y ese email, como la deja frmEditarFactura.</summary>
+    static Factura FacturaEmitida(string? email)
+    {
+        int cli = new ClientesService().Crear(new Cliente
+        {
+            Nombre = "Ana", Apellidos = "López", Nif = "12345678Z", Direccion = "C/ Mayor 1", Cp = "29001",
+            Poblacion = "Málaga", Provincia = "Málaga", Pais = "España", Email = email, Activo = true, FechaAlta = DateTime.Today,
+        });
+        var f = ServiciosApp.Facturacion.NuevoBorrador(cli, "FA");
+        f.Lineas.Add(new FacturaLinea { Concepto = "Clase particular", Cantidad = 1, PrecioUnitario = 100m, TipoIva = 21m });
+        return ServiciosApp.Facturacion.Emitir(f);
+    }
+
+    [Fact]
+    public void Factura_emitida_se_envia_con_su_pdf_y_queda_registrado_el_envio()
+    {
+        Entorno.Nuevo();
+        using var sumidero = new SumideroSmtp();
+        Smtp(sumidero.Puerto);
+        var f = FacturaEmitida("ana@correo.es");
+
+        // Como EnvioFacturasUi.EnviarUna: sin envío anterior, al email del cliente.
+        var svc = new FacturaEmailService();
+        Assert.Empty(svc.Historial(f.Id));
+        string destino = svc.DestinatarioPorDefecto(f)!;
+        var registro = svc.Enviar(f.Id, destino);
+        Assert.True(registro.Correcto);
+
+        var (para, m) = sumidero.Recibidos.Single();
+        Assert.Equal(new[] { "ana@correo.es" }, para);
+        Assert.Equal($"Factura {f.NumeroCompleto} · Academia Sol", m.Subject);
+        var pdf = (MimePart)m.Attachments.Single();
+        Assert.Equal(FacturaEmailService.NombreAdjunto(f), pdf.FileName);
+        Assert.Equal("application/pdf", pdf.ContentType.MimeType);
+        using (var ms = new MemoryStream()) { pdf.Content.DecodeTo(ms); Assert.Equal("%PDF", Encoding.ASCII.GetString(ms.ToArray(), 0, 4)); }
+        var anterior = svc.Historial(f.Id).Single(e => e.Correcto);   // lo que lee EnviarUna para preguntar si reenviar
+        Assert.Equal("ana@correo.es", anterior.Destinatario);
+        Assert.Contains(f.Id, svc.FacturasYaEnviadas());
+
+        // Sin email en la ficha no hay destinatario por defecto y el envío se rechaza sin registrar nada.
+        var sinEmail = FacturaEmitida(null);
+        Assert.Null(svc.DestinatarioPorDefecto(sinEmail));
+        var ex = Assert.Throws<ReglaNegocioException>(() => svc.Enviar(sinEmail.Id, ""));
+        Assert.Equal("El cliente no tiene email. Indique la dirección de destino o complete la ficha del cliente.", ex.Message);
+        Assert.Empty(svc.Historial(sinEmail.Id));
+        Assert.Single(sumidero.Recibidos);
+    }
+
+    [Fact]
+    public async Task Mensaje_a_un_cliente_por_email_y_sms_con_plantilla_queda_en_su_historial()
+    {
+        Entorno.Nuevo();
+        using var sumidero = new SumideroSmtp();
+        var cfg = Smtp(sumidero.Puerto);
+        cfg.sms = new OpcionesSms { proveedor = "simulado", remitente = "ACADEMIA" };
+        ConfigManager.Guardar(cfg);
+        int ana = Cliente("Ana", "ana@correo.es", null, "600112233");
+
+        // Como ucComunicacionCliente: la plantilla rellena el asunto y el texto con los datos reales.
+        var svc = new ComunicacionesService();
+        Assert.Null(svc.Email.ComprobarConfiguracion());
+        var m = svc.Generar(PlantillaMensaje.Bienvenida, ana);
+        Assert.Equal("Bienvenido/a a Academia Sol", m.Asunto);
+        Assert.StartsWith("Hola Ana:", m.Cuerpo);
+        Assert.Contains("Le damos la bienvenida a Academia Sol.", m.Cuerpo);
+        Assert.Null(svc.AvisoConsentimiento(ana, m.Comercial));
+        var email = svc.EnviarEmail(ana, "ana@correo.es", m.Asunto, m.Cuerpo, m.Plantilla, m.Comercial);
+        Assert.Equal("enviado", email.Resultado);
+        var (para, recibido) = sumidero.Recibidos.Single();
+        Assert.Equal(new[] { "ana@correo.es" }, para);
+        Assert.Equal("Bienvenido/a a Academia Sol", recibido.Subject);
+        Assert.StartsWith("Hola Ana:", recibido.TextBody);
+
+        Assert.Null(svc.ComprobarConfiguracionSms());
+        var corto = svc.Generar(PlantillaMensaje.Bienvenida, ana, corto: true);
+        var sms = await svc.EnviarSmsAsync(ana, "600 11 22 33", corto.Cuerpo, corto.Plantilla, false, corto.Asunto);
+        Assert.Equal(("simulado", "34600112233", "simulado"), (sms.Resultado, sms.Destino, sms.Proveedor));
+
+        // Un mensaje comercial sin consentimiento se para con el aviso del RGPD (la ventana pregunta y por defecto no envía).
+        Assert.StartsWith("No consta que este cliente haya aceptado", svc.AvisoConsentimiento(ana, comercial: true));
+        svc.EstablecerConsentimiento(ana, false);
+        Assert.StartsWith("Este cliente NO acepta comunicaciones comerciales", svc.AvisoConsentimiento(ana, comercial: true));
+
+        var historial = svc.Listar(ana);
+        Assert.Equal(new[] { "sms", "email" }, historial.Select(c => c.Canal));
+        Assert.All(historial, c => Assert.Equal("bienvenida", c.Plantilla));
+        Assert.Equal("Bienvenido/a a Academia Sol", historial[1].Asunto);
+        Assert.Equal(corto.Cuerpo, historial[0].Mensaje);
+    }
+
+    [Fact]
+    public async Task Recordatorio_de_las_citas_de_manana_por_email_omite_las_canceladas()
+    {
+        Entorno.Nuevo();
+        using var sumidero = new SumideroSmtp();
+        Smtp(sumidero.Puerto);
+        var yoga = new Actividad { Nombre = "Yoga", Precio = 30, Tax = 21, Activo = true, Reservable = true, ReservasPorHora = 10 };
+        ActividadesRepository.Insert(yoga);
+        DateTime manana = DateTime.Today.AddDays(1);
+        int franja = new HorariosService().Guardar(new Horario { ActividadId = yoga.Id, DiaSemana = Semana.DiaDe(manana), HoraInicio = "18:00", HoraFin = "19:00" });
+        int ana = Cliente("Ana", "ana@correo.es", null), luis = Cliente("Luis", "luis@correo.es", null);
+        var reservas = new ReservasService();
+        reservas.Reservar(franja, manana, ana);
+        reservas.Cancelar(reservas.Reservar(franja, manana, luis));
+
+        // Como DialogoRecordatorios: las citas de mañana, preparadas por el canal y enviadas en lote.
+        var svc = new RecordatorioCitasService();
+        var citas = svc.CitasDeManana();
+        Assert.Equal(ana, citas.Single().ClienteId);
+        Assert.Null(svc.ComprobarConfiguracion(CanalLote.Email));
+        var r = svc.Preparar(citas, CanalLote.Email).Single();
+        string dia = manana.ToString("dddd d 'de' MMMM", System.Globalization.CultureInfo.GetCultureInfo("es-ES"));
+        Assert.True(r.Valido);
+        Assert.Equal("ana@correo.es", r.Destino);
+        Assert.Equal($"Recordatorio de su cita: Yoga, {dia}", r.Asunto);
+        Assert.Contains($"Le recordamos su cita de Yoga el {dia} a las 18:00.", r.Texto);
+
+        var (lote, resumen) = await svc.EnviarLoteAsync(citas, CanalLote.Email);
+        Assert.Equal((1, 0), (resumen.Enviados, resumen.Fallidos));
+        var (para, m) = sumidero.Recibidos.Single();
+        Assert.Equal(new[] { "ana@correo.es" }, para);
+        Assert.Equal(r.Asunto, m.Subject);
+        Assert.StartsWith("Hola Ana:", m.TextBody);
+        Assert.Contains("a las 18:00", m.TextBody);
+        Assert.Equal("cita", new ComunicacionesService().Listar(ana).Single().Plantilla);
+        Assert.Empty(new ComunicacionesService().Listar(luis));
     }
 }
