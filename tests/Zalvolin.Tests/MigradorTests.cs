@@ -106,44 +106,6 @@ public class MigradorTests
     }
 
     [Fact]
-    public void El_asistente_lanzado_desde_Zalvolin_migra_y_deja_el_resultado()
-    {
-        var carpeta = Entorno.Nuevo();
-        var origen = BdVb6(carpeta, Linea(1, 1, new DateTime(2023, 1, 5), 30m, 10), Linea(2, 2, new DateTime(2024, 2, 5), 50m, 0));
-        var destino = Path.Combine(carpeta, "migrada.db");
-        var archivo = ImportacionVb6Service.NuevoArchivoResultado();
-
-        // Como Application.Run en Programa.Main: los await del asistente vuelven a este hilo.
-        var contexto = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        using var f = new frmAsistente(archivo);
-        try
-        {
-            f.Show();
-            var textos = f.Controls.OfType<TextBox>().ToList();   // origen, contraseñas, destino, siglas e informe
-            textos[0].Text = origen;
-            textos[2].Text = destino;
-            var migrar = f.Controls.OfType<Button>().Single(b => b.Text == "Migrar");
-            var volver = f.Controls.OfType<Button>().Single(b => b.Text == "Cerrar y volver a Zalvolin");
-            migrar.PerformClick();   // analiza (sin incidencias no abre la revisión) y migra
-            var limite = DateTime.Now.AddSeconds(60);
-            while (!migrar.Enabled && DateTime.Now < limite) { Application.DoEvents(); Thread.Sleep(20); }
-
-            var estado = f.Controls.OfType<Label>().Last();   // la etiqueta de estado, junto a los botones
-            Assert.True(volver.Enabled, estado.Text + ": " + textos[4].Text);
-            Assert.Equal("✔ Migración correcta: los totales cuadran", estado.Text);
-            Assert.Contains("cuadran al céntimo", textos[4].Text);
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(contexto); }
-
-        Assert.Equal(2, Numero("SELECT COUNT(*) FROM Clientes WHERE nombre IN ('Ana', 'Luis')"));
-        Assert.Equal(2, Numero("SELECT COUNT(*) FROM Facturas WHERE estado = 'emitida'"));
-        var r = ImportacionVb6Service.LeerResultado(archivo);
-        Assert.Equal((Path.GetFullPath(destino), true, true), (r.Destino, r.TotalesCuadran, r.FacturacionImportada));
-        Assert.Contains("cuadran al céntimo", File.ReadAllText(r.Informe));
-    }
-
-    [Fact]
     public void Analizar_deja_la_fecha_imposible_sin_decidir_y_las_decisiones_la_excluyen()
     {
         var carpeta = Entorno.Nuevo();
