@@ -218,9 +218,9 @@ public sealed class MigradorVb6
             var id = V.I(s, "id");
             if (Excluido("Actividad", id)) { _inf.Sumar("Actividades excluidas en el análisis", 1); continue; }
             _actividades.Add(id);
-            Infrastructure.Sql.Ejecutar(c, tx, @"INSERT INTO Actividades (id, nombre, moodle_id, moodle_shortname, moodle_categoryid, moodle_summary,
+            Infrastructure.Sql.Ejecutar(c, tx, @"INSERT INTO Actividades (id, nombre, moodle_id, moodle_curso_id, moodle_shortname, moodle_categoryid, moodle_summary,
                         precio, tax, fecha_alta, fecha_desde, fecha_hasta, fecha_baja, reservable, Reservas_por_hora, activo)
-                    VALUES (@id, @nom, @mid, @msn, @mcat, @msum, @pre, @tax, @fa, @fd, @fh, @fb, @res, @rph, @act)",
+                    VALUES (@id, @nom, @mid, NULLIF(@mid, 0), @msn, @mcat, @msum, @pre, @tax, @fa, @fd, @fh, @fb, @res, @rph, @act)",
                 ("@id", id), ("@nom", Nombre("Actividad", id, "nombre", V.S(s, "nombre")) ?? $"Actividad {id}"),
                 ("@mid", V.I(s, "moodle_id")), ("@msn", V.S(s, "moodle_shortname")), ("@mcat", V.I(s, "moodle_categoryid")),
                 ("@msum", V.S(s, "moodle_summary")), ("@pre", (double)Math.Round(V.M(s, "precio"), 2)), ("@tax", (double)V.M(s, "tax")),
