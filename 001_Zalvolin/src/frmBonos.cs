@@ -29,6 +29,6 @@ public class frmBonos : FormBase
         Controls.Add(bar);
 
         // Loads the view once at construction, and nothing in this form reloads it afterwards.
-        _uc.Cargar(null);
+        _uc.Cargar(null, porCliente: false);
     }
 }

@@ -957,8 +957,8 @@ namespace Zalvolin
 
         private void ConectarAyuda()
         {
-            // Centro de ayuda en la web.
-            Action abrirAyuda = () => frmAyuda.AbrirUrl("https://zalvolin.example/ayuda", this);
+            // Ventana de ayuda: rutas de datos y enlaces al centro de ayuda en la web.
+            Action abrirAyuda = () => { using var f = new frmAyuda(); f.ShowDialog(this); };
             btnAyuda.Click += (s, e) => abrirAyuda();
             ayudaToolStripMenuItem1.Click += (s, e) => abrirAyuda();
             contactarToolStripMenuItem.Click += (s, e) => frmAyuda.AbrirUrl("https://zalvolin.example/contacto", this);

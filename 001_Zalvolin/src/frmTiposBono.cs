@@ -52,7 +52,7 @@ public class frmTiposBono : FormBase
         chkInactivos.CheckedChanged += (_, _) => Cargar();
         bar.Controls.Add(chkInactivos);
 
-        dg = UiKit.Rejilla();
+        dg = UiKit.Rejilla(false);
         dg.Columns.Add(UiKit.Col("Nombre", "Nombre", 220, null, false, false, true));
         dg.Columns.Add(UiKit.Col("Sesiones", "Sesiones", 70, null, true));
         dg.Columns.Add(UiKit.Col("Precio", "Precio (sin IVA)", 110, "N2", true));

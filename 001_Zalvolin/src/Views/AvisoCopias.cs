@@ -98,8 +98,12 @@ public static class AvisoCopias
             timer.Stop();
             timer.Dispose();
             _refrescar = null;
-            // La copia del cierre, si las opciones la piden (nunca lanza).
-            if (!LicenciaService.SoloLectura) CopiasAutomaticas.AlCerrar();
+        };
+        // La copia del cierre, si las opciones la piden (nunca lanza). En FormClosing, que es lo
+        // que Application.Exit («Salir») levanta también en Mono.
+        principal.FormClosing += (_, e) =>
+        {
+            if (!e.Cancel && !LicenciaService.SoloLectura) CopiasAutomaticas.AlCerrar();
         };
 
         Escribe();
