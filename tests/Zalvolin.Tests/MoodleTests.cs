@@ -13,12 +13,12 @@ namespace Zalvolin.Tests;
 /// </summary>
 public class MoodleTests : IDisposable
 {
-    readonly MoodleSimulado _sim;
+    readonly SustitutoMoodle _sim;
 
     public MoodleTests()
     {
         Entorno.Nuevo();
-        _sim = new MoodleSimulado();
+        _sim = new SustitutoMoodle();
         // Moodle es un módulo de la licencia y la demo no lo trae: la prueba usa la llave del propio programa.
         MoodleService.ForzarContratadoParaPruebas(true);
     }
@@ -43,7 +43,7 @@ public class MoodleTests : IDisposable
     }
 
     OpcionesMoodle Configurar(Action<OpcionesMoodle>? ajustar = null)
-        => Configurar(_sim.Url + "webservice/rest/server.php", MoodleSimulado.TokenValido, ajustar);
+        => Configurar(_sim.Url + "webservice/rest/server.php", SustitutoMoodle.TokenValido, ajustar);
 
     static int Actividad(string nombre)
     {
@@ -105,7 +105,7 @@ public class MoodleTests : IDisposable
         Assert.Equal("El rol de los profesores no puede ser el mismo que el de los socios.", MoodleService.ValidarOpciones(o));
 
         // Una dirección que responde, pero no es el Moodle: error HTTP con la pista de la dirección.
-        o = Configurar(_sim.Url + "otra", MoodleSimulado.TokenValido);
+        o = Configurar(_sim.Url + "otra", SustitutoMoodle.TokenValido);
         var ex = await Assert.ThrowsAsync<ReglaNegocioException>(() => MoodleService.ProbarConexionAsync(MoodleService.CrearCliente(o)));
         Assert.Contains("error HTTP 404", ex.Message);
     }
@@ -291,12 +291,12 @@ public class MoodleTests : IDisposable
         Assert.False(fallo.Completo);
         Assert.StartsWith("No se pudo suspender al usuario en Moodle: [invalidtoken]", fallo.Error);
         Assert.True(AnonimizacionMoodle.Pendiente(ana));
-        Assert.False(_sim.Usuarios[uid].Suspendido);
+        Assert.False(_sim.UsuarioPorId(uid)!.Suspendido);
 
         Configurar();
         var reintento = await AnonimizacionMoodle.DeConfiguracion().ReintentarPendientesAsync();
         Assert.Equal((1, 0), (reintento.Correctas, reintento.Errores));
-        var u = _sim.Usuarios[uid];
+        var u = _sim.UsuarioPorId(uid)!;
         Assert.True(u.Suspendido);
         Assert.Equal(("anonimizado" + uid, "Cliente", "anonimizado " + uid, "anonimizado" + uid + "@anonimo.invalid", ""),
                      (u.Username, u.Nombre, u.Apellidos, u.Email, u.IdNumber));
