@@ -25,6 +25,8 @@ sealed class SustitutoTls : IDisposable
     readonly Process _proceso;
     readonly CertificadosPrueba _cert;
     readonly string _nombre;
+    /// <summary>La línea que esta prueba añadió a /etc/hosts (se quita al acabar), o null.</summary>
+    string? _lineaHosts;
     readonly System.Text.StringBuilder _salida = new();
     public string Salida { get { lock (_salida) return $" | sustituto {_nombre}: " + _salida; } }
 
@@ -38,8 +40,9 @@ sealed class SustitutoTls : IDisposable
     {
         const string hosts = "/etc/hosts";
         var faltan = cert.Hosts.Where(h => !File.ReadAllText(hosts).Contains(" " + h)).ToList();
-        if (faltan.Count > 0)
-            File.AppendAllText(hosts, "127.0.0.1 " + string.Join(" ", faltan) + "\n");
+        string? linea = faltan.Count > 0 ? "127.0.0.1 " + string.Join(" ", faltan) : null;
+        if (linea != null)
+            File.AppendAllText(hosts, linea + "\n");
         Ejecutar("cert-sync", $"--quiet --user \"{cert.Ac}\"");
 
         string raiz = AppDomain.CurrentDomain.BaseDirectory;
@@ -49,7 +52,7 @@ sealed class SustitutoTls : IDisposable
         var p = Process.Start(new ProcessStartInfo("python3",
             $"\"{Path.Combine(raiz, "stubs", guion)}\" --cert \"{cert.Servidor}\" --key \"{cert.ClaveServidor}\" {argumentos}")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var s = new SustitutoTls(p, cert, Path.GetFileName(guion));
+        var s = new SustitutoTls(p, cert, Path.GetFileName(guion)) { _lineaHosts = linea };
         p.ErrorDataReceived += (_, e) => { lock (s._salida) s._salida.AppendLine(e.Data); };
         p.BeginErrorReadLine();
         var listo = p.StandardOutput.ReadLineAsync();
@@ -74,6 +77,8 @@ sealed class SustitutoTls : IDisposable
         if (!_proceso.HasExited) _proceso.Kill();
         _proceso.WaitForExit();
         _proceso.Dispose();
+        if (_lineaHosts != null)
+            File.WriteAllLines("/etc/hosts", File.ReadAllLines("/etc/hosts").Where(l => l != _lineaHosts));
         // La AC de la prueba sale de los dos almacenes de confianza del usuario de Mono.
         string pem = File.ReadAllLines(_cert.Ac)[1];
         string btls = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
