@@ -27,6 +27,9 @@ public class ArranqueTests
         Assert.True(Session.EsAdmin);
         Assert.Equal("admin", ConfigManager.Cargar().config.ultimo_usuario);
         Assert.False(UsuariosRepository.EsPrimerAcceso());
+        // El login carga Lang/Español.json: las claves con el marcador "-" salen con su texto.
+        Assert.Equal("Nuevo", IdiomaManager.GetTexto("Texto_Nuevo", "-Nuevo"));
+        Assert.Equal("Mayúsculas visuales", IdiomaManager.GetTexto("Configuracion_Mayusculas", "-Mayusculas Visuales"));
 
         // La ventana principal abre con todo lo que su Load engancha.
         using var principal = new frmPrincipal();
