@@ -176,7 +176,8 @@ namespace Zalvolin
         /// </summary>
         private void ConfigurarTabUtilidades()
         {
-            var utilidades = new Views.ucUtilidadesCliente();
+            // The control docks itself Right (150 px wide); as this tab's only content it fills the page.
+            var utilidades = new Views.ucUtilidadesCliente { Dock = DockStyle.Fill };
             // Si el cliente cambia, refrescamos lo editado en la ficha.
             utilidades.ClienteCambiado += RefrescarEstadoCliente;
             // Both handlers run on every ClienteCambiado, in subscription order: first the status

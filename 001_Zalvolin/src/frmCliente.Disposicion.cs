@@ -100,6 +100,9 @@ namespace Zalvolin
             // ancho con el que se crean todos los de la ficha.
             foreach (var fecha in new[] { dtpAlta, dtpBaja, dtpMatriculaDesde, dtpMatriculaHasta })
                 fecha.Width = AnchoFecha;
+            // Mono, con varias filas de pestañas, deja la que no cabe fuera del borde derecho y sin
+            // flechas; en una sola fila muestra las flechas para llegar a todas.
+            if (Type.GetType("Mono.Runtime") != null) tabCliente.Multiline = false;
             AplicarEstilosDisposicion();
         }
 

@@ -40,6 +40,9 @@ namespace Zalvolin
         public frmGestionClientes()
         {
             InitializeComponent();
+            // Mono da a un cuadro de texto de la barra el ancho preferido del TextBox, que es 0; el
+            // mínimo le devuelve el ancho del diseñador (en Windows ya lo tiene).
+            toolStripTextBoxBuscar.TextBox.MinimumSize = new Size(150, 0);
             AsignarTextos();
             ConfigurarGrid();
             CargarClientes();

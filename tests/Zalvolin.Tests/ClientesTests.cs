@@ -461,6 +461,16 @@ public class ClientesTests
     }
 
     [Fact]
+    public void Utilidades_ocupan_su_pestana_y_el_buscador_de_la_lista_tiene_ancho()
+    {
+        Entorno.Nuevo();
+        using (var frm = new frmCliente())
+            Assert.Equal(DockStyle.Fill, Campo<TabPage>(frm, "tabUtilidades").Controls[0].Dock);
+        using var lista = new frmGestionClientes();
+        Assert.True(Campo<ToolStripTextBox>(lista, "toolStripTextBoxBuscar").Width >= 100);
+    }
+
+    [Fact]
     public void Filtrar_clientes_combina_texto_estado_y_actividad()
     {
         Entorno.Nuevo();
