@@ -23,7 +23,7 @@ compilar() {   # compilar SALIDA FUENTE BIBLIOTECAS...
     salida="$sim/$1"; fuente="$raiz/stubs/$2"; shift 2
     [ "$salida" -nt "$fuente" ] || gcc -shared -fPIC -O2 -o "$salida" "$fuente" "$@"
 }
-compilar libwinscard.so Pcsc/winscard_simulado.c -lpthread
+compilar libwinscard.so Pcsc/winscard_simulado.c -Wl,-soname,libwinscard.so -lpthread
 compilar librele_usb_simulado.so ReleUsbHid/rele_usb_simulado.c -ldl
 compilar libwinspool.so Winspool/winspool_simulado.c -lcups
 

@@ -41,8 +41,11 @@ public static class LectorTarjetasUi
         GestorAcceso.TarjetaRecepcion += Recepcion;
         // Unsubscribing works because the same local-function delegates that were added above are
         // passed to -=.
-        principal.FormClosed += (_, _) =>
+        // FormClosing, que es lo que Application.Exit («Salir») levanta también en Mono: con el
+        // lector sin parar, Mono no termina el proceso.
+        principal.FormClosing += (_, e) =>
         {
+            if (e.Cancel) return;
             GestorAcceso.ResultadoLeido -= Resultado;
             GestorAcceso.TarjetaRecepcion -= Recepcion;
             GestorAcceso.Detener();
