@@ -237,7 +237,21 @@ namespace Zalvolin.Views
                 // The new database is switched in before the restart, so the restarted process
                 // opens it; if switching throws, there is no restart and the error is shown.
                 ImportacionVb6Service.UsarBaseDatos(r.Destino);
-                Application.Restart();
+                // Under Mono, Restart ends only the innermost message loop, so from a modal window
+                // the old copy would stay alive holding the single-instance lock. The modal windows
+                // are closed first (a disabled owner only once the dialog above it has ended), and
+                // when none is left the restart runs from the main loop, as the restore in
+                // frmCopiasSeguridad (not modal) does.
+                var espera = new System.Windows.Forms.Timer { Interval = 100 };
+                espera.Tick += (s, e) =>
+                {
+                    var modales = Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
+                    modales.ForEach(f => f.Close());
+                    if (modales.Count > 0) return;
+                    espera.Dispose();
+                    Application.Restart();
+                };
+                espera.Start();
             }
             catch (Exception ex) { UiKit.Error(this, ex); }
         }
