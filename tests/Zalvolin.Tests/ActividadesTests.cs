@@ -161,6 +161,27 @@ public class ActividadesTests
     }
 
     [Fact]
+    public void Ventana_de_bonos_lista_los_de_todos_los_socios_y_los_tipos_se_editan_en_su_rejilla()
+    {
+        Entorno.Nuevo();
+        var bonos = new BonosService();
+        int tipo = bonos.GuardarTipo(new TipoBono { Nombre = "Bono 5", Sesiones = 5, Precio = 40m, CaducidadDias = 60, TipoIva = 21m });
+        bonos.Vender(Cliente("Marta"), tipo, emitir: true);
+        bonos.Vender(Cliente("Luis"), tipo, emitir: true);
+        using (var f = new frmBonos())
+        {
+            f.Show();
+            Application.DoEvents();
+            Assert.Equal(2, Rejillas(f).First().Rows.Count);
+        }
+        using var tipos = new frmTiposBono();
+        Assert.False(Rejillas(tipos).Single().ReadOnly);
+    }
+
+    static IEnumerable<DataGridView> Rejillas(Control raiz)
+        => raiz.Controls.Cast<Control>().SelectMany(c => (c is DataGridView d ? new[] { d } : Enumerable.Empty<DataGridView>()).Concat(Rejillas(c)));
+
+    [Fact]
     public void Venta_de_bono_factura_y_cobra_y_sin_emitir_no_se_puede_usar()
     {
         Entorno.Nuevo();

@@ -31,12 +31,16 @@ public class ArranqueTests
         Assert.Equal("Nuevo", IdiomaManager.GetTexto("Texto_Nuevo", "-Nuevo"));
         Assert.Equal("Mayúsculas visuales", IdiomaManager.GetTexto("Configuracion_Mayusculas", "-Mayusculas Visuales"));
 
-        // La ventana principal abre con todo lo que su Load engancha.
+        // La ventana principal abre con todo lo que su Load engancha; al cerrarla, la copia del cierre.
+        var cfg = ConfigManager.Cargar();
+        (cfg.copias ??= new OpcionesCopias()).al_cerrar = true;
+        ConfigManager.Guardar(cfg);
         using var principal = new frmPrincipal();
         principal.Show();
         Application.DoEvents();
         Assert.True(principal.Visible);
         principal.Close();
+        Assert.Contains(System.IO.Directory.GetFiles(Services.BackupService.Carpeta), a => a.EndsWith("_cierre.zip"));
     }
 
     [Fact]
