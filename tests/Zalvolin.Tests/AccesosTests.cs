@@ -207,14 +207,14 @@ public class AccesosTests
         svc.ValidarYRegistrar(Cliente("Berta", "Baja", activo: false), null, "manual", Hoy.AddHours(11));
 
         using var f = new frmHistorialAccesos(ana);
-        var rejilla = Controles<DataGridView>(f).Single();
+        var rejilla = Entorno.Controles<DataGridView>(f).Single();
         List<RegistroAcceso> Filas() => (List<RegistroAcceso>)rejilla.DataSource;
         Assert.Equal(new[] { "salida", "entrada" }, Filas().Select(a => a.Tipo));
-        Assert.StartsWith("2 apunte(s) · 1 entrada(s) en 1 día(s)", Controles<Label>(f).Single(l => l.Text.Contains("apunte(s)")).Text);
+        Assert.StartsWith("2 apunte(s) · 1 entrada(s) en 1 día(s)", Entorno.Controles<Label>(f).Single(l => l.Text.Contains("apunte(s)")).Text);
 
-        Controles<ComboBox>(f).Single().SelectedIndex = 0;   // todos los clientes
+        Entorno.Controles<ComboBox>(f).Single().SelectedIndex = 0;   // todos los clientes
         Assert.Equal(2, Filas().Count);
-        Controles<CheckBox>(f).Single(c => c.Text == "Ver denegados").Checked = true;
+        Entorno.Controles<CheckBox>(f).Single(c => c.Text == "Ver denegados").Checked = true;
         Assert.Equal(new[] { "denegado", "salida", "entrada" }, Filas().Select(a => a.Tipo));
         Assert.Equal("Baja, Berta", Filas()[0].Cliente);
     }
@@ -351,9 +351,6 @@ public class AccesosTests
 
     // ─────── Apoyo ───────
 
-    static IEnumerable<T> Controles<T>(Control raiz) where T : Control
-        => raiz.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(Controles<T>(c)));
-
     static bool Contiene(byte[] datos, IEnumerable<byte> trozo)
     {
         var t = trozo.ToArray();
@@ -464,7 +461,7 @@ public class AccesosTests
         public static int ArrancarCups(string archivo)
         {
             Exigir();
-            try { Ejecutar("sh", $"\"{Stubs()}/Winspool/cups_prueba.sh\" \"{Cups}\" \"{archivo}\""); }
+            try { Ejecutar("sh", $"\"{Entorno.Stubs()}/Winspool/cups_prueba.sh\" \"{Cups}\" \"{archivo}\""); }
             catch (Exception ex)
             {
                 string salida = Path.Combine(Cups, "log", "salida");
@@ -487,16 +484,9 @@ public class AccesosTests
             return l;
         }
 
-        private static string Stubs()
-        {
-            var raiz = new DirectoryInfo(Path.GetDirectoryName(typeof(Simuladores).Assembly.Location)!);
-            while (raiz != null && !Directory.Exists(Path.Combine(raiz.FullName, "stubs", "Pcsc"))) raiz = raiz.Parent;
-            return Path.Combine(raiz?.FullName ?? throw new InvalidOperationException("No se encuentra la carpeta stubs."), "stubs");
-        }
-
         private static string Compilar()
         {
-            string stubs = Stubs();
+            string stubs = Entorno.Stubs();
             Ejecutar("gcc", $"-shared -fPIC -O2 -Wl,-soname,libwinscard.so -o \"{Carpeta}/libwinscard.so\" \"{stubs}/Pcsc/winscard_simulado.c\" -lpthread");
             Ejecutar("gcc", $"-shared -fPIC -O2 -o \"{Carpeta}/librele_usb_simulado.so\" \"{stubs}/ReleUsbHid/rele_usb_simulado.c\" -ldl");
             Ejecutar("gcc", $"-shared -fPIC -O2 -o \"{Carpeta}/libwinspool.so\" \"{stubs}/Winspool/winspool_simulado.c\" -lcups");

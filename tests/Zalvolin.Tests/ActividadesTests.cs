@@ -172,14 +172,11 @@ public class ActividadesTests
         {
             f.Show();
             Application.DoEvents();
-            Assert.Equal(2, Rejillas(f).First().Rows.Count);
+            Assert.Equal(2, Entorno.Controles<DataGridView>(f).First().Rows.Count);
         }
         using var tipos = new frmTiposBono();
-        Assert.False(Rejillas(tipos).Single().ReadOnly);
+        Assert.False(Entorno.Controles<DataGridView>(tipos).Single().ReadOnly);
     }
-
-    static IEnumerable<DataGridView> Rejillas(Control raiz)
-        => raiz.Controls.Cast<Control>().SelectMany(c => (c is DataGridView d ? new[] { d } : Enumerable.Empty<DataGridView>()).Concat(Rejillas(c)));
 
     [Fact]
     public void Venta_de_bono_factura_y_cobra_y_sin_emitir_no_se_puede_usar()

@@ -48,7 +48,7 @@ public class ArranqueTests
     {
         Entorno.Nuevo();
         using var f = new frmLicencia();
-        var textos = Todos(f).OfType<Label>().Select(l => l.Text).ToList();
+        var textos = Entorno.Controles<Label>(f).Select(l => l.Text).ToList();
         Assert.Contains(textos, t => t.Contains("demostración"));
         Assert.Contains("0 de 10 permitidos", textos);
 
@@ -56,6 +56,4 @@ public class ArranqueTests
         Assert.Equal(EstadoLicencia.Demo, LicenciaService.Refrescar());
         Assert.True(string.IsNullOrEmpty(ConfigManager.Cargar().config?.licencia));
     }
-
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
 }

@@ -27,21 +27,13 @@ public sealed class SustitutoMoodle : IDisposable
 
     public SustitutoMoodle()
     {
-        string raiz = AppDomain.CurrentDomain.BaseDirectory;
-        while (raiz != null && !File.Exists(Path.Combine(raiz, "stubs", Guion)))
-            raiz = Path.GetDirectoryName(raiz.TrimEnd('/'));
-        Assert.NotNull(raiz);
-        _proceso = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(raiz, "stubs", Guion)}\" --puerto 0 --vacio --token {TokenValido}")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        _proceso.BeginErrorReadLine();
-        var listo = _proceso.StandardOutput.ReadLineAsync();
-        if (!listo.Wait(TimeSpan.FromSeconds(20)) || listo.Result?.StartsWith("LISTO ") != true)
+        (_proceso, var listo) = Entorno.ArrancarGuion(Guion, $"--puerto 0 --vacio --token {TokenValido}");
+        if (listo == null)
         {
             Dispose();
             Assert.Fail("El sustituto " + Guion + " no arranca");
         }
-        Url = $"http://127.0.0.1:{listo.Result!.Substring(6).Trim()}/";
+        Url = $"http://127.0.0.1:{listo!.Substring(6).Trim()}/";
         _cliente = new ClienteMoodle(Url, TokenValido);
     }
 

@@ -27,10 +27,13 @@ sealed class SustitutoTls : IDisposable
     readonly string _nombre;
     /// <summary>La línea que esta prueba añadió a /etc/hosts (se quita al acabar), o null.</summary>
     string? _lineaHosts;
-    readonly System.Text.StringBuilder _salida = new();
+    readonly System.Text.StringBuilder _salida;
     public string Salida { get { lock (_salida) return $" | sustituto {_nombre}: " + _salida; } }
 
-    SustitutoTls(Process proceso, CertificadosPrueba cert, string nombre) { _proceso = proceso; _cert = cert; _nombre = nombre; }
+    SustitutoTls(Process proceso, CertificadosPrueba cert, string nombre, System.Text.StringBuilder salida)
+    {
+        _proceso = proceso; _cert = cert; _nombre = nombre; _salida = salida;
+    }
 
     /// <summary>
     /// Arranca <c>stubs/<paramref name="guion"/></c> con <c>--cert</c> y <c>--key</c> del servidor de
@@ -45,18 +48,10 @@ sealed class SustitutoTls : IDisposable
             File.AppendAllText(hosts, linea + "\n");
         Ejecutar("cert-sync", $"--quiet --user \"{cert.Ac}\"");
 
-        string raiz = AppDomain.CurrentDomain.BaseDirectory;
-        while (raiz != null && !File.Exists(Path.Combine(raiz, "stubs", guion)))
-            raiz = Path.GetDirectoryName(raiz.TrimEnd('/'));
-        Assert.NotNull(raiz);
-        var p = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(raiz, "stubs", guion)}\" --cert \"{cert.Servidor}\" --key \"{cert.ClaveServidor}\" {argumentos}")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var s = new SustitutoTls(p, cert, Path.GetFileName(guion)) { _lineaHosts = linea };
-        p.ErrorDataReceived += (_, e) => { lock (s._salida) s._salida.AppendLine(e.Data); };
-        p.BeginErrorReadLine();
-        var listo = p.StandardOutput.ReadLineAsync();
-        if (!listo.Wait(TimeSpan.FromSeconds(20)) || listo.Result?.StartsWith("LISTO") != true)
+        var salida = new System.Text.StringBuilder();
+        var (p, listo) = Entorno.ArrancarGuion(guion, $"--cert \"{cert.Servidor}\" --key \"{cert.ClaveServidor}\" {argumentos}", salida);
+        var s = new SustitutoTls(p, cert, Path.GetFileName(guion), salida) { _lineaHosts = linea };
+        if (listo == null)
         {
             s.Dispose();
             Assert.Fail($"El sustituto {guion} no arranca" + s.Salida);

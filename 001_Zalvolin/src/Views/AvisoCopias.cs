@@ -82,23 +82,7 @@ public static class AvisoCopias
         }
 
         // Cada hora: el cambio de día con el programa abierto y el aviso que envejece.
-        System.Windows.Forms.Timer timer = new() { Interval = 60 * 60 * 1000 };
-        timer.Tick += (_, _) => Diaria();
-        timer.Start();
-
-        _refrescar = () =>
-        {
-            if (principal.IsDisposed || !principal.IsHandleCreated) return;
-            if (principal.InvokeRequired) principal.BeginInvoke(new Action(Escribe));
-            else Escribe();
-        };
-
-        principal.FormClosed += (_, _) =>
-        {
-            timer.Stop();
-            timer.Dispose();
-            _refrescar = null;
-        };
+        _refrescar = UiKit.AvisoCadaHora(principal, Diaria, Escribe);
         // La copia del cierre, si las opciones la piden (nunca lanza). En FormClosing, que es lo
         // que Application.Exit («Salir») levanta también en Mono.
         principal.FormClosing += (_, e) =>

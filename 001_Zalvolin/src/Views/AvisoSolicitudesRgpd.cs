@@ -16,7 +16,7 @@ namespace Zalvolin.Views;
 /// </summary>
 public static class AvisoSolicitudesRgpd
 {
-    /// <summary>El refresco del aviso instalado; null si no hay aviso (sin el kit RGPD o ya cerrado).</summary>
+    /// <summary>El refresco del aviso instalado; null si no hay aviso (sin el kit RGPD); cerrada la ventana, no hace nada.</summary>
     private static Action? _refrescar;
 
     public static void Instalar(Form principal)
@@ -48,22 +48,7 @@ public static class AvisoSolicitudesRgpd
             catch (Exception ex) { Logger.Escribir("Aviso de solicitudes RGPD: " + ex.Message); }
         }
 
-        System.Windows.Forms.Timer timer = new() { Interval = 60 * 60 * 1000 };
-        timer.Tick += (_, _) => Escribe();
-        timer.Start();
-
-        _refrescar = () =>
-        {
-            if (principal.IsDisposed || !principal.IsHandleCreated) return;
-            if (principal.InvokeRequired) principal.BeginInvoke(new Action(Escribe));
-            else Escribe();
-        };
-        principal.FormClosed += (_, _) =>
-        {
-            timer.Stop();
-            timer.Dispose();
-            _refrescar = null;
-        };
+        _refrescar = UiKit.AvisoCadaHora(principal, Escribe, Escribe);
 
         Escribe();
     }

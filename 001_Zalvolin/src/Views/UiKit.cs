@@ -342,6 +342,31 @@ public static class UiKit
         /// </summary>
         public override string ToString() => Texto;
     }
+
+    /// <summary>
+    /// Aviso de la barra de estado de la ventana principal: <paramref name="cadaHora"/> corre cada
+    /// hora mientras la ventana está abierta. Devuelve el refresco del aviso, que llama a
+    /// <paramref name="escribe"/> en el hilo de la ventana y no hace nada una vez cerrada.
+    /// </summary>
+    public static Action AvisoCadaHora(Form principal, Action cadaHora, Action escribe)
+    {
+        System.Windows.Forms.Timer timer = new() { Interval = 60 * 60 * 1000 };
+        timer.Tick += (_, _) => cadaHora();
+        timer.Start();
+        bool cerrada = false;
+        principal.FormClosed += (_, _) =>
+        {
+            cerrada = true;
+            timer.Stop();
+            timer.Dispose();
+        };
+        return () =>
+        {
+            if (cerrada || principal.IsDisposed || !principal.IsHandleCreated) return;
+            if (principal.InvokeRequired) principal.BeginInvoke(escribe);
+            else escribe();
+        };
+    }
 }
 
 /// <summary>
