@@ -5,7 +5,7 @@
 #    con DejaVu Sans, la que Mono pondría, los textos no caben en los botones de 23 px y no se ven);
 #  - los sustitutos del lector de tarjetas (stubs/Pcsc), del relé de la puerta (stubs/ReleUsbHid) y
 #    de la impresora de tickets (stubs/Winspool, cola CUPS «TicketSimulada»), compilados con gcc y
-#    enlazados con el dllmap de una configuración de Mono propia (mono --config).
+#    enlazados con el dllmap de una configuración de Mono propia (MONO_CONFIG).
 # Si falta Zalvolin.exe, lo compila antes. Lo que no sea de este guion pasa a Zalvolin.exe.
 #   uso: ./arrancar.sh [argumentos]              (sin pantalla: xvfb-run -a ./arrancar.sh)
 # Archivos de los sustitutos (se cambian con las variables):
@@ -33,12 +33,22 @@ sed -e "s|<dllmap dll=\"libc\" target=\"libc.so.6\"|<dllmap dll=\"libc\" target=
     -e "s|</configuration>|\t<dllmap dll=\"winscard.dll\" target=\"$sim/libwinscard.so\" os=\"!windows\"/>\n\t<dllmap dll=\"winspool.drv\" target=\"$sim/libwinspool.so\" os=\"!windows\"/>\n</configuration>|" \
     /etc/mono/config > "$sim/mono.config"
 
+# «Segoe UI» como familia instalada (la lista de fuentes de Opciones y su «Restablecer» la buscan):
+# las carpetas y reglas del sistema, con su propia caché, y Liberation Sans nombrada también así.
+mkdir -p "$sim/cache-fuentes"
 cat > "$sim/fuentes.conf" <<FIN
 <?xml version="1.0"?>
 <!DOCTYPE fontconfig SYSTEM "fonts.dtd">
 <fontconfig>
-  <include ignore_missing="yes">/etc/fonts/fonts.conf</include>
-  <alias binding="same"><family>Segoe UI</family><prefer><family>Liberation Sans</family></prefer></alias>
+  <dir>/usr/share/fonts</dir>
+  <dir>/usr/local/share/fonts</dir>
+  <dir prefix="xdg">fonts</dir>
+  <cachedir>$sim/cache-fuentes</cachedir>
+  <include ignore_missing="yes">/etc/fonts/conf.d</include>
+  <match target="scan">
+    <test name="family"><string>Liberation Sans</string></test>
+    <edit name="family" mode="prepend"><string>Segoe UI</string></edit>
+  </match>
 </fontconfig>
 FIN
 
@@ -51,8 +61,10 @@ touch "$ZALVOLIN_PCSC_TARJETAS"
 [ -f "$sim/cups/pid" ] && kill "$(cat "$sim/cups/pid")" 2>/dev/null || true
 sh "$raiz/stubs/Winspool/cups_prueba.sh" "$sim/cups" "$tickets"
 export CUPS_SERVER="$sim/cups/cups.sock"
-trap 'kill "$(cat "$sim/cups/pid")" 2>/dev/null' EXIT
 
 echo "Lector: echo UID >> $ZALVOLIN_PCSC_TARJETAS | relé: $ZALVOLIN_RELE_REGISTRO | impresora TicketSimulada: $tickets"
 unset LC_ALL
-LANG=es_ES.UTF-8 FONTCONFIG_FILE="$sim/fuentes.conf" mono --config "$sim/mono.config" "$bin/Zalvolin.exe" "$@"
+# Por el entorno, que hereda la copia que el programa abre al reiniciarse (al cambiar de base de
+# datos o restaurar una copia); por eso la impresora queda en marcha hasta el siguiente arranque.
+export LANG=es_ES.UTF-8 FONTCONFIG_FILE="$sim/fuentes.conf" MONO_CONFIG="$sim/mono.config"
+exec mono "$bin/Zalvolin.exe" "$@"

@@ -805,7 +805,7 @@ namespace Zalvolin
             dgMatriculasActivas.Columns["Id"].Visible = false;
             dgMatriculasActivas.Columns["Actividad"].Width = 250;
             dgMatriculasActivas.Columns["Precio"].DefaultCellStyle.Format = "C2";
-            dgMatriculasActivas.Columns["Tax"].DefaultCellStyle.Format = "C2";
+            dgMatriculasActivas.Columns["Tax"].DefaultCellStyle.Format = "N2";
             // P0 multiplies by 100 and shows no decimals, which is why the loader passes Descuento
             // / 100.0: 0.15 shows as 15 %.
             dgMatriculasActivas.Columns["Descuento"].DefaultCellStyle.Format = "P0"; // 👈 100% en vez de 1
@@ -844,7 +844,7 @@ namespace Zalvolin
             dgMatriculasHistorial.Columns["Id"].Visible = false;
             dgMatriculasHistorial.Columns["Actividad"].Width = 250;
             dgMatriculasHistorial.Columns["Precio"].DefaultCellStyle.Format = "C2";
-            dgMatriculasHistorial.Columns["Tax"].DefaultCellStyle.Format = "C2";
+            dgMatriculasHistorial.Columns["Tax"].DefaultCellStyle.Format = "N2";
             // The same P0 rule as the active grid applies, so the loader divides the stored
             // percentage by 100.
             dgMatriculasHistorial.Columns["Descuento"].DefaultCellStyle.Format = "P0"; // 👈 100% en vez de 1

@@ -647,6 +647,9 @@ namespace Zalvolin
                 TextAlign = System.Drawing.ContentAlignment.MiddleRight,
                 ToolTipText = "Clic para ver la licencia o instalar una nueva"
             };
+            // Mono draws right-aligned text that does not fit to the left of the label, over the
+            // notice beside it (Windows clips it), so there the text starts at the label's edge.
+            if (Type.GetType("Mono.Runtime") != null) tsslLicencia.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             tsslLicencia.Click += (s, e) => AbrirLicencia();
             verLicenciaToolStripMenuItem.Click += (s, e) => AbrirLicencia();
             obtenerLicenciaToolStripMenuItem.Click += (s, e) =>

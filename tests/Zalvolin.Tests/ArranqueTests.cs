@@ -39,6 +39,16 @@ public class ArranqueTests
         principal.Show();
         Application.DoEvents();
         Assert.True(principal.Visible);
+        // Un aviso sale en la barra al lado de «Licencia: …»: el texto de la licencia, si no cabe, no pisa el aviso.
+        Avisos.Exito(principal, "Cliente creado correctamente");
+        Application.DoEvents();
+        var barra = Entorno.Controles<StatusStrip>(principal).Single();
+        var aviso = barra.Items.Cast<ToolStripItem>().Single(i => i.Text.Contains("Cliente creado")).Bounds;
+        using var imagen = new System.Drawing.Bitmap(barra.Width, barra.Height);
+        barra.DrawToBitmap(imagen, new System.Drawing.Rectangle(System.Drawing.Point.Empty, barra.Size));
+        var fondo = imagen.GetPixel(aviso.Right - 3, 1);
+        Assert.All(Enumerable.Range(aviso.Right - 7, 5), x => Assert.All(Enumerable.Range(aviso.Top, aviso.Height),
+            y => Assert.Equal(fondo, imagen.GetPixel(x, y))));
         principal.Close();
         Assert.Contains(System.IO.Directory.GetFiles(Services.BackupService.Carpeta), a => a.EndsWith("_cierre.zip"));
     }

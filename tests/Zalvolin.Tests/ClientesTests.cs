@@ -166,6 +166,12 @@ public class ClientesTests
         var c = ClienteRepository.GetById(cli);
         Assert.False(c.Activo);
         Assert.Null(c.FechaBaja);
+
+        // La ficha enseña el IVA de la matrícula como porcentaje, en la rejilla de activas y en el historial.
+        Matricular(cli, Actividad("Yoga"), EsteMes);
+        using var frm = new frmCliente(ClienteRepository.GetById(cli));
+        foreach (var rejilla in new[] { "dgMatriculasActivas", "dgMatriculasHistorial" })
+            Assert.Equal(21.ToString("N2"), Campo<DataGridView>(frm, rejilla).Rows[0].Cells["Tax"].FormattedValue);
     }
 
     [Fact]
