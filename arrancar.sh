@@ -35,7 +35,6 @@ sed -e "s|<dllmap dll=\"libc\" target=\"libc.so.6\"|<dllmap dll=\"libc\" target=
 
 # «Segoe UI» como familia instalada (la lista de fuentes de Opciones y su «Restablecer» la buscan):
 # las carpetas y reglas del sistema, con su propia caché, y Liberation Sans nombrada también así.
-mkdir -p "$sim/cache-fuentes"
 cat > "$sim/fuentes.conf" <<FIN
 <?xml version="1.0"?>
 <!DOCTYPE fontconfig SYSTEM "fonts.dtd">
