@@ -120,7 +120,7 @@ public class frmDatosCentro : Form
                 txtIdAcreedor.Text = coincide ? "" : ac.Identificador; // solo el que difiere del calculado
             }
         }
-        catch { }
+        catch (Exception ex) { UiKit.Error(this, ex); }
         // The logo is read after the creditor block, so it loads even when reading the creditor
         // throws.
         _logoPng = LogotipoCentroService.ObtenerOpcional();
