@@ -120,6 +120,11 @@ public class AjustesTests
         Assert.NotEqual(DialogResult.OK, f.DialogResult);
         Assert.Contains(avisos.Vistos, m => m.Contains("remitente"));
         Assert.Null(ConfigManager.Cargar().citas?.asunto_email);   // ni la sección que sí valía
+
+        // Un config.json dañado no pasa por uno nuevo, que al guardar borraría lo que tenía.
+        f.Dispose();
+        File.WriteAllText(ConfigManager.RutaConfiguracion, "{ \"config\": {");
+        Assert.Throws<InvalidOperationException>(() => ConfigManager.Cargar());
     }
 
     [Fact]

@@ -35,7 +35,7 @@ namespace Zalvolin.Infrastructure
         /// <summary>Ruta completa del archivo de configuración.</summary>
         public static string RutaConfiguracion => ConfigPath;
 
-        /// <summary>Lee la configuración; si no existe o no se puede leer devuelve una por defecto.</summary>
+        /// <summary>Lee la configuración; si no existe devuelve una por defecto y si no se puede leer lanza InvalidOperationException.</summary>
         public static ConfiguracionApp Cargar()
         {
             try
@@ -68,11 +68,11 @@ namespace Zalvolin.Infrastructure
                 }
                 return config;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any read or parse failure returns defaults, so a damaged file looks like a fresh
-                // install until something saves over it.
-                return new ConfiguracionApp();
+                // Any read or parse failure is reported, so a damaged or locked file is never
+                // mistaken for a fresh install and saved over.
+                throw new InvalidOperationException("Error leyendo configuración: " + ex.Message, ex);
             }
         }
 
