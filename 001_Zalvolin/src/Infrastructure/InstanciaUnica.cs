@@ -172,10 +172,14 @@ namespace Zalvolin.Infrastructure
                 // WaitAny returns 0 for _aviso and 1 for _fin, so the loop runs the handlers once
                 // per signal and ends when _fin is set; handler errors are swallowed so listening
                 // goes on.
-                while (WaitHandle.WaitAny(esperas) == 0)
+                try
                 {
-                    try { MostrarSolicitado?.Invoke(); } catch { }
+                    while (WaitHandle.WaitAny(esperas) == 0)
+                    {
+                        try { MostrarSolicitado?.Invoke(); } catch { }
+                    }
                 }
+                catch (ObjectDisposedException) { } // Dispose ya cerró los handles
             }) { IsBackground = true, Name = "InstanciaUnica" };
             _hilo.Start();
         }
