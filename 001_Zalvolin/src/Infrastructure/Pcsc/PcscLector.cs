@@ -144,7 +144,7 @@ public sealed class PcscLector : IDisposable
         Poner("Detenido");
     }
 
-    public void Dispose() { Detener(); _fin.Dispose(); }
+    public void Dispose() { var h = _hilo; Detener(); if (h == null || !h.IsAlive) _fin.Dispose(); }
 
     private void Poner(string estado)
     {
@@ -211,6 +211,12 @@ public sealed class PcscLector : IDisposable
         // Marks the first pass. The notification entry's change on that pass only reflects its
         // initial state and must not trigger a rebuild.
         bool primera = true;
+        // Raises TarjetaRetirada for every card still reported, before the list is rebuilt.
+        void RetirarTodas()
+        {
+            for (int j = 0; j < presente.Length; j++)
+                if (presente[j]) { presente[j] = false; try { TarjetaRetirada?.Invoke(lectores[j]); } catch { } }
+        }
 
         while (!_fin.WaitOne(0))
         {
@@ -229,8 +235,8 @@ public sealed class PcscLector : IDisposable
                 if (!cambio) continue;
 
                 // lector enchufado o retirado: repasar la lista
-                if (i == arr.Length - 1) { if (!primera) return; continue; }
-                if ((ev & (STATE_IGNORE | STATE_UNKNOWN | STATE_UNAVAILABLE)) != 0) return;        // se ha quedado sin lector
+                if (i == arr.Length - 1) { if (!primera) { RetirarTodas(); return; } continue; }
+                if ((ev & (STATE_IGNORE | STATE_UNKNOWN | STATE_UNAVAILABLE)) != 0) { RetirarTodas(); return; }        // se ha quedado sin lector
 
                 // A card that is present but MUTE counts as absent: it raises no TarjetaPuesta,
                 // and if it turns mute after being reported, TarjetaRetirada is raised.
