@@ -173,7 +173,7 @@ namespace Zalvolin.Repositories
                 Frecuencia = Convert.ToInt32(reader["frecuencia"]),
                 Estado = reader["estado"].ToString(),
                 Notas = reader["notas"].ToString(),
-                NombreActividad = reader["nombre_actividad"]?.ToString() ?? "Uknown"
+                NombreActividad = reader["nombre_actividad"] == DBNull.Value ? "Uknown" : reader["nombre_actividad"].ToString()
             };
         }
 
