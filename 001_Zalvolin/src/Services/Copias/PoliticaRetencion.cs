@@ -10,9 +10,9 @@ namespace Zalvolin.Services.Copias;
 /// <summary>Cuántas copias de seguridad se guardan por día, semana y mes (7, 4 y 12 por defecto).</summary>
 public sealed class PoliticaRetencion
 {
-    public int Diarias { get; set; }
-    public int Semanales { get; set; }
-    public int Mensuales { get; set; }
+    public int Diarias { get; set; } = 7;
+    public int Semanales { get; set; } = 4;
+    public int Mensuales { get; set; } = 12;
 
     public PoliticaRetencion() { }
 
