@@ -451,7 +451,9 @@ namespace Zalvolin.Services
 
             // The message is built before connecting, so address parsing runs before any network
             // work.
-            MimeMessage mime = Construir(config, mensaje);
+            MimeMessage mime;
+            try { mime = Construir(config, mensaje); }
+            catch (MimeKit.ParseException ex) { throw new EnvioCorreoException("Dirección de correo no válida: " + ex.Message); }
             // SslImplicito maps to SslOnConnect and StartTlsObligatorio to StartTls. Any other
             // value uses StartTlsWhenAvailable, which upgrades only if the server offers it.
             SecureSocketOptions seguridad = config.Seguridad == SmtpSeguridad.SslImplicito ? SecureSocketOptions.SslOnConnect
