@@ -351,8 +351,13 @@ public static class ImpresionInformes {
     public static string Iniciales(string? nombre) {
         if (string.IsNullOrWhiteSpace(nombre)) return "?";
         // Splits at the first comma only. For example, "García López, Ana" gives "AG" (first
-        // name's initial, then surname's). "Ana García" has no comma, so only "A" is produced.
+        // name's initial, then surname's). Without a comma the first word is the first name, so
+        // "Ana García" also gives "AG".
         var partes = nombre.Split(',', 2);
+        if (partes.Length == 1) {
+            var palabras = nombre.Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries);
+            partes = palabras.Length > 1 ? new[] { palabras[1], palabras[0] } : palabras;
+        }
         var apellido = partes[0].Trim();
         var resto = partes.Length > 1 ? partes[1].Trim() : "";
         var ini = (resto.Length > 0 ? resto[..1] : "") + (apellido.Length > 0 ? apellido[..1] : "");
