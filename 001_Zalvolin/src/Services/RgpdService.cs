@@ -968,7 +968,8 @@ namespace Zalvolin.Services
             var pie = PieEmailsActual(centro);
             // The Contains test keeps the footer from being appended twice when a body that
             // already carries it is passed in again.
-            if (string.IsNullOrWhiteSpace(pie) || string.IsNullOrEmpty(cuerpo) || cuerpo.Contains(pie))
+            if (string.IsNullOrWhiteSpace(pie) || string.IsNullOrEmpty(cuerpo) || cuerpo.Contains(pie)
+                || cuerpo.Contains(pie.Replace("\n", Environment.NewLine)))
                 return cuerpo;
             // Result: the body without trailing whitespace, a blank line, a dash on its own line,
             // then the footer with each \n replaced by the platform's line ending.
