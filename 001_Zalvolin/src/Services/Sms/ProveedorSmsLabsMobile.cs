@@ -233,7 +233,7 @@ public sealed class ProveedorSmsLabsMobile : IProveedorSms
             {
                 // Clone copies the root, so the returned element does not depend on the parsed
                 // document.
-                if (!string.IsNullOrWhiteSpace(cuerpo)) json = JsonDocument.Parse(cuerpo).RootElement.Clone();
+                if (!string.IsNullOrWhiteSpace(cuerpo)) { using var doc = JsonDocument.Parse(cuerpo); json = doc.RootElement.Clone(); }
             }
             catch (JsonException) { /* se trata abajo como cualquier otra respuesta rara */ }
 
