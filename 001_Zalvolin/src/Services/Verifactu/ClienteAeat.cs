@@ -81,8 +81,9 @@ namespace Zalvolin.Services.Verifactu
             }
             if (DateTime.Now > cert.NotAfter)
             {
+                var caducidad = cert.NotAfter;
                 cert.Dispose();
-                throw new ReglaNegocioException($"El certificado caducó el {cert.NotAfter:d}.");
+                throw new ReglaNegocioException($"El certificado caducó el {caducidad:d}.");
             }
             return cert;
         }
