@@ -82,7 +82,7 @@ namespace Zalvolin.Views
                 foreach (DataGridViewRow r in dg.Rows)
                     if (r.DataBoundItem is CursoMoodle c && c.Id == actual.Value)
                     {
-                        dg.CurrentCell = r.Cells[0];
+                        dg.CurrentCell = r.Cells[1];
                         break;
                     }
 

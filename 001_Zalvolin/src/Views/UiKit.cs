@@ -221,11 +221,10 @@ public static class UiKit
         bool right = false, bool alinear = false, bool readOnly = false, bool leerOnly = false, bool oculta = false)
     {
         // Los demás nombres con que se llama: los que estiran la columna, los que la alinean a la
-        // derecha y los de solo lectura (la «oculta» sigue visible, atenuada en gris: hay quien la
-        // hace celda actual).
+        // derecha y los de solo lectura.
         rellenar |= fill || estirar || llena || relleno || libre || wrap || desbordante || autoSize || multilinea;
         derecha |= right || alinear;
-        soloLectura |= readOnly || leerOnly || oculta;
+        soloLectura |= readOnly || leerOnly;
         // Name and DataPropertyName both take propiedad, so the column binds to that property and
         // can also be found by the same name.
         var c = new DataGridViewTextBoxColumn
@@ -235,6 +234,7 @@ public static class UiKit
             HeaderText = titulo,
             Width = ancho,
             ReadOnly = soloLectura,
+            Visible = !oculta,
             AutoSizeMode = rellenar
                 ? DataGridViewAutoSizeColumnMode.Fill
                 : DataGridViewAutoSizeColumnMode.None
