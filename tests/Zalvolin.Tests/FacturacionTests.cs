@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using Zalvolin.Domain;
+using Zalvolin.Infrastructure;
 using Zalvolin.Models;
 using Zalvolin.Repositories;
 using Zalvolin.Services;
+using Zalvolin.Views;
 
 namespace Zalvolin.Tests;
 
@@ -101,6 +103,24 @@ public class FacturacionTests
         var emitida = Svc.Emitir(r);
         Assert.Equal($"R{Anio}-00001", emitida.NumeroCompleto);
         Assert.Equal("Precio equivocado", emitida.MotivoRectificacion);
+    }
+
+    [Fact]
+    public void Duplicar_una_factura_copia_sus_lineas_con_su_signo_en_un_borrador()
+    {
+        Entorno.Nuevo();
+        var conDescuento = Borrador(NuevoCliente());
+        conDescuento.Lineas.Add(new FacturaLinea { Concepto = "Descuento", Cantidad = -1, PrecioUnitario = 10m, TipoIva = 21m });
+        var original = Svc.Emitir(conDescuento);
+        using var ventana = new Form();
+
+        new MenuFacturas(ventana, () => new List<Factura> { original }, () => { }).Duplicar();
+
+        foreach (var editor in Application.OpenForms.OfType<frmEditarFactura>().ToList()) editor.Dispose();
+        using var cn = Db.Abrir();
+        var copia = Svc.Repositorio.Obtener(Convert.ToInt32(Sql.Escalar(cn, null, "SELECT MAX(id) FROM Facturas")));
+        Assert.Equal(EstadoFactura.Borrador, copia.Estado);
+        Assert.Equal(108.90m, copia.Total);   // 100 − 10 + 21 % IVA, como la original
     }
 
     [Fact]

@@ -398,8 +398,8 @@ public sealed class MenuFacturas
                 c.CuotaId = null;                         // la copia no está ligada a ninguna cuota
                 // Quota lines become free lines because they lost their quota link just above.
                 if (c.Tipo == TipoLinea.Cuota) c.Tipo = TipoLinea.Libre;
-                // Example: a line with quantity -2 is copied with quantity 2.
-                c.Cantidad = Math.Abs(c.Cantidad);
+                // Example: on a corrective source, a line with quantity -2 is copied with quantity 2.
+                if (f.EsRectificativa) c.Cantidad = Math.Abs(c.Cantidad);
                 nueva.Lineas.Add(c);
             }
             // Saved first because the editor is opened by the new invoice's Id.
