@@ -255,6 +255,9 @@ public sealed class VistaFichasSocios : Control
         var visible = Math.Max(1, ClientSize.Height);
         var hay = alto > visible;
         _barra.Visible = hay;
+        // Showing the bar narrows the usable width and may reduce the columns, so the height is
+        // measured again with the bar in place.
+        if (hay) alto = AltoTotal;
         if (!hay)
         {
             _barra.Value = 0;
