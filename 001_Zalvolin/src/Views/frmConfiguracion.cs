@@ -328,9 +328,10 @@ namespace Zalvolin.Views
                         fl.Height = fl.GetPreferredSize(new System.Drawing.Size(ancho, 0)).Height + 4;
                 }
                 // Children are docked to the top and stacked, so the card's height is the sum of
-                // its visible children plus the vertical padding.
+                // its visible children plus the vertical padding. Before the card is shown every
+                // child reports itself hidden, so then all of them count.
                 g.Height = g.Controls.Cast<System.Windows.Forms.Control>()
-                                     .Where(c => c.Visible).Sum(c => c.Height) + g.Padding.Vertical;
+                                     .Where(c => c.Visible || !g.Visible).Sum(c => c.Height) + g.Padding.Vertical;
             }
 
             // Row styles are rebuilt from scratch on each pass so that old row heights don't
