@@ -290,7 +290,10 @@ namespace Zalvolin.Views
             // not contracted it shows a presentation panel; when the token or the key is missing
             // it shows a setup panel; otherwise it shows a toolbar, a grid and an information
             // label. It also marks the list as not loaded, so it is fetched again.
+            foreach (var c in tabNube.Controls.Cast<Control>().ToList()) c.Dispose();
             tabNube.Controls.Clear();
+            dgNube = null;
+            lblNube = null;
             _nubeCargada = false;
             var opciones = ConfigManager.Cargar().copias;
 
