@@ -150,7 +150,8 @@ namespace Zalvolin.Views
 
         private void Marcar(bool valor)
         {
-            foreach (var c in _cambios!) c.Aplicar = valor;
+            if (_cambios == null) return;
+            foreach (var c in _cambios) c.Aplicar = valor;
             // After the flags are set in code, ResetBindings makes the grid read every row again,
             // so the checkboxes show the new state.
             _cambios.ResetBindings();
@@ -174,7 +175,8 @@ namespace Zalvolin.Views
             // EndEdit pushes a "Después" value still being typed into its item before counting and
             // applying, so the last edit is not left out.
             _grid.EndEdit();
-            int marcados = _cambios!.Count(c => c.Aplicar);
+            if (_cambios == null) return;
+            int marcados = _cambios.Count(c => c.Aplicar);
             // With nothing ticked the button does nothing and shows no message.
             if (marcados == 0) return;
             if (!UiKit.Confirmar(this, string.Format(T("Mayusculas_Confirmar",
