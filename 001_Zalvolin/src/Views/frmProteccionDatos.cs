@@ -417,6 +417,7 @@ namespace Zalvolin.Views
                 // Loads the report if the tab was never opened, so exporting works straight from
                 // the other tabs.
                 if (_informe == null) CargarInforme();
+                if (_informe == null) return;
                 // The report is rendered with the centre data from the loaded configuration, which
                 // may be null if the configuration loads nothing.
                 var ruta = ImpresionInformes.GenerarInforme(_informe!,
@@ -435,6 +436,7 @@ namespace Zalvolin.Views
             try
             {
                 if (_informe == null) CargarInforme();
+                if (_informe == null) return;
                 using var sfd = new SaveFileDialog
                 {
                     Filter = "CSV|*.csv",
