@@ -181,11 +181,19 @@ public class frmRecepcion : FormBase
         // Stored before the lookup, so the id is kept even when no record is found.
         _clienteId = clienteId;
         var f = _acc.Ficha(clienteId, null);
-        // For a missing client only the name label changes before returning; nothing else on the
-        // screen is touched.
+        // For a missing client the name label says so and the previous client's details, photo
+        // and rows are cleared before returning.
         if (f == null)
         {
             lblNombre.Text = T("Recepcion_NoExiste", "El cliente no existe.");
+            lblEstado.Text = "";
+            lblPresencia.Text = "";
+            var fotoAnterior = picFoto.Image;
+            picFoto.Image = null;
+            fotoAnterior?.Dispose();
+            dgCitas.DataSource = null;
+            dgBonos.DataSource = null;
+            Text = T("Recepcion_Titulo", "Recepción");
             return;
         }
         lblNombre.Text = f.NombreCompleto;
