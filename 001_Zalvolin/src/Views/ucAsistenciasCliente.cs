@@ -306,7 +306,7 @@ public class ucAsistenciasCliente : UserControl
 
         // Cuando cambian los accesos se recarga todo: el recuadro de estado, la rejilla, el resumen y
         // la gráfica. La suscripción es estática: se quita al destruir el control.
-        Action alCambiarAccesos = () => { if (!IsDisposed && IsHandleCreated) BeginInvoke(() => { if (Visible && _clienteId.HasValue) Cargar(_clienteId); }); };
+        Action alCambiarAccesos = () => { if (!IsDisposed && IsHandleCreated) BeginInvoke(() => { if (Visible && (_clienteId.HasValue || !_fichaCliente)) Cargar(_clienteId); }); };
         AccesosService.Cambiado += alCambiarAccesos;
         Disposed += (_, _) => AccesosService.Cambiado -= alCambiarAccesos;
 
@@ -351,6 +351,7 @@ public class ucAsistenciasCliente : UserControl
     {
         // Zero or negative ids count as no member, so Cargar(0) on a card shows the unsaved
         // notice.
+        int? anterior = _clienteId;
         _clienteId = clienteId is > 0 ? clienteId : null;
         if (_fichaCliente)
         {
@@ -366,9 +367,9 @@ public class ucAsistenciasCliente : UserControl
             else
             {
                 // Fonts are sized before the status is filled. PonerAhora clears any edited time
-                // left over from the previous member.
+                // left over from the previous member; a time edited for this member is kept.
                 AplicarEstilos();
-                PonerAhora();
+                if (_clienteId != anterior || !_horaTocada) PonerAhora();
                 _reloj?.Start();
                 CargarEstado();
             }
