@@ -364,6 +364,7 @@ namespace Zalvolin.Views
         private void Refrescar()
         {
             if (_clienteId == null) return;
+            _rangoMarcado = default;
             CargarFranjas();
             CargarCitas();
         }
@@ -618,8 +619,9 @@ namespace Zalvolin.Views
                 // returns is shown after the success message.
                 var aviso = frmReservas.OfrecerBono(this, r, nuevo);
                 CargarCitas();
-                // Slots are reloaded too, because a changed status can free or take a place in a
-                // session.
+                // Slots and bold dates are reloaded too, because a changed status can free or take
+                // a place in a session.
+                _rangoMarcado = default;
                 CargarFranjas();
                 Avisos.Exito(this, string.Format(T("Citas_EstadoCambiado", "Cita del {0:d} ({1}): {2}"), r.Fecha, r.Franja, frmReservas.Texto(nuevo).ToLowerInvariant()));
                 if (!string.IsNullOrEmpty(aviso)) Avisos.Aviso(this, T("Citas_Bono", "Bono:") + " " + aviso);
