@@ -356,7 +356,7 @@ namespace Zalvolin.Views
             System.IO.File.WriteAllBytes(ruta, doc.Value.Bytes);
             // UseShellExecute must be true for the file to open in the application associated with
             // its extension.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ruta) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ruta) { UseShellExecute = true })?.Dispose();
         }
     }
 }
