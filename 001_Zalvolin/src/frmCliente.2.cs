@@ -538,6 +538,7 @@ namespace Zalvolin
                 // and no timer running, so the button stays idle and the next click tries again.
                 if (!_capture.IsOpened())
                 {
+                    LiberarCamara();
                     MessageBox.Show(IdiomaManager.GetTexto("Cliente_ErrorAbrirCamara", "No se pudo abrir la cámara."));
                     return;
                 }
