@@ -122,8 +122,11 @@ public partial class frmCliente : FormBase
         }
 
 
+        private bool _guardadoCorrecto;
+
         private void btnGuardar_Click(object sender, EventArgs e)
         {
+            _guardadoCorrecto = false;
             // A null clienteActual means the form was opened for a new client.
             if (clienteActual == null)
             {
@@ -135,11 +138,10 @@ public partial class frmCliente : FormBase
             }
 
             // Notificar a frmClientesAddEdit de que se guardó correctamente
-            if (clienteActual != null)
+            if (_guardadoCorrecto && clienteActual != null)
             {
-                // Both save paths catch their own exceptions. The notification therefore depends
-                // only on clienteActual being set afterwards: a failed create leaves it null, and
-                // nothing is raised.
+                // Both save paths catch their own exceptions and set _guardadoCorrecto only when
+                // the save succeeds, so a failed create or update raises nothing.
                 OnClienteGuardado(clienteActual);
             }
         }
@@ -157,6 +159,7 @@ public partial class frmCliente : FormBase
                 // click on Guardar goes through ActualizarCliente.
                 new ClientesService().Crear(cliente);
                 clienteActual = cliente; // Asignar ID autogenerado
+                _guardadoCorrecto = true;
                 ActualizarResumenCuota();
 
                 Avisos.Exito(this, IdiomaManager.GetTexto("Cliente_CreadoCorrectamente", "-Cliente creado correctamente"));
@@ -197,6 +200,7 @@ public partial class frmCliente : FormBase
                 // Updates go straight to the repository and not through ClientesService, which is
                 // what creation uses.
                 ClienteRepository.Update(cliente);
+                _guardadoCorrecto = true;
 
                 // The form closes before btnGuardar_Click raises OnClienteGuardado, so listeners
                 // are notified after the close request.
@@ -328,7 +332,7 @@ public partial class frmCliente : FormBase
             {
                 using (MemoryStream ms = new MemoryStream(clienteActual.Foto))
                 {
-                    Image img = Image.FromStream(ms);
+                    using Image img = Image.FromStream(ms);
                     picFoto.Image?.Dispose();
                     // GDI+ needs the source stream to stay open for the life of an image loaded
                     // from it. Copying into a new Bitmap lets the MemoryStream be disposed at the
