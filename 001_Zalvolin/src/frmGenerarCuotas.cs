@@ -144,8 +144,9 @@ namespace Zalvolin
 
         private void Facturar()
         {
-            // Uses the number of rows currently shown in the grid only for the empty check and the
-            // confirmation message.
+            // The list is reloaded for the chosen date first, so the empty check and the
+            // confirmation message count the fees that will be invoiced.
+            try { CargarPendientes(); } catch (Exception ex) { UiKit.Error(this, ex); return; }
             int n = dg.Rows.Count;
             if (n == 0) { MessageBox.Show(this, "No hay cuotas pendientes.", "Zalvolin"); return; }
             // Checking chkEmitir switches the confirmation text from draft mode to issuing with
