@@ -521,7 +521,7 @@ namespace Zalvolin
                             item.SubItems[7].Text = "Sí";
 
                             var itemCopiado = (ListViewItem)item.Clone();
-                            listaContraria.Items.Add(itemCopiado);
+                            lvActividades.Items.Add(itemCopiado);
                         }
                     }
                     // Eliminar de la lista visual actual
