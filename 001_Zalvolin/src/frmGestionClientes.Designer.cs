@@ -210,7 +210,7 @@ namespace Zalvolin
             dgClientes.RowHeadersWidth = 51;
             dgClientes.Size = new System.Drawing.Size(887, 391);
             dgClientes.TabIndex = 2;
-            dgClientes.CellContentDoubleClick += dgClientes_CellDoubleClick;
+            dgClientes.CellDoubleClick += dgClientes_CellDoubleClick;
             // 
             // tableLayoutPanelClientes
             // 

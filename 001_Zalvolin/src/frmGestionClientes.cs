@@ -485,8 +485,8 @@ namespace Zalvolin
         }
 
         /// <summary>
-        /// The designer wires this to CellContentDoubleClick, so it fires only when the
-        /// double-click lands on a cell's content.
+        /// The designer wires this to CellDoubleClick, so it fires wherever in a cell the
+        /// double-click lands.
         /// </summary>
         private void dgClientes_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
