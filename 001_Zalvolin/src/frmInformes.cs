@@ -244,6 +244,7 @@ public class frmInformes : FormBase
         }
         catch (Exception ex) { UiKit.Error(this, ex); }
         cmbActividad.SelectedIndex = 0;
+        if (cmbCliente.Items.Count == 0) cmbCliente.Items.Add(new UiKit.Item<int?>("(todos)", null));
         cmbCliente.SelectedIndex = 0;
         // If loading stopped before the series step, the combo is still empty; adding "(todas)"
         // keeps index 0 valid.
