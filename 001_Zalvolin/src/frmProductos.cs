@@ -86,6 +86,8 @@ namespace Zalvolin
                 if (p != null && p.Stock != null && p.StockAlerta != null &&
                     p.Stock <= p.StockAlerta)
                     dg.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Crimson;
+                else
+                    dg.Rows[e.RowIndex].DefaultCellStyle.ForeColor = Color.Empty;
             };
 
             Controls.Add(dg);
