@@ -598,6 +598,7 @@ public class frmProfesores : FormBase
             // receives null.
             try { horario = HorarioCentroService.Cargar(); } catch (Exception) { }
 
+            _calculado = null;
             _sesiones = _svc.SesionesImpartidas(desde, hasta, ProfesorFiltro, horario);
             // The summary is built from the sessions already filtered, so with a teacher selected
             // it holds only that teacher.
