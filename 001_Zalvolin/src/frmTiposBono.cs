@@ -58,13 +58,16 @@ public class frmTiposBono : FormBase
         dg.Columns.Add(UiKit.Col("Precio", "Precio (sin IVA)", 110, "N2", true));
         dg.Columns.Add(UiKit.Col("TipoIva", "IVA %", 60, "0.##", true));
         dg.Columns.Add(UiKit.Col("CaducidadDias", "Caduca (días)", 100, null, true));
-        // Solo se ofrecen las actividades que están en marcha.
+        // Solo se ofrecen las actividades que están en marcha, y las inactivas que algún tipo de
+        // bono ya usa, para que esos bonos puedan mostrarse.
+        var usadas = _svc.Tipos(false).Select(t => t.ActividadId).ToList();
         var actividad = new DataGridViewComboBoxColumn
         {
             DataPropertyName = "ActividadId", HeaderText = "Actividad", Width = 170,
             DisplayMember = "Texto", ValueMember = "Valor",
             DataSource = new[] { new UiKit.Item<int?>("(cualquiera)", null) }
-                .Concat(ActividadesRepository.GetAll(true)
+                .Concat(ActividadesRepository.GetAll(false)
+                    .Where(a => a.Activo || usadas.Contains(a.Id))
                     .OrderBy(a => a.Nombre)
                     .Select(a => new UiKit.Item<int?>(a.Nombre, a.Id)))
                 .ToList(),

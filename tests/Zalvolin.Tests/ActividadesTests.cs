@@ -4,6 +4,7 @@ using Zalvolin.Infrastructure;
 using Zalvolin.Models;
 using Zalvolin.Repositories;
 using Zalvolin.Services;
+using Zalvolin.Views;
 
 namespace Zalvolin.Tests;
 
@@ -174,8 +175,18 @@ public class ActividadesTests
             Application.DoEvents();
             Assert.Equal(2, Entorno.Controles<DataGridView>(f).First().Rows.Count);
         }
+        // Un tipo de bono de una actividad ya desactivada sigue pudiendo mostrar su actividad;
+        // otra actividad desactivada no se ofrece.
+        int baja = Actividad("Aquagym"), otraBaja = Actividad("Zumba");
+        bonos.GuardarTipo(new TipoBono { Nombre = "Bono agua", Sesiones = 5, Precio = 40m, CaducidadDias = 60, TipoIva = 21m, ActividadId = baja });
+        ActividadesRepository.SetActivo(baja, false);
+        ActividadesRepository.SetActivo(otraBaja, false);
         using var tipos = new frmTiposBono();
-        Assert.False(Entorno.Controles<DataGridView>(tipos).Single().ReadOnly);
+        var rejilla = Entorno.Controles<DataGridView>(tipos).Single();
+        Assert.False(rejilla.ReadOnly);
+        var ofrecidas = ((IEnumerable<UiKit.Item<int?>>)rejilla.Columns.OfType<DataGridViewComboBoxColumn>().Single().DataSource).Select(i => i.Valor).ToList();
+        Assert.Contains(baja, ofrecidas);
+        Assert.DoesNotContain(otraBaja, ofrecidas);
     }
 
     [Fact]
