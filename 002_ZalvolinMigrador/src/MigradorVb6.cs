@@ -457,7 +457,7 @@ public sealed class MigradorVb6
         // numeración con la letra C, para que no coincidan con las de socio.
         foreach (var l in lineas)
         {
-            var fecha = FechaFactura(l);
+            var fecha = Fechas(l).fecha;
             var genuino = V.I(l, "idsocio") == 0;
             var clave = (genuino ? "C" : "") + fecha.ToString("yyyy-MM");
             var n = contadorAnual[clave] = (contadorAnual.TryGetValue(clave, out var x) ? x : 0) + 1;
