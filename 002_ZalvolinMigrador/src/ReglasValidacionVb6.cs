@@ -446,13 +446,14 @@ public static class ReglasValidacionVb6
             // --- cobros --------------------------------------------------
             DateTime? cobro = V.D(l, "fecha_cobro");
             // Only paid lines with a payment date more than 31 days ahead are reported; the
-            // proposal falls back from invoice date to concept date to today.
+            // proposal falls back from a possible invoice date to a possible concept date to today.
             if (V.B(l, "pagado") && cobro is { } cb && cb > hoy.AddDays(31))
             {
                 var incCobro = ap("COBRO_FECHA_FUTURA",
                     "Cobro con fecha en el futuro: " + F(cobro) + ".",
                     g: GravedadIncidencia.Aviso, accion: AccionIncidencia.Corregir,
-                    corregible: true, queCorrige: "Poner esta fecha de cobro", valor: Iso(fechaFac ?? fechaCon ?? hoy));
+                    corregible: true, queCorrige: "Poner esta fecha de cobro",
+                    valor: Iso((malaFac ? null : fechaFac) ?? (malaCon ? null : fechaCon) ?? hoy));
                 // Overrides the choices so a payment problem can be corrected or imported, but
                 // cannot be used to exclude the invoice line.
                 incCobro.Admite = [AccionIncidencia.Importar, AccionIncidencia.Corregir];
