@@ -52,8 +52,12 @@ internal static class V
         if (v is float fl) return Math.Round((decimal)(double)fl, 4);
         if (v is double db) return Math.Round((decimal)db, 4);
         // Text is read with the invariant culture after commas become points, so "12,5" gives
-        // 12.5. Unparseable text gives 0.
-        return decimal.TryParse(Convert.ToString(v)?.Replace(',', '.'), NumberStyles.Any,
+        // 12.5. If both appear, the earlier kind is a thousands separator and is dropped first.
+        // Unparseable text gives 0.
+        var t = Convert.ToString(v);
+        if (t is not null && t.Contains(',') && t.Contains('.'))
+            t = t.LastIndexOf(',') > t.LastIndexOf('.') ? t.Replace(".", "") : t.Replace(",", "");
+        return decimal.TryParse(t?.Replace(',', '.'), NumberStyles.Any,
                                 CultureInfo.InvariantCulture, out var x) ? x : 0;
     }
 }
