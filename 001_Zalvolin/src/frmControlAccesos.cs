@@ -181,7 +181,7 @@ namespace Zalvolin
 
             dgSocios = UiKit.Rejilla();
             dgSocios.Columns.Add(UiKit.Col("Codigo", T("Accesos_ColCodigo", "Código"), 70));
-            dgSocios.Columns.Add(UiKit.Col("NombreListado", T("Accesos_ColSocio", "Socio"), 200, multilinea: true));
+            dgSocios.Columns.Add(UiKit.Col("NombreListado", T("Accesos_ColSocio", "Socio"), 200, rellenar: true));
             dgSocios.Columns.Add(UiKit.Col("Nif", T("Accesos_ColNif", "DNI/NIF"), 90));
             dgSocios.Columns.Add(UiKit.Col("EstadoTexto", T("Accesos_ColEstado", "Estado"), 150));
             dgSocios.Columns.Add(UiKit.Col("BonoTexto", T("Accesos_ColBono", "Bono"), 140));
@@ -247,10 +247,10 @@ namespace Zalvolin
             dgHoy = UiKit.Rejilla();
             dgPresentes = UiKit.Rejilla();
             dgHoy.Columns.Add(UiKit.Col("Hora", T("Accesos_ColHora", "Hora"), 70));
-            dgHoy.Columns.Add(UiKit.Col("Cliente", T("Accesos_ColCliente", "Cliente"), 170, multilinea: true));
+            dgHoy.Columns.Add(UiKit.Col("Cliente", T("Accesos_ColCliente", "Cliente"), 170, rellenar: true));
             dgHoy.Columns.Add(UiKit.Col("TipoMostrar", T("Accesos_ColTipo", "Tipo"), 75));
             dgHoy.Columns.Add(UiKit.Col("Tarjeta", T("Accesos_ColTarjeta", "Tarjeta"), 90));
-            dgHoy.Columns.Add(UiKit.Col("Detalle", T("Accesos_ColDetalle", "Detalle"), 220, multilinea: true));
+            dgHoy.Columns.Add(UiKit.Col("Detalle", T("Accesos_ColDetalle", "Detalle"), 220, rellenar: true));
             // Colors each of today's access rows by what ucAsistenciasCliente.ColorDe returns for
             // that access.
             dgHoy.RowPrePaint += (s, e) =>
@@ -260,7 +260,7 @@ namespace Zalvolin
                     dgHoy.Rows[e.RowIndex].DefaultCellStyle.ForeColor = ucAsistenciasCliente.ColorDe(a);
             };
             dgPresentes.Columns.Add(UiKit.Col("Hora", T("Accesos_ColDesde", "Desde"), 70));
-            dgPresentes.Columns.Add(UiKit.Col("Cliente", T("Accesos_ColCliente", "Cliente"), 170, multilinea: true));
+            dgPresentes.Columns.Add(UiKit.Col("Cliente", T("Accesos_ColCliente", "Cliente"), 170, rellenar: true));
             dgPresentes.Columns.Add(UiKit.Col("Actividad", T("Accesos_ColActividad", "Actividad"), 110));
             // Time and type columns of today's grid, and the since column of the present grid,
             // size to all their cells.

@@ -110,7 +110,7 @@ namespace Zalvolin
             btnLineaProducto = BotonSimple(panelBotonesLineas, "+ Producto…", 110, (s, e) => AnadirProducto());
             btnQuitarLinea = BotonSimple(panelBotonesLineas, "Quitar línea", 100, (s, e) => QuitarLinea());
 
-            dgLineas = UiKit.Rejilla(editable: false);
+            dgLineas = UiKit.Rejilla(soloLectura: false);
             dgLineas.Columns.Add(UiKit.Col("Concepto", "Concepto", 300, null, false, false, true));
             dgLineas.Columns.Add(UiKit.Col("Cantidad", "Cant.", 60, "0.##", true, false));
             dgLineas.Columns.Add(UiKit.Col("PrecioUnitario", "Precio (sin IVA)", 105, "N2", true, false));
@@ -136,7 +136,7 @@ namespace Zalvolin
             btnNuevoCobro = BotonSimple(panelBotonesPagos, "Registrar cobro…", 130, (s, e) => NuevoCobro());
             btnDevolucion = BotonSimple(panelBotonesPagos, "Devolución…", 110, (s, e) => Devolucion());
             btnQuitarPago = BotonSimple(panelBotonesPagos, "Eliminar", 90, (s, e) => QuitarPago());
-            dgPagos = UiKit.Rejilla(editable: true);
+            dgPagos = UiKit.Rejilla(soloLectura: true);
             dgPagos.Columns.Add(UiKit.Col("Fecha", "Fecha", 95, "d", false, false));
             dgPagos.Columns.Add(UiKit.Col("Tipo", "Tipo", 90, null, false, false));
             dgPagos.Columns.Add(UiKit.Col("Importe", "Importe", 100, "C2", true, false));

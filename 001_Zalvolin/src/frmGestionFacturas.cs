@@ -123,11 +123,11 @@ namespace Zalvolin
             // the keys of ClavesOrden, or the translation and custom sorting stop applying.
             dg.Columns.Add(Col("NumeroMostrar", "Nº factura", 130));
             dg.Columns.Add(Col("FechaMostrar", "Fecha", 85, "d"));
-            dg.Columns.Add(Col("ClienteNombre", "Cliente", 220, fill: true));
+            dg.Columns.Add(Col("ClienteNombre", "Cliente", 220, rellenar: true));
             dg.Columns.Add(Col("ClienteNif", "NIF", 90));
-            dg.Columns.Add(Col("BaseImponible", "Base", 85, "N2", alinear: true));
-            dg.Columns.Add(Col("Total", "Total", 90, "C2", alinear: true));
-            dg.Columns.Add(Col("Pendiente", "Pendiente", 90, "C2", alinear: true));
+            dg.Columns.Add(Col("BaseImponible", "Base", 85, "N2", derecha: true));
+            dg.Columns.Add(Col("Total", "Total", 90, "C2", derecha: true));
+            dg.Columns.Add(Col("Pendiente", "Pendiente", 90, "C2", derecha: true));
             dg.Columns.Add(Col("EstadoCobro", "Estado", 95));
             dg.Columns.Add(Col("FormaPago", "Forma pago", 120));
             // A negative RowIndex is the header row, so double-clicking a header does not open

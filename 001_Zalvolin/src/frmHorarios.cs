@@ -132,7 +132,7 @@ namespace Zalvolin
             dgFranjas.Columns.Add(UiKit.Col("Aula", "Aula", 170));
             dgFranjas.Columns.Add(UiKit.Col("Profesor", T("Horarios_ColProfesor", "Profesor"), 200));
             dgFranjas.Columns.Add(UiKit.Col("Capacidad", "Plazas", 150));
-            dgFranjas.Columns.Add(UiKit.Col("Vigencia", "Vigencia", 230, fill: true));
+            dgFranjas.Columns.Add(UiKit.Col("Vigencia", "Vigencia", 230, rellenar: true));
             // Row index -1 is the header, so double-clicking a header does not open the editor.
             dgFranjas.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Editar(FranjaSeleccionada()); };
 

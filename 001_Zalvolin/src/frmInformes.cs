@@ -185,7 +185,7 @@ public class frmInformes : FormBase
         cmbCodigo.SelectedIndex = 0;
         chkFoto = UiKit.Poner(filtros, new CheckBox { Text = T("Informes_ConFoto", "Con foto"), AutoSize = true }, 215, 46, 100);
 
-        dg = UiKit.Rejilla(readOnly: true);
+        dg = UiKit.Rejilla(soloLectura: true);
         // Multiple selection lets "print only selected rows" pick any set of rows.
         dg.MultiSelect = true;            // sirve para imprimir solo una parte de la lista
         dg.AllowUserToResizeRows = false;

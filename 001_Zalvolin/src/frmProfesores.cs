@@ -104,14 +104,14 @@ public class frmProfesores : FormBase
 
         // The first, unbound "color" column is only a swatch painted in CellFormatting; because of
         // it, CargarProfesores focuses cell 1 instead of cell 0.
-        dgProfesores = Rejilla(seleccionCompleta: true);
+        dgProfesores = Rejilla(soloLectura: true);
         dgProfesores.Columns.Add(new DataGridViewTextBoxColumn
         { Name = "color", HeaderText = "", Width = 14, SortMode = DataGridViewColumnSortMode.NotSortable });
         dgProfesores.Columns.Add(Col(nameof(Profesor.NombreCompleto), T("Profesores_ColNombre", "Nombre"), 210));
         dgProfesores.Columns.Add(Col(nameof(Profesor.Nif), "NIF", 90));
         dgProfesores.Columns.Add(Col(nameof(Profesor.Telefono), T("Profesores_ColTelefono", "Teléfono"), 100));
         dgProfesores.Columns.Add(Col(nameof(Profesor.Email), "Email", 170));
-        dgProfesores.Columns.Add(Col(nameof(Profesor.Actividades), T("Profesores_ColActividades", "Actividades que imparte"), 200, libre: true));
+        dgProfesores.Columns.Add(Col(nameof(Profesor.Actividades), T("Profesores_ColActividades", "Actividades que imparte"), 200, rellenar: true));
         dgProfesores.Columns.Add(Col(nameof(Profesor.TextoTarifa), T("Profesores_ColTarifa", "Tarifa"), 110));
         dgProfesores.Columns.Add(Col(nameof(Profesor.Activo), T("Profesores_ColEstado", "Estado"), 80));
         dgProfesores.CellFormatting += (_, e) =>
@@ -158,10 +158,10 @@ public class frmProfesores : FormBase
         chkAulasBaja.CheckedChanged += (_, _) => CargarAulas();
         barraA.Controls.Add(chkAulasBaja);
 
-        dgAulas = Rejilla(seleccionCompleta: true);
+        dgAulas = Rejilla(soloLectura: true);
         dgAulas.Columns.Add(Col(nameof(Aula.Nombre), T("Profesores_ColAula", "Aula / sala"), 220));
         dgAulas.Columns.Add(Col(nameof(Aula.Aforo), T("Profesores_ColAforo", "Aforo"), 80, null, true));
-        dgAulas.Columns.Add(Col(nameof(Aula.Notas), T("Profesores_ColNotas", "Notas"), 300, libre: true));
+        dgAulas.Columns.Add(Col(nameof(Aula.Notas), T("Profesores_ColNotas", "Notas"), 300, rellenar: true));
         dgAulas.Columns.Add(Col(nameof(Aula.Activa), T("Profesores_ColEstado", "Estado"), 80));
         dgAulas.CellFormatting += (_, e) =>
         {
@@ -233,8 +233,8 @@ public class frmProfesores : FormBase
         dtpDesde.Value = anterior;
         dtpHasta.Value = anterior.AddMonths(1).AddDays(-1);
 
-        dgResumen = Rejilla(seleccionCompleta: true);
-        dgResumen.Columns.Add(Col(nameof(ResumenProfesor.Profesor), T("Profesores_Profesor", "Profesor"), 220, libre: true));
+        dgResumen = Rejilla(soloLectura: true);
+        dgResumen.Columns.Add(Col(nameof(ResumenProfesor.Profesor), T("Profesores_Profesor", "Profesor"), 220, rellenar: true));
         dgResumen.Columns.Add(Col(nameof(ResumenProfesor.Sesiones), T("Profesores_ColSesiones", "Sesiones"), 80, null, true));
         dgResumen.Columns.Add(Col(nameof(ResumenProfesor.Horas), T("Profesores_ColHoras", "Horas"), 80, "0.##", true));
         dgResumen.Columns.Add(Col(nameof(ResumenProfesor.TextoTarifa), T("Profesores_ColTarifa", "Tarifa"), 120));
@@ -262,10 +262,10 @@ public class frmProfesores : FormBase
             }
         };
 
-        dgDetalle = Rejilla(seleccionCompleta: true);
+        dgDetalle = Rejilla(soloLectura: true);
         dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Fecha), T("Profesores_ColFecha", "Fecha"), 95, "ddd dd/MM/yy"));
         dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Franja), T("Profesores_ColHora", "Hora"), 95));
-        dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Actividad), T("Profesores_ColActividad", "Actividad"), 200, libre: true));
+        dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Actividad), T("Profesores_ColActividad", "Actividad"), 200, rellenar: true));
         dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Aula), T("Profesores_ColAula", "Aula / sala"), 120));
         dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Profesor), T("Profesores_Profesor", "Profesor"), 170));
         dgDetalle.Columns.Add(Col(nameof(SesionImpartida.Horas), T("Profesores_ColHoras", "Horas"), 60, "0.##", true));

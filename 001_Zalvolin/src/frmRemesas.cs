@@ -66,16 +66,16 @@ public class frmRemesas : Form
         bGenerar.Click += (_, _) => Generar();
         bRecargar.Click += (_, _) => CargarRecibos();
 
-        dgRecibos = UiKit.Rejilla(editable: false);
+        dgRecibos = UiKit.Rejilla(soloLectura: false);
         dgRecibos.Columns.Add(new DataGridViewCheckBoxColumn
         {
             DataPropertyName = "Seleccionado", HeaderText = "", Width = 30,
         });
         dgRecibos.Columns.Add(UiKit.Col("NumeroFactura", "Factura", 120));
         dgRecibos.Columns.Add(UiKit.Col("Fecha", "Fecha", 85, "d"));
-        dgRecibos.Columns.Add(UiKit.Col("Deudor", "Deudor", 200, fill: true));
+        dgRecibos.Columns.Add(UiKit.Col("Deudor", "Deudor", 200, rellenar: true));
         dgRecibos.Columns.Add(UiKit.Col("Iban", "IBAN", 190));
-        dgRecibos.Columns.Add(UiKit.Col("Importe", "Importe", 85, "C2", right: true));
+        dgRecibos.Columns.Add(UiKit.Col("Importe", "Importe", 85, "C2", derecha: true));
         dgRecibos.Columns.Add(UiKit.Col("Problema", "Aviso", 200));
         dgRecibos.CellValueChanged += (_, _) => Resumir();
         // Commits a dirty cell immediately, so a checkbox click raises `CellValueChanged` and
@@ -115,7 +115,7 @@ public class frmRemesas : Form
                 System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{r.XmlPath}\"");
         };
 
-        dgRemesas = UiKit.Rejilla(editable: true);
+        dgRemesas = UiKit.Rejilla(soloLectura: true);
         dgRemesas.Columns.Add(UiKit.Col("Codigo", "Remesa", 140, null, false, false));
         dgRemesas.Columns.Add(UiKit.Col("FechaCreacion", "Creada", 90, "d", false, false));
         dgRemesas.Columns.Add(UiKit.Col("FechaCargo", "Cargo", 90, "d", false, false));

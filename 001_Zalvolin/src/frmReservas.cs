@@ -86,7 +86,7 @@ public class frmReservas : FormBase
         dgHuecos = UiKit.Rejilla(true); dgHuecos.Dock = DockStyle.Top; dgHuecos.Height = 215;
         dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Fecha), "Fecha", 95, "ddd dd/MM"));
         dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Franja), "Hora", 100));
-        dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Actividad), "Actividad", 240, null, desbordante: true));
+        dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Actividad), "Actividad", 240, null, rellenar: true));
         dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Aula), "Aula", 120));
         dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Profesor), IdiomaManager.GetTexto("Reservas_ColProfesor", "Profesor"), 160));
         dgHuecos.Columns.Add(UiKit.Col(nameof(Hueco.Ocupadas), "Ocupadas", 80, null, true));
@@ -112,7 +112,7 @@ public class frmReservas : FormBase
         dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Fecha), "Fecha", 95, "ddd dd/MM"));
         dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Franja), "Hora", 100));
         dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Actividad), "Actividad", 200));
-        dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Cliente), "Cliente", 250, null, desbordante: true));
+        dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Cliente), "Cliente", 250, null, rellenar: true));
         dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Telefono), "Teléfono", 110));
         dgReservas.Columns.Add(UiKit.Col(nameof(ReservaDetalle.Estado), "Estado", 100));
         dgReservas.RowPrePaint += (_, e) =>

@@ -144,7 +144,7 @@ public class frmResumenEconomico : FormBase
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.Proveedor), "Proveedor", 160));
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.ProveedorNif), "NIF", 90));
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.NumeroFactura), "Nº factura", 100));
-        dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.Concepto), "Concepto", 200, estirar: true));
+        dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.Concepto), "Concepto", 200, rellenar: true));
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.Categoria), "Categoría", 100));
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.Base), "Base", 80, "N2", true));
         dgGastos.Columns.Add(UiKit.Col(nameof(Gasto.TipoIva), "IVA %", 55, "0.##", true));

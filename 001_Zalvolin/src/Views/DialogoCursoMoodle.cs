@@ -46,7 +46,7 @@ namespace Zalvolin.Views
             dg = UiKit.Rejilla(true);
             dg.Columns.AddRange(
                 UiKit.Col("Id", "Id", 55, oculta: true),
-                UiKit.Col("Nombre", T("Moodle_ColNombreCurso", "Curso"), 280, llena: true),
+                UiKit.Col("Nombre", T("Moodle_ColNombreCurso", "Curso"), 280, rellenar: true),
                 UiKit.Col("NombreCorto", T("Moodle_ColNombreCorto", "Nombre corto"), 110),
                 UiKit.Col("Categoria", T("Moodle_ColCategoria", "Categoría"), 130));
             // Double-clicks on the header report RowIndex -1 and are ignored.

@@ -46,7 +46,7 @@ public class DialogoPuntosAcceso : Form
             T("Puntos_Info", "Cada punto une un lector de tarjetas con lo que hace: registrar el acceso y abrir un relé (torno, puerta) o abrir la ficha de recepción. Sin puntos, cualquier lector registra accesos sin abrir nada."),
             14, 12).MaximumSize = new Size(672, 0);
 
-        _grid = UiKit.Rejilla(leerOnly: true);
+        _grid = UiKit.Rejilla(soloLectura: true);
         // Docking is turned off so that the fixed Location and Size below take effect.
         _grid.Dock = DockStyle.None;
         _grid.Location = new Point(14, 62);
@@ -54,7 +54,7 @@ public class DialogoPuntosAcceso : Form
         _grid.Columns.Add(UiKit.Col(nameof(FilaPunto.Nombre), T("Puntos_ColNombre", "Punto"), 150, null, false));
         _grid.Columns.Add(UiKit.Col(nameof(FilaPunto.LectorTexto), T("Puntos_ColLector", "Lector"), 150, null, false));
         _grid.Columns.Add(UiKit.Col(nameof(FilaPunto.FuncionTexto), T("Puntos_ColFuncion", "Función"), 110, null, false));
-        _grid.Columns.Add(UiKit.Col(nameof(FilaPunto.ReleTexto), T("Puntos_ColRele", "Relé"), 150, null, false, fill: true));
+        _grid.Columns.Add(UiKit.Col(nameof(FilaPunto.ReleTexto), T("Puntos_ColRele", "Relé"), 150, null, false, rellenar: true));
         _grid.DataSource = _filas;
         // RowIndex -1 is the header row, so double-clicking a header does nothing.
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Editar(); };

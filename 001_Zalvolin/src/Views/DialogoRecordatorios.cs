@@ -92,9 +92,9 @@ internal sealed class DialogoRecordatorios : Form
         pie.Controls.Add(btnEnviar);
         CancelButton = btnCerrar;
 
-        dg = UiKit.Rejilla(leerOnly: true);
+        dg = UiKit.Rejilla(soloLectura: true);
         dg.Columns.Add(UiKit.Col(nameof(Fila.Hora), T("Recordar_ColHora", "Hora"), 70, null, false));
-        dg.Columns.Add(UiKit.Col(nameof(Fila.Cliente), T("Recordar_ColCliente", "Cliente"), 220, null, fill: true));
+        dg.Columns.Add(UiKit.Col(nameof(Fila.Cliente), T("Recordar_ColCliente", "Cliente"), 220, null, rellenar: true));
         dg.Columns.Add(UiKit.Col(nameof(Fila.Actividad), T("Recordar_ColActividad", "Actividad"), 170, null, false));
         dg.Columns.Add(UiKit.Col(nameof(Fila.Destino), T("Recordar_ColDestino", "Destino"), 170, null, false));
         dg.Columns.Add(UiKit.Col(nameof(Fila.Estado), T("Recordar_ColEstado", "Estado"), 230, null, false));

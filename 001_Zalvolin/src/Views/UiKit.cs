@@ -155,9 +155,7 @@ public static class UiKit
     }
 
     /// <summary>Rejilla de listado (llena el área de trabajo; las columnas se añaden aparte).</summary>
-    public static DataGridView Rejilla(bool soloLectura = true, bool? editable = null, bool? readOnly = null, bool? leerOnly = null,
-        bool? seleccion = null, bool? seleccionCompleta = null, bool? seleccionFila = null, bool? sinSeleccion = null,
-        bool? estilos = null, bool? filtros = null)
+    public static DataGridView Rejilla(bool soloLectura = true)
         => new()
         {
             Dock = DockStyle.Fill,
@@ -165,9 +163,7 @@ public static class UiKit
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            // Los demás nombres con que se llama dicen lo mismo que soloLectura.
-            ReadOnly = editable ?? readOnly ?? leerOnly ?? seleccion ?? seleccionCompleta ?? seleccionFila
-                ?? sinSeleccion ?? estilos ?? filtros ?? soloLectura,
+            ReadOnly = soloLectura,
             RowHeadersVisible = false,
             BackgroundColor = SystemColors.Window,
             MultiSelect = false,
@@ -215,16 +211,8 @@ public static class UiKit
     /// sobrante (Fill); las de solo lectura llevan fondo gris claro.
     /// </summary>
     public static DataGridViewTextBoxColumn Col(string propiedad, string titulo, int ancho,
-        string? formato = null, bool derecha = false, bool soloLectura = false, bool rellenar = false,
-        bool fill = false, bool estirar = false, bool llena = false, bool relleno = false, bool libre = false,
-        bool wrap = false, bool desbordante = false, bool autoSize = false, bool multilinea = false,
-        bool right = false, bool alinear = false, bool readOnly = false, bool leerOnly = false, bool oculta = false)
+        string? formato = null, bool derecha = false, bool soloLectura = false, bool rellenar = false, bool oculta = false)
     {
-        // Los demás nombres con que se llama: los que estiran la columna, los que la alinean a la
-        // derecha y los de solo lectura.
-        rellenar |= fill || estirar || llena || relleno || libre || wrap || desbordante || autoSize || multilinea;
-        derecha |= right || alinear;
-        soloLectura |= readOnly || leerOnly;
         // Name and DataPropertyName both take propiedad, so the column binds to that property and
         // can also be found by the same name.
         var c = new DataGridViewTextBoxColumn

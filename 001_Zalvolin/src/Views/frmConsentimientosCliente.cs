@@ -75,14 +75,14 @@ public class frmConsentimientosCliente : Form
         tabs.TabPages.AddRange(new[] { tabEstado, tabHist, tabTutor });
 
         // ── Estado: una fila por consentimiento ──
-        dgEstado = UiKit.Rejilla(readOnly: true);
+        dgEstado = UiKit.Rejilla(soloLectura: true);
         // The colouring handler finds the status column by the name "Estado", so the first
         // argument of these columns must stay in step with it.
         dgEstado.Columns.Add(UiKit.Col("Consentimiento", T("Rgpd_ColConsentimiento", "Consentimiento"), 280));
         dgEstado.Columns.Add(UiKit.Col("Estado", T("Rgpd_ColEstado", "Estado"), 170));
         dgEstado.Columns.Add(UiKit.Col("Fecha", T("Rgpd_ColFecha", "Fecha"), 85));
         dgEstado.Columns.Add(UiKit.Col("Version", T("Rgpd_ColVersion", "Versión"), 110));
-        dgEstado.Columns.Add(UiKit.Col("Medio", T("Rgpd_ColMedio", "Medio"), 150, fill: true));
+        dgEstado.Columns.Add(UiKit.Col("Medio", T("Rgpd_ColMedio", "Medio"), 150, rellenar: true));
         dgEstado.Columns.Add(UiKit.Col("Pedido", T("Rgpd_ColPedido", "Lo pide el centro"), 90));
         dgEstado.Columns[0].MinimumWidth = 200;
         // The first column sizes itself to its contents but never narrower than 200 pixels.
@@ -120,7 +120,7 @@ public class frmConsentimientosCliente : Form
         tabEstado.Controls.Add(acc);
 
         // ── Historial completo ──
-        dgHistorial = UiKit.Rejilla(readOnly: true);
+        dgHistorial = UiKit.Rejilla(soloLectura: true);
         // The history grid is bound straight to what Historial returns; only its date column gets
         // a format string.
         dgHistorial.Columns.Add(UiKit.Col("Fecha", T("Rgpd_ColFecha", "Fecha"), 85, "dd/MM/yyyy"));
@@ -130,7 +130,7 @@ public class frmConsentimientosCliente : Form
         dgHistorial.Columns.Add(UiKit.Col("MedioMostrar", T("Rgpd_ColMedio", "Medio"), 140));
         dgHistorial.Columns.Add(UiKit.Col("Firmante", T("Rgpd_ColFirmante", "Firmante"), 140));
         dgHistorial.Columns.Add(UiKit.Col("Usuario", T("Rgpd_ColUsuario", "Usuario"), 90));
-        dgHistorial.Columns.Add(UiKit.Col("Notas", T("Rgpd_ColNotas", "Notas"), 150, fill: true));
+        dgHistorial.Columns.Add(UiKit.Col("Notas", T("Rgpd_ColNotas", "Notas"), 150, rellenar: true));
         tabHist.Controls.Add(dgHistorial);
 
         // ── Tutor ──

@@ -83,10 +83,10 @@ namespace Zalvolin.Views
             _grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
             _grid.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = "Aplicar",
                 HeaderText = T("Mayusculas_Aplicar", "Aplicar"), Width = 60 });
-            _grid.Columns.Add(UiKit.Col("Registro", clientes ? T("Texto_Cliente", "Cliente") : T("Texto_Actividad", "Actividad"), 230, readOnly: true));
-            _grid.Columns.Add(UiKit.Col("Campo", T("Mayusculas_Campo", "Campo"), 85, readOnly: true));
-            _grid.Columns.Add(UiKit.Col("Antes", T("Mayusculas_Antes", "Antes"), 230, readOnly: true));
-            _grid.Columns.Add(UiKit.Col("Despues", T("Mayusculas_Despues", "Después"), 230, llena: true));
+            _grid.Columns.Add(UiKit.Col("Registro", clientes ? T("Texto_Cliente", "Cliente") : T("Texto_Actividad", "Actividad"), 230, soloLectura: true));
+            _grid.Columns.Add(UiKit.Col("Campo", T("Mayusculas_Campo", "Campo"), 85, soloLectura: true));
+            _grid.Columns.Add(UiKit.Col("Antes", T("Mayusculas_Antes", "Antes"), 230, soloLectura: true));
+            _grid.Columns.Add(UiKit.Col("Despues", T("Mayusculas_Despues", "Después"), 230, rellenar: true));
             // A checkbox cell raises CellValueChanged only after its edit is committed. Committing
             // as soon as the cell turns dirty makes the summary count update on the click itself,
             // not when the cell loses focus.

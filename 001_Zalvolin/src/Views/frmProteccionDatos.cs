@@ -154,7 +154,7 @@ namespace Zalvolin.Views
 
             // Each column's data property is the matching FilaSolicitud property name, so the grid
             // binds by name to the row wrappers.
-            dgSolicitudes = UiKit.Rejilla(seleccionFila: true);
+            dgSolicitudes = UiKit.Rejilla(soloLectura: true);
             dgSolicitudes.Columns.Add(UiKit.Col(nameof(FilaSolicitud.Recibida), T("Rgpd_ColRecibida", "Recibida"), 85));
             dgSolicitudes.Columns.Add(UiKit.Col(nameof(FilaSolicitud.Solicitante), T("Rgpd_Solicitante", "Solicitante"), 190));
             dgSolicitudes.Columns.Add(UiKit.Col(nameof(FilaSolicitud.Derecho), T("Rgpd_Derecho", "Derecho"), 170));
@@ -349,7 +349,7 @@ namespace Zalvolin.Views
             UiKit.Fila(barra, new Button { Text = "CSV" }).Click += (_, _) => InformeCsv();
             UiKit.Fila(barra, new Button { Text = T("Rgpd_FichaBoton", "Ficha del cliente") }).Click += (_, _) => FichaInforme();
 
-            dgInforme = UiKit.Rejilla(seleccionFila: true);
+            dgInforme = UiKit.Rejilla(soloLectura: true);
             // Columns come from the DataTable that CargarInforme builds, so their names are the
             // report's column titles.
             dgInforme.AutoGenerateColumns = true;

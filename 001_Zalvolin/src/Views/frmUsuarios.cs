@@ -318,7 +318,7 @@ public class frmUsuarios : Form
                 : T("Permisos_NotaSoloLectura", "Solo un administrador puede cambiar los permisos. Aquí se muestran los vigentes.")
         };
 
-        dgPermisos = UiKit.Rejilla(estilos: false);
+        dgPermisos = UiKit.Rejilla(soloLectura: false);
         dgPermisos.AllowUserToResizeRows = false;
         dgPermisos.SelectionMode = DataGridViewSelectionMode.CellSelect;
         dgPermisos.Columns.Add(UiKit.Col(ColNombre, T("Permisos_ColPermiso", "Permiso"), 380, null, false, true, true));

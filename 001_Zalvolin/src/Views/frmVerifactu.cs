@@ -314,7 +314,7 @@ namespace Zalvolin.Views
             dgvEnvios.Columns.Add(UiKit.Col("Factura", T("VerifactuEnvio_ColFactura", "Factura"), 105));
             dgvEnvios.Columns.Add(UiKit.Col("EstadoTexto", T("VerifactuEnvio_ColEstado", "Estado"), 120));
             dgvEnvios.Columns.Add(UiKit.Col("Codigo", T("VerifactuEnvio_ColCodigo", "Código"), 55));
-            dgvEnvios.Columns.Add(UiKit.Col("Error", T("VerifactuEnvio_ColError", "Error"), 200, fill: true));
+            dgvEnvios.Columns.Add(UiKit.Col("Error", T("VerifactuEnvio_ColError", "Error"), 200, rellenar: true));
             // Columns[Count - 1] is the «Error» column just added; it fills the spare width but
             // never shrinks below 120 pixels.
             dgvEnvios.Columns[dgvEnvios.Columns.Count - 1].MinimumWidth = 120;

@@ -137,14 +137,14 @@ public class ucAsistenciasCliente : UserControl
         grafico = new GraficoBarras { Dock = DockStyle.Bottom, Height = 190 };
 
         // ---- rejilla ----
-        dg = UiKit.Rejilla(readOnly: true);
+        dg = UiKit.Rejilla(soloLectura: true);
         dg.Columns.Add(UiKit.Col("FechaHora", "Fecha y hora", 135, "dd/MM/yyyy HH:mm"));
         // The member column appears only in history mode, because a card lists a single member.
         if (!fichaCliente) dg.Columns.Add(UiKit.Col("Cliente", "Cliente", 200));
         dg.Columns.Add(UiKit.Col("TipoMostrar", "Tipo", 80));
         dg.Columns.Add(UiKit.Col("Actividad", "Actividad", 140));
         dg.Columns.Add(UiKit.Col("Dispositivo", "Dispositivo", 90));
-        dg.Columns.Add(UiKit.Col("Detalle", "Detalle", 250, null, false, fill: true));
+        dg.Columns.Add(UiKit.Col("Detalle", "Detalle", 250, null, false, rellenar: true));
         // Rows are coloured at paint time from their bound RegistroAcceso through ColorDe; index
         // -1 is the header row and is skipped.
         dg.RowPrePaint += (_, e) =>

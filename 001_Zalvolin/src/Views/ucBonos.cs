@@ -103,9 +103,9 @@ namespace Zalvolin.Views
 
             lblResumen = new Label { Dock = DockStyle.Bottom, Height = 28, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold), BackColor = System.Drawing.SystemColors.ControlLight };
 
-            dgBonos = UiKit.Rejilla(seleccion: true);
+            dgBonos = UiKit.Rejilla(soloLectura: true);
             dgBonos.Columns.Add(UiKit.Col("Cliente", "Cliente", 170));
-            dgBonos.Columns.Add(UiKit.Col("Nombre", "Bono", 190, relleno: true));
+            dgBonos.Columns.Add(UiKit.Col("Nombre", "Bono", 190, rellenar: true));
             dgBonos.Columns.Add(UiKit.Col("ActividadMostrar", "Actividad", 120));
             dgBonos.Columns.Add(UiKit.Col("SesionesMostrar", "Usadas", 65, null, true));
             dgBonos.Columns.Add(UiKit.Col("Saldo", "Saldo", 55, null, true));
@@ -125,10 +125,10 @@ namespace Zalvolin.Views
             dgBonos.ContextMenuStrip = CrearMenuContextual();
             UiKit.SeleccionarConBotonDerecho(dgBonos);
 
-            dgConsumos = UiKit.Rejilla(seleccion: true);
+            dgConsumos = UiKit.Rejilla(soloLectura: true);
             dgConsumos.Columns.Add(UiKit.Col("FechaHora", "Fecha y hora", 130, "g"));
             dgConsumos.Columns.Add(UiKit.Col("OrigenMostrar", "Origen", 80));
-            dgConsumos.Columns.Add(UiKit.Col("Notas", "Notas", 300, relleno: true));
+            dgConsumos.Columns.Add(UiKit.Col("Notas", "Notas", 300, rellenar: true));
             dgConsumos.Columns.Add(UiKit.Col("Usuario", "Usuario", 100));
             dgConsumos.Columns.Add(UiKit.Col("EstadoMostrar", "Estado", 90));
             dgConsumos.RowPrePaint += (_, e) =>

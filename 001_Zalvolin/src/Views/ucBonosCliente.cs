@@ -576,7 +576,7 @@ namespace Zalvolin.Views
             // OrigenMostrar and EstadoMostrar.
             dg.Columns.Add(UiKit.Col("FechaHora", T("BonosFicha_ColFecha", "Fecha y hora"), 130, "g"));
             dg.Columns.Add(UiKit.Col("OrigenMostrar", T("BonosFicha_ColOrigen", "Origen"), 80));
-            dg.Columns.Add(UiKit.Col("Notas", T("BonosFicha_ColNotas", "Notas"), 200, wrap: true));
+            dg.Columns.Add(UiKit.Col("Notas", T("BonosFicha_ColNotas", "Notas"), 200, rellenar: true));
             dg.Columns.Add(UiKit.Col("Usuario", T("BonosFicha_ColUsuario", "Usuario"), 90));
             dg.Columns.Add(UiKit.Col("EstadoMostrar", T("BonosFicha_ColEstado", "Estado"), 90));
             // Greys out voided sessions. The index check skips header rows, which use negative

@@ -211,10 +211,10 @@ namespace Zalvolin.Views
             // Columns bind by property name to ReservaDetalle. The date column uses the given
             // format string, so it shows the abbreviated weekday plus day, month and two-digit
             // year.
-            dg = UiKit.Rejilla(sinSeleccion: true);
+            dg = UiKit.Rejilla(soloLectura: true);
             dg.Columns.Add(UiKit.Col("Fecha", T("Citas_ColFecha", "Fecha"), 112, "ddd dd/MM/yy"));
             dg.Columns.Add(UiKit.Col("Franja", T("Citas_ColHora", "Hora"), 92));
-            dg.Columns.Add(UiKit.Col("Actividad", T("Citas_ColActividad", "Actividad"), 180, fill: true));
+            dg.Columns.Add(UiKit.Col("Actividad", T("Citas_ColActividad", "Actividad"), 180, rellenar: true));
             dg.Columns.Add(UiKit.Col("Aula", T("Citas_ColAula", "Aula"), 80));
             dg.Columns.Add(UiKit.Col("Profesor", T("Citas_ColProfesor", "Profesor"), 110));
             dg.Columns.Add(UiKit.Col("Estado", T("Citas_ColEstado", "Estado"), 90));

@@ -146,7 +146,7 @@ public class ucCuotasFacturasCliente : UserControl
         };
 
         // Multiple selection lets Facturar y cobrar bill several fees into one invoice.
-        dgCuotas = UiKit.Rejilla(filtros: true);
+        dgCuotas = UiKit.Rejilla(soloLectura: true);
         dgCuotas.MultiSelect = true;
         dgCuotas.Columns.Add(UiKit.Col(nameof(CuotasRepository.CuotaConFactura.Concepto), "Cuota", 300, null, false, false, true));
         dgCuotas.Columns.Add(UiKit.Col(nameof(CuotasRepository.CuotaConFactura.PeriodoDesde), "Desde", 85, "d"));
@@ -171,7 +171,7 @@ public class ucCuotasFacturasCliente : UserControl
                 : Color.DarkBlue;
         };
 
-        dgFacturas = UiKit.Rejilla(filtros: true);
+        dgFacturas = UiKit.Rejilla(soloLectura: true);
         dgFacturas.MultiSelect = true;
         dgFacturas.Columns.Add(UiKit.Col("NumeroMostrar", "Nº factura", 140));
         dgFacturas.Columns.Add(UiKit.Col("FechaMostrar", "Fecha", 85, "d"));

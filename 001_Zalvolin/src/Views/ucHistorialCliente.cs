@@ -178,7 +178,7 @@ namespace Zalvolin.Views
             fFiltros.Controls.Add(lnkNinguno);
 
             // Rejilla.
-            dg = UiKit.Rejilla(readOnly: true);
+            dg = UiKit.Rejilla(soloLectura: true);
             dg.RowTemplate.Height = 24;   // se ajusta en AplicarEstilos al subir el tamaño de fuente
             // The icon column has no bound property; its image is supplied in CellFormatting.
             // NullValue is null so an empty cell shows nothing instead of the grid's default
@@ -187,8 +187,8 @@ namespace Zalvolin.Views
             dg.Columns.Add(UiKit.Col("FechaMostrar", T("Historial_ColFecha", "Fecha"), 115));
             dg.Columns.Add(UiKit.Col("TipoMostrar", T("Historial_ColTipo", "Tipo"), 130));
             dg.Columns.Add(UiKit.Col("Titulo", T("Historial_ColDescripcion", "Descripción"), 270));
-            dg.Columns.Add(UiKit.Col("Detalle", T("Historial_ColDetalle", "Detalle"), 200, autoSize: true));
-            dg.Columns.Add(UiKit.Col("Importe", T("Historial_ColImporte", "Importe"), 95, "N2", right: true));
+            dg.Columns.Add(UiKit.Col("Detalle", T("Historial_ColDetalle", "Detalle"), 200, rellenar: true));
+            dg.Columns.Add(UiKit.Col("Importe", T("Historial_ColImporte", "Importe"), 95, "N2", derecha: true));
             dg.CellFormatting += (s, e) =>
             {
                 // Skips header rows (index -1) and rows not bound to an EventoHistorial.
