@@ -1,7 +1,7 @@
 /*
  * Creates by code the part of the client record that the designer file does not hold: the header
  * (photo, photo buttons, e-mail, save, cancel and exit), the personal-data and other-data pages
- * laid out with Rejilla, and the small helpers that frmCliente.5.cs uses to build the enrolment
+ * laid out with Rejilla, and the small helpers that frmCliente.AltaMatricula.cs uses to build the enrolment
  * page (Etiqueta, Titulo, Orden, Seguidos, Sufijo). ConstruirDisposicion runs right after
  * InitializeComponent, wires the existing handlers, then builds the enrolment page and applies the
  * final styles. Texts of the labels are assigned later by AsignarTextos.
