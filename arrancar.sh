@@ -14,7 +14,7 @@
 #   ZALVOLIN_TICKETS        los bytes de lo que se imprime en TicketSimulada   (/tmp/zalvolin-tickets.bin)
 set -e
 raiz=$(dirname "$(realpath "$0")")
-bin="$raiz/001_Zalvolin/bin/Debug/net48"
+bin="$raiz/Zalvolin/bin/Debug/net48"
 [ -f "$bin/Zalvolin.exe" ] || dotnet build "$raiz/Zalvolin.sln"
 sim="$bin/simuladores"
 mkdir -p "$sim"
