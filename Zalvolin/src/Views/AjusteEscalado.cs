@@ -333,18 +333,18 @@ public static class AjusteEscalado
         }
 
         // El resto, por el borde inferior de sus hijos visibles sin acoplar ni anclar abajo.
-        int tripa = 0;
+        int fondo = 0;
         // Docked and bottom-anchored children follow the container's own height, so counting them
         // would make the container chase itself. Hidden children take no space.
         foreach (Control hijo in c.Controls)
             if (hijo.Visible && hijo.Dock == DockStyle.None
                 && (hijo.Anchor & AnchorStyles.Bottom) == 0)
-                tripa = Math.Max(tripa, hijo.Bottom + hijo.Margin.Bottom);
+                fondo = Math.Max(fondo, hijo.Bottom + hijo.Margin.Bottom);
 
         // Adds the bottom padding, never less than Holgura. Example: a lowest child at Bottom 80
         // with Margin.Bottom 3 and no padding gives 83 + 3 = 86. With no such child the result is
         // 0, so the container neither grows nor scrolls.
-        return tripa == 0 ? 0 : tripa + Math.Max(c.Padding.Bottom, Holgura);
+        return fondo == 0 ? 0 : fondo + Math.Max(c.Padding.Bottom, Holgura);
     }
 
     /// <summary>

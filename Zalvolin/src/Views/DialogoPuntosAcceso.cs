@@ -147,7 +147,7 @@ public class DialogoPuntosAcceso : Form
         /// Acceso.
         /// </summary>
         public string FuncionTexto =>
-            PuntosAcceso.NormalizarFuncion(Punto.funcion) == "recepcion"
+            PuntosAcceso.NormalizarFuncion(Punto.funcion) == PuntosAcceso.FuncionRecepcion
                 ? T("Puntos_Recepcion", "Recepción")
                 : T("Puntos_Acceso", "Acceso");
 

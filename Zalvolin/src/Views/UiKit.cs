@@ -95,10 +95,10 @@ public static class UiKit
         // lands at x = 4; after a neighbour ending at Right = 109, the next lands at 113.
         if (barra is not FlowLayoutPanel)
         {
-            int x = ((Control)barra).Controls.OfType<Control>().Select(c => c.Right).DefaultIfEmpty(0).Max() + 4;
+            int x = barra.Controls.OfType<Control>().Select(c => c.Right).DefaultIfEmpty(0).Max() + 4;
             b.Location = new Point(x, 2);
         }
-        ((Control)barra).Controls.Add(b);
+        barra.Controls.Add(b);
         return b;
     }
 

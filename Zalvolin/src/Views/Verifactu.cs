@@ -258,7 +258,7 @@ public static class VerifactuUi
 
         // Avisos del servicio de envío y de firma: llegan en un hilo cualquiera y
         // se atienden en el de la ventana.
-        Action abierto = () =>
+        Action envioSolicitado = () =>
         {
             // BeginInvoke needs a window handle, hence both checks; the cycle then runs on the
             // window's thread, where enMarcha is read without locking.
@@ -287,7 +287,7 @@ public static class VerifactuUi
 
         // These events are static, so the handlers must be removed on close; otherwise the
         // services would keep referencing and calling into a closed window.
-        VerifactuEnvioService.EnvioSolicitado += abierto;
+        VerifactuEnvioService.EnvioSolicitado += envioSolicitado;
         VerifactuEnvioService.Terminado += termino;
         FirmaRegistrosService.FirmaPendiente += firmaPendiente;
         // Both timers start together, so the periodic one first ticks at 60 s, after the one-off
@@ -296,7 +296,7 @@ public static class VerifactuUi
         periodico.Start();
         principal.FormClosed += (s, e) =>
         {
-            VerifactuEnvioService.EnvioSolicitado -= abierto;
+            VerifactuEnvioService.EnvioSolicitado -= envioSolicitado;
             VerifactuEnvioService.Terminado -= termino;
             FirmaRegistrosService.FirmaPendiente -= firmaPendiente;
             inicial.Dispose();

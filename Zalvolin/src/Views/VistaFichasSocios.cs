@@ -378,10 +378,10 @@ public sealed class VistaFichasSocios : Control
         var textoChip = dentro
             ? IdiomaManager.GetTexto("Fichas_Dentro", "DENTRO")
             : IdiomaManager.GetTexto("Fichas_Fuera", "FUERA");
-        var anchoChip = TextRenderer.MeasureText(textoChip, Chip);
+        var medidaChip = TextRenderer.MeasureText(textoChip, Chip);
         // The chip is the text size padded by 8 pixels across and 2 down, inset 4 pixels from the
         // photo's top-left corner.
-        var cajaChip = new Rectangle(caja.X + 4, caja.Y + 4, anchoChip.Width + 8, anchoChip.Height + 2);
+        var cajaChip = new Rectangle(caja.X + 4, caja.Y + 4, medidaChip.Width + 8, medidaChip.Height + 2);
         using (var chip = new SolidBrush(dentro ? Color.FromArgb(32, 140, 80) : Color.FromArgb(110, 115, 125)))
             g.FillRectangle(chip, cajaChip);
         TextRenderer.DrawText(g, textoChip, Chip, cajaChip, Color.White,
@@ -390,11 +390,11 @@ public sealed class VistaFichasSocios : Control
         if (!s.Activo)
         {
             var baja = IdiomaManager.GetTexto("Fichas_Baja", "BAJA");
-            var anchoBaja = TextRenderer.MeasureText(baja, Chip);
+            var medidaBaja = TextRenderer.MeasureText(baja, Chip);
             // Mirrors the in/out chip on the right side: width + 8 starting at Right − width − 12
             // puts its right edge 4 pixels inside the photo box.
-            var cajaBaja = new Rectangle(caja.Right - anchoBaja.Width - 12, caja.Y + 4,
-                anchoBaja.Width + 8, anchoBaja.Height + 2);
+            var cajaBaja = new Rectangle(caja.Right - medidaBaja.Width - 12, caja.Y + 4,
+                medidaBaja.Width + 8, medidaBaja.Height + 2);
             g.FillRectangle(Brushes.DimGray, cajaBaja);
             TextRenderer.DrawText(g, baja, Chip, cajaBaja, Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);

@@ -91,9 +91,9 @@ public class frmRecepcion : FormBase
 
         // Las citas de hoy: con asistió/no vino para los que ya están.
         pnlCitas = new Panel { Dock = DockStyle.Top, Height = 190, Padding = new Padding(12, 6, 12, 0) };
-        var acciones1 = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40 };
-        btnAsistio = Boton(acciones1, T("Recepcion_Asistio", "Asistió"), (_, _) => MarcarCita(EstadoReserva.Asistio), 120);
-        btnFalto = Boton(acciones1, T("Recepcion_Falto", "No vino"), (_, _) => MarcarCita(EstadoReserva.Falto), 110);
+        var accionesCitas = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40 };
+        btnAsistio = Boton(accionesCitas, T("Recepcion_Asistio", "Asistió"), (_, _) => MarcarCita(EstadoReserva.Asistio), 120);
+        btnFalto = Boton(accionesCitas, T("Recepcion_Falto", "No vino"), (_, _) => MarcarCita(EstadoReserva.Falto), 110);
         // Column names match FilaCita's property names, which is how the grid binds to the rows
         // Cargar supplies.
         dgCitas = UiKit.Rejilla(true);
@@ -101,20 +101,20 @@ public class frmRecepcion : FormBase
         dgCitas.Columns.Add(UiKit.Col("Actividad", T("Recepcion_ColActividad", "Actividad"), 200, null, false, false, true));
         dgCitas.Columns.Add(UiKit.Col("EstadoTexto", T("Recepcion_ColEstado", "Estado"), 110));
         pnlCitas.Controls.Add(dgCitas);
-        pnlCitas.Controls.Add(acciones1);
+        pnlCitas.Controls.Add(accionesCitas);
         pnlCitas.Controls.Add(Titulo(T("Recepcion_CitasHoy", "Citas de hoy")));
 
         // Los bonos con sesiones.
         pnlBonos = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 6, 12, 0) };
-        var acciones2 = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40 };
-        btnDescontar = Boton(acciones2, T("Recepcion_Descontar", "Descontar 1 sesión"), (_, _) => Descontar(), 180);
+        var accionesBonos = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40 };
+        btnDescontar = Boton(accionesBonos, T("Recepcion_Descontar", "Descontar 1 sesión"), (_, _) => Descontar(), 180);
         dgBonos = UiKit.Rejilla(true);
         dgBonos.Columns.Add(UiKit.Col("Nombre", T("Recepcion_ColBono", "Bono"), 200, null, false, false, true));
         dgBonos.Columns.Add(UiKit.Col("ActividadTexto", T("Recepcion_ColActividad", "Actividad"), 150));
         dgBonos.Columns.Add(UiKit.Col("Saldo", T("Recepcion_ColSaldo", "Sesiones"), 80, null, true));
         dgBonos.Columns.Add(UiKit.Col("FechaCaducidad", T("Recepcion_ColCaduca", "Caduca"), 100, "dd/MM/yyyy"));
         pnlBonos.Controls.Add(dgBonos);
-        pnlBonos.Controls.Add(acciones2);
+        pnlBonos.Controls.Add(accionesBonos);
         pnlBonos.Controls.Add(Titulo(T("Recepcion_Bonos", "Bonos con sesiones")));
 
         lblPie = new Label { Dock = DockStyle.Bottom, Height = 28, Padding = new Padding(12, 4, 0, 0), ForeColor = SystemColors.GrayText };

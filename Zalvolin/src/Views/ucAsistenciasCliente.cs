@@ -383,15 +383,15 @@ public class ucAsistenciasCliente : UserControl
     /// control. Si cambia, se vuelven a medir.</summary>
     private void AplicarEstilos()
     {
-        Font basee = Font;
+        Font fuenteBase = Font;
         // The null checks make this a no-op outside a card.
-        if (Equals(basee, _fuenteEstilos) || pnlRegistro == null || lblEstado == null || lblTituloRegistro == null
+        if (Equals(fuenteBase, _fuenteEstilos) || pnlRegistro == null || lblEstado == null || lblTituloRegistro == null
             || btnEntrada == null || btnSalida == null) return;
-        _fuenteEstilos = basee;
+        _fuenteEstilos = fuenteBase;
         // For a 9 pt base font, the status text becomes 12 pt bold and the buttons 10 pt bold.
-        lblEstado.Font = new Font(basee.FontFamily, basee.Size + 3, FontStyle.Bold);
-        lblTituloRegistro.Font = new Font(basee, FontStyle.Bold);
-        Font fuenteBoton = new(basee.FontFamily, basee.Size + 1, FontStyle.Bold);
+        lblEstado.Font = new Font(fuenteBase.FontFamily, fuenteBase.Size + 3, FontStyle.Bold);
+        lblTituloRegistro.Font = new Font(fuenteBase, FontStyle.Bold);
+        Font fuenteBoton = new(fuenteBase.FontFamily, fuenteBase.Size + 1, FontStyle.Bold);
         foreach (IconButton boton in new[] { btnEntrada, btnSalida })
         {
             boton.Font = fuenteBoton;
@@ -480,8 +480,8 @@ public class ucAsistenciasCliente : UserControl
             // del bono." as a success.
             if (r.Permitido && !r.Forzado)
             {
-                string recordatorio = tipo == "entrada" ? "Entrada" : "Salida";
-                string mensaje = recordatorio + $" registrada a las {r.FechaHora:HH:mm}."
+                string movimiento = tipo == "entrada" ? "Entrada" : "Salida";
+                string mensaje = movimiento + $" registrada a las {r.FechaHora:HH:mm}."
                     + (r.ConsumoBonoId != null ? " Se ha descontado una sesión del bono." : "")
                     + (r.Avisos.Count > 0 ? " " + string.Join(" ", r.Avisos) : "");
                 // Any warning starting "No se descontó" turns the message into a warning.

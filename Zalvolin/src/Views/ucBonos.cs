@@ -221,12 +221,12 @@ namespace Zalvolin.Views
                 int? idSel = Seleccionado?.Id;
                 // In global mode null is passed, so the service returns vouchers of all clients.
                 var todos = _svc.Bonos(porCliente ? _clienteId : null);
-                // The two thresholds dd and sb feed both the grid filter and the warning summary,
+                // The two thresholds diasAviso and saldoAviso feed both the grid filter and the warning summary,
                 // so both use the same limits.
-                var (dd, sb) = BonosService.UmbralesAviso();
+                var (diasAviso, saldoAviso) = BonosService.UmbralesAviso();
                 // Falls back to Vigentes if the combo has no selection.
                 var filtro = (cmbFiltro.SelectedItem as UiKit.Item<FiltroBono>)?.Valor ?? FiltroBono.Vigentes;
-                var lista = BonosService.Filtrar(todos, filtro, DateTime.Today, dd, sb);
+                var lista = BonosService.Filtrar(todos, filtro, DateTime.Today, diasAviso, saldoAviso);
                 dgBonos.DataSource = lista;
                 // Binding selects the first row by default, so the selection is cleared before the
                 // remembered voucher is looked up.
@@ -241,7 +241,7 @@ namespace Zalvolin.Views
                 // filter. Three active vouchers with balances 4, 0 and 6 give "3 bono(s) activo(s)
                 // · 10 sesión(es) disponibles".
                 var vigentes = todos.Where(b => b.Estado == EstadoBono.Activo).ToList();
-                var av = BonosService.CalcularAvisos(todos, DateTime.Today, dd, sb);
+                var av = BonosService.CalcularAvisos(todos, DateTime.Today, diasAviso, saldoAviso);
                 lblResumen.Text = vigentes.Count + " bono(s) activo(s) · "
                                   + vigentes.Sum(b => b.Saldo) + " sesión(es) disponibles"
                                   + (av.Hay ? " · Atención: " + av.Resumen : "");
@@ -667,7 +667,7 @@ namespace Zalvolin.Views
             nudPrecio.ValueChanged += (_, _) => alCambiarPrecio();
             // A matching tipoId is preselected, otherwise the first type. The list is never empty
             // here, because of the earlier return.
-            cmbTipo.SelectedItem = cmbTipo.Items.Cast<UiKit.Item<TipoBono>>().FirstOrDefault(i => i.Valor.Id == tipoId) ?? (object)cmbTipo.Items[0];
+            cmbTipo.SelectedItem = cmbTipo.Items.Cast<UiKit.Item<TipoBono>>().FirstOrDefault(i => i.Valor.Id == tipoId) ?? cmbTipo.Items[0];
             // The explicit call fills the description, price and total even if the assignment
             // above raised no change event.
             alElegir();

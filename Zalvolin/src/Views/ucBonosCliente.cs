@@ -299,7 +299,7 @@ namespace Zalvolin.Views
             _recargaPendiente = false;
             // The pattern turns both null and non-positive ids into null. For example, 0 for a new
             // client hides the content, while 17 loads that client.
-            _clienteId = clienteId is > 0 ? clienteId : (int?)null;
+            _clienteId = clienteId is > 0 ? clienteId : null;
             lblSinGuardar.Visible = !_clienteId.HasValue;
             pnlContenido.Visible = _clienteId.HasValue;
             // Runs before the early return, so the style is reset even when the content stays
@@ -394,7 +394,7 @@ namespace Zalvolin.Views
             // One value of today is used for every status and alert, so all of them agree within a
             // load.
             DateTime hoy = DateTime.Today;
-            (int diasAviso, int porcentajeAviso) = BonosService.UmbralesAviso();
+            (int diasAviso, int saldoAviso) = BonosService.UmbralesAviso();
             List<Bono> listado = BonosService.OrdenarParaFicha(todos, hoy, chkTerminados.Checked);
             // Counts the packs that are hidden while finished ones are excluded. For example, 5
             // packs with finished ones and 3 without gives 2, which is shown in the check box
@@ -403,7 +403,7 @@ namespace Zalvolin.Views
                         - BonosService.OrdenarParaFicha(todos, hoy, false).Count;
             // Counts only Activo packs, taken from all packs regardless of the check box.
             List<Bono> activos = todos.Where(b => b.EstadoA(hoy) == EstadoBono.Activo).ToList();
-            var avisos = BonosService.CalcularAvisos(todos, hoy, diasAviso, porcentajeAviso);
+            var avisos = BonosService.CalcularAvisos(todos, hoy, diasAviso, saldoAviso);
 
             // For example, two active packs with balances 3 and 4 give "2 activo(s) · 7 sesión(es)
             // disponibles", followed by the alert summary when there are alerts.
@@ -430,7 +430,7 @@ namespace Zalvolin.Views
             // abajo arriba deja la lista como la ordena el servicio.
             for (int i = listado.Count - 1; i >= 0; i--)
             {
-                FilaBono fila = new FilaBono(listado[i], hoy, diasAviso, porcentajeAviso, _tips);
+                FilaBono fila = new FilaBono(listado[i], hoy, diasAviso, saldoAviso, _tips);
                 // A fresh local per iteration, so each row's handlers act on their own pack;
                 // capturing i instead would leave every handler with -1.
                 Bono b = listado[i];

@@ -342,8 +342,8 @@ namespace Zalvolin.Views
         {
             // Compares the normalised id, so going from client 5 to 0 counts as a change (5
             // against null), while reloading 5 with 5 does not.
-            bool clienteCambiado = _clienteId != (clienteId > 0 ? clienteId : (int?)null);
-            _clienteId = clienteId > 0 ? clienteId : (int?)null;
+            bool clienteCambiado = _clienteId != (clienteId > 0 ? clienteId : null);
+            _clienteId = clienteId > 0 ? clienteId : null;
 
             bool falta = !_clienteId.HasValue;
             lblSinGuardar.Visible = falta;
@@ -415,7 +415,7 @@ namespace Zalvolin.Views
                 // Width is the measured text plus the icon size plus 28 pixels of padding, with a
                 // minimum of 140. Height is the bold font height plus 22, with a minimum of 44.
                 // For example, a 100-pixel text with the 22-pixel icon gives 150.
-                b.Size = new Size(Math.Max(140, TextRenderer.MeasureText(b.Text, fNeg).Width + (int)b.IconSize + 28), Math.Max(44, fNeg.Height + 22));
+                b.Size = new Size(Math.Max(140, TextRenderer.MeasureText(b.Text, fNeg).Width + b.IconSize + 28), Math.Max(44, fNeg.Height + 22));
             }
         }
 
@@ -690,10 +690,10 @@ namespace Zalvolin.Views
                 if (!ConfirmarConsentimiento()) return;
                 // The service receives every form value and returns the string that is then handed
                 // to the shell.
-                string mensaje = _svc.PrepararWhatsApp(_clienteId.Value, txtTelefono.Text, txtMensaje.Text, _plantilla, chkComercial.Checked, txtAsunto.Text);
+                string url = _svc.PrepararWhatsApp(_clienteId.Value, txtTelefono.Text, txtMensaje.Text, _plantilla, chkComercial.Checked, txtAsunto.Text);
                 // UseShellExecute makes Windows open the string with its associated program, not
                 // run it as an executable.
-                Process.Start(new ProcessStartInfo(mensaje) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 Avisos.Info(this, ComunicacionesService.TextoWhatsAppAbierto(txtTelefono.Text));
                 // The history is reloaded after the external program has been opened.
                 CargarLista();

@@ -424,11 +424,10 @@ public class ucCuotasFacturasCliente : UserControl
         // pending, oldest first by the displayed date.
         if (candidatas.Count == 0)
         {
-            var del = _svc.Repositorio.Buscar(new FiltroFacturas
+            candidatas = _svc.Repositorio.Buscar(new FiltroFacturas
             {
                 ClienteId = _clienteId.Value, Estado = EstadoFactura.Emitida
             }).Where(f => f.Pendiente > 0).OrderBy(f => f.FechaMostrar).ToList();
-            candidatas = del;
         }
         if (candidatas.Count == 0)
         {

@@ -54,19 +54,19 @@ namespace Zalvolin.Views
             pnlContenido = new Panel { Dock = DockStyle.Fill };
 
             var barra = UiKit.BarraHerramientas();
-            var b1 = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.IdCard, T("Tarjetas_Anadir", "Añadir tarjeta…"), (s, e) => Anadir(), 140);
-            var b2 = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.Pen, T("Tarjetas_Etiqueta", "Etiqueta…"), (s, e) => CambiarEtiqueta(), 110);
-            var b3 = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.Ban, T("Tarjetas_DarDeBaja", "Dar de baja"), (s, e) => DarDeBaja(), 120);
-            var b4 = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.RotateLeft, T("Tarjetas_Reactivar", "Reactivar"), (s, e) => Reactivar(), 120);
+            var btnAnadir = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.IdCard, T("Tarjetas_Anadir", "Añadir tarjeta…"), (s, e) => Anadir(), 140);
+            var btnEtiqueta = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.Pen, T("Tarjetas_Etiqueta", "Etiqueta…"), (s, e) => CambiarEtiqueta(), 110);
+            var btnBaja = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.Ban, T("Tarjetas_DarDeBaja", "Dar de baja"), (s, e) => DarDeBaja(), 120);
+            var btnReactivar = UiKit.BotonBarra(barra, FontAwesome.Sharp.IconChar.RotateLeft, T("Tarjetas_Reactivar", "Reactivar"), (s, e) => Reactivar(), 120);
             // Checked by default, so revoked cards are listed too. Toggling it reloads the current
             // member.
             chkBajas = new CheckBox { Text = T("Tarjetas_VerBajas", "Ver también las dadas de baja"), AutoSize = true, ForeColor = Color.White, Checked = true };
             barra.Controls.Add(chkBajas);
             chkBajas.CheckedChanged += (s, e) => Cargar(_clienteId);
-            PermisosUi.Aplicar(b1, "tarjetas.gestionar");
-            PermisosUi.Aplicar(b2, "tarjetas.gestionar");
-            PermisosUi.Aplicar(b3, "tarjetas.gestionar");
-            PermisosUi.Aplicar(b4, "tarjetas.gestionar");
+            PermisosUi.Aplicar(btnAnadir, "tarjetas.gestionar");
+            PermisosUi.Aplicar(btnEtiqueta, "tarjetas.gestionar");
+            PermisosUi.Aplicar(btnBaja, "tarjetas.gestionar");
+            PermisosUi.Aplicar(btnReactivar, "tarjetas.gestionar");
 
             dg = UiKit.Rejilla(true);
             dg.Columns.Add(UiKit.Col("Etiqueta", T("Tarjetas_ColEtiqueta", "Etiqueta"), 180));
