@@ -594,10 +594,10 @@ namespace Zalvolin.Services
             // A client is inside when today's last movement is an entry.
             bool estaDentro = ultimo != null && ultimo.Tipo == "entrada";
             // Solo-entradas sin tipo: siempre es entrada (¿repetida? se avisa abajo).
-            bool atletaConocido = o.SoloEntrada && tipo == null; // el lector no dice sentido: entrada
+            bool entradaImplicita = o.SoloEntrada && tipo == null; // el lector no dice sentido: entrada
             // An explicit direction always wins. Otherwise, with SoloEntrada off and a last entry
             // today, it is an exit; with SoloEntrada on it is always an entry.
-            var sentido = tipo ?? (atletaConocido || !estaDentro ? "entrada" : "salida");
+            var sentido = tipo ?? (entradaImplicita || !estaDentro ? "entrada" : "salida");
 
             // Lectura repetida: el último paso por el torno fue hace muy poco.
             if (!forzar && o.SegundosRepeticion > 0 && ultimo != null)
@@ -677,7 +677,7 @@ namespace Zalvolin.Services
             entrada.Permitido = true;
 
             // Aviso (la entrada se deja pasar igualmente):
-            if (atletaConocido && ultimo != null)
+            if (entradaImplicita && ultimo != null)
             {
                 entrada.Avisos.Add($"Ya constaba su entrada de hoy a las {ultimo.FechaHora:HH:mm}; no se registra otra.");
                 entrada.Mensaje = "Bienvenido/a de nuevo, " + c.NombreCompleto + ".";

@@ -17,7 +17,7 @@ using Zalvolin.Repositories;
 namespace Zalvolin.Services;
 
 /// <summary>
-/// Reglas de negocio de los bonos de sesiones (paso 42): catálogo de tipos, venta,
+/// Reglas de negocio de los bonos de sesiones: catálogo de tipos, venta,
 /// regalo de cortesía, consumo desde la reserva, caducidad y facturación.
 ///
 /// Un bono se valida y se crea aquí y cada descuento de sesiones se registra como un
@@ -94,7 +94,7 @@ public class BonosService
     // ---------------------------------------------------------------------
 
     /// <summary>Resultado de <see cref="Vender"/>: el bono creado y la factura generada
-    /// para cobrarlo (paso 49.3).</summary>
+    /// para cobrarlo.</summary>
     public sealed class ResultadoVenta
     {
         /// <summary>Bono ya facturado (con su <see cref="Bono.FacturaId"/>).</summary>
@@ -107,7 +107,7 @@ public class BonosService
     }
 
     /// <summary>Vende un bono: crea el bono y genera la factura de cobro con su línea de
-    /// bono ya pegada (paso 49.3).
+    /// bono ya pegada.
     /// <param name="emitir">Si <c>true</c>, la factura se emite enseguida (con número de
     /// la serie, ya no editable); si no, queda en borrador y se emite más tarde desde
     /// Facturación.</param>
@@ -190,7 +190,7 @@ public class BonosService
     }
 
     /// <summary>Crea (solo el bono, sin factura) la parte de la venta que se hace antes
-    /// de existir factura: el <b>bono</b> de la factura exprés (paso 50.6.5). La factura
+    /// de existir factura: el <b>bono</b> de la factura exprés. La factura
     /// la genera esa misma operación con la línea ya armada y el <c>Origen</c> a
     /// <c>bono</c>, de modo que se cobra, emite y envía por email como cualquier otra.
     ///
@@ -343,7 +343,7 @@ public class BonosService
             {
                 var yaConsumida = Convert.ToInt64(Sql.Escalar(cn, tx,
                     "SELECT COUNT(*) FROM Bono_Consumos WHERE reserva_id=@r AND anulado=0",
-                    ("@r", (object)res))) > 0;
+                    ("@r", res))) > 0;
                 if (yaConsumida) throw new ReglaNegocioException("Esa reserva ya tiene una sesión descontada de un bono.");
             }
 
@@ -657,7 +657,7 @@ public class BonosService
             .ToList();
     }
 
-    // --- Avisos de bonos (paso 49.9) ---------------------------------------
+    // --- Avisos de bonos ---------------------------------------
 
     /// <summary>Umbrales de aviso (días por caducar y sesiones de saldo bajo), leídos de
     /// la configuración con los valores por defecto de siempre.</summary>
@@ -679,7 +679,7 @@ public class BonosService
     }
 
     /// <summary>
-    /// Avisos de bonos a fecha <paramref name="hoy"/> (paso 49.9): los bonos activos que
+    /// Avisos de bonos a fecha <paramref name="hoy"/>: los bonos activos que
     /// conviene atender, agrupados en los mismos apartados de la pantalla Bonos.
     /// Reutiliza los umbrales y los criterios de ese filtro, de modo que el número del
     /// banner y los totales de los apartados no se pueden desacompasar.
@@ -739,7 +739,7 @@ public class BonosService
 
     /// <summary>
     /// El aviso —si lo hay— que conviene dar tras consumir/descontar una sesión de este
-    /// bono (paso 49.9): se acaba el saldo, le quedan pocas sesiones o está a punto de
+    /// bono: se acaba el saldo, le quedan pocas sesiones o está a punto de
     /// caducar. Mensaje corto, con sus números, listo para mostrar tal cual;
     /// <c>null</c> si el bono está bien.
     /// </summary>
@@ -784,8 +784,8 @@ public class BonosService
         return AvisoDeUso(_repo.Obtener(bonoId), DateTime.Today, u.dias, u.saldo);
     }
 
-    /// <summary>Resultado de los avisos de bonos: los apartados de la pantalla Bonos (paso
-    /// 49.9) y el criterio compartido con ella.</summary>
+    /// <summary>Resultado de los avisos de bonos: los apartados de la pantalla Bonos
+    /// y el criterio compartido con ella.</summary>
     public sealed class AvisosBonos
     {
         /// <summary>Bonos a punto de caducar (los caducados ya quedan fuera solos).</summary>
@@ -815,12 +815,12 @@ public class BonosService
         }
     }
 
-    /// <summary>Nivel de urgencia de la caducidad de un bono (paso 46): sin caducidad,
+    /// <summary>Nivel de urgencia de la caducidad de un bono: sin caducidad,
     /// vigente, a punto de caducar (dentro del umbral de días) o ya caducado.</summary>
     public enum NivelCaducidad { SinCaducidad, Vigente, PorCaducar, Caducado }
 
     /// <summary>
-    /// Clasifica la caducidad de un bono para pintarla en el cliente (paso 46): compara
+    /// Clasifica la caducidad de un bono para pintarla en el cliente: compara
     /// los días que le quedan con el umbral de aviso.
     /// </summary>
     public static NivelCaducidad Caducidad(Bono? b, DateTime hoy, int dias)
@@ -836,7 +836,7 @@ public class BonosService
     }
 
     /// <summary>
-    /// Orden de los bonos en la ficha del cliente (paso 46): primero los pendientes de
+    /// Orden de los bonos en la ficha del cliente: primero los pendientes de
     /// factura, luego los activos por caducidad próxima (los que no caducan al final) y,
     /// solo si se piden, los terminados detrás. Dentro de cada grupo, los más recientes
     /// primero.

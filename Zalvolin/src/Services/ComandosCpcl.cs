@@ -154,7 +154,7 @@ public sealed class ComandosCpcl : ComandosTicket
         return this;
     }
 
-    public override int AnchoMaximoLogotipo => Math.Min(384, AnchoPuntos);
+    public override int AnchoMaximoLogotipo => Math.Min(MapaBits.AnchoMaximoTicket, AnchoPuntos);
 
     // El logotipo se envía en bandas de 24 filas.
     private const int BandaLogotipo = 24;

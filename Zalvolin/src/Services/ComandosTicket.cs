@@ -53,7 +53,7 @@ public abstract class ComandosTicket
     public virtual bool AdmiteCajon => true;
 
     /// <summary>Ancho máximo del logotipo, en puntos.</summary>
-    public virtual int AnchoMaximoLogotipo => 384;
+    public virtual int AnchoMaximoLogotipo => MapaBits.AnchoMaximoTicket;
 
     /// <summary>
     /// Every command returns a ComandosTicket so calls chain, as Normal does; Bytes returns what

@@ -27,7 +27,7 @@ namespace Zalvolin.Services
     /// Comunicaciones con los clientes del centro: redacción del mensaje (plantillas), envío por email
     /// y el registro de todo lo que se ha comunicado a cada cliente.
     ///
-    /// Decisión de diseño (Fase 5, paso B): el canal «email» sale por SMTP desde el propio programa;
+    /// Decisión de diseño: el canal «email» sale por SMTP desde el propio programa;
     /// el canal «WhatsApp» no tiene API con la que automatizar el envío, así que se abre
     /// WhatsApp Web/la app con el mensaje ya escrito (<c>wa.me</c>) y lo envía el usuario desde ahí —
     /// exactamente como hace con una impresión—, y el programa deja constancia de ello.
@@ -172,7 +172,7 @@ namespace Zalvolin.Services
         }
 
         /// <summary>
-        /// Texto del aviso que se muestra tras abrir WhatsApp (método 13, fallo 26): el mensaje lo
+        /// Texto del aviso que se muestra tras abrir WhatsApp: el mensaje lo
         /// envía el usuario desde WhatsApp, que es quien dice si el número tiene cuenta o no.
         /// </summary>
         public static string TextoWhatsAppAbierto(string telefono)
@@ -198,8 +198,7 @@ namespace Zalvolin.Services
             var normalizado = analisis.Normalizado
                               ?? throw new ReglaNegocioException(analisis.Motivo
                                   ?? "El teléfono no es válido para WhatsApp.");
-            var numero = normalizado;
-            var url = "https://wa.me/" + numero;
+            var url = "https://wa.me/" + normalizado;
             // Text is only added when it is not blank. Windows CRLF breaks become a single LF
             // before percent-encoding, so each line break becomes one %0A instead of %0D%0A.
             // Example: "Hola Ana:\r\nGracias" becomes "?text=Hola%20Ana%3A%0AGracias".
@@ -447,7 +446,7 @@ namespace Zalvolin.Services
         }
 
         /// <summary>
-        /// Versión corta del recordatorio de deuda para un SMS (método 03): el total y las facturas,
+        /// Versión corta del recordatorio de deuda para un SMS: el total y las facturas,
         /// sin la lista ni las despedidas largas. Pura, para probarla sin montar un cliente con deudas
         /// en la BD.
         /// </summary>
@@ -486,7 +485,7 @@ namespace Zalvolin.Services
         };
 
         // ------------------------------------------------------------------
-        //  Consentimiento para comunicaciones comerciales (Fase 13, método 15)
+        //  Consentimiento para comunicaciones comerciales
         // ------------------------------------------------------------------
 
         /// <summary>Estado actual del consentimiento comercial del cliente (la última anotación).</summary>
@@ -557,7 +556,7 @@ namespace Zalvolin.Services
 
         /// <summary>
         /// Aviso si se va a mandar comunicación comercial a un cliente que no ha dado o ha retirado su
-        /// consentimiento (método 15); null si todo está en orden o si el mensaje es informativo.
+        /// consentimiento; null si todo está en orden o si el mensaje es informativo.
         /// </summary>
         public string AvisoConsentimiento(int clienteId, bool comercial)
         {
@@ -576,7 +575,7 @@ namespace Zalvolin.Services
         }
 
         // ------------------------------------------------------------------
-        //  Ámbito «envío del propio sistema» (método 04)
+        //  Ámbito «envío del propio sistema»
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -584,7 +583,7 @@ namespace Zalvolin.Services
         /// el envío lo decide el propio sistema: no exigen el permiso del canal
         /// (<c>comunicaciones.email</c> / <c>comunicaciones.sms</c>).
         /// No se usa desde un formulario ni desde un menú: es para los procesos del sistema —el «aviso a
-        /// padres» de Fase 14 y el recordatorio de citas de Fase 17 entran por aquí— y para los formularios
+        /// padres» y el recordatorio de citas entran por aquí— y para los formularios
         /// de los que puede colgar alguno de esos procesos (la ventana de SMS de un cliente concreto; la
         /// ventana de entrega de la notificación). El estado vive en un <see cref="AsyncLocal{T}"/>
         /// contador (no un booleano): aguanta envíos encadenados y, si llega a ejecutarse en un hilo
@@ -695,14 +694,14 @@ namespace Zalvolin.Services
         /// proceso real de abrir el navegador no pertenece a este servicio (mantenemos la capa sin
         /// efectos de escritorio): la ventana abre la URL y registra. <paramref name="comercial"/> marca
         /// el mensaje a efectos del RGPD/LSSI. <paramref name="asunto"/>, si se da, se registra como
-        /// asunto del mensaje (el aviso a padres, método 18, apunta «Aviso a los padres/tutores» para
+        /// asunto del mensaje (el aviso a padres apunta «Aviso a los padres/tutores» para
         /// que en el historial del cliente se lea para qué se mandó, no solo qué texto).
         /// Devuelve el enlace para que la capa de aplicación lo abra.
         /// </summary>
         public string PrepararWhatsApp(int clienteId, string telefono, string texto,
             PlantillaMensaje plantilla = PlantillaMensaje.Libre, bool comercial = false, string asunto = null)
         {
-            // Sin el permiso del email, se exige el de SMS (salvo con «envío del sistema» abierto, método 04).
+            // Sin el permiso del email, se exige el de SMS (salvo con «envío del sistema» abierto).
             if (!PermisosService.Puede("comunicaciones.email"))
                 ExigirPermisoEnvio("comunicaciones.sms");
             // This check runs after the permission logic above. A user who may send email needs no
@@ -738,7 +737,7 @@ namespace Zalvolin.Services
         }
 
         /// <summary>
-        /// Envía un SMS por la pasarela de proveedores (Fase 13, método 03): lo manda por el proveedor
+        /// Envía un SMS por la pasarela de proveedores: lo manda por el proveedor
         /// de SMS ya configurado y lo registra con su resultado. Si el envío falla, lo anota como error
         /// y vuelve a lanzar la excepción. <paramref name="comercial"/> marca el mensaje a efectos del
         /// RGPD/LSSI.
@@ -881,9 +880,9 @@ namespace Zalvolin.Services
         }
 
         /// <summary>Una comunicación registrada.</summary>
-        public Comunicacion Obtener(int id) => ListarPorCondicion(id);
+        public Comunicacion Obtener(int id) => BuscarPorId(id);
 
-        private Comunicacion ListarPorCondicion(int id)
+        private Comunicacion BuscarPorId(int id)
         {
             using var conn = Db.Abrir();
             // The owning client is looked up first. No row, or a NULL value, returns null.

@@ -590,11 +590,11 @@ namespace Zalvolin.Services
             // numbers are kept, those of Telefono1 first. A mobile number is preferred, then an
             // international one, and the normalised form is returned. Valid numbers of neither
             // kind give SoloFijo, and no valid number gives SinMovil.
-            var vistos = new[] { c.Telefono1, c.Telefono2 }.SelectMany(t => Telefonos.AnalizarTodos(t, "34")).Where(t => t.Valido).ToList();
-            TelefonoAnalizado? movil = vistos.FirstOrDefault(t => t.Tipo == TipoTelefono.Movil)
-                                    ?? vistos.FirstOrDefault(t => t.Tipo == TipoTelefono.Internacional);
+            var aptos = new[] { c.Telefono1, c.Telefono2 }.SelectMany(t => Telefonos.AnalizarTodos(t, "34")).Where(t => t.Valido).ToList();
+            TelefonoAnalizado? movil = aptos.FirstOrDefault(t => t.Tipo == TipoTelefono.Movil)
+                                    ?? aptos.FirstOrDefault(t => t.Tipo == TipoTelefono.Internacional);
             return movil != null ? (movil.Normalizado, MotivoExclusion.Ninguno)
-                 : ((string?)null, vistos.Count > 0 ? MotivoExclusion.SoloFijo : MotivoExclusion.SinMovil);
+                 : ((string?)null, aptos.Count > 0 ? MotivoExclusion.SoloFijo : MotivoExclusion.SinMovil);
         }
 
         // ----- vista previa -----
@@ -831,9 +831,9 @@ namespace Zalvolin.Services
             Zalvolin.Licencias.LicenciaService.ExigirEscritura("enviar comunicaciones");
 
             // Sin el canal configurado no se envía nada.
-            string? pero = ComprobarConfiguracion(lote.Canal);
-            if (pero != null)
-                throw new ReglaNegocioException(pero);
+            string? problema = ComprobarConfiguracion(lote.Canal);
+            if (problema != null)
+                throw new ReglaNegocioException(problema);
 
             Sms.IProveedorSms? proveedor = null;
             string? remitente = null;

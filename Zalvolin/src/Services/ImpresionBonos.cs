@@ -310,7 +310,7 @@ public static class ImpresionBonos
         {
             row.RelativeItem().Column(c =>
             {
-                LogotipoPdf.Poner(c, logotipo, 150, 55);
+                LogotipoPdf.Poner(c, logotipo, LogotipoPdf.AnchoMaximo, LogotipoPdf.AltoMaximo);
                 c.Item().Text(NombreCentro(centro)).FontSize(16).Bold();
                 // The fiscal name gets its own line only when it differs from the name shown
                 // above, which happens when a trade name is present.

@@ -64,7 +64,7 @@ public static class ImpresionCliente
                 {
                     // The logo, when one is given, sits above the centre name and is limited to
                     // 150 by 55 points.
-                    LogotipoPdf.Poner(c, logotipo, 150, 55);
+                    LogotipoPdf.Poner(c, logotipo, LogotipoPdf.AnchoMaximo, LogotipoPdf.AltoMaximo);
                     c.Item().Text(NombreCentro(centro)).Bold().FontSize(15);
                     // The fiscal name gets its own line only when it differs from the name already
                     // shown, so a centre without a commercial name does not see it twice.

@@ -94,7 +94,7 @@ public static class ImpresionFacturas
                     // Drawn only for non-empty bytes and bounded to 150x55pt; FitArea scales the
                     // image to fit inside that box.
                     if (logotipo is { Length: > 0 })
-                        c.Item().PaddingBottom(4).MaxWidth(150).MaxHeight(55).Image(logotipo).FitArea();
+                        c.Item().PaddingBottom(4).MaxWidth(LogotipoPdf.AnchoMaximo).MaxHeight(LogotipoPdf.AltoMaximo).Image(logotipo).FitArea();
                     // The commercial name is preferred as the heading. When it is blank, the
                     // fiscal name is the heading and is printed again on the next line.
                     c.Item().Text(string.IsNullOrWhiteSpace(centro.nombre_comercial)

@@ -56,7 +56,7 @@ public static class ImpresionRgpd
             {
                 row.RelativeItem().Column(c =>
                 {
-                    LogotipoPdf.Poner(c, logotipo, 150, 55);
+                    LogotipoPdf.Poner(c, logotipo, LogotipoPdf.AnchoMaximo, LogotipoPdf.AltoMaximo);
                     c.Item().Text(NombreCentro(centro, r)).FontSize(14).Bold();
                     // Prints the responsable's name only when it differs from the heading. This
                     // avoids printing it twice when NombreCentro fell back to that same name.

@@ -82,8 +82,8 @@ namespace Zalvolin.Services
 
             // An explicit tramado value wins; only null lets TieneMuchosGrises decide.
             bool conTramado = tramado ?? TieneMuchosGrises(luminancia);
-            int filas = (ancho + 7) / 8;
-            var datos = new byte[filas * alto];
+            int bytesFila = (ancho + 7) / 8;
+            var datos = new byte[bytesFila * alto];
 
             if (!conTramado)
             {
@@ -92,7 +92,7 @@ namespace Zalvolin.Services
                 for (int y = 0; y < alto; y++)
                     for (int x = 0; x < ancho; x++)
                         if (luminancia[y * ancho + x] < umbral)
-                            datos[y * filas + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                            datos[y * bytesFila + (x >> 3)] |= (byte)(0x80 >> (x & 7));
                 return new MapaBits(ancho, alto, datos);
             }
 
@@ -110,7 +110,7 @@ namespace Zalvolin.Services
                     float viejo = t[i];
                     bool negro = viejo < umbral;
                     float nuevo = negro ? 0f : 255f;
-                    if (negro) datos[y * filas + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                    if (negro) datos[y * bytesFila + (x >> 3)] |= (byte)(0x80 >> (x & 7));
 
                     // Error only flows right and down, to pixels the raster scan has not yet
                     // visited. A pixel of 100 turns black with error 100, so its right neighbour

@@ -182,7 +182,7 @@ namespace Zalvolin.Services
                 ClienteId = alta.ClienteId,
                 ActividadId = alta.ActividadId,
                 Precio = (double)precio.Precio,
-                Tax = (double)tax,
+                Tax = tax,
                 Descuento = (double)precio.DescuentoPct,
                 Total = (double)precio.Total,
                 FechaDesde = alta.Desde.Date,

@@ -191,11 +191,10 @@ public static class PermisosService
         // Definicion is reached only on a denial. Puede has already thrown for an unknown key, so
         // the entry is always found here.
         if (Puede(permiso)) return;
-        var def   = Definicion(permiso);
-        var quien = "No tiene permiso para esta operación";
+        var def = Definicion(permiso);
         // For facturas.anular the message reads «No tiene permiso para esta operación (anular y
         // rectificar facturas)…», using the lower-cased display name.
-        throw new ReglaNegocioException($"{quien} ({def.Nombre.ToLowerInvariant()}). Pídale a un administrador que se lo conceda en Usuarios › Permisos por rol.");
+        throw new ReglaNegocioException($"No tiene permiso para esta operación ({def.Nombre.ToLowerInvariant()}). Pídale a un administrador que se lo conceda en Usuarios › Permisos por rol.");
     }
 
     /// <summary>Todos los permisos que tiene marcados un rol (los que se mostrarán en su tabla).</summary>

@@ -345,12 +345,12 @@ public class ReservasService
         }
 
         // El profesor por defecto: el de la franja o, si esta lo deja vacío, el de su actividad.
-        var deDelAula = Sql.Escalar(conn, tx,
+        var porDefecto = Sql.Escalar(conn, tx,
             "SELECT COALESCE(h.profesor_id, a.profesor_id) FROM Horarios h JOIN Actividades a ON a.id = h.actividad_id\r\n                                                      WHERE h.id=@h",
             ("@h", horarioId));
         // DBNull when neither the franja nor its actividad sets a profesor. Null when the join
         // finds no row.
-        int? deNomina = deDelAula == null || deDelAula == DBNull.Value ? null : Convert.ToInt32(deDelAula);
+        int? deNomina = porDefecto == null || porDefecto == DBNull.Value ? null : Convert.ToInt32(porDefecto);
 
         // The following UPDATE is keyed on horario and date, so it would change nothing if the
         // session row did not exist yet.

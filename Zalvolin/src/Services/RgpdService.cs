@@ -409,7 +409,7 @@ namespace Zalvolin.Services
             // also turns any non-text value into null.
             using var conn = Db.Abrir();
             return Sql.Escalar(conn, null,
-                "SELECT valor FROM Rgpd_Ajustes WHERE clave=@c", (("@c"), (object)clave)) as string;
+                "SELECT valor FROM Rgpd_Ajustes WHERE clave=@c", ("@c", clave)) as string;
         }
 
         /// <summary>
@@ -682,7 +682,7 @@ namespace Zalvolin.Services
                 var ult = historial.FirstOrDefault(h => h.Tipo == tipo);
                 // Reading VersionVigente may seed a missing text through TextoVigente. Aplica is
                 // false only for the minors' consent of a client who is not a minor today.
-                var control = new SituacionConsentimiento
+                var situacion = new SituacionConsentimiento
                 {
                     Tipo = tipo,
                     Pedido = pedidos.Contains(tipo),
@@ -702,13 +702,13 @@ namespace Zalvolin.Services
                 {
                     // The flag on the client row overrides the history: with it NULL, even a
                     // granted marketing consent reports no state, date, version or medium.
-                    control.Estado = EstadoConsentimiento.NoConsta;
-                    control.Fecha = null;
-                    control.Version = null;
-                    control.Medio = null;
+                    situacion.Estado = EstadoConsentimiento.NoConsta;
+                    situacion.Fecha = null;
+                    situacion.Version = null;
+                    situacion.Medio = null;
                 }
 
-                r.Add(control);
+                r.Add(situacion);
             }
             return r;
         }

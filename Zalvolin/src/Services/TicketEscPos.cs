@@ -119,8 +119,7 @@ public static class TicketEscPos
             // CPCL takes the paper width in millimetres and uses 80 when there are no options;
             // this profile ignores the line ending and the Epson table.
             case "cpcl":
-                int cols = Columnas(op);
-                return new ComandosCpcl(cols, pagina, op?.ancho_mm ?? 80);
+                return new ComandosCpcl(Columnas(op), pagina, op?.ancho_mm ?? 80);
 
             // Both ESC/POS cases build the same generator and differ only in the fourth argument.
             case "escpos_basico":
@@ -232,7 +231,7 @@ public static class TicketEscPos
         // The image is scaled to the generator's maximum logo width with 160 as the other limit.
         // If decoding fails, the error is logged and the receipt prints without a logo instead of
         // failing.
-        try { return MapaBits.DePng(logotipoPng, p.AnchoMaximoLogotipo, 160); }
+        try { return MapaBits.DePng(logotipoPng, p.AnchoMaximoLogotipo, MapaBits.AltoMaximoTicket); }
         catch (Exception ex) { Logger.Escribir("No se pudo preparar el logotipo para el ticket: " + ex.Message); return null; }
     }
 

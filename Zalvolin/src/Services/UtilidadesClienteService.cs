@@ -245,8 +245,7 @@ public class UtilidadesClienteService
         // either one throws FormatException, alta stays null and today's date is used instead.
         try
         {
-            var fechaAlta = FechaN(r, "mandato_fecha");
-            alta = fechaAlta ?? FechaN(r, "fecha_alta");
+            alta = FechaN(r, "mandato_fecha") ?? FechaN(r, "fecha_alta");
         }
         catch (FormatException) { }   // fecha ilegible: se usa la del día
 

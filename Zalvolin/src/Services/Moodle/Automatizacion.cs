@@ -60,7 +60,7 @@ public sealed class ResultadoCicloMoodle
 }
 
 /// <summary>
-/// Sincronización periódica de Moodle (docs/moodle-plan.md §5.2.8): cada N
+/// Sincronización periódica de Moodle: cada N
 /// horas —por defecto 6— se repite el ciclo manual completo: socios,
 /// profesores y anonimizaciones que hubiesen quedado pendientes.
 ///
@@ -69,7 +69,7 @@ public sealed class ResultadoCicloMoodle
 ///
 /// Lo que tiene guardado para que no se repita:
 /// - <c>ultima_sincronizacion</c>: cuándo se hizo la última vez;
-/// - el resumen y si fue correcta, para dar el aviso o no · criterio del plan:
+/// - el resumen y si fue correcta, para dar el aviso o no:
 ///   un fallo se avisa la primera vez que ocurre y no se repite mientras siga;
 /// - una guarda en memoria con la que solo se ejecuta un ciclo a la vez.
 /// </summary>
@@ -295,7 +295,7 @@ public sealed class SincronizacionPeriodica
             if (!planProf.Vacio) Sumar(r, await profesores.EjecutarAsync(planProf, null, ct).ConfigureAwait(false));
         }
 
-        // Lo que estuviera pendiente (anonimización · §18)
+        // Lo que estuviera pendiente (anonimización)
         var res = await AnonimizacionMoodle.DeConfiguracion(o).ReintentarPendientesAsync(ct).ConfigureAwait(false);
         r.AnonimizacionesHechas += res.Correctas;
         r.Errores += res.Errores;

@@ -39,7 +39,7 @@ public sealed class CambiosUsuarioMoodle
 public sealed class MatriculaMoodle
 {
     /// <summary>Rol por defecto en Moodle: 5 = alumno ("student").</summary>
-    public int  RolId      { get; set; } = 5;
+    public int  RolId      { get; set; } = MoodleService.RolEstudiante;
     public int  UsuarioId  { get; set; }
     public int  CursoId    { get; set; }
     /// <summary>
@@ -234,8 +234,7 @@ public sealed class ClienteMoodle : IClienteMoodle
             using var contenido = new FormUrlEncodedContent(Cuerpo(funcion, parametros));
             // Reading the body inside the same try means a timeout or dropped connection during
             // the read is also caught below.
-            var mensaje = await _http.PostAsync(UrlServicio, contenido, ct).ConfigureAwait(false);
-            resp  = mensaje;
+            resp  = await _http.PostAsync(UrlServicio, contenido, ct).ConfigureAwait(false);
             texto = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)

@@ -178,7 +178,7 @@ public sealed class SincronizacionMoodle
             string? usuario = c.MoodleUsername;
             if (usuarioId is null)
             {
-                (string? sugerido, string? pendiente) = MoodleService.NombreUsuario(c, reglas.Formato);
+                (string? sugerido, string? motivo) = MoodleService.NombreUsuario(c, reglas.Formato);
                 // NombreUsuario gives either a suggested username or, when none can be built, the
                 // reason that becomes the problem text.
                 if (sugerido is null)
@@ -187,7 +187,7 @@ public sealed class SincronizacionMoodle
                     {
                         ClienteId = c.ClienteId,
                         Cliente = c.NombreCompleto,
-                        Motivo = pendiente,
+                        Motivo = motivo,
                     });
                     continue;
                 }

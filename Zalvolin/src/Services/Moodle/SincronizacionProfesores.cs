@@ -12,8 +12,7 @@ namespace Zalvolin.Services.Moodle;
 
 /// <summary>
 /// Una operación concreta sobre un profesor. Lleva el contexto que hace falta
-/// para ejecutarla y para mostrarla en la vista previa
-/// (docs/spec.md §6.3 + §16 bis).
+/// para ejecutarla y para mostrarla en la vista previa.
 /// </summary>
 public sealed class OperacionProfesorMoodle
 {
@@ -67,8 +66,7 @@ public sealed class PlanProfesoresMoodle
 }
 
 /// <summary>
-/// Reglas con las que la app traduce a Moodle el rol de cada profesor
-/// (docs/spec.md §16 bis):
+/// Reglas con las que la app traduce a Moodle el rol de cada profesor:
 /// - si el profesor tiene un rol propio, se usa ese;
 /// - si no, el rol por defecto de la configuración;
 /// - y si tampoco, Profesor (editingteacher).
@@ -78,8 +76,8 @@ public sealed class ReglasProfesoresMoodle
 {
     public string Formato { get; set; } = "email";
     public string RolPorDefecto { get; set; } = "editingteacher";
-    public int RolEditorId { get; set; } = 3;
-    public int RolSinEdicionId { get; set; } = 4;
+    public int RolEditorId { get; set; } = MoodleService.RolProfesorEditorId;
+    public int RolSinEdicionId { get; set; } = MoodleService.RolProfesorSinEdicionId;
 
     public static ReglasProfesoresMoodle De(OpcionesMoodle o) => new()
     {

@@ -723,7 +723,7 @@ public static class RegistroEventosService
 
         // The per-record files are made before the export event below is recorded, so that event
         // is not among them.
-        var lib = unArchivoPorRegistro ? ExportacionFirmados.ExportarEventos(lista, carpeta) : null;
+        var sueltos = unArchivoPorRegistro ? ExportacionFirmados.ExportarEventos(lista, carpeta) : null;
 
         // The 09 event describes the list as it was exported, including any summary but not the 09
         // event itself.
@@ -741,7 +741,7 @@ public static class RegistroEventosService
         // SinFirmar counts events with no stored signed XML, whatever their firma_estado says.
         var r = new ResultadoExportacionEventos { Archivo = archivo, Eventos = lista.Count,
             SinFirmar = lista.Count(e => string.IsNullOrEmpty(e.XmlFirmado)) };
-        if (lib != null) r.ArchivosFirmados.AddRange(lib.Archivos);
+        if (sueltos != null) r.ArchivosFirmados.AddRange(sueltos.Archivos);
         return r;
     }
 

@@ -175,10 +175,10 @@ namespace Zalvolin.Services.Verifactu
             if (fallosSeguidos <= 0) return TimeSpan.Zero;
             // The exponent is held at 10 so the power cannot grow without bound; for example 1
             // failure gives 2^0 = 1, 3 failures give 2^2 = 4 and 7 failures give 2^6 = 64.
-            var segundos = Math.Pow(2, Math.Min(fallosSeguidos - 1, 10)); // 1, 2, 4, … min, hasta EsperaMaxima
+            var minutos = Math.Pow(2, Math.Min(fallosSeguidos - 1, 10)); // 1, 2, 4, … min, hasta EsperaMaxima
             // The value is used as minutes and capped at EsperaMaxima, so from the seventh
             // consecutive failure on every retry waits 60 minutes.
-            return TimeSpan.FromMinutes(Math.Min(segundos, EsperaMaxima.TotalMinutes));
+            return TimeSpan.FromMinutes(Math.Min(minutos, EsperaMaxima.TotalMinutes));
         }
 
         /// <summary>La línea es de un registro que ya constaba en la AEAT (código 3000 o datos de duplicado).</summary>
