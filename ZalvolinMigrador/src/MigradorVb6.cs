@@ -89,9 +89,9 @@ public sealed class MigradorVb6
     /// <summary>Ejecuta la migración. Crea/sobrescribe <paramref name="destino"/> (.db).</summary>
     public Informe Ejecutar(string destino, bool sobrescribir = false)
     {
-        var pendiente = _src.Esquema.ProblemaGestion();
-        if (pendiente != null)
-            throw new InvalidOperationException(pendiente);
+        var problema = _src.Esquema.ProblemaGestion();
+        if (problema != null)
+            throw new InvalidOperationException(problema);
 
         if (File.Exists(destino))
         {
@@ -407,10 +407,10 @@ public sealed class MigradorVb6
         var id = V.I(l, "id");
 
         // Primera regla de fecha con fecha corregida en el análisis para esta línea.
-        var regla = ReglasFecha.Select(r => Corregir(r, id)).FirstOrDefault(i => i?.FechaCorregida != null);
-        if (regla == null) return (fecha, periodo, null);
+        var correccion = ReglasFecha.Select(r => Corregir(r, id)).FirstOrDefault(i => i?.FechaCorregida != null);
+        if (correccion == null) return (fecha, periodo, null);
 
-        var nueva = regla.FechaCorregida!.Value.Date;
+        var nueva = correccion.FechaCorregida!.Value.Date;
         var hoy = DateTime.Today;
         var fechaOrigen = V.D(l, "fecha_factura");
         var tocaFactura = fechaOrigen == null || ReglasValidacionVb6.FechaImposible(fechaOrigen, hoy);
@@ -451,17 +451,17 @@ public sealed class MigradorVb6
         { _inf.Aviso("La BD de origen no tiene tabla de facturas (FACTURAS_LINEAS ni FACTURAS)."); return; }
         var lineas = _datos!.Lineas;
         var svie = Convert.ToInt32(Infrastructure.Sql.Escalar(c, tx, "SELECT id FROM Series WHERE codigo='LEG'"));
-        var contadorAnual = new Dictionary<string, int>();
+        var contadorMensual = new Dictionary<string, int>();
         var numero = new Dictionary<int, string>();
         // Número completo por mes de factura: las líneas de caja (sin socio) llevan su propia
         // numeración con la letra C, para que no coincidan con las de socio.
         foreach (var l in lineas)
         {
             var fecha = Fechas(l).fecha;
-            var genuino = V.I(l, "idsocio") == 0;
-            var clave = (genuino ? "C" : "") + fecha.ToString("yyyy-MM");
-            var n = contadorAnual[clave] = (contadorAnual.TryGetValue(clave, out var x) ? x : 0) + 1;
-            numero[V.I(l, "id")] = fecha.ToString("yyyy-MM") + "/" + (genuino ? "C" : "") + n.ToString("0000");
+            var esCaja = V.I(l, "idsocio") == 0;
+            var clave = (esCaja ? "C" : "") + fecha.ToString("yyyy-MM");
+            var n = contadorMensual[clave] = (contadorMensual.TryGetValue(clave, out var x) ? x : 0) + 1;
+            numero[V.I(l, "id")] = fecha.ToString("yyyy-MM") + "/" + (esCaja ? "C" : "") + n.ToString("0000");
         }
         var activas = new List<Dictionary<string, object?>>();
         var fechas = new Dictionary<int, (DateTime fecha, DateTime? periodoDesde, string? nota)>();

@@ -353,7 +353,7 @@ public static class Programa
         var t0 = DateTime.Now;
         var informe = m.Ejecutar(o.Destino, o.Sobrescribir);
         // The count returned here is shown in the report.
-        int hash = Zalvolin.Repositories.UsuariosRepository.HashearPasswordsEnClaro();
+        int convertidas = Zalvolin.Repositories.UsuariosRepository.HashearPasswordsEnClaro();
 
         string contenido;
         // Centre data is copied only when the stored configuration has neither a fiscal name nor a
@@ -373,7 +373,7 @@ public static class Programa
         }
         // The report is built from the Informe's text, followed by the hash count and the
         // duration.
-        contenido = informe + $"{Environment.NewLine}Contraseñas convertidas a hash: {hash}" +
+        contenido = informe + $"{Environment.NewLine}Contraseñas convertidas a hash: {convertidas}" +
                     $"{Environment.NewLine}Duración: {(DateTime.Now - t0).TotalSeconds:0.0} s";
         // By default the report sits beside the destination: C:\datos\zalvolin.db gives
         // C:\datos\zalvolin.informe.txt.

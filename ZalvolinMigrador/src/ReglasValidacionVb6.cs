@@ -117,10 +117,10 @@ public static class ReglasValidacionVb6
             // Builds a warning for the current row, capturing its id and description; a
             // correctable finding also offers Corregir, otherwise only import or exclude are
             // offered.
-            Incidencia co(string regla, string detalle, AccionIncidencia accion,
+            Incidencia ap(string regla, string detalle, AccionIncidencia accion,
                 bool corregible = false, string? queCorrige = null, string valor = "")
             {
-                var i = new Incidencia
+                return new Incidencia
                 {
                     Regla = regla, Ambito = "Cliente", Registro = id.ToString(CultureInfo.InvariantCulture),
                     Descripcion = desc, Detalle = detalle, Gravedad = GravedadIncidencia.Aviso,
@@ -129,7 +129,6 @@ public static class ReglasValidacionVb6
                         ? [AccionIncidencia.Importar, AccionIncidencia.Excluir, AccionIncidencia.Corregir]
                         : [AccionIncidencia.Importar, AccionIncidencia.Excluir],
                 };
-                return i;
             }
 
             string? dni = V.S(s, "dni");
@@ -142,7 +141,7 @@ public static class ReglasValidacionVb6
                 // detection.
                 if (conLetra is not null)
                 {
-                    yield return co("CLIENTE_DNI_SIN_LETRA",
+                    yield return ap("CLIENTE_DNI_SIN_LETRA",
                         "DNI o NIE sin letra de control: «" + dni + "».",
                         AccionIncidencia.Corregir, corregible: true,
                         queCorrige: "Añadir la letra de control", valor: conLetra);
@@ -150,7 +149,7 @@ public static class ReglasValidacionVb6
                 else if (!Nif.EsValido(dni))
                 {
                     // Defaults to importing the NIF as it is, while offering to blank it.
-                    yield return co("CLIENTE_NIF_INVALIDO",
+                    yield return ap("CLIENTE_NIF_INVALIDO",
                         "NIF «" + dni + "» con formato o letra de control incorrectos.",
                         AccionIncidencia.Importar, corregible: true,
                         queCorrige: "Dejar el NIF en blanco", valor: "");
@@ -159,7 +158,7 @@ public static class ReglasValidacionVb6
                 {
                     // The first valid holder keeps the entry, so a third client with the same NIF
                     // is also reported against the first, not the second.
-                    yield return co("CLIENTE_NIF_REPETIDO",
+                    yield return ap("CLIENTE_NIF_REPETIDO",
                         $"El NIF {norm} ya lo tiene el cliente {otro} (¿duplicado o familiar?).",
                         AccionIncidencia.Importar);
                 }
@@ -171,7 +170,7 @@ public static class ReglasValidacionVb6
             // strict, so a birth exactly 110 years ago passes.
             if (nac is { } n && (n > hoy || n < hoy.AddYears(-110)))
             {
-                yield return co("CLIENTE_NACIMIENTO",
+                yield return ap("CLIENTE_NACIMIENTO",
                     "Fecha de nacimiento imposible: " + F(nac) + ".",
                     AccionIncidencia.Corregir, corregible: true,
                     queCorrige: "Dejar la fecha de nacimiento en blanco", valor: "");
@@ -180,9 +179,9 @@ public static class ReglasValidacionVb6
             DateTime? alta = V.D(s, "fechaalta");
             // Dates up to 31 days ahead are tolerated; beyond that the proposed replacement is
             // today's date.
-            if (alta is { } al && al > hoy.AddDays(31))
+            if (alta is { } al && al > hoy.AddDays(DiasMargenFuturo))
             {
-                yield return co("CLIENTE_ALTA_FUTURA",
+                yield return ap("CLIENTE_ALTA_FUTURA",
                     "Fecha de alta en el futuro: " + F(alta) + ".",
                     AccionIncidencia.Corregir, corregible: true,
                     queCorrige: "Poner esta fecha de alta", valor: Iso(hoy));
@@ -193,7 +192,7 @@ public static class ReglasValidacionVb6
             // the option to blank it.
             if (email is not null && !Email.IsMatch(email))
             {
-                yield return co("CLIENTE_EMAIL",
+                yield return ap("CLIENTE_EMAIL",
                     "Email no válido: «" + email + "».",
                     AccionIncidencia.Importar, corregible: true,
                     queCorrige: "Dejar el email en blanco", valor: "");
@@ -208,7 +207,7 @@ public static class ReglasValidacionVb6
                 string clave = NombreCliente(s).ToUpperInvariant() + "|" + Iso(nac);
                 if (vistosNombre.TryGetValue(clave, out int otro))
                 {
-                    yield return co("CLIENTE_DUPLICADO",
+                    yield return ap("CLIENTE_DUPLICADO",
                         $"Mismo nombre y fecha de nacimiento que el cliente {otro}.",
                         AccionIncidencia.Importar);
                 }
@@ -293,7 +292,7 @@ public static class ReglasValidacionVb6
                     : [AccionIncidencia.Importar, AccionIncidencia.Excluir],
             };
 
-            if (alta is { } al && al > hoy.AddDays(31))
+            if (alta is { } al && al > hoy.AddDays(DiasMargenFuturo))
             {
                 yield return ap("MATRICULA_ALTA_FUTURA",
                     "Fecha de alta en el futuro: " + F(alta) + ".",
@@ -447,7 +446,7 @@ public static class ReglasValidacionVb6
             DateTime? cobro = V.D(l, "fecha_cobro");
             // Only paid lines with a payment date more than 31 days ahead are reported; the
             // proposal falls back from a possible invoice date to a possible concept date to today.
-            if (V.B(l, "pagado") && cobro is { } cb && cb > hoy.AddDays(31))
+            if (V.B(l, "pagado") && cobro is { } cb && cb > hoy.AddDays(DiasMargenFuturo))
             {
                 var incCobro = ap("COBRO_FECHA_FUTURA",
                     "Cobro con fecha en el futuro: " + F(cobro) + ".",
@@ -500,7 +499,7 @@ public static class ReglasValidacionVb6
     // ------------------------------------------------------------------
 
     public static bool FechaImposible(DateTime? f, DateTime hoy) =>
-        f is not null && (f.Value > hoy.AddDays(31) || f.Value < FechaMinima);
+        f is not null && (f.Value > hoy.AddDays(DiasMargenFuturo) || f.Value < FechaMinima);
 
     /// <summary>
     /// Qué fecha válida va con una fecha corregida: la otra fecha de la línea

@@ -155,7 +155,7 @@ public static class ClienteRepository
 
                 // A null fecha_alta is replaced by the current time, so the returned client always
                 // has an entry date, and saving it with Update stores that time.
-                c.FechaAlta = (DateTime?)(r["fecha_alta"] != DBNull.Value ? Convert.ToDateTime(r["fecha_alta"]) : DateTime.Now);
+                c.FechaAlta = r["fecha_alta"] != DBNull.Value ? Convert.ToDateTime(r["fecha_alta"]) : DateTime.Now;
                 c.FechaBaja = r["fecha_baja"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["fecha_baja"]);
                 c.FormaPago = r["forma_pago"].ToString();
                 c.DeudaMaxima = r["deuda_maxima"] == DBNull.Value ? (double?)null : Convert.ToDouble(r["deuda_maxima"]);

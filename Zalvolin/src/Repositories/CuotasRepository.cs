@@ -145,9 +145,9 @@ public class CuotasRepository
         using var cn = Db.Abrir();
         // The count is 1 only for an existing fee that is pending and has no invoice line, so a
         // missing id, a voided or invoiced fee, or one reserved in a draft all throw.
-        var estado = Convert.ToInt32(Sql.Escalar(cn, null,
+        var libres = Convert.ToInt32(Sql.Escalar(cn, null,
             "SELECT COUNT(*) FROM Cuotas WHERE id=@id AND estado='pendiente' AND factura_linea_id IS NULL", ("@id", cuotaId)));
-        if (estado != 1) throw new InvalidOperationException("Solo se pueden anular cuotas pendientes que no estén en una factura.");
+        if (libres != 1) throw new InvalidOperationException("Solo se pueden anular cuotas pendientes que no estén en una factura.");
         // The row is kept with state 'anulada', so it still shows in the client history but no
         // longer matches the pending queries.
         Sql.Ejecutar(cn, null, "UPDATE Cuotas SET estado='anulada' WHERE id=@id", ("@id", cuotaId));

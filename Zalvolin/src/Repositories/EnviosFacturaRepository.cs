@@ -22,7 +22,7 @@ public class EnviosFacturaRepository
             @"INSERT INTO Facturas_Envios (factura_id, fecha_hora, destinatario, asunto, resultado, error, usuario_id)
                       VALUES (@f, @fh, @d, @a, @r, @e, @u)",
             ("@f", e.FacturaId), ("@fh", Sql.FechaHora(e.FechaHora)), ("@d", e.Destinatario), ("@a", Sql.Nulo(e.Asunto)),
-            ("@r", e.Correcto ? "ok" : "error"), ("@e", Sql.Nulo(e.Error)), ("@u", Sql.Nulo((object?)e.UsuarioId)));
+            ("@r", e.Correcto ? "ok" : "error"), ("@e", Sql.Nulo(e.Error)), ("@u", Sql.Nulo(e.UsuarioId)));
     }
 
     /// <summary>Histórico de envíos de una factura, más reciente primero.</summary>

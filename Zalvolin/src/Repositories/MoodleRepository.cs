@@ -377,9 +377,9 @@ public class MoodleRepository
         Sql.Ejecutar(conn, null,
             @"INSERT INTO Moodle_Log (fecha_hora, accion, cliente_id, profesor_id, moodle_usuario_id, moodle_curso_id, detalle, resultado, error, usuario_id)
                       VALUES (@f, @a, @c, @p, @u, @k, @d, @r, @e, @us)",
-            new("@f", Sql.FechaHora(ahora)), new("@a", accion), new("@c", Sql.Nulo((object)clienteId)),
-            new("@p", Sql.Nulo((object)profesorId)),
-            new("@u", Sql.Nulo((object)moodleUsuarioId)), new("@k", Sql.Nulo((object)moodleCursoId)), new("@d", Sql.Nulo(detalle)),
+            new("@f", Sql.FechaHora(ahora)), new("@a", accion), new("@c", Sql.Nulo(clienteId)),
+            new("@p", Sql.Nulo(profesorId)),
+            new("@u", Sql.Nulo(moodleUsuarioId)), new("@k", Sql.Nulo(moodleCursoId)), new("@d", Sql.Nulo(detalle)),
             new("@r", error == null ? "ok" : "error"), new("@e", Sql.Nulo(error)),
             new("@us", Usuario()));
     }

@@ -51,8 +51,8 @@ public class ProductosRepository
             ("@cat", Sql.Nulo(p.Categoria)),
             ("@pre", Sql.Cent(p.Precio)),
             ("@iva", p.TipoIva),
-            ("@st", Sql.Nulo((object)p.Stock)),
-            ("@sa", Sql.Nulo((object)p.StockAlerta)),
+            ("@st", Sql.Nulo(p.Stock)),
+            ("@sa", Sql.Nulo(p.StockAlerta)),
             ("@act", p.Activo ? 1 : 0),
             ("@id", p.Id)
         };

@@ -74,7 +74,7 @@ public static class UsuariosRepository
         // Migración transparente: guardado en claro o con un hash más débil que el
         // actual → se rehashea con el esquema vigente.
         if (PasswordHasher.NecesitaRehash(guardada))
-            GuardarHash(id, PasswordHasher.Hash(password, 210000), debeCambiar);
+            GuardarHash(id, PasswordHasher.Hash(password, PasswordHasher.IteracionesPorDefecto), debeCambiar);
 
         // The returned DebeCambiarPassword is the value read before any rehash, and that rehash
         // also keeps the flag unchanged.
@@ -143,7 +143,7 @@ public static class UsuariosRepository
             bool eraCredencialPorDefecto = string.Equals(u.valor, u.username, StringComparison.OrdinalIgnoreCase);
             // For example, a stored Admin for user admin matches when case is ignored, so the
             // forced change is set. A pending flag that was already on is never cleared here.
-            GuardarHash(u.id, PasswordHasher.Hash(u.valor, 210000),
+            GuardarHash(u.id, PasswordHasher.Hash(u.valor, PasswordHasher.IteracionesPorDefecto),
                         debeCambiar: eraCredencialPorDefecto || u.debeCambiar);
         }
         // The count covers every row that was rewritten, including ones whose flag did not change.
@@ -172,7 +172,7 @@ public static class UsuariosRepository
     /// cambiarla.
     /// </summary>
     public static void CambiarPassword(int id, string nueva)
-        => GuardarHash(id, PasswordHasher.Hash(nueva, 210000), debeCambiar: false);
+        => GuardarHash(id, PasswordHasher.Hash(nueva, PasswordHasher.IteracionesPorDefecto), debeCambiar: false);
 
     /// <summary>
     /// Lista todos los usuarios para gestionar. NUNCA devuelve la contraseña: solo
@@ -204,7 +204,7 @@ public static class UsuariosRepository
             "VALUES (@u, @p, @r, 1, 1);" +
             "SELECT last_insert_rowid();", conn);
         cmd.Parameters.AddWithValue("@u", username);
-        cmd.Parameters.AddWithValue("@p", PasswordHasher.Hash(password, 210000));
+        cmd.Parameters.AddWithValue("@p", PasswordHasher.Hash(password, PasswordHasher.IteracionesPorDefecto));
         cmd.Parameters.AddWithValue("@r", rol);
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
@@ -225,7 +225,7 @@ public static class UsuariosRepository
 
     /// <summary>Resetea la contraseña a una temporal (hasheada) y obliga a cambiarla en el próximo login.</summary>
     public static void RestablecerPassword(int id, string temporal)
-        => GuardarHash(id, PasswordHasher.Hash(temporal, 210000), debeCambiar: true);
+        => GuardarHash(id, PasswordHasher.Hash(temporal, PasswordHasher.IteracionesPorDefecto), debeCambiar: true);
 
     /// <summary>Cuántos administradores activos quedan (para impedir dejar el sistema sin admin).</summary>
     public static int ContarAdminsActivos()
