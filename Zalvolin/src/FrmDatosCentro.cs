@@ -160,7 +160,7 @@ public class frmDatosCentro : Form
         {
             // The limit is 15 * 1024 * 1024 = 15,728,640 bytes, and larger files are rejected
             // before being read into memory.
-            if (new System.IO.FileInfo(dlg.FileName).Length > 15 * 1024 * 1024)
+            if (new System.IO.FileInfo(dlg.FileName).Length > LogotipoCentroService.TamanoMaximoOrigen)
                 throw new ReglaNegocioException(T("Centro_LogoGrande", "La imagen es demasiado grande (máximo 15 MB). Elija una más pequeña."));
             // _logoCambiado is set only after Normalizar returns, so a file it rejects leaves the
             // previous logo in place; its two out values are not needed here.

@@ -41,13 +41,13 @@ public class frmCambiarPassword : Form
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(380, 210);
 
-        // The 8 here only fills the message; whether a password is accepted is decided by
-        // ValidarNuevaPassword.
+        // The minimum length here only fills the message; whether a password is accepted is
+        // decided by ValidarNuevaPassword.
         lblInfo = new Label
         {
             Text = string.Format(IdiomaManager.GetTexto("Password_CambiarInfo",
                 "El usuario «{0}» debe establecer una contraseña nueva (mínimo {1} caracteres)."),
-                _username, 8),
+                _username, UsuariosRepository.LongitudMinimaPassword),
             Location = new Point(15, 12), Size = new Size(350, 36)
         };
         lblNueva = new Label { Text = IdiomaManager.GetTexto("Password_Nueva", "Nueva contraseña:"),

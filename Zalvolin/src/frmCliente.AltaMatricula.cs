@@ -74,11 +74,11 @@ namespace Zalvolin
             lblMatriculaActividad = Etiqueta(); lblMatriculaDesde = Etiqueta(); lblMatriculaHasta = Etiqueta();
             lblMatriculaFrecuencia = Etiqueta(); lblMatriculaPrecio = Etiqueta(); lblMatriculaDescuento = Etiqueta();
             cmbMatriculaActividad = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
-            dtpMatriculaDesde = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = 150, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
+            dtpMatriculaDesde = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = AnchoFecha, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             // The end date starts unchecked, which means the enrolment has no end.
             // ActualizarResumenMatricula reads Checked to choose between showing an end date and
             // "no end date".
-            dtpMatriculaHasta = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = 150, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
+            dtpMatriculaHasta = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = AnchoFecha, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             cmbMatriculaFrecuencia = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Margin = new Padding(3, 4, 3, 4), TabIndex = Orden() };
             // Offers every frequency from 1 to 12 months. Each item carries its month count, which
             // FrecuenciaSeleccionada reads back through Valor. For example, 5 appears as "Cada 5
@@ -349,8 +349,7 @@ namespace Zalvolin
             // family and size.
             foreach (var titulo in _titulos)
             {
-                var f = titulo.Font;
-                titulo.Font = new Font(f, FontStyle.Bold);
+                titulo.Font = new Font(titulo.Font, FontStyle.Bold);
             }
             // Skipped if the summary has not been built. The total amount is set 2 points larger
             // than its original size and its concept 1 point larger, both bold and both based on

@@ -505,10 +505,10 @@ public partial class frmCliente : FormBase
             // guarantees that the loop below sees only 'A'-'Z' and '0'-'9'.
             if (iban.Length < 5 || !Regex.IsMatch(iban, "^[A-Z0-9]+$")) return false;
             // The four leading characters move to the end. For "AB12X" this gives "XAB12".
-            string iban2 = iban.Substring(4, iban.Length - 4) + iban.Substring(0, 4);
+            string reordenado = iban.Substring(4, iban.Length - 4) + iban.Substring(0, 4);
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            foreach (char c in iban2)
+            foreach (char c in reordenado)
             {
                 int v;
                 // c - 55 maps 'A' (code 65) to 10 and 'Z' to 35, so each letter adds two digits.
@@ -517,23 +517,21 @@ public partial class frmCliente : FormBase
                 else v = Int32.Parse(c.ToString());
                 sb.Append(v);
             }
-            string iban3 = sb.ToString();
+            string digitos = sb.ToString();
 
-            int mod;
-            int m = Int32.Parse(iban3.Substring(0, 1));
+            int m = Int32.Parse(digitos.Substring(0, 1));
 
             // The remainder is taken one digit at a time, so m never goes above 96*10+9 and an int
             // is enough for IBANs of any length. For "33101112" m goes 3, 33, 40, 12, 24, 47, 83,
             // 56, so the result is false.
-            for (int i = 1; i < iban3.Length; i++)
+            for (int i = 1; i < digitos.Length; i++)
             {
-                int n = Int32.Parse(iban3.Substring(i, 1));
+                int n = Int32.Parse(digitos.Substring(i, 1));
                 m *= 10;
                 m += n;
                 m %= 97;
             }
-            mod = m;
-            return (mod == 1);
+            return (m == 1);
         }
 
   

@@ -62,8 +62,7 @@ namespace Zalvolin
                 // If the config or its matriculas_duplicadas value is missing, false is passed to
                 // the service.
                 bool duplicadasConfig = ConfigManager.Cargar().config?.matriculas_duplicadas ?? false;
-                var svc = new MatriculasService();
-                resultado = svc.Matricular(alta, duplicadasConfig);
+                resultado = new MatriculasService().Matricular(alta, duplicadasConfig);
             }
             catch (Exception ex)
             {

@@ -59,7 +59,7 @@ public class frmCobro : Form
         // Clamps the suggestion into the control's range before assigning, since NumericUpDown
         // rejects values outside Minimum and Maximum: 0 becomes 0.01, 1500000 becomes 999999 and
         // 42.50 stays.
-        numImporte.Value = Math.Max(.01m, Math.Min(999999, importeSugerido));
+        numImporte.Value = Math.Max(numImporte.Minimum, Math.Min(numImporte.Maximum, importeSugerido));
 
         Etiqueta(this, "Fecha:", 15, 48);
         dtpFecha = Poner(this, new DateTimePicker

@@ -64,10 +64,9 @@ namespace Zalvolin
                 (s, e) => Facturar();
 
             // ---- Borradores automáticos (se generan al arrancar y al matricular) ----
-            var auto = Zalvolin.Infrastructure.ConfigManager.Cargar();
             // Reads the saved options once, when the form is built, to set the initial state of
             // the checkbox and the day count.
-            var opcAuto = OpcionesCuotasAuto.Desde(auto);
+            var opcAuto = OpcionesCuotasAuto.Desde(Zalvolin.Infrastructure.ConfigManager.Cargar());
             chkAuto = UiKit.Poner(arriba, new CheckBox
             {
                 Text = "Generar borradores automáticamente al iniciar y al matricular",

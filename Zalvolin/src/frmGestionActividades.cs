@@ -78,7 +78,7 @@ namespace Zalvolin
             AgregarBotonesHorariosYProfesores();
         }
 
-        // Usa helpers y elimina duplicación.
+        // Botones de Horarios, Profesores y aulas, Mayúsculas y Moodle, delante de «Cerrar».
         private void AgregarBotonesHorariosYProfesores()
         {
             // Builds an icon button that copies the Cerrar button's size, font, margin and
@@ -388,8 +388,7 @@ namespace Zalvolin
             {
                 // A clone is added because a ListViewItem can belong to only one ListView at a
                 // time. The clone keeps the sub-items and the Tag, so the Id carries across.
-                var itemClonado = (ListViewItem)item.Clone();
-                lvActividades.Items.Add(itemClonado);
+                lvActividades.Items.Add((ListViewItem)item.Clone());
                 lvActividadesHistorial.Items.Remove(item);
             }
             editRow = editCol = -1;
@@ -506,8 +505,7 @@ namespace Zalvolin
                             // history already shows the new state.
                             item.SubItems[7].Text = "No";
 
-                            var itemCopiado = (ListViewItem)item.Clone();
-                            listaContraria.Items.Add(itemCopiado);
+                            listaContraria.Items.Add((ListViewItem)item.Clone());
                         }
                         else if (listaActual == lvActividadesHistorial) // Eliminar definitivamente
                         {
@@ -520,8 +518,7 @@ namespace Zalvolin
                             Zalvolin.Repositories.ActividadesRepository.SetActivo(id, true);
                             item.SubItems[7].Text = "Sí";
 
-                            var itemCopiado = (ListViewItem)item.Clone();
-                            lvActividades.Items.Add(itemCopiado);
+                            lvActividades.Items.Add((ListViewItem)item.Clone());
                         }
                     }
                     // Eliminar de la lista visual actual

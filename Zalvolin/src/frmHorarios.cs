@@ -86,18 +86,18 @@ namespace Zalvolin
             // Por defecto de la actividad: los usa toda franja a la que no se le haya
             // puesto profesor/aula propios. Se elige desde aquí y se guarda con el
             // botón «Aplicar».
-            var fEstilo = UiKit.PanelFiltros(DockStyle.Top);
-            UiKit.Fila(fEstilo, new Label { Text = T("Horarios_ProfesorDefecto", "Profesor por defecto") });
-            cmbProfesorDefecto = UiKit.Fila(fEstilo, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 220);
-            UiKit.Fila(fEstilo, new Label { Text = T("Horarios_AulaDefecto", "Aula por defecto") });
-            cmbAulaDefecto = UiKit.Fila(fEstilo, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 180);
-            var btnEstilo = UiKit.Fila(fEstilo, new Button { Text = T("Horarios_AplicarDefecto", "Aplicar") }, 80);
-            UiKit.Fila(fEstilo, new Label
+            var panelDefecto = UiKit.PanelFiltros(DockStyle.Top);
+            UiKit.Fila(panelDefecto, new Label { Text = T("Horarios_ProfesorDefecto", "Profesor por defecto") });
+            cmbProfesorDefecto = UiKit.Fila(panelDefecto, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 220);
+            UiKit.Fila(panelDefecto, new Label { Text = T("Horarios_AulaDefecto", "Aula por defecto") });
+            cmbAulaDefecto = UiKit.Fila(panelDefecto, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 180);
+            var btnAplicarDefecto = UiKit.Fila(panelDefecto, new Button { Text = T("Horarios_AplicarDefecto", "Aplicar") }, 80);
+            UiKit.Fila(panelDefecto, new Label
             {
                 Text = T("Horarios_DefectoAyuda", "(para las franjas sin profesor o aula propios)"),
                 ForeColor = Color.DimGray
             });
-            btnEstilo.Click += (s, e) => AplicarDefecto();
+            btnAplicarDefecto.Click += (s, e) => AplicarDefecto();
 
             // Column 0 holds the hour label, and columns 1 to 7 are days 0 to 6, so a cell's
             // column index minus one gives the day index.
@@ -142,7 +142,7 @@ namespace Zalvolin
             Controls.Add(dgSemana);
             Controls.Add(dgFranjas);
             Controls.Add(lblAviso);
-            Controls.Add(fEstilo);
+            Controls.Add(panelDefecto);
             Controls.Add(bar);
 
             // Only active activities, sorted by name, each wrapped so the combo shows the name and

@@ -92,7 +92,7 @@ public class frmInformes : FormBase
     /// </summary>
     private Tipo _tipoMostrado;
 
-    /// <summary>Traducción de un texto del informe generado (auditoría E13).</summary>
+    /// <summary>Traducción de un texto del informe generado.</summary>
     private static string T(string clave, string defecto) => Infrastructure.IdiomaManager.GetTexto(clave, defecto);
 
     /// <summary>
@@ -260,11 +260,11 @@ public class frmInformes : FormBase
     /// «A fecha» en lugar de «Hasta», y el envío masivo solo lo admiten esas dos listas.</summary>
     private void AjustarFiltros()
     {
-        // Derives visibility from the selected type. "planificacion" marks the two debtor lists,
+        // Derives visibility from the selected type. "deudores" marks the two debtor lists,
         // "conFecha" marks the types that use the Hasta picker, and "listado" marks the fiscal
         // group.
         var t = TipoActual;
-        var planificacion = t is Tipo.Morosos or Tipo.AntiguedadDeuda;
+        var deudores = t is Tipo.Morosos or Tipo.AntiguedadDeuda;
         var conFecha = t is Tipo.Cuotas or Tipo.Asistencias or Tipo.Morosos or Tipo.AntiguedadDeuda;
         var seleccionCarnes = t is Tipo.Carnes or Tipo.Etiquetas;
         var listado = (int)t >= (int)Tipo.ResumenIva;
@@ -297,7 +297,7 @@ public class frmInformes : FormBase
 
         lblDesde.Visible = dtpDesde.Visible = t is Tipo.Cuotas or Tipo.Asistencias;
         lblHasta.Visible = dtpHasta.Visible = conFecha;
-        lblHasta.Text = planificacion ? "A fecha" : "Hasta";
+        lblHasta.Text = deudores ? "A fecha" : "Hasta";
         // Only Cuotas can leave a date unset; unchecked pickers are passed as null, meaning no
         // limit on that side.
         dtpDesde.ShowCheckBox = t == Tipo.Cuotas;
@@ -313,7 +313,7 @@ public class frmInformes : FormBase
         chkVencidas.Visible = t == Tipo.Morosos;
         chkSoloSeleccion.Visible = seleccionCarnes;
         // The reminder button only makes sense for the two reports that produce a list of debtors.
-        btnEnvioLote.Visible = planificacion;
+        btnEnvioLote.Visible = deudores;
     }
 
     /// <summary>Botón «Enviar recordatorio»: abre el envío masivo del recordatorio de deuda a los
@@ -421,7 +421,7 @@ public class frmInformes : FormBase
                 c.Columnas.AddRange([new("Código"), new("Cliente", peso: 3), new("Actividades", peso: 2), new("Alta")]);
                 // Rows are added in _carnes order, so grid row i is card i; ExportarPdf depends on
                 // that when printing only selected rows.
-                foreach (var _carn in _carnes) c.Filas.Add([_carn.Codigo, _carn.Nombre, _carn.Actividades, _carn.FechaAlta]);
+                foreach (var carne in _carnes) c.Filas.Add([carne.Codigo, carne.Nombre, carne.Actividades, carne.FechaAlta]);
                 return c;
         }
     }
@@ -502,7 +502,7 @@ public class frmInformes : FormBase
         lblResumen.Text = $"{inf.Filas.Count} fila(s). {inf.Filtros}"
                           + (inf.Notas.Count > 0 ? "  ·  Notas: " + string.Join(" ", inf.Notas) : "");
         // Los mensajes aclaratorios del informe se completan con la lista entera en el aviso
-        // emergente (auditoría E13): una frase continua dentro de la etiqueta se puede truncar
+        // emergente: una frase continua dentro de la etiqueta se puede truncar
         // y sus líneas sueltas se confunden con una columna más.
         _ayuda.SetToolTip(lblResumen, inf.Notas.Count > 0
             ? string.Join(Environment.NewLine, inf.Notas.Select(n => "• " + n)) : null);

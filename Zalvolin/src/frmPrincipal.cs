@@ -327,7 +327,7 @@ namespace Zalvolin
                     // running it.
                     if (IsDisposed) return;
                     // Clamped to the bar's range: 120 becomes 100 and -5 becomes 0.
-                    _barra.Value = Math.Max(0, Math.Min(100, porcentaje));
+                    _barra.Value = Math.Max(_barra.Minimum, Math.Min(_barra.Maximum, porcentaje));
                 }));
             }
         }
@@ -1032,7 +1032,7 @@ namespace Zalvolin
         {
             var menu = menuToolStripMenuItem.DropDownItems;
             // Posición de inserción: tras el elemento base ya existente.
-            int pos = menu.IndexOf((ToolStripItem)clientesToolStripMenuItem1) + 1;
+            int pos = menu.IndexOf(clientesToolStripMenuItem1) + 1;
 
             // The two designer entries get their click handlers here, with the same gates as the
             // buttons.

@@ -161,9 +161,8 @@ public class frmVentaDirecta : FormBase
         var panelCobro = new Panel { Dock = DockStyle.Right, Width = 320, BackColor = Color.FromArgb(246, 248, 250), Padding = new Padding(14, 10, 10, 10) };
         var separador = new Panel { Dock = DockStyle.Right, Width = 1, BackColor = Color.FromArgb(218, 220, 224) };
         // AutoScroll: en cajas de pantalla bajas el cambio y el botón quedaban fuera, sin manera de alcanzarlos.
-        var flujo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         // Kept in a field so that AjustarAnchosCobro can measure it and size the rows inside it.
-        flujoCobro = flujo;
+        flujoCobro = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         panelCobro.Controls.Add(flujoCobro);
 
         Titulo(flujoCobro, T("Caja_Total", "Total"));
@@ -481,15 +480,15 @@ public class frmVentaDirecta : FormBase
             return;
         }
         // Enough money shows the change in green, and too little shows the shortfall in red.
-        var r2 = CalculoCambio.Calcular(_totalActual, entregado);
-        if (r2.Suficiente)
+        var resultado = CalculoCambio.Calcular(_totalActual, entregado);
+        if (resultado.Suficiente)
         {
-            lblCambio.Text = r2.Cambio.ToString("C2", Es);
+            lblCambio.Text = resultado.Cambio.ToString("C2", Es);
             lblCambio.ForeColor = ColorOk;
         }
         else
         {
-            lblCambio.Text = string.Format(T("Caja_Faltan", "Faltan {0}"), r2.Falta.ToString("C2", Es));
+            lblCambio.Text = string.Format(T("Caja_Faltan", "Faltan {0}"), resultado.Falta.ToString("C2", Es));
             lblCambio.ForeColor = ColorFalta;
         }
     }

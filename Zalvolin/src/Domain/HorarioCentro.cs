@@ -106,7 +106,7 @@ namespace Zalvolin.Domain
         {
             // A fresh default supplies the fallback values. Its day objects may be placed straight
             // into Dias, and because it is built on every call they belong to no other schedule.
-            HorarioCentro por = PorDefecto();
+            HorarioCentro porDefecto = PorDefecto();
             if (Dias == null)
             {
                 Dias = new List<DiaCentro>();
@@ -121,16 +121,16 @@ namespace Zalvolin.Domain
             {
                 if (d >= Dias.Count)
                 {
-                    Dias.Add(por.Dias[d]);
+                    Dias.Add(porDefecto.Dias[d]);
                 }
                 else if (Dias[d] == null)
                 {
-                    Dias[d] = por.Dias[d];
+                    Dias[d] = porDefecto.Dias[d];
                 }
 
                 DiaCentro dia = Dias[d];
-                dia.Apertura = Semana.NormalizarHora(dia.Apertura) ?? por.Dias[d].Apertura;
-                dia.Cierre = Semana.NormalizarHora(dia.Cierre) ?? por.Dias[d].Cierre;
+                dia.Apertura = Semana.NormalizarHora(dia.Apertura) ?? porDefecto.Dias[d].Apertura;
+                dia.Cierre = Semana.NormalizarHora(dia.Cierre) ?? porDefecto.Dias[d].Cierre;
                 dia.AperturaTarde = Semana.NormalizarHora(dia.AperturaTarde) ?? "16:00";
                 dia.CierreTarde = Semana.NormalizarHora(dia.CierreTarde) ?? "21:00";
             }
