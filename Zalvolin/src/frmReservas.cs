@@ -52,7 +52,7 @@ public class frmReservas : FormBase
         UiKit.BotonBarra(tb, FontAwesome.Sharp.IconChar.Print, IdiomaManager.GetTexto("Citas_Justificante", "Justificante"), (s, _) => CitasAvisosUi.Desplegar(s, CitasAvisosUi.MenuJustificante(this, ReservaParaImprimir)), 120);
         UiKit.BotonBarra(tb, FontAwesome.Sharp.IconChar.Bell, IdiomaManager.GetTexto("Citas_Recordatorio", "Recordatorio"), (s, _) => CitasAvisosUi.Desplegar(s, CitasAvisosUi.MenuRecordatorio(this, ReservaParaImprimir, reserva: true)), 125);
         UiKit.BotonBarra(tb, FontAwesome.Sharp.IconChar.Clock, "Horarios", (_, _) => AbrirVentana<frmHorarios>(), 100);
-        UiKit.BotonBarra(tb, FontAwesome.Sharp.IconChar.XMark, "Cerrar", (_, _) => Close(), 85);
+        UiKit.BotonBarra(tb, FontAwesome.Sharp.IconChar.Xmark, "Cerrar", (_, _) => Close(), 85);
 
         var barra = new Panel { Dock = DockStyle.Top, Height = 38 };
         var btnAntes = UiKit.Poner(barra, new Button { Text = "◀" }, 8, 7, 32);

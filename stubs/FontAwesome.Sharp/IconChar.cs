@@ -100,7 +100,6 @@ namespace FontAwesome.Sharp
         UserXmark,
         Users,
         Whatsapp,
-        XMark,
         Xmark,
     }
 }
