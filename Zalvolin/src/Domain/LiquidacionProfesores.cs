@@ -49,7 +49,8 @@ namespace Zalvolin.Domain
         /// </summary>
         public static decimal? Importe(TipoTarifa tipo, decimal? tarifa, int sesiones, int minutos)
         {
-            // Any rate type other than Hora and Ninguna is paid per session.
+            // Without a rate, and for Ninguna or Manual, there is no amount; Hora is paid by the
+            // minute and any other rate type per session.
             if (tarifa == null || tipo == TipoTarifa.Ninguna || tipo == TipoTarifa.Manual)
             {
                 return null;

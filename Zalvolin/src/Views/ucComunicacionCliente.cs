@@ -271,7 +271,7 @@ namespace Zalvolin.Views
                 var c = dg.Rows[e.RowIndex].DataBoundItem as Comunicacion;
                 if (c != null) MostrarDetalle(FindForm(), c);
             };
-            // The summary text is filled in by CargarList
+            // The summary text is filled in by CargarLista
             lblResumen = new Label { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), BackColor = SystemColors.ControlLight };
 
             // The Fill grid is added first and the docked labels after it. WinForms docks the
