@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Zalvolin.Domain;
-using Zalvolin.Infrastructure;
 using Zalvolin.Models;
 using Zalvolin.Repositories;
 using Zalvolin.Services;
@@ -117,8 +116,7 @@ public class FacturacionTests
         new MenuFacturas(ventana, () => new List<Factura> { original }, () => { }).Duplicar();
 
         foreach (var editor in Application.OpenForms.OfType<frmEditarFactura>().ToList()) editor.Dispose();
-        using var cn = Db.Abrir();
-        var copia = Svc.Repositorio.Obtener(Convert.ToInt32(Sql.Escalar(cn, null, "SELECT MAX(id) FROM Facturas")));
+        var copia = Svc.Repositorio.Buscar().Single(f => f.Id != original.Id);
         Assert.Equal(EstadoFactura.Borrador, copia.Estado);
         Assert.Equal(108.90m, copia.Total);   // 100 − 10 + 21 % IVA, como la original
     }

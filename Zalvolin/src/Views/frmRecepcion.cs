@@ -188,9 +188,7 @@ public class frmRecepcion : FormBase
             lblNombre.Text = T("Recepcion_NoExiste", "El cliente no existe.");
             lblEstado.Text = "";
             lblPresencia.Text = "";
-            var fotoAnterior = picFoto.Image;
-            picFoto.Image = null;
-            fotoAnterior?.Dispose();
+            CargarFoto(clienteId);
             dgCitas.DataSource = null;
             dgBonos.DataSource = null;
             Text = T("Recepcion_Titulo", "Recepción");
