@@ -79,9 +79,7 @@ sealed class SustitutoTls : IDisposable
         string btls = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
         if (Directory.Exists(btls))
             foreach (var f in Directory.GetFiles(btls).Where(f => File.ReadAllText(f).Contains(pem))) File.Delete(f);
-        using var almacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        almacen.Open(OpenFlags.ReadWrite);
-        foreach (var c in almacen.Certificates.Find(X509FindType.FindBySubjectName, "AC Pruebas Zalvolin", false)) almacen.Remove(c);
+        CertificadosPrueba.RetirarConfianza();
     }
 }
 
@@ -141,6 +139,22 @@ sealed class CertificadosPrueba
         Pem(c.Servidor, servidor);
         Pem(c.ClaveServidor, kServidor.Private);
         return c;
+    }
+
+    /// <summary>La AC, de confianza en el almacén del usuario, como la de un certificado de verdad: la firma la exige.</summary>
+    public void ConfiarEnAc()
+    {
+        using var almacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        almacen.Open(OpenFlags.ReadWrite);
+        almacen.Add(new X509Certificate2(Ac));
+    }
+
+    /// <summary>Quita del almacén de confianza del usuario las AC de las pruebas.</summary>
+    public static void RetirarConfianza()
+    {
+        using var almacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        almacen.Open(OpenFlags.ReadWrite);
+        foreach (var c in almacen.Certificates.Find(X509FindType.FindBySubjectName, "AC Pruebas Zalvolin", false)) almacen.Remove(c);
     }
 
     static AsymmetricCipherKeyPair Claves()

@@ -26,7 +26,11 @@ public class VerifactuTests : IDisposable
     static FacturacionService Svc => ServiciosApp.Facturacion;
 
     /// <summary>El modo y el entorno son estáticos: se dejan como en una instalación nueva.</summary>
-    public void Dispose() => VerifactuOpciones.Aplicar(new ConfiguracionApp());
+    public void Dispose()
+    {
+        VerifactuOpciones.Aplicar(new ConfiguracionApp());
+        CertificadosPrueba.RetirarConfianza();
+    }
 
     /// <summary>Datos del centro y ajustes VERI*FACTU guardados y aplicados, como al guardar «Opciones».</summary>
     static void Centro(string modo, string? pfx = null)
@@ -140,6 +144,7 @@ public class VerifactuTests : IDisposable
     {
         string carpeta = Entorno.Nuevo();
         var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        cert.ConfiarEnAc();
         Centro(ConfigVerifactu.ModoNoVerifactu, cert.Pfx);
         int cli = NuevoCliente();
 
@@ -176,6 +181,12 @@ public class VerifactuTests : IDisposable
         string alta = File.ReadAllText(res.ArchivosFirmados.First(f => Path.GetFileName(f).StartsWith("alta_")));
         Assert.Contains(">121.00<", alta);
         Assert.False(FirmaXades.Verificar(alta.Replace(">121.00<", ">12.10<")).Valida);
+        // Ni vuelto a firmar con un certificado hecho a mano, de una AC que no es de confianza.
+        var ajeno = new X509Certificate2(CertificadosPrueba.Crear(Path.Combine(carpeta, "ajeno")).Pfx, Clave, X509KeyStorageFlags.EphemeralKeySet);
+        var sinFirma = XElement.Parse(alta.Replace(">121.00<", ">12.10<"));
+        sinFirma.Descendants(XName.Get("Signature", FirmaXades.NsDs)).Remove();
+        var rehecha = Assert.Throws<InvalidOperationException>(() => FirmaXades.Firmar(sinFirma.ToString(SaveOptions.DisableFormatting), ajeno, DateTimeOffset.Now));
+        Assert.Contains("autoridad de confianza", rehecha.Message);
     }
 
     [Fact]
@@ -183,6 +194,7 @@ public class VerifactuTests : IDisposable
     {
         string carpeta = Entorno.Nuevo();
         var cert = CertificadosPrueba.Crear(Path.Combine(carpeta, "certs"));
+        cert.ConfiarEnAc();
         Centro(ConfigVerifactu.ModoNoVerifactu, cert.Pfx);
 
         // Arranque: inicio y, en segundo plano, la comprobación de las dos cadenas (03 y 05).

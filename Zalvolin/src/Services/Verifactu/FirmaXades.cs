@@ -4,8 +4,9 @@
  * XML document. It then signs two references, the whole record and those properties, with
  * RSA-SHA256 through SignedXmlXades, which can find the properties by Id before they are part of
  * the record. The Signature is appended to the record root, or to its Evento child for events, and
- * must pass Verificar before it is returned. Verificar needs only the signed text and reports
- * failures in a ResultadoVerificacionFirma instead of throwing.
+ * must pass Verificar before it is returned. Verificar needs only the signed text and the
+ * authorities this machine trusts, and reports failures in a ResultadoVerificacionFirma instead of
+ * throwing.
  */
 using System.Globalization;
 using System.Numerics;
@@ -233,18 +234,33 @@ public static class FirmaXades
             if (!coberturaDoc) { res.Motivo = "La firma no cubre el registro completo."; return res; }
             if (!coberturaProps) { res.Motivo = "La firma no cubre las propiedades XAdES."; return res; }
 
-            // When several X509Data clauses carry certificates, the last one sets Firmante.
+            // When several X509Data clauses carry certificates, the last one sets Firmante and is
+            // the one checked.
+            X509Certificate2? certificado = null;
             foreach (object clausula in signedXml.KeyInfo)
                 if (clausula is KeyInfoX509Data x509 && x509.Certificates is { Count: > 0 })
-                    res.Firmante = ((X509Certificate2)x509.Certificates[0]).GetNameInfo(X509NameType.SimpleName, false);
+                {
+                    certificado = (X509Certificate2)x509.Certificates[0];
+                    res.Firmante = certificado.GetNameInfo(X509NameType.SimpleName, false);
+                }
 
             var st = ((XmlElement)firmas[0]!).GetElementsByTagName("SigningTime", NsXades);
             // SigningTime is copied as text, without parsing.
             if (st.Count > 0) res.MomentoFirma = st[0]!.InnerText;
 
-            // CheckSignature uses the key carried in KeyInfo; any change to the record or to the
-            // signed properties makes it false.
-            res.Valida = signedXml.CheckSignature();
+            // The certificate in KeyInfo must chain to an authority this machine trusts, as it stood
+            // at the signing time, so a record re-signed with a self-made certificate fails here.
+            if (certificado is null) { res.Motivo = "La firma no incluye su certificado."; return res; }
+            using (var cadena = new X509Chain())
+            {
+                cadena.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                if (DateTimeOffset.TryParse(res.MomentoFirma, CultureInfo.InvariantCulture, DateTimeStyles.None, out var firmadoEn))
+                    cadena.ChainPolicy.VerificationTime = firmadoEn.LocalDateTime;
+                if (!cadena.Build(certificado)) { res.Motivo = "El certificado de la firma no es de una autoridad de confianza."; return res; }
+            }
+            // CheckSignature uses that certificate's key; any change to the record or to the signed
+            // properties makes it false.
+            res.Valida = signedXml.CheckSignature(certificado, true);
             if (!res.Valida) res.Motivo = "La firma no es válida: el registro se ha modificado o la firma está dañada.";
         }
         catch (Exception ex) when (ex is CryptographicException or XmlException or InvalidCastException)
