@@ -66,4 +66,31 @@ public class ArranqueTests
         Assert.Equal(EstadoLicencia.Demo, LicenciaService.Refrescar());
         Assert.True(string.IsNullOrEmpty(ConfigManager.Cargar().config?.licencia));
     }
+
+    [Fact]
+    public void Al_abrir_una_ventana_lo_que_no_cabe_crece_tambien_en_la_pestana_que_no_se_ve()
+    {
+        Entorno.Nuevo();
+        using var ventana = new FormBase { Size = new System.Drawing.Size(500, 400) };
+        var pestanas = new TabControl { Dock = DockStyle.Fill };
+        pestanas.TabPages.Add(new TabPage("Primera"));
+        pestanas.TabPages.Add(new TabPage("Segunda"));
+        // Un botón cuyo texto pide varias líneas, en un panel bajo, y una fila fija más baja que su etiqueta.
+        var boton = new Button { Text = "Generar las cuotas pendientes de todos los clientes", Width = 90, Height = 23, Top = 10 };
+        var panel = new Panel { Width = 300, Height = 40 };
+        panel.Controls.Add(boton);
+        var tabla = new TableLayoutPanel { Top = 100, Width = 300, Height = 60, ColumnCount = 1, RowCount = 2 };
+        tabla.RowStyles.Add(new RowStyle(SizeType.Absolute, 5F));
+        tabla.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        var etiqueta = new Label { Text = "Total por cuota", AutoSize = true };
+        tabla.Controls.Add(etiqueta, 0, 0);
+        pestanas.TabPages[1].Controls.AddRange(new Control[] { panel, tabla });
+        ventana.Controls.Add(pestanas);
+
+        ventana.Show();
+        Application.DoEvents();
+        Assert.True(boton.Height > 23);
+        Assert.True(panel.ClientSize.Height >= boton.Bottom, $"panel {panel.ClientSize.Height}, botón hasta {boton.Bottom}");
+        Assert.Equal(SizeType.AutoSize, tabla.RowStyles[0].SizeType);
+    }
 }

@@ -335,9 +335,11 @@ public static class AjusteEscalado
         // El resto, por el borde inferior de sus hijos visibles sin acoplar ni anclar abajo.
         int fondo = 0;
         // Docked and bottom-anchored children follow the container's own height, so counting them
-        // would make the container chase itself. Hidden children take no space.
+        // would make the container chase itself. Hidden children take no space; while the container
+        // itself is not shown (a tab not selected, a form not yet shown) every child reads as hidden,
+        // so then all of them count.
         foreach (Control hijo in c.Controls)
-            if (hijo.Visible && hijo.Dock == DockStyle.None
+            if ((hijo.Visible || !c.Visible) && hijo.Dock == DockStyle.None
                 && (hijo.Anchor & AnchorStyles.Bottom) == 0)
                 fondo = Math.Max(fondo, hijo.Bottom + hijo.Margin.Bottom);
 
@@ -365,10 +367,10 @@ public static class AjusteEscalado
             if (t.RowStyles[f].SizeType != SizeType.Absolute) continue;
 
             int necesario = 0;
-            // Only visible children that lie wholly in this row count. Children that span several
-            // rows are ignored.
+            // Only visible children that lie wholly in this row count, all of them while the table
+            // is not shown. Children that span several rows are ignored.
             foreach (Control hijo in t.Controls)
-                if (hijo.Visible && t.GetRowSpan(hijo) == 1
+                if ((hijo.Visible || !t.Visible) && t.GetRowSpan(hijo) == 1
                     && t.GetPositionFromControl(hijo).Row == f)
                     necesario = Math.Max(necesario, AltoPreferido(hijo) + hijo.Margin.Vertical);
 
