@@ -180,10 +180,11 @@ public class VerifactuTests : IDisposable
         // Un registro firmado que se toca después ya no verifica.
         string alta = File.ReadAllText(res.ArchivosFirmados.First(f => Path.GetFileName(f).StartsWith("alta_")));
         Assert.Contains(">121.00<", alta);
-        Assert.False(FirmaXades.Verificar(alta.Replace(">121.00<", ">12.10<")).Valida);
+        string alterada = alta.Replace(">121.00<", ">12.10<");
+        Assert.False(FirmaXades.Verificar(alterada).Valida);
         // Ni vuelto a firmar con un certificado hecho a mano, de una AC que no es de confianza.
         var ajeno = new X509Certificate2(CertificadosPrueba.Crear(Path.Combine(carpeta, "ajeno")).Pfx, Clave, X509KeyStorageFlags.EphemeralKeySet);
-        var sinFirma = XElement.Parse(alta.Replace(">121.00<", ">12.10<"));
+        var sinFirma = XElement.Parse(alterada);
         sinFirma.Descendants(XName.Get("Signature", FirmaXades.NsDs)).Remove();
         var rehecha = Assert.Throws<InvalidOperationException>(() => FirmaXades.Firmar(sinFirma.ToString(SaveOptions.DisableFormatting), ajeno, DateTimeOffset.Now));
         Assert.Contains("autoridad de confianza", rehecha.Message);
